@@ -1,0 +1,270 @@
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using NetMon.Core.Abstractions;
+using NetMon.Core.Common;
+using NetMon.Core.Domain.Entities;
+using NetMon.Core.Domain.Enums;
+
+using NetMon.Web.Components.Charts;
+using NetMon.Web.Components.Shared;
+
+namespace NetMon.Web.Components.Pages;
+
+/// <summary>The operator's front door: fleet health, polling, alerts and charts.</summary>
+public partial class Dashboard : NetMonPage
+{
+    private const int AlertRows = 12;
+    private const int InterfaceRows = 10;
+    private const int LogRows = 12;
+    private IReadOnlyList<InstanceSummary> _instances = Array.Empty<InstanceSummary>();
+    private InstanceSummary? _summary;
+    private IReadOnlyList<Alert> _alerts = Array.Empty<Alert>();
+    private IReadOnlyList<NetworkInterface> _topInterfaces = Array.Empty<NetworkInterface>();
+    private PollingEngineStatus? _engine;
+    private IReadOnlyList<MonitorLogEntry> _recentLog = Array.Empty<MonitorLogEntry>();
+    private IReadOnlyList<DashboardChart> _charts = Array.Empty<DashboardChart>();
+    private DateTime? _refreshedUtc;
+    private System.Threading.Timer? _timer;
+
+    /// <summary>The instance every tile describes.</summary>
+    [Inject] private InstanceSwitcher.InstanceState Selection { get; set; } = null!;
+
+    private string DeviceSubtitle
+    {
+        get
+        {
+            if (_summary is null)
+            {
+                return string.Empty;
+            }
+            return $"{Invariant(_summary.DevicesUp)} reachable";
+        }
+    }
+
+    private string AlertTileStatus
+    {
+        get
+        {
+            if ((_summary?.CriticalAlerts ?? 0) > 0)
+            {
+                return "down";
+            }
+            if ((_summary?.OpenAlerts ?? 0) > 0)
+            {
+                return "warn";
+            }
+            return "up";
+        }
+    }
+
+    private string AvailabilityStatus
+    {
+        get
+        {
+            if (_summary is null)
+            {
+                return "unknown";
+            }
+            // At or above 99 % is up, at or above 90 % is warning, anything lower is down.
+            if (_summary.AvailabilityPercent >= 99)
+            {
+                return "up";
+            }
+            if (_summary.AvailabilityPercent >= 90)
+            {
+                return "warn";
+            }
+            return "down";
+        }
+    }
+
+    protected override async Task OnInitializedAsync()
+    {
+        Selection.Changed += OnSelectionChanged;
+        // The first load shows the busy state; the timer's later loads are quiet so the page keeps
+        // showing its last data while it refreshes.
+        await RefreshAsync();
+        _timer = CreateRefreshTimer(() => RefreshAsync(quiet: true), TimeSpan.FromSeconds(30));
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing)
+        {
+            // Unhooked here because the selection state can outlive this page, and a leftover
+            // handler would keep refreshing a disposed page.
+            Selection.Changed -= OnSelectionChanged;
+            _timer?.Dispose();
+        }
+        base.Dispose(disposing);
+    }
+
+    /// <summary>
+    /// Fire and forget; the event handler cannot await, and errors are left to the shared load
+    /// routine.
+    /// </summary>
+    private void OnSelectionChanged() => _ = RefreshAsync();
+
+    private Task RefreshAsync() => RefreshAsync(quiet: false);
+
+    private Task RefreshAsync(bool quiet) => LoadAsync(async (services, ct) =>
+    {
+        var instances = services.GetRequiredService<IMonitoringInstanceService>();
+        var alerts = services.GetRequiredService<IAlertRepository>();
+        var interfaces = services.GetRequiredService<IInterfaceRepository>();
+        var monitorLog = services.GetRequiredService<IMonitorLogRepository>();
+        var charts = services.GetRequiredService<IInstanceChartService>();
+        var engine = services.GetRequiredService<IPollingEngine>();
+
+        var selected = Selection.SelectedInstanceId;
+
+        // Every instance, including ones turned off: hiding them here would make
+        // "all instances" mean "all running instances", which is rarely what an
+        // operator wants when one instance is deliberately paused.
+        IReadOnlyList<MonitoringInstance> all = await instances.ListAsync(includeInactive: true, ct);
+        // Summaries are fetched one instance after another, so load time grows with the number of
+        // instances.
+        var summaries = new List<InstanceSummary>(all.Count);
+        foreach (MonitoringInstance instance in all)
+        {
+            summaries.Add(await instances.GetSummaryAsync(instance.Id, ct));
+        }
+        _instances = summaries;
+
+        // A selected instance missing from the list falls back to the combined view rather than
+        // leaving every tile empty; with no selection the tiles always show the combined view.
+        _summary = selected is { } id ? summaries.FirstOrDefault(s => s.InstanceId == id) ?? Combine(summaries) : Combine(summaries);
+        _engine = engine.GetStatus();
+
+        PagedResult<Alert> openAlerts = await alerts.SearchAsync(new AlertQuery
+        {
+            OpenOnly = true,
+            Page = 1,
+            PageSize = AlertRows,
+            SortBy = "Severity",
+            SortDescending = true
+        }, ct);
+        _alerts = openAlerts.Items;
+
+        // The busiest interfaces stay fleet-wide; only the charts are scoped
+        // to the selected instance.
+        _topInterfaces = await interfaces.TopByUtilizationAsync(InterfaceRows, ct);
+
+        PagedResult<MonitorLogEntry> log = await monitorLog.SearchAsync(new MonitorLogQuery
+        {
+            Page = 1,
+            PageSize = LogRows,
+            SortBy = "TimestampUtc",
+            SortDescending = true
+        }, ct);
+        _recentLog = log.Items;
+
+        // Charts load only for a single selected instance, so the "all instances" view never shows
+        // charts.
+        _charts = selected is { } instanceId ? await LoadChartsAsync(charts, instanceId, ct) : Array.Empty<DashboardChart>();
+        _refreshedUtc = DateTime.UtcNow;
+    }, showBusy: !quiet);
+
+    private static async Task<IReadOnlyList<DashboardChart>> LoadChartsAsync(IInstanceChartService charts, int instanceId, CancellationToken ct)
+    {
+        IReadOnlyList<InstanceChart> definitions = await charts.ListAsync(instanceId, true, ct);
+        var loaded = new List<DashboardChart>(definitions.Count);
+        foreach (InstanceChart definition in definitions.OrderBy(d => d.SortOrder).ThenBy(d => d.Id))
+        {
+            loaded.Add(new DashboardChart(definition, await charts.GetDataAsync(definition.Id, ct: ct)));
+        }
+        return loaded;
+    }
+
+    /// <summary>
+    /// The "all instances" view. Averaging a percentage across instances of
+    /// different sizes would lie: a 20-device instance would weigh as much as a
+    /// 2-device one. Counts sum; latency and loss are averaged per device.
+    /// </summary>
+    private static InstanceSummary Combine(IReadOnlyList<InstanceSummary> summaries)
+    {
+        // A single instance is shown as itself, keeping its own name, state and identifier instead
+        // of "All instances".
+        if (summaries.Count == 1)
+        {
+            return summaries[0];
+        }
+
+        // Zero instances give zero devices; availability then reads 0 rather than dividing by
+        // zero.
+        int devices = summaries.Sum(s => s.DeviceCount);
+        // Latency and loss stay null when no instance reports them, so the tiles show a dash
+        // instead of a false zero.
+        bool anyLoss = summaries.Any(s => s.AveragePacketLossPercent is not null);
+        bool anyLatency = summaries.Any(s => s.AverageLatencyMs is not null);
+        return new InstanceSummary(
+            0,
+            "All instances",
+            InstanceState.Running,
+            devices,
+            summaries.Sum(s => s.DevicesUp),
+            summaries.Sum(s => s.DevicesDown),
+            summaries.Sum(s => s.DevicesWarning),
+            summaries.Sum(s => s.InterfacesTotal),
+            summaries.Sum(s => s.InterfacesDown),
+            summaries.Sum(s => s.OpenAlerts),
+            summaries.Sum(s => s.CriticalAlerts),
+            devices == 0 ? 0 : Math.Round(100.0 * summaries.Sum(s => s.DevicesUp) / devices, 1),
+            anyLatency ? WeightedAverage(s => s.AverageLatencyMs, summaries) : null,
+            anyLoss ? WeightedAverage(s => s.AveragePacketLossPercent, summaries) : null);
+    }
+
+    /// <summary>
+    /// Each instance's value counts once per device: 10 ms over 20 devices and 50 ms over 2 devices
+    /// gives 460 / 22, about 20.91 ms.
+    /// </summary>
+    private static double WeightedAverage(Func<InstanceSummary, double?> select, IReadOnlyList<InstanceSummary> summaries)
+    {
+        double sum = 0;
+        int weight = 0;
+        foreach (InstanceSummary summary in summaries)
+        {
+            // Instances with no value or no devices add nothing to the sum or the weight.
+            if (select(summary) is { } value && summary.DeviceCount > 0)
+            {
+                sum += value * summary.DeviceCount;
+                weight += summary.DeviceCount;
+            }
+        }
+        // Returns 0 when every reporting instance has no devices, even though the caller found
+        // some value present.
+        return weight == 0 ? 0 : Math.Round(sum / weight, 2);
+    }
+
+    /// <summary>
+    /// Any state other than running or starting shows as down.
+    /// </summary>
+    private static string InstanceBadge(InstanceState state) => state switch
+    {
+        InstanceState.Running => "up",
+        InstanceState.Starting => "warn",
+        _ => "down"
+    };
+
+    /// <summary>
+    /// At or above 90 % reads as down, at or above 70 % as warning.
+    /// </summary>
+    private static string UtilisationClass(double percent) => percent >= 90 ? "down" : percent >= 70 ? "warn" : "up";
+
+    /// <summary>
+    /// The meter width is clamped to 0–100 so an interface over its speed cannot overflow the bar;
+    /// 123.45 becomes "100%". Invariant culture keeps a dot as the decimal point inside the style
+    /// attribute.
+    /// </summary>
+    private static string Percent(double value) => Math.Clamp(value, 0, 100).ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + "%";
+
+    /// <summary>
+    /// Invariant culture keeps numbers and link identifiers free of locale group separators.
+    /// </summary>
+    private static string Invariant(int value) => value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+
+    private static string Invariant(long value) => value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+
+    /// <summary>A chart definition with the data it was loaded with.</summary>
+    private sealed record DashboardChart(InstanceChart Definition, ChartData Data);
+}

@@ -1,0 +1,6 @@
+namespace NetMon.Core.Domain.ValueObjects;
+
+/// <summary>
+/// One ARP cache entry.
+/// </summary>
+public sealed record ArpSnapshot(int? IfIndex, string? IpAddress, string? MacAddress, int EntryType);
