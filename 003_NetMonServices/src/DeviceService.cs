@@ -104,13 +104,13 @@ public sealed class DeviceService : IDeviceService
         device.CreatedByUserId = _currentUser.UserId;
         // Only ApiImport is kept as given; any other caller-supplied source, including Import, is
         // recorded as Manual.
-        device.Source = device.Source == DeviceSource.ApiImport ? device.Source : DeviceSource.Manual;
+        device.Source = device.Source == DeviceSource.Api ? device.Source : DeviceSource.Manual;
 
         await _devices.AddAsync(device, ct);
         await _unitOfWork.SaveChangesAsync(ct);
         // The audit runs after SaveChangesAsync so that device.Id holds the key assigned by the
         // store rather than zero.
-        await _audit.RecordAsync(AuditAction.DeviceCreated, $"Created device {device.Name} ({device.IpAddress})", "Device", device.Id.ToString(), device.Name, null, Snapshot(device), ct: ct);
+        await _audit.RecordAsync(AuditAction.Create, $"Created device {device.Name} ({device.IpAddress})", "Device", device.Id.ToString(), device.Name, null, Snapshot(device), ct: ct);
         _events.Publish(new DeviceChangedEvent(device.Id, "created"));
         return Result<Device>.Success(device);
     }
@@ -189,7 +189,7 @@ public sealed class DeviceService : IDeviceService
 
         _devices.Update(existing);
         await _unitOfWork.SaveChangesAsync(ct);
-        await _audit.RecordAsync(AuditAction.DeviceUpdated, $"Updated device {existing.Name} ({existing.IpAddress})", "Device", existing.Id.ToString(), existing.Name, before, Snapshot(existing), ct: ct);
+        await _audit.RecordAsync(AuditAction.Update, $"Updated device {existing.Name} ({existing.IpAddress})", "Device", existing.Id.ToString(), existing.Name, before, Snapshot(existing), ct: ct);
         _events.Publish(new DeviceChangedEvent(existing.Id, "updated"));
         return Result<Device>.Success(existing);
     }
@@ -217,7 +217,7 @@ public sealed class DeviceService : IDeviceService
         }
 
         await _unitOfWork.SaveChangesAsync(ct);
-        await _audit.RecordAsync(AuditAction.DeviceDeleted, $"Deleted device {device.Name} ({device.IpAddress})" + (purgeHistory ? " and purged history" : string.Empty), "Device", deviceId.ToString(), device.Name, ct: ct);
+        await _audit.RecordAsync(AuditAction.Delete, $"Deleted device {device.Name} ({device.IpAddress})" + (purgeHistory ? " and purged history" : string.Empty), "Device", deviceId.ToString(), device.Name, ct: ct);
         _events.Publish(new DeviceChangedEvent(deviceId, "deleted"));
         return Result.Success();
     }
@@ -263,7 +263,7 @@ public sealed class DeviceService : IDeviceService
         // by "and 5 more".
         var namesPreview = string.Join(", ", names.Take(20));
         var preview = names.Count > 20 ? $"{namesPreview} and {names.Count - 20} more" : namesPreview;
-        await _audit.RecordAsync(AuditAction.DeviceDeleted, $"Deleted {removed} device(s){(purgeHistory ? " and purged their history" : string.Empty)}: {preview}", "Device", ct: ct);
+        await _audit.RecordAsync(AuditAction.Delete, $"Deleted {removed} device(s){(purgeHistory ? " and purged their history" : string.Empty)}: {preview}", "Device", ct: ct);
         // Events are published for every distinct id requested, including ids that matched no
         // device.
         foreach (var deviceId in deviceIds.Distinct())
@@ -285,7 +285,7 @@ public sealed class DeviceService : IDeviceService
         device.ConsecutiveFailures = 0;
         _devices.Update(device);
         await _unitOfWork.SaveChangesAsync(ct);
-        await _audit.RecordAsync(AuditAction.DeviceUpdated, $"{(enabled ? "Enabled" : "Disabled")} monitoring for {device.Name}", "Device", deviceId.ToString(), device.Name, ct: ct);
+        await _audit.RecordAsync(AuditAction.Update, $"{(enabled ? "Enabled" : "Disabled")} monitoring for {device.Name}", "Device", deviceId.ToString(), device.Name, ct: ct);
         _events.Publish(new DeviceChangedEvent(deviceId, enabled ? "enabled" : "disabled"));
         return Result.Success();
     }
@@ -372,9 +372,9 @@ public sealed class DeviceService : IDeviceService
                 Status = DeviceStatus.Unknown,
                 CreatedByUserId = _currentUser.UserId,
                 TemplateId = templates.Id > 0 ? templates.Id : null,
-                SnmpCredentialId = ResolveCredential(credentials, Get("snmpcredential", "snmp", "community"), CredentialType.SnmpV2c, CredentialType.SnmpV3) ?? defaultCredentialId,
-                CliCredentialId = ResolveCredential(credentials, Get("clicredential", "ssh", "sshcredential"), CredentialType.SshUsernamePassword, CredentialType.SshKey),
-                ApiCredentialId = ResolveCredential(credentials, Get("apicredential", "api"), CredentialType.RestToken, CredentialType.RestBasicAuth)
+                SnmpCredentialId = ResolveCredential(credentials, Get("snmpcredential", "snmp", "community"), CredentialType.SnmpV1V2c, CredentialType.SnmpV3) ?? defaultCredentialId,
+                CliCredentialId = ResolveCredential(credentials, Get("clicredential", "ssh", "sshcredential"), CredentialType.SshPassword, CredentialType.SshPrivateKey),
+                ApiCredentialId = ResolveCredential(credentials, Get("apicredential", "api"), CredentialType.ApiToken, CredentialType.HttpBasic)
             };
             // SNMP is turned on only when a credential was resolved from the row or supplied as
             // the default.
@@ -392,7 +392,7 @@ public sealed class DeviceService : IDeviceService
 
         // All imported rows are saved in a single call after the loop.
         await _unitOfWork.SaveChangesAsync(ct);
-        await _audit.RecordAsync(AuditAction.DeviceCreated, $"Imported {created} devices from CSV" + (errors.Count > 0 ? $" ({errors.Count} rows skipped)" : string.Empty), "Device", null, null, null, errors.Count > 0 ? errors.Take(50) : null, ct: ct);
+        await _audit.RecordAsync(AuditAction.Create, $"Imported {created} devices from CSV" + (errors.Count > 0 ? $" ({errors.Count} rows skipped)" : string.Empty), "Device", null, null, null, errors.Count > 0 ? errors.Take(50) : null, ct: ct);
         _events.Publish(new DeviceChangedEvent(0, "imported"));
 
         // Surface row errors so the UI can show them, while still reporting the count of created devices.
@@ -438,7 +438,7 @@ public sealed class DeviceService : IDeviceService
         }
 
         await _unitOfWork.SaveChangesAsync(ct);
-        await _audit.RecordAsync(AuditAction.DeviceUpdated, $"Set dependencies of {device.Name} to [{string.Join(",", dependsOnDeviceIds)}]", "Device", deviceId.ToString(), device.Name, ct: ct);
+        await _audit.RecordAsync(AuditAction.Update, $"Set dependencies of {device.Name} to [{string.Join(",", dependsOnDeviceIds)}]", "Device", deviceId.ToString(), device.Name, ct: ct);
         _events.Publish(new RulesChangedEvent("dependency"));
         return Result.Success();
     }

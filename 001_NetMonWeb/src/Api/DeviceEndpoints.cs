@@ -180,7 +180,7 @@ public sealed class DeviceEndpoints : IApiEndpointGroup
             {
                 return Result<DeviceResponse>.Failure(
                     "No monitoring instance exists yet. Create one before adding devices.",
-                    ResultErrorKind.Precondition).ToHttpResult();
+                    ResultErrorKind.PreconditionFailed).ToHttpResult();
             }
             device.InstanceId = first.Id;
         }

@@ -192,7 +192,7 @@ public sealed class InterfaceEndpoints : IApiEndpointGroup
         // audit entry is written for an unsaved change.
         await unitOfWork.SaveChangesAsync(ct);
         await audit.RecordAsync(
-            AuditAction.Updated,
+            AuditAction.Update,
             $"Updated interface {iface.DisplayName} on device {iface.DeviceId}",
             "Interface", iface.Id.ToString(), iface.Name,
             before,

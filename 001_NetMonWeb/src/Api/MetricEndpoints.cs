@@ -114,7 +114,7 @@ public sealed class MetricEndpoints : IApiEndpointGroup
         // The audit record is written after the rows are read so it carries the real row count,
         // and before the file is built, so an export is audited even if building the response
         // fails.
-        await audit.RecordAsync(AuditAction.Export, $"Exported {entries.Count} monitoring log row(s) as {fileName}",
+        await audit.RecordAsync(AuditAction.ExportData, $"Exported {entries.Count} monitoring log row(s) as {fileName}",
             nameof(MonitorLogEntry), null, fileName, cancellationToken: ct);
 
         var preamble = Encoding.UTF8.GetPreamble();

@@ -52,7 +52,7 @@ public sealed class NotificationRuleInput
     public bool IsEnabled { get; set; } = true;
     public NotificationChannel Channel { get; set; }
     public int TriggerMask { get; set; } = 1;
-    public AlertSeverity MinimumSeverity { get; set; } = AlertSeverity.Medium;
+    public AlertSeverity MinimumSeverity { get; set; } = AlertSeverity.Warning;
     public string? DeviceIds { get; set; }
     public string? Tags { get; set; }
     public DeviceCategory? DeviceCategory { get; set; }

@@ -213,7 +213,7 @@ public sealed class ReportEndpoints : IApiEndpointGroup
 
         // Columns are checked only for Custom reports. Other types skip this check, and an empty
         // list is not checked at all.
-        if (request.Type == ReportType.Custom && !string.IsNullOrWhiteSpace(request.Columns))
+        if (request.Type == ReportType.CustomMonitorLog && !string.IsNullOrWhiteSpace(request.Columns))
         {
             // Entries are trimmed and blanks are dropped, so "Latency, ,Status" is checked as two
             // names, compared without regard to case.

@@ -20,3 +20,13 @@ public sealed record AuthenticatedUser(
     public bool HasPermission(Permission permission)
         => IsSuperAdmin || Permissions.Contains(permission);
 }
+
+/// <summary>
+/// A successful sign-in: the signed-in principal, the raw session token (only its hash is stored),
+/// when the session expires, and whether the user must change the password first.
+/// </summary>
+public sealed record AuthenticationResult(
+    AuthenticatedUser User,
+    string SessionToken,
+    DateTime ExpiresUtc,
+    bool MustChangePassword);

@@ -5,19 +5,6 @@ using NetMon.Core.Domain.Enums;
 namespace NetMon.Core.Abstractions;
 
 /// <summary>
-/// How a CLI line differs between two backups of the same device.
-/// </summary>
-public enum ConfigDiffKind
-{
-    /// <summary>
-    /// Explicit values keep each kind stable if it is persisted or compared as a number.
-    /// </summary>
-    Unchanged = 0,
-    Added = 1,
-    Removed = 2,
-}
-
-/// <summary>
 /// One CLI line whose presence differs between two backups of the same device.
 /// </summary>
 public readonly record struct ConfigDiffLine(ConfigDiffKind Kind, string Line);

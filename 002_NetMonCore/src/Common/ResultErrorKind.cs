@@ -27,5 +27,11 @@ public enum ResultErrorKind
     Conflict,
 
     /// <summary>A dependency (device, network, subprocess) failed — maps to 502/503.</summary>
-    Unavailable
+    Unavailable,
+
+    /// <summary>A required tool, setting or prior state is missing.</summary>
+    PreconditionFailed,
+
+    /// <summary>An unexpected server-side fault the caller cannot fix.</summary>
+    Server
 }

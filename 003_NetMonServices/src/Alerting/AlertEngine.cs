@@ -218,10 +218,10 @@ public sealed partial class AlertEngine : IAlertEngine
         var wentDown = current == DeviceStatus.Down;
         // Only a recovery from Down or Unreachable counts as coming up. Online to Degraded neither
         // resolves nor clears dependents.
-        var cameUp = previous is DeviceStatus.Down or DeviceStatus.Unreachable
-            && current is DeviceStatus.Online or DeviceStatus.Degraded or DeviceStatus.InMaintenance;
+        var cameUp = previous is DeviceStatus.Down or DeviceStatus.DependencyDown
+            && current is DeviceStatus.Up or DeviceStatus.Warning or DeviceStatus.Maintenance;
 
-        foreach (var rule in _rules.Where(r => r.IsEnabled && r.ConditionType == AlertConditionType.DeviceDown))
+        foreach (var rule in _rules.Where(r => r.IsEnabled && r.ConditionType == AlertConditionType.Unreachable))
         {
             if (!RuleAppliesToDevice(rule, device))
             {
@@ -275,8 +275,8 @@ public sealed partial class AlertEngine : IAlertEngine
         var alerts = scope.ServiceProvider.GetRequiredService<IAlertRepository>();
         var uow = scope.ServiceProvider.GetRequiredService<IUnitOfWork>();
 
-        foreach (var rule in _rules.Where(r => r.IsEnabled && r.ConditionType == AlertConditionType.InterfaceStateChange &&
-                     r.MetricKind == MetricKind.InterfaceOperStatus))
+        foreach (var rule in _rules.Where(r => r.IsEnabled && r.ConditionType == AlertConditionType.StateChange &&
+                     r.MetricKind == MetricKind.IfOperStatus))
         {
             if (!RuleAppliesToDevice(rule, device) || !RuleAppliesToInterface(rule, iface))
             {
@@ -313,7 +313,7 @@ public sealed partial class AlertEngine : IAlertEngine
     public async Task EvaluateSyslogAsync(SyslogEntry entry, CancellationToken ct = default)
     {
         await EnsureLoadedAsync(ct);
-        var rules = _rules.Where(r => r.IsEnabled && r.ConditionType == AlertConditionType.SyslogMatch).ToList();
+        var rules = _rules.Where(r => r.IsEnabled && r.ConditionType == AlertConditionType.LogPattern).ToList();
         if (rules.Count == 0)
         {
             return;
@@ -328,7 +328,7 @@ public sealed partial class AlertEngine : IAlertEngine
         {
             // Messages from unknown sources only match rules whose scope is All.
             if ((device is not null && !RuleAppliesToDevice(rule, device)) ||
-                (device is null && rule.Scope != AlertRuleScope.All))
+                (device is null && rule.Scope != AlertRuleScope.Global))
             {
                 continue;
             }
@@ -372,7 +372,7 @@ public sealed partial class AlertEngine : IAlertEngine
     public async Task EvaluateTrapAsync(TrapEntry entry, CancellationToken ct = default)
     {
         await EnsureLoadedAsync(ct);
-        var rules = _rules.Where(r => r.IsEnabled && r.ConditionType == AlertConditionType.TrapMatch).ToList();
+        var rules = _rules.Where(r => r.IsEnabled && r.ConditionType == AlertConditionType.TrapReceived).ToList();
         if (rules.Count == 0 || string.IsNullOrEmpty(entry.TrapOid))
         {
             return;
@@ -422,7 +422,7 @@ public sealed partial class AlertEngine : IAlertEngine
         var alerts = scope.ServiceProvider.GetRequiredService<IAlertRepository>();
         var uow = scope.ServiceProvider.GetRequiredService<IUnitOfWork>();
 
-        foreach (var rule in _rules.Where(r => r.IsEnabled && r.ConditionType == AlertConditionType.ConfigChange))
+        foreach (var rule in _rules.Where(r => r.IsEnabled && r.ConditionType == AlertConditionType.ConfigurationChanged))
         {
             if (!RuleAppliesToDevice(rule, device))
             {
@@ -487,7 +487,7 @@ public sealed partial class AlertEngine : IAlertEngine
                 // The "hh:mm" format drops whole days, so 90000 s (25 h) prints as "01:00".
                 full.Message += $" Escalated after {TimeSpan.FromSeconds(rule.EscalateAfterSeconds):hh\\:mm} without acknowledgement.";
                 changed = true;
-                await _notifications!.DispatchAsync(NotificationTrigger.Escalated, full, full.Device, ct);
+                await _notifications!.DispatchAsync(NotificationTrigger.AlertEscalated, full, full.Device, ct);
             }
 
             // ---- Repeat notifications
@@ -495,7 +495,7 @@ public sealed partial class AlertEngine : IAlertEngine
                 full.LastNotifiedUtc is { } lastNotified &&
                 (now - lastNotified).TotalSeconds >= rule.RenotifyIntervalSeconds)
             {
-                await _notifications!.DispatchAsync(NotificationTrigger.Raised, full, full.Device, ct);
+                await _notifications!.DispatchAsync(NotificationTrigger.AlertRaised, full, full.Device, ct);
                 full.LastNotifiedUtc = now;
                 full.NotificationsSent++;
                 changed = true;
@@ -503,7 +503,7 @@ public sealed partial class AlertEngine : IAlertEngine
 
             // ---- Clear-after for event-driven alerts that never report a clear condition.
             if (rule is not null && rule.ClearAfterSeconds > 0 &&
-                rule.ConditionType is AlertConditionType.Anomaly or AlertConditionType.SyslogMatch or AlertConditionType.TrapMatch &&
+                rule.ConditionType is AlertConditionType.Anomaly or AlertConditionType.LogPattern or AlertConditionType.TrapReceived &&
                 (now - full.LastOccurredUtc).TotalSeconds >= rule.ClearAfterSeconds)
             {
                 await ResolveAsync(alerts, uow, full, full.Device, ct);
@@ -521,8 +521,8 @@ public sealed partial class AlertEngine : IAlertEngine
                         full.DeviceId is { } did && IsInMaintenance(did, full.Device, now) is not null,
                     SuppressionReason.FlapDamping =>
                         _flaps.TryGetValue(full.Fingerprint, out var fs) && fs.SuppressedUntilUtc > now,
-                    SuppressionReason.DownstreamSuppressed =>
-                        full.Device?.Status == DeviceStatus.Unreachable,
+                    SuppressionReason.DependencyDown =>
+                        full.Device?.Status == DeviceStatus.DependencyDown,
                     _ => false
                 };
                 if (!stillSuppressed)
@@ -611,9 +611,9 @@ public sealed partial class AlertEngine : IAlertEngine
         await uow.SaveChangesAsync(ct);
 
         _events!.Publish(new AlertAcknowledgedEvent(alert.Id, alert.DeviceId, currentUser.Username));
-        await audit.RecordAsync(AuditAction.Acknowledge, $"Acknowledged alert '{alert.Title}'", "Alert",
+        await audit.RecordAsync(AuditAction.AcknowledgeAlert, $"Acknowledged alert '{alert.Title}'", "Alert",
             alert.Id.ToString(), alert.Title, ct: ct);
-        await _notifications!.DispatchAsync(NotificationTrigger.Acknowledged, alert, alert.Device, ct);
+        await _notifications!.DispatchAsync(NotificationTrigger.AlertAcknowledged, alert, alert.Device, ct);
         return Result.Success();
     }
 
@@ -643,7 +643,7 @@ public sealed partial class AlertEngine : IAlertEngine
         _breaches.TryRemove(alert.Fingerprint, out _);
 
         _events!.Publish(new AlertResolvedEvent(alert.Id, alert.DeviceId, alert.Title));
-        await audit.RecordAsync(AuditAction.Close, $"Closed alert '{alert.Title}'", "Alert", alert.Id.ToString(), alert.Title, ct: ct);
+        await audit.RecordAsync(AuditAction.CloseAlert, $"Closed alert '{alert.Title}'", "Alert", alert.Id.ToString(), alert.Title, ct: ct);
         return Result.Success();
     }
 
@@ -745,16 +745,16 @@ public sealed partial class AlertEngine : IAlertEngine
                 else
                 {
                     // Downstream: parent device down means children matter less.
-                    var downstreamEligible = device.Status == DeviceStatus.Unreachable &&
-                        rule.ConditionType is AlertConditionType.NoData or AlertConditionType.DeviceDown;
-                    if (!downstreamEligible && rule.ConditionType == AlertConditionType.DeviceDown)
+                    var downstreamEligible = device.Status == DeviceStatus.DependencyDown &&
+                        rule.ConditionType is AlertConditionType.NoData or AlertConditionType.Unreachable;
+                    if (!downstreamEligible && rule.ConditionType == AlertConditionType.Unreachable)
                     {
                         downstreamEligible = await IsUpstreamDownAsync(device.Id, ct);
                     }
                     if (downstreamEligible)
                     {
                         alert.State = AlertState.Suppressed;
-                        alert.SuppressionReason = SuppressionReason.DownstreamSuppressed;
+                        alert.SuppressionReason = SuppressionReason.DependencyDown;
                         alert.ParentAlertId = await FindParentAlertAsync(alerts, device.Id, ct);
                     }
                 }
@@ -794,7 +794,7 @@ public sealed partial class AlertEngine : IAlertEngine
 
     private async Task NotifyRaisedAsync(Alert alert, Device? device, CancellationToken ct)
     {
-        await _notifications!.DispatchAsync(NotificationTrigger.Raised, alert, device, ct);
+        await _notifications!.DispatchAsync(NotificationTrigger.AlertRaised, alert, device, ct);
         alert.NotificationsSent++;
         alert.LastNotifiedUtc = DateTime.UtcNow;
     }
@@ -814,7 +814,7 @@ public sealed partial class AlertEngine : IAlertEngine
 
         if (wasActive && !alert.ResolutionNotified)
         {
-            await _notifications!.DispatchAsync(NotificationTrigger.Resolved, alert, device ?? alert.Device, ct);
+            await _notifications!.DispatchAsync(NotificationTrigger.AlertResolved, alert, device ?? alert.Device, ct);
             alert.ResolutionNotified = true;
             alerts.Update(alert);
             await uow.SaveChangesAsync(ct);
@@ -837,7 +837,7 @@ public sealed partial class AlertEngine : IAlertEngine
             var child = await devices.GetByIdAsync(childId, ct);
             // A Disabled or Unreachable child ends this branch, and its own dependents aren't
             // visited.
-            if (child is null || child.Status is DeviceStatus.Disabled or DeviceStatus.Unreachable)
+            if (child is null || child.Status is DeviceStatus.Disabled or DeviceStatus.DependencyDown)
             {
                 continue;
             }
@@ -846,7 +846,7 @@ public sealed partial class AlertEngine : IAlertEngine
             if (child.Status == DeviceStatus.Down || child.ConsecutiveFailures > 0)
             {
                 child.PreviousStatus = child.Status;
-                child.Status = DeviceStatus.Unreachable;   // reachability lost via the parent
+                child.Status = DeviceStatus.DependencyDown;   // reachability lost via the parent
                 child.StatusChangedUtc = now;
                 devices.Update(child);
                 _events!.Publish(new DeviceStatusChangedEvent(child.Id, child.Name, child.IpAddress,
@@ -866,7 +866,7 @@ public sealed partial class AlertEngine : IAlertEngine
         foreach (var childId in children)
         {
             var child = await devices.GetByIdAsync(childId, ct);
-            if (child is not null && child.Status == DeviceStatus.Unreachable)
+            if (child is not null && child.Status == DeviceStatus.DependencyDown)
             {
                 child.PreviousStatus = child.Status;
                 // Restored children go to Unknown with failures reset. Recursion follows only
@@ -893,7 +893,7 @@ public sealed partial class AlertEngine : IAlertEngine
         foreach (var dep in device.Dependencies.Where(d => d.IsEnabled))
         {
             var parent = dep.DependsOnDevice ?? await deviceRepo.GetByIdAsync(dep.DependsOnDeviceId, ct);
-            if (parent?.Status == DeviceStatus.Down || parent?.Status == DeviceStatus.Unreachable)
+            if (parent?.Status == DeviceStatus.Down || parent?.Status == DeviceStatus.DependencyDown)
             {
                 return true;
             }
@@ -913,7 +913,7 @@ public sealed partial class AlertEngine : IAlertEngine
         foreach (var dep in device.Dependencies.Where(d => d.IsEnabled))
         {
             var open = await alerts.ListOpenAsync(dep.DependsOnDeviceId, ct);
-            var parentAlert = open.FirstOrDefault(a => a.ConditionType == AlertConditionType.DeviceDown);
+            var parentAlert = open.FirstOrDefault(a => a.ConditionType == AlertConditionType.Unreachable);
             if (parentAlert is not null)
             {
                 return parentAlert.Id;
@@ -1017,7 +1017,7 @@ public sealed partial class AlertEngine : IAlertEngine
 
         return rule.Scope switch
         {
-            AlertRuleScope.All => true,
+            AlertRuleScope.Global => true,
             AlertRuleScope.Device => rule.DeviceId == device.Id,
             AlertRuleScope.Interface => true, // narrowed by RuleAppliesToInterface elsewhere
             AlertRuleScope.DeviceCategory => rule.DeviceCategory == device.Category,
@@ -1084,10 +1084,10 @@ public sealed partial class AlertEngine : IAlertEngine
             ComparisonOperator.GreaterThanOrEqual => value >= t,
             ComparisonOperator.LessThan => value < t,
             ComparisonOperator.LessThanOrEqual => value <= t,
-            ComparisonOperator.EqualTo => Math.Abs(value - t) < 0.0001,
-            ComparisonOperator.NotEqualTo => Math.Abs(value - t) >= 0.0001,
+            ComparisonOperator.Equal => Math.Abs(value - t) < 0.0001,
+            ComparisonOperator.NotEqual => Math.Abs(value - t) >= 0.0001,
             ComparisonOperator.Between => secondary is not null && value >= t && value <= secondary,
-            ComparisonOperator.Outside => secondary is not null && (value < t || value > secondary),
+            ComparisonOperator.NotBetween => secondary is not null && (value < t || value > secondary),
             _ => false
         };
     }

@@ -113,9 +113,9 @@ public sealed class MaintenanceHostedService : BackgroundService
         // tier's retention, e.g. raw samples older than 7 days become 5-minute rows.
         var raw = await metrics.RollupAsync(RollupInterval.FiveMinutes,
             now.AddDays(-_settings.GetInt("Retention.RawMetricDays", 7)), ct);
-        var fiveMin = await metrics.RollupAsync(RollupInterval.Hour,
+        var fiveMin = await metrics.RollupAsync(RollupInterval.OneHour,
             now.AddDays(-_settings.GetInt("Retention.FiveMinuteMetricDays", 60)), ct);
-        var hour = await metrics.RollupAsync(RollupInterval.Day,
+        var hour = await metrics.RollupAsync(RollupInterval.OneDay,
             now.AddDays(-_settings.GetInt("Retention.HourlyMetricDays", 400)), ct);
 
         // Logs only when something was rolled up, so quiet runs every 15 minutes stay silent.
@@ -155,7 +155,7 @@ public sealed class MaintenanceHostedService : BackgroundService
 
         // Daily rows are the coarsest roll-up tier, so they are only deleted, never rolled
         // further.
-        var daily = await sp.GetRequiredService<IMetricRepository>().DeleteOlderThanAsync(RollupInterval.Day,
+        var daily = await sp.GetRequiredService<IMetricRepository>().DeleteOlderThanAsync(RollupInterval.OneDay,
             now.AddDays(-_settings.GetInt("Retention.DailyMetricDays", 1825)), ct);
         if (daily > 0) summary.Add($"{daily} daily metrics");
 

@@ -101,7 +101,7 @@ public sealed class InstanceChartService : IInstanceChartService
         await _unitOfWork.SaveChangesAsync(ct);
         // The audit follows the save, so a save that throws leaves no audit entry.
         await _audit.RecordAsync(
-            AuditAction.Created,
+            AuditAction.Create,
             $"Created chart {chart.Name} in instance {instance.DisplayName}",
             "InstanceChart", chart.Id.ToString(), chart.Name,
             changes: null, ex: null, success: true, ct: ct);
@@ -169,7 +169,7 @@ public sealed class InstanceChartService : IInstanceChartService
             existing.Id, chart.Series.OrderBy(s => s.SortOrder).ToList(), ct);
         await _unitOfWork.SaveChangesAsync(ct);
         await _audit.RecordAsync(
-            AuditAction.Updated,
+            AuditAction.Update,
             $"Updated chart {existing.Name}",
             "InstanceChart", existing.Id.ToString(), existing.Name,
             changes: null, ex: null, success: true, ct: ct);
@@ -190,7 +190,7 @@ public sealed class InstanceChartService : IInstanceChartService
         _charts.Remove(chart);
         await _unitOfWork.SaveChangesAsync(ct);
         await _audit.RecordAsync(
-            AuditAction.Deleted,
+            AuditAction.Delete,
             $"Deleted chart {chart.Name}",
             "InstanceChart", chartId.ToString(), chart.Name,
             changes: null, ex: null, success: true, ct: ct);
@@ -288,7 +288,7 @@ public sealed class InstanceChartService : IInstanceChartService
         await _charts.AddAsync(copy, ct);
         await _unitOfWork.SaveChangesAsync(ct);
         await _audit.RecordAsync(
-            AuditAction.Created,
+            AuditAction.Create,
             $"Copied chart {source.Name} to {copy.Name} in instance {instance.DisplayName}",
             "InstanceChart", copy.Id.ToString(), copy.Name,
             changes: null, ex: null, success: true, ct: ct);
@@ -317,7 +317,7 @@ public sealed class InstanceChartService : IInstanceChartService
         ChartData? data = null;
         // Only PNG and print exports render points; other formats reach the exporter with null
         // data.
-        if (request.Format is ChartExportFormat.Png or ChartExportFormat.Print)
+        if (request.Format is ChartExportFormat.Png or ChartExportFormat.Pdf)
         {
             data = await BuildDataAsync(chart, request.FromUtc, request.ToUtc, ct);
         }
@@ -331,7 +331,7 @@ public sealed class InstanceChartService : IInstanceChartService
         }
 
         await _audit.RecordAsync(
-            AuditAction.Exported,
+            AuditAction.ExportData,
             $"Exported chart {chart.Name} as {request.Format}",
             "InstanceChart", chartId.ToString(), chart.Name,
             changes: null, ex: null, success: true, ct: ct);
@@ -365,7 +365,7 @@ public sealed class InstanceChartService : IInstanceChartService
         await _charts.AddRangeAsync(charts, ct);
         await _unitOfWork.SaveChangesAsync(ct);
         await _audit.RecordAsync(
-            AuditAction.Created,
+            AuditAction.Create,
             $"Created {charts.Count} starter charts for instance {instance.DisplayName}",
             "InstanceChart", null, instance.Name,
             changes: null, ex: null, success: true, ct: ct);
@@ -455,10 +455,10 @@ public sealed class InstanceChartService : IInstanceChartService
     /// </summary>
     internal static RollupInterval PickRollup(TimeSpan window) => window switch
     {
-        var w when w <= TimeSpan.FromHours(6) => RollupInterval.OneMinute,
+        var w when w <= TimeSpan.FromHours(6) => RollupInterval.Raw,
         var w when w <= TimeSpan.FromDays(2) => RollupInterval.FiveMinutes,
-        var w when w <= TimeSpan.FromDays(30) => RollupInterval.Hour,
-        _ => RollupInterval.Day
+        var w when w <= TimeSpan.FromDays(30) => RollupInterval.OneHour,
+        _ => RollupInterval.OneDay
     };
 
     private async Task<IReadOnlyList<MetricPoint>> ReadDeviceSeriesAsync(
@@ -554,7 +554,7 @@ public sealed class InstanceChartService : IInstanceChartService
         ChartAggregation.Maximum => values.Max(),
         ChartAggregation.Minimum => values.Min(),
         ChartAggregation.Sum => values.Sum(),
-        ChartAggregation.Latest => values[^1],
+        ChartAggregation.Last => values[^1],
         ChartAggregation.Percentile95 => Percentile(values, 95) ?? values.Average(),
         _ => values.Average()
     };
@@ -580,8 +580,8 @@ public sealed class InstanceChartService : IInstanceChartService
     private static TimeSpan BucketSize(RollupInterval rollup) => rollup switch
     {
         RollupInterval.FiveMinutes => TimeSpan.FromMinutes(5),
-        RollupInterval.Hour => TimeSpan.FromHours(1),
-        RollupInterval.Day => TimeSpan.FromDays(1),
+        RollupInterval.OneHour => TimeSpan.FromHours(1),
+        RollupInterval.OneDay => TimeSpan.FromDays(1),
         _ => TimeSpan.FromMinutes(1)
     };
 
@@ -665,7 +665,7 @@ public sealed class InstanceChartService : IInstanceChartService
             {
                 // The per-bucket average across devices is multiplied by 100, so a bucket average
                 // of 0.75 plots as 75.
-                MetricKind = MetricKind.ReachabilityState,
+                MetricKind = MetricKind.IcmpReachable,
                 Aggregation = ChartAggregation.Average,
                 Scale = 100,
                 Label = "Availability",
@@ -694,7 +694,7 @@ public sealed class InstanceChartService : IInstanceChartService
         {
             new InstanceChartSeries
             {
-                MetricKind = MetricKind.IcmpRttMs,
+                MetricKind = MetricKind.IcmpRoundTripMs,
                 Aggregation = ChartAggregation.Average,
                 Label = "Round-trip time",
                 Color = Palette[0],
@@ -721,7 +721,7 @@ public sealed class InstanceChartService : IInstanceChartService
             Title = "Top interface bandwidth",
             Subtitle = "Inbound above the axis, outbound below",
             Description = "Throughput of the busiest interfaces in the instance.",
-            ChartType = ChartType.Bidirectional,
+            ChartType = ChartType.Mirrored,
             RangeMinutes = 720,
             YAxisLabel = "bit/s",
             SortOrder = 2,
@@ -757,7 +757,7 @@ public sealed class InstanceChartService : IInstanceChartService
             {
                 DeviceId = port.DeviceId,
                 InterfaceId = port.Id,
-                MetricKind = MetricKind.InterfaceInboundBps,
+                MetricKind = MetricKind.IfInBitsPerSecond,
                 Aggregation = ChartAggregation.Average,
                 Label = $"{deviceName} {port.DisplayName} in",
                 Color = Palette[index % Palette.Length],
@@ -769,7 +769,7 @@ public sealed class InstanceChartService : IInstanceChartService
             {
                 DeviceId = port.DeviceId,
                 InterfaceId = port.Id,
-                MetricKind = MetricKind.InterfaceOutboundBps,
+                MetricKind = MetricKind.IfOutBitsPerSecond,
                 Aggregation = ChartAggregation.Average,
                 Label = $"{deviceName} {port.DisplayName} out",
                 Color = Palette[index % Palette.Length],
@@ -850,42 +850,42 @@ public sealed class InstanceChartService : IInstanceChartService
     /// </summary>
     internal static MetricUnit UnitFor(MetricKind kind) => kind switch
     {
-        MetricKind.ReachabilityState => MetricUnit.Raw,
+        MetricKind.IcmpReachable => MetricUnit.None,
 
-        MetricKind.IcmpRttMs or MetricKind.IcmpJitterMs or MetricKind.IcmpMinRttMs
-            or MetricKind.IcmpMaxRttMs or MetricKind.ResponseTimeMs => MetricUnit.Milliseconds,
+        MetricKind.IcmpRoundTripMs or MetricKind.IcmpJitterMs or MetricKind.IcmpMinRttMs
+            or MetricKind.IcmpMaxRttMs => MetricUnit.Milliseconds,
 
-        MetricKind.PacketLossPct or MetricKind.CpuUtilizationPct or MetricKind.MemoryUtilizationPct
-            or MetricKind.DiskUtilizationPct or MetricKind.InterfaceInboundUtilPct
-            or MetricKind.InterfaceOutboundUtilPct => MetricUnit.Percent,
+        MetricKind.IcmpPacketLossPercent or MetricKind.CpuUtilizationPercent or MetricKind.MemoryUsedPercent
+            or MetricKind.StorageUsedPercent or MetricKind.IfInUtilizationPercent
+            or MetricKind.IfOutUtilizationPercent => MetricUnit.Percent,
 
         MetricKind.StorageUsedBytes or MetricKind.StorageTotalBytes or MetricKind.MemoryUsedBytes
             or MetricKind.MemoryTotalBytes => MetricUnit.Bytes,
 
-        MetricKind.InterfaceInOctets or MetricKind.InterfaceOutOctets => MetricUnit.Bytes,
+        MetricKind.IfInOctets or MetricKind.IfOutOctets => MetricUnit.Bytes,
 
-        MetricKind.InterfaceInboundBps or MetricKind.InterfaceOutboundBps
-            or MetricKind.InterfaceSpeedBps => MetricUnit.BitsPerSecond,
+        MetricKind.IfInBitsPerSecond or MetricKind.IfOutBitsPerSecond
+            or MetricKind.IfSpeedBps => MetricUnit.BitsPerSecond,
 
-        MetricKind.InterfaceInErrors or MetricKind.InterfaceOutErrors or MetricKind.InterfaceInDiscards
-            or MetricKind.InterfaceOutDiscards or MetricKind.InterfaceCrcErrors => MetricUnit.Errors,
+        MetricKind.IfInErrors or MetricKind.IfOutErrors or MetricKind.IfInDiscards
+            or MetricKind.IfOutDiscards or MetricKind.IfCrcErrors => MetricUnit.Errors,
 
-        MetricKind.InterfaceInboundPps or MetricKind.InterfaceOutboundPps => MetricUnit.PacketsPerSecond,
+        MetricKind.IfInPacketsPerSecond or MetricKind.IfOutPacketsPerSecond => MetricUnit.PacketsPerSecond,
 
-        MetricKind.InterfaceInUnicastPkts or MetricKind.InterfaceOutUnicastPkts
-            or MetricKind.InterfaceInMulticastPkts or MetricKind.InterfaceOutMulticastPkts => MetricUnit.Count,
+        MetricKind.IfInUnicastPackets or MetricKind.IfOutUnicastPackets
+            or MetricKind.IfInMulticastPackets or MetricKind.IfOutMulticastPackets => MetricUnit.Count,
 
-        MetricKind.TemperatureC => MetricUnit.Celsius,
+        MetricKind.TemperatureCelsius => MetricUnit.Celsius,
 
         MetricKind.FanSpeedRpm => MetricUnit.Rpm,
 
-        MetricKind.PowerDrawWatts or MetricKind.PowerSupplyWatts or MetricKind.PoeBudgetWatts => MetricUnit.Watts,
+        MetricKind.PowerDrawWatts or MetricKind.PowerSupplyWatts or MetricKind.PoeAvailableWatts => MetricUnit.Watts,
 
-        MetricKind.LoadAverage => MetricUnit.LoadAverage,
+        MetricKind.CpuLoad1Min => MetricUnit.None,
 
-        MetricKind.WirelessRssi or MetricKind.WirelessNoiseFloor => MetricUnit.Dbm,
+        MetricKind.WirelessSignalDbm or MetricKind.WirelessNoiseFloorDbm => MetricUnit.Dbm,
 
-        MetricKind.UptimeSeconds or MetricKind.InterfaceLastChangeSeconds => MetricUnit.DurationSeconds,
+        MetricKind.UptimeSeconds or MetricKind.IfLastChangeSeconds => MetricUnit.Seconds,
 
         MetricKind.InstanceDataReceivedBytes => MetricUnit.Bytes,
 
@@ -893,9 +893,9 @@ public sealed class InstanceChartService : IInstanceChartService
 
         MetricKind.BgpPeerCount or MetricKind.BgpPrefixCount or MetricKind.DhcpLeaseCount
             or MetricKind.ArpEntryCount or MetricKind.MacTableCount
-            or MetricKind.WirelessClientCount => MetricUnit.Items,
+            or MetricKind.WirelessClientCount => MetricUnit.Count,
 
-        _ => MetricUnit.Raw
+        _ => MetricUnit.None
     };
 
     /// <summary>
@@ -903,21 +903,21 @@ public sealed class InstanceChartService : IInstanceChartService
     /// </summary>
     internal static string MetricName(MetricKind kind) => kind switch
     {
-        MetricKind.ReachabilityState => "Reachability",
-        MetricKind.IcmpRttMs => "Round-trip time",
+        MetricKind.IcmpReachable => "Reachability",
+        MetricKind.IcmpRoundTripMs => "Round-trip time",
         MetricKind.IcmpJitterMs => "Jitter",
-        MetricKind.PacketLossPct => "Packet loss",
-        MetricKind.CpuUtilizationPct => "CPU",
-        MetricKind.MemoryUtilizationPct => "Memory",
-        MetricKind.TemperatureC => "Temperature",
+        MetricKind.IcmpPacketLossPercent => "Packet loss",
+        MetricKind.CpuUtilizationPercent => "CPU",
+        MetricKind.MemoryUsedPercent => "Memory",
+        MetricKind.TemperatureCelsius => "Temperature",
         MetricKind.UptimeSeconds => "Uptime",
-        MetricKind.InterfaceInboundBps => "Inbound",
-        MetricKind.InterfaceOutboundBps => "Outbound",
-        MetricKind.InterfaceInboundUtilPct => "Inbound utilisation",
-        MetricKind.InterfaceOutboundUtilPct => "Outbound utilisation",
-        MetricKind.InterfaceInErrors => "Inbound errors",
-        MetricKind.InterfaceOutErrors => "Outbound errors",
-        MetricKind.InterfaceCrcErrors => "CRC errors",
+        MetricKind.IfInBitsPerSecond => "Inbound",
+        MetricKind.IfOutBitsPerSecond => "Outbound",
+        MetricKind.IfInUtilizationPercent => "Inbound utilisation",
+        MetricKind.IfOutUtilizationPercent => "Outbound utilisation",
+        MetricKind.IfInErrors => "Inbound errors",
+        MetricKind.IfOutErrors => "Outbound errors",
+        MetricKind.IfCrcErrors => "CRC errors",
         MetricKind.WirelessClientCount => "Wireless clients",
         _ => Humanise(kind.ToString())
     };

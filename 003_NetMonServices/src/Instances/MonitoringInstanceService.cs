@@ -90,7 +90,7 @@ public sealed class MonitoringInstanceService : IMonitoringInstanceService
         {
             Name = "Default",
             Description = "The instance every device belongs to until another is chosen.",
-            Kind = InstanceKind.ProductionScan,
+            Kind = InstanceKind.General,
             State = InstanceState.Enabled,
             StateChangedUtc = _clock.UtcNow,
             IsDefault = true,
@@ -452,8 +452,8 @@ public sealed class MonitoringInstanceService : IMonitoringInstanceService
         // Statuses outside these buckets count toward DeviceTotal only, so up + warning + down can
         // be less than the total.
         var up = devices.Count(d => d.Status == DeviceStatus.Up);
-        var warning = devices.Count(d => d.Status is DeviceStatus.Warning or DeviceStatus.Unstable);
-        var down = devices.Count(d => d.Status is DeviceStatus.Down or DeviceStatus.NoPower);
+        var warning = devices.Count(d => d.Status is DeviceStatus.Warning or DeviceStatus.Flapping);
+        var down = devices.Count(d => d.Status == DeviceStatus.Down);
 
         var interfacesTotal = 0;
         var interfacesDown = 0;

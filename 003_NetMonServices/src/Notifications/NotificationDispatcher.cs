@@ -85,7 +85,7 @@ public sealed class NotificationDispatcher : INotificationDispatcher
 
             // The severity floor applies only to Raised and Escalated. Acknowledged and Resolved
             // notices still reach rules whose minimum is above the alert's severity.
-            if (trigger is NotificationTrigger.Raised or NotificationTrigger.Escalated &&
+            if (trigger is NotificationTrigger.AlertRaised or NotificationTrigger.AlertEscalated &&
                 alert.Severity < rule.MinimumSeverity) continue;
 
             if (!MatchesDevice(rule, device)) continue;
@@ -94,13 +94,13 @@ public sealed class NotificationDispatcher : INotificationDispatcher
             if (IsQuietHours(rule, utcNow) && !(rule.QuietHoursOverrideOnCritical &&
                                                 alert.Severity == AlertSeverity.Critical))
             {
-                await LogAsync(rule, alert, trigger, NotificationStatus.Suppressed, null, "Quiet hours", ct);
+                await LogAsync(rule, alert, trigger, NotificationStatus.Skipped, null, "Quiet hours", ct);
                 continue;
             }
 
             if (IsThrottled(rule, utcNow))
             {
-                await LogAsync(rule, alert, trigger, NotificationStatus.Suppressed, null, "Throttled", ct);
+                await LogAsync(rule, alert, trigger, NotificationStatus.Skipped, null, "Throttled", ct);
                 continue;
             }
 
@@ -160,7 +160,7 @@ public sealed class NotificationDispatcher : INotificationDispatcher
             RaisedUtc = DateTime.UtcNow
         };
 
-        var message = Render(rule, NotificationTrigger.Raised, fake, null);
+        var message = Render(rule, NotificationTrigger.AlertRaised, fake, null);
         return await sender.SendAsync(rule, message, ct);
     }
 
@@ -282,12 +282,12 @@ public sealed class NotificationDispatcher : INotificationDispatcher
 
     private static string TriggerLabel(NotificationTrigger t) => t switch
     {
-        NotificationTrigger.Raised       => "ALERT",
-        NotificationTrigger.Acknowledged => "ACKNOWLEDGED",
-        NotificationTrigger.Resolved     => "RESOLVED",
-        NotificationTrigger.Escalated    => "ESCALATED",
-        NotificationTrigger.Report       => "REPORT",
-        NotificationTrigger.ConfigChange => "CONFIG CHANGE",
+        NotificationTrigger.AlertRaised       => "ALERT",
+        NotificationTrigger.AlertAcknowledged => "ACKNOWLEDGED",
+        NotificationTrigger.AlertResolved     => "RESOLVED",
+        NotificationTrigger.AlertEscalated    => "ESCALATED",
+        NotificationTrigger.ReportReady       => "REPORT",
+        NotificationTrigger.ConfigurationChanged => "CONFIG CHANGE",
         _                                => t.ToString().ToUpperInvariant()
     };
 
@@ -419,7 +419,7 @@ public sealed class NotificationDispatcher : INotificationDispatcher
                 Body         = rendered?.Body is { Length: > 8000 } b ? b[..8000] : rendered?.Body,
                 QueuedUtc    = DateTime.UtcNow,
                 SentUtc      = status == NotificationStatus.Sent ? DateTime.UtcNow : null,
-                AttemptCount = status == NotificationStatus.Suppressed ? 0 : 1,
+                AttemptCount = status == NotificationStatus.Skipped ? 0 : 1,
                 ResponseCode = result?.ResponseCode,
                 ErrorMessage = error?.Length > 2000 ? error[..2000] : error,
                 DurationMs   = (int?)result?.Elapsed.TotalMilliseconds

@@ -99,7 +99,7 @@ public sealed class MonitorLogWriter : IMonitorLogWriter
                 DeviceName = device.Name,
                 IpAddress = device.IpAddress,
                 EntryType = MonitorLogEntryType.StatusChange,
-                Success = to is DeviceStatus.Up or DeviceStatus.Degraded,
+                Success = to is DeviceStatus.Up or DeviceStatus.Warning,
                 PreviousStatus = from,
                 Status = to,
                 StatusText = to.ToString().ToUpperInvariant(),
@@ -131,7 +131,7 @@ public sealed class MonitorLogWriter : IMonitorLogWriter
             {
                 MonitorLogEntryType.SnmpPoll => profile.LogSnmpPolls,
                 MonitorLogEntryType.ThresholdBreach => profile.LogThresholdBreaches,
-                MonitorLogEntryType.Discovery => profile.LogDiscoveryEvents,
+                MonitorLogEntryType.DiscoveryEvent => profile.LogDiscoveryEvents,
                 MonitorLogEntryType.ConfigBackup => profile.LogConfigBackups,
                 MonitorLogEntryType.StatusChange => profile.LogStatusChanges,
                 _ => true

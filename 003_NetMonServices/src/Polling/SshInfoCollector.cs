@@ -102,16 +102,16 @@ internal sealed class SshInfoCollector : IMetricCollector
 
         if (identity.CpuPercent is { } cpu)
         {
-            result.AddMetric(MetricKind.CpuPercent, cpu, MetricValueSemantics.Value, MetricUnit.Percent);
+            result.AddMetric(MetricKind.CpuUtilizationPercent, cpu, MetricValueSemantics.Gauge, MetricUnit.Percent);
         }
         if (identity.MemoryUsedPercent is { } memory)
         {
-            result.AddMetric(MetricKind.MemoryUsedPercent, memory, MetricValueSemantics.Value, MetricUnit.Percent);
+            result.AddMetric(MetricKind.MemoryUsedPercent, memory, MetricValueSemantics.Gauge, MetricUnit.Percent);
         }
         // Uptime goes out both as a fact and as a metric.
         if (identity.UptimeSeconds is { } uptime)
         {
-            result.AddMetric(MetricKind.UptimeSeconds, uptime, MetricValueSemantics.Value, MetricUnit.Seconds);
+            result.AddMetric(MetricKind.UptimeSeconds, uptime, MetricValueSemantics.Gauge, MetricUnit.Seconds);
         }
 
         result.CollectorNotes[Name] = identity.Evidence ?? "read over SSH";

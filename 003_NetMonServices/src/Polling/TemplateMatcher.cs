@@ -88,7 +88,7 @@ public sealed class TemplateMatcher : ITemplateMatcher
 
         var entry = VendorRegistry.Find(normalized);
         var vendor = entry?.Vendor ?? DeviceVendor.Unknown;
-        var model = entry?.DisplayName;
+        var model = entry?.VendorName;
 
         if (entry is null)
         {
@@ -100,7 +100,7 @@ public sealed class TemplateMatcher : ITemplateMatcher
             }
             else if (descr.Contains("Windows", StringComparison.OrdinalIgnoreCase))
             {
-                vendor = DeviceVendor.Microsoft;
+                vendor = DeviceVendor.Windows;
                 model = "Microsoft";
             }
             else if (descr.Contains("RouterOS", StringComparison.OrdinalIgnoreCase))
@@ -130,7 +130,7 @@ public sealed class TemplateMatcher : ITemplateMatcher
 
         var category = CategoryFor(vendor, descr);
         // The vendor registry's category applies only when the description keywords give nothing.
-        if (category == DeviceCategory.Unknown && entry is { } e) category = e.Category;
+        if (category == DeviceCategory.Unknown && entry is { } e) category = e.DefaultCategory;
 
         return (vendor, category, model);
     }
@@ -164,7 +164,7 @@ public sealed class TemplateMatcher : ITemplateMatcher
         // Checked before the Linux rule, so VyOS and pfSense hosts classified as Linux end up as
         // Firewall, not Server.
         if (d.Contains("vyos") || d.Contains("vyatta") || d.Contains("pfsense") || d.Contains("opnsense")) return DeviceCategory.Firewall;
-        if (vendor is DeviceVendor.Linux or DeviceVendor.Microsoft) return DeviceCategory.Server;
+        if (vendor is DeviceVendor.Linux or DeviceVendor.Windows) return DeviceCategory.Server;
         if (d.Contains("access point") || d.Contains("wireless")) return DeviceCategory.AccessPoint;
         if (d.Contains("switch")) return DeviceCategory.Switch;
         if (d.Contains("router")) return DeviceCategory.Router;
@@ -172,8 +172,8 @@ public sealed class TemplateMatcher : ITemplateMatcher
         if (d.Contains("printer") || d.Contains("laserjet") || d.Contains("officejet")) return DeviceCategory.Printer;
         if (d.Contains("ups") || d.Contains("uninterruptible")) return DeviceCategory.Ups;
         if (d.Contains("pdu") || d.Contains("rack power")) return DeviceCategory.Pdu;
-        if (d.Contains("camera") || d.Contains("network video")) return DeviceCategory.Camera;
-        if (d.Contains("nas") || d.Contains("diskstation") || d.Contains("storage")) return DeviceCategory.Nas;
+        if (d.Contains("camera") || d.Contains("network video")) return DeviceCategory.IpCamera;
+        if (d.Contains("nas") || d.Contains("diskstation") || d.Contains("storage")) return DeviceCategory.Storage;
         if (d.Contains("esxi") || d.Contains("hypervisor") || d.Contains("vmkernel")) return DeviceCategory.Hypervisor;
         return DeviceCategory.Unknown;
     }

@@ -56,7 +56,7 @@ public sealed class ReportService : IReportService
         var run = await ExecuteAsync(scope.ServiceProvider, report, fromUtc, toUtc, format ?? report.Format, isScheduled: false, ct);
         // The run can be Failed even though it was saved; the caller then receives only its error
         // message.
-        return run.Status == ReportRunStatus.Succeeded
+        return run.Status == ReportRunStatus.Completed
             ? Result<ReportRun>.Success(run)
             : Result<ReportRun>.Failure(run.ErrorMessage ?? "Report failed.");
     }
@@ -81,7 +81,7 @@ public sealed class ReportService : IReportService
         var repo = scope.ServiceProvider.GetRequiredService<IRepository<Report>>();
         var uow = scope.ServiceProvider.GetRequiredService<IUnitOfWork>();
         var now = DateTime.UtcNow;
-        var due = await repo.FindAsync(r => r.IsEnabled && r.Schedule != ReportSchedule.None, ct);
+        var due = await repo.FindAsync(r => r.IsEnabled && r.Schedule != ReportSchedule.Manual, ct);
         var count = 0;
         foreach (var report in due)
         {
@@ -173,8 +173,8 @@ public sealed class ReportService : IReportService
             // Only the file name is stored; readers join it with OutputRoot, so moving the reports
             // directory also moves every earlier output.
             run.OutputPath = fileName; run.SizeBytes = bytes.Length; run.RowCount = table.Rows.Count;
-            run.Status = ReportRunStatus.Succeeded; run.CompletedUtc = DateTime.UtcNow;
-            report.LastRunUtc = now; report.LastRunStatus = ReportRunStatus.Succeeded;
+            run.Status = ReportRunStatus.Completed; run.CompletedUtc = DateTime.UtcNow;
+            report.LastRunUtc = now; report.LastRunStatus = ReportRunStatus.Completed;
             await db.SaveChangesAsync(ct);
 
             // Delivery happens only after the success is saved, and DeliverAsync catches its own
@@ -248,16 +248,16 @@ public sealed class ReportService : IReportService
         IServiceProvider sp, Report report, Dictionary<string, string> p, DateTime from, DateTime to, CancellationToken ct)
         => report.Type switch
         {
-            ReportType.Availability => await AvailabilityAsync(sp, p, from, to, ct),
+            ReportType.DeviceAvailability => await AvailabilityAsync(sp, p, from, to, ct),
             ReportType.InterfaceBandwidth => await InterfaceBandwidthAsync(sp, p, from, to, ct),
             ReportType.AlertHistory => await AlertHistoryAsync(sp, p, from, to, ct),
-            ReportType.Inventory => await InventoryAsync(sp, p, ct),
-            ReportType.BackupStatus => await BackupStatusAsync(sp, p, from, to, ct),
+            ReportType.DeviceInventory => await InventoryAsync(sp, p, ct),
+            ReportType.ConfigBackupStatus => await BackupStatusAsync(sp, p, from, to, ct),
             ReportType.SyslogSummary => await SyslogSummaryAsync(sp, p, from, to, ct),
             ReportType.TopTalkers => await TopTalkersAsync(sp, p, from, to, ct),
             ReportType.InterfaceErrors => await InterfaceErrorsAsync(sp, p, from, to, ct),
-            ReportType.Capacity => await CapacityAsync(sp, p, from, to, ct),
-            ReportType.MonitorLog => await MonitorLogAsync(sp, report, p, from, to, ct),
+            ReportType.CapacityPlanning => await CapacityAsync(sp, p, from, to, ct),
+            ReportType.CustomMonitorLog => await MonitorLogAsync(sp, report, p, from, to, ct),
             _ => throw new NotSupportedException($"Report type {report.Type} is not implemented."),
         };
 
@@ -270,9 +270,9 @@ public sealed class ReportService : IReportService
             "Device", "IP", "Site", "Status", "Availability %", "Avg RTT ms", "Max RTT ms", "Avg Loss %", "Samples");
         foreach (var d in list)
         {
-            var reach = await metrics.QueryAsync(d.Id, MetricKind.Reachability, from, to, ct: ct);
-            var rtt = await metrics.QueryAsync(d.Id, MetricKind.PingRtt, from, to, ct: ct);
-            var loss = await metrics.QueryAsync(d.Id, MetricKind.PingLoss, from, to, ct: ct);
+            var reach = await metrics.QueryAsync(d.Id, MetricKind.IcmpReachable, from, to, ct: ct);
+            var rtt = await metrics.QueryAsync(d.Id, MetricKind.IcmpRoundTripMs, from, to, ct: ct);
+            var loss = await metrics.QueryAsync(d.Id, MetricKind.IcmpPacketLossPercent, from, to, ct: ct);
             // A sample counts as reachable when its value is at least 0.5. With no samples the
             // result is null, not 0%. Example: 3 of 4 samples at 1 gives 75.
             double? availability = reach.Count == 0 ? null : Math.Round(100.0 * reach.Count(r => r.Value >= 0.5) / reach.Count, 2);
@@ -298,8 +298,8 @@ public sealed class ReportService : IReportService
         foreach (var ni in await interfaces.ListByDeviceAsync(d.Id, ct: ct))
         {
             if (!ni.IsMonitored) continue;
-            var inBps = await metrics.QueryAsync(d.Id, MetricKind.InBps, from, to, interfaceId: ni.Id, ct: ct);
-            var outBps = await metrics.QueryAsync(d.Id, MetricKind.OutBps, from, to, interfaceId: ni.Id, ct: ct);
+            var inBps = await metrics.QueryAsync(d.Id, MetricKind.IfInBitsPerSecond, from, to, interfaceId: ni.Id, ct: ct);
+            var outBps = await metrics.QueryAsync(d.Id, MetricKind.IfOutBitsPerSecond, from, to, interfaceId: ni.Id, ct: ct);
             // Interfaces with no traffic samples in the range are left out.
             if (inBps.Count == 0 && outBps.Count == 0) continue;
             // Percent columns divide by EffectiveSpeedBps; an interface with zero speed leaves
@@ -425,11 +425,11 @@ public sealed class ReportService : IReportService
         foreach (var d in list)
         foreach (var ni in await interfaces.ListByDeviceAsync(d.Id, ct: ct))
         {
-            var inErr = (await metrics.QueryAsync(d.Id, MetricKind.InErrors, from, to, interfaceId: ni.Id, ct: ct)).Sum(x => x.Value);
-            var outErr = (await metrics.QueryAsync(d.Id, MetricKind.OutErrors, from, to, interfaceId: ni.Id, ct: ct)).Sum(x => x.Value);
-            var inDisc = (await metrics.QueryAsync(d.Id, MetricKind.InDiscards, from, to, interfaceId: ni.Id, ct: ct)).Sum(x => x.Value);
-            var outDisc = (await metrics.QueryAsync(d.Id, MetricKind.OutDiscards, from, to, interfaceId: ni.Id, ct: ct)).Sum(x => x.Value);
-            var crc = (await metrics.QueryAsync(d.Id, MetricKind.CrcErrors, from, to, interfaceId: ni.Id, ct: ct)).Sum(x => x.Value);
+            var inErr = (await metrics.QueryAsync(d.Id, MetricKind.IfInErrors, from, to, interfaceId: ni.Id, ct: ct)).Sum(x => x.Value);
+            var outErr = (await metrics.QueryAsync(d.Id, MetricKind.IfOutErrors, from, to, interfaceId: ni.Id, ct: ct)).Sum(x => x.Value);
+            var inDisc = (await metrics.QueryAsync(d.Id, MetricKind.IfInDiscards, from, to, interfaceId: ni.Id, ct: ct)).Sum(x => x.Value);
+            var outDisc = (await metrics.QueryAsync(d.Id, MetricKind.IfOutDiscards, from, to, interfaceId: ni.Id, ct: ct)).Sum(x => x.Value);
+            var crc = (await metrics.QueryAsync(d.Id, MetricKind.IfCrcErrors, from, to, interfaceId: ni.Id, ct: ct)).Sum(x => x.Value);
             // Interfaces with no error or discard counts in the range are left out.
             if (inErr + outErr + inDisc + outDisc + crc == 0) continue;
             table.Add(d.Name, ni.DisplayName, inErr, outErr, inDisc, outDisc, crc, ni.TotalInErrors, ni.TotalOutErrors, ni.OperStatus.ToString());
@@ -445,9 +445,9 @@ public sealed class ReportService : IReportService
         var table = new ReportTable("Capacity Planning", "Device", "Avg CPU %", "Peak CPU %", "95th CPU %", "Avg Memory %", "Peak Memory %", "Avg Temp C", "Peak Temp C", "Trend CPU %/day");
         foreach (var d in list)
         {
-            var cpu = await metrics.QueryAsync(d.Id, MetricKind.CpuUtilization, from, to, ct: ct);
-            var mem = await metrics.QueryAsync(d.Id, MetricKind.MemoryUtilization, from, to, ct: ct);
-            var temp = await metrics.QueryAsync(d.Id, MetricKind.Temperature, from, to, ct: ct);
+            var cpu = await metrics.QueryAsync(d.Id, MetricKind.CpuUtilizationPercent, from, to, ct: ct);
+            var mem = await metrics.QueryAsync(d.Id, MetricKind.MemoryUsedPercent, from, to, ct: ct);
+            var temp = await metrics.QueryAsync(d.Id, MetricKind.TemperatureCelsius, from, to, ct: ct);
             // Devices with neither CPU nor memory samples are skipped; temperature alone does not
             // give a row.
             if (cpu.Count == 0 && mem.Count == 0) continue;

@@ -73,7 +73,7 @@ public sealed class AuthenticationService : IAuthenticationService
         var name = string.IsNullOrWhiteSpace(username) ? string.Empty : username.Trim();
         if (name.Length == 0 || string.IsNullOrEmpty(password))
         {
-            await _audit.RecordAsync(AuditAction.LoginFailure, "Sign-in attempted without a user name or password.",
+            await _audit.RecordAsync(AuditAction.LoginFailed, "Sign-in attempted without a user name or password.",
                 nameof(User), null, name, null, null, false, ct);
             return Result<AuthenticationResult>.Forbidden(SignInFailed);
         }
@@ -83,7 +83,7 @@ public sealed class AuthenticationService : IAuthenticationService
         {
             // The same answer as a wrong password, so the audit trail is the only place
             // that remembers the name was not real.
-            await _audit.RecordAsync(AuditAction.LoginFailure, $"Sign-in failed: no account named '{name}'.",
+            await _audit.RecordAsync(AuditAction.LoginFailed, $"Sign-in failed: no account named '{name}'.",
                 nameof(User), null, name, null, null, false, ct);
             return Result<AuthenticationResult>.Forbidden(SignInFailed);
         }
@@ -95,7 +95,7 @@ public sealed class AuthenticationService : IAuthenticationService
         // a successful sign-in or a password change.
         if (user.LockoutEndUtc is { } lockoutEnd && lockoutEnd > now)
         {
-            await _audit.RecordAsync(AuditAction.LoginFailure,
+            await _audit.RecordAsync(AuditAction.LoginFailed,
                 $"Sign-in refused for '{user.Username}': the account is locked until {lockoutEnd:u}.",
                 nameof(User), user.Id.ToString(), user.Username, null, null, false, ct);
             return Result<AuthenticationResult>.Forbidden(SignInFailed);
@@ -103,7 +103,7 @@ public sealed class AuthenticationService : IAuthenticationService
 
         if (!user.IsEnabled)
         {
-            await _audit.RecordAsync(AuditAction.LoginFailure,
+            await _audit.RecordAsync(AuditAction.LoginFailed,
                 $"Sign-in refused for '{user.Username}': the account is disabled.",
                 nameof(User), user.Id.ToString(), user.Username, null, null, false, ct);
             return Result<AuthenticationResult>.Forbidden(SignInFailed);
@@ -162,7 +162,7 @@ public sealed class AuthenticationService : IAuthenticationService
         // The audit entry and principal are produced only after the save succeeds, so a failed
         // save never records a sign-in.
         var principal = await BuildPrincipalAsync(user, ct);
-        await _audit.RecordAsync(AuditAction.LoginSuccess,
+        await _audit.RecordAsync(AuditAction.Login,
             $"{user.Username} signed in from {ipAddress ?? "an unrecorded address"}.",
             nameof(User), user.Id.ToString(), user.Username, null, null, true, ct);
         _logger.LogInformation("User {Username} signed in from {IpAddress}", user.Username, ipAddress);
@@ -255,7 +255,7 @@ public sealed class AuthenticationService : IAuthenticationService
         if (!_hasher.Verify(currentPassword, user.PasswordHash, user.PasswordSalt, user.PasswordAlgorithm,
                 user.PasswordIterations))
         {
-            await _audit.RecordAsync(AuditAction.PasswordChange,
+            await _audit.RecordAsync(AuditAction.ChangePassword,
                 $"Password change refused for '{user.Username}': the current password was wrong.",
                 nameof(User), user.Id.ToString(), user.Username, null, null, false, ct);
             return Result.Failure("The current password is not correct.", ResultErrorKind.Validation);
@@ -292,7 +292,7 @@ public sealed class AuthenticationService : IAuthenticationService
         // Changing the password retires every session, so a stolen one cannot outlive a reset.
         await _users.RevokeSessionsAsync(user.Id, "Password changed", ct);
 
-        await _audit.RecordAsync(AuditAction.PasswordChange, $"{user.Username} changed their password.",
+        await _audit.RecordAsync(AuditAction.ChangePassword, $"{user.Username} changed their password.",
             nameof(User), user.Id.ToString(), user.Username, null, null, true, ct);
         _logger.LogInformation("User {Username} changed their password", user.Username);
 
@@ -352,7 +352,7 @@ public sealed class AuthenticationService : IAuthenticationService
         _users.Update(user);
         await _unitOfWork.SaveChangesAsync(ct);
 
-        await _audit.RecordAsync(AuditAction.LoginFailure, reason,
+        await _audit.RecordAsync(AuditAction.LoginFailed, reason,
             nameof(User), user.Id.ToString(), user.Username, null, null, false, ct);
     }
 

@@ -178,7 +178,7 @@ public sealed class SetupService : ISetupService
         // With no organisation this stays empty, so the audit text reads "accepted by X; ..."
         // without a dangling "for".
         var forOrganisation = organisation is null ? string.Empty : $" for {organisation}";
-        await _audit.RecordAsync(AuditAction.Setup,
+        await _audit.RecordAsync(AuditAction.AuthorizationAccepted,
             $"Monitoring authorisation accepted by {acceptedBy}{forOrganisation}; administrator account '{username}' was {(isNewAccount ? "created" : "updated")}.",
             "Setup", administrator.Id.ToString(), username, ct: ct);
 

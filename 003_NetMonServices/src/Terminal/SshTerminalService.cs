@@ -98,7 +98,7 @@ public sealed class SshTerminalService
             throw new SshTerminalException(offer.Reason ?? "This device cannot be opened in a terminal.");
 
         DecryptedCredential? stored = null;
-        if (login == SshTerminalLogin.Stored)
+        if (login == SshTerminalLogin.StoredCredential)
         {
             if (credential is null)
                 throw new SshTerminalException("The login stored for this device is no longer available.");

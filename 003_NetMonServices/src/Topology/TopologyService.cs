@@ -118,7 +118,7 @@ public sealed class TopologyService
             var key = a < b ? (a, b) : (b, a);
             // Id 0 marks an edge that has no stored link behind it. It is added only when no
             // discovered link already covers the pair.
-            if (seen.Add(key)) edges.Add(new MapEdge(0, a, b, null, null, TopologyProtocol.Unknown, true, null, InterfaceOperStatus.Unknown));
+            if (seen.Add(key)) edges.Add(new MapEdge(0, a, b, null, null, TopologyProtocol.Manual, true, null, InterfaceOperStatus.Unknown));
         }
 
         return new NetworkMap(nodes, edges, unmanaged);
@@ -176,7 +176,7 @@ public sealed class TopologyService
             RemotePortName = Clean(remotePort),
             RemoteSystemName = remote.Name,
             RemoteManagementAddress = remote.IpAddress,
-            Protocol = TopologyProtocol.Unknown,
+            Protocol = TopologyProtocol.Manual,
             IsManual = true,
             IsActive = true,
             FirstSeenUtc = DateTime.UtcNow,
@@ -186,7 +186,7 @@ public sealed class TopologyService
         // The audit comes after the add so that link.Id holds the stored id, if the repository
         // assigns it.
         await topology.AddLinkAsync(link, ct);
-        await audit.RecordAsync(AuditAction.Created, $"Added a map link between {local.Name} and {remote.Name}",
+        await audit.RecordAsync(AuditAction.Create, $"Added a map link between {local.Name} and {remote.Name}",
             "TopologyLink", link.Id.ToString(), ct: ct);
         _logger.LogInformation("Manual topology link added between {Local} and {Remote}.", local.Name, remote.Name);
 
@@ -209,7 +209,7 @@ public sealed class TopologyService
         link.RemotePortName = Clean(remotePort);
         link.Notes = Clean(notes);
         await topology.UpdateLinkAsync(ct);
-        await audit.RecordAsync(AuditAction.Updated,
+        await audit.RecordAsync(AuditAction.Update,
             $"Edited the map link between {link.LocalDevice?.Name} and {link.RemoteDevice?.Name ?? link.RemoteSystemName}",
             "TopologyLink", linkId.ToString(), ct: ct);
         return Result.Success();
@@ -231,7 +231,7 @@ public sealed class TopologyService
         // A delete that returns false, for example because the link went between the read and the
         // delete, is reported as not found and is not audited.
         if (!await topology.DeleteLinkAsync(linkId, ct)) return Result.NotFound($"Map link {linkId}");
-        await audit.RecordAsync(AuditAction.Deleted, $"Removed the map link {description}",
+        await audit.RecordAsync(AuditAction.Delete, $"Removed the map link {description}",
             "TopologyLink", linkId.ToString(), ct: ct);
         _logger.LogInformation("Topology link {Link} removed (manual: {Manual}).", description, manual);
         return Result.Success();
@@ -312,9 +312,9 @@ public sealed class TopologyService
     {
         DeviceCategory.Router => 3,
         DeviceCategory.Switch => 2,
-        DeviceCategory.FirewallAppliance => 3,
+        DeviceCategory.Firewall => 3,
         DeviceCategory.AccessPoint => 1,
-        DeviceCategory.RadioController => 1,
+        DeviceCategory.WirelessController => 1,
         _ => 0,
     };
 }

@@ -42,7 +42,7 @@ public class AlertRules : NetMonPage
     private int _deviceId;
     private int _templateId;
     private DeviceCategory _category = DeviceCategory.Other;
-    private DeviceVendor _vendor = DeviceVendor.Other;
+    private DeviceVendor _vendor = DeviceVendor.Generic;
     private double? _threshold;
     private double? _secondaryThreshold;
     private double? _clearThreshold;
@@ -105,8 +105,8 @@ public class AlertRules : NetMonPage
 
     /// <summary>True when the condition watches a numeric metric.</summary>
     private bool UsesMetric =>
-        _editor.ConditionType is AlertConditionType.Threshold or AlertConditionType.ValueAbsent
-            or AlertConditionType.RateOfChange or AlertConditionType.FlowRate;
+        _editor.ConditionType is AlertConditionType.Threshold or AlertConditionType.NoData
+            or AlertConditionType.RateOfChange or AlertConditionType.FlowThreshold;
 
     /// <summary>
     /// This is narrower than UsesMetric: ValueAbsent watches a metric but has no threshold. Its
@@ -116,7 +116,7 @@ public class AlertRules : NetMonPage
         _editor.ConditionType
             is AlertConditionType.Threshold
             or AlertConditionType.RateOfChange
-            or AlertConditionType.FlowRate;
+            or AlertConditionType.FlowThreshold;
 
     /// <summary>True when the rule can be narrowed to particular interfaces.</summary>
     private bool UsesInterfaceFilter =>
@@ -163,7 +163,7 @@ public class AlertRules : NetMonPage
             IsEnabled = true,
             Severity = AlertSeverity.Warning,
             ConditionType = AlertConditionType.Threshold,
-            Scope = AlertRuleScope.AllDevices,
+            Scope = AlertRuleScope.Global,
             Operator = ComparisonOperator.GreaterThan,
             ConsecutiveBreaches = 2,
             AutoResolve = true,
@@ -254,7 +254,7 @@ public class AlertRules : NetMonPage
         _deviceId = _editor.DeviceId ?? 0;
         _templateId = _editor.TemplateId ?? 0;
         _category = _editor.DeviceCategory ?? DeviceCategory.Other;
-        _vendor = _editor.Vendor ?? DeviceVendor.Other;
+        _vendor = _editor.Vendor ?? DeviceVendor.Generic;
         _threshold = _editor.Threshold;
         _secondaryThreshold = _editor.SecondaryThreshold;
         _clearThreshold = _editor.ClearThreshold;
@@ -354,7 +354,7 @@ public class AlertRules : NetMonPage
         }
         // Zero is the "Choose a device" option. Both device-bound scopes need a real id here, or
         // ApplyEditorFields would store a null DeviceId.
-        if (_editor.Scope is AlertRuleScope.SingleDevice or AlertRuleScope.Interface
+        if (_editor.Scope is AlertRuleScope.Device or AlertRuleScope.Interface
             && _deviceId == 0)
         {
             _editorError = "Choose the device this rule applies to.";
@@ -417,13 +417,13 @@ public class AlertRules : NetMonPage
         // Each scope keeps only its own target. Fields for other scopes are cleared, so switching
         // scope in the editor does not leave a stale device, template, category, vendor or tag on
         // the rule.
-        _editor.DeviceId = _editor.Scope is AlertRuleScope.SingleDevice or AlertRuleScope.Interface
+        _editor.DeviceId = _editor.Scope is AlertRuleScope.Device or AlertRuleScope.Interface
             ? (_deviceId > 0 ? _deviceId : null)
             : null;
         _editor.TemplateId = _editor.Scope == AlertRuleScope.Template && _templateId > 0
             ? _templateId
             : null;
-        _editor.DeviceCategory = _editor.Scope == AlertRuleScope.Category ? _category : null;
+        _editor.DeviceCategory = _editor.Scope == AlertRuleScope.DeviceCategory ? _category : null;
         _editor.Vendor = _editor.Scope == AlertRuleScope.Vendor ? _vendor : null;
         _editor.Tag = _editor.Scope == AlertRuleScope.Tag ? _editor.Tag : null;
         // These are stored only for threshold-style conditions. Other conditions save null even if
@@ -533,10 +533,10 @@ public class AlertRules : NetMonPage
         // among the loaded lists or is null.
         return rule.Scope switch
         {
-            AlertRuleScope.AllDevices => "Every device",
-            AlertRuleScope.SingleDevice =>
+            AlertRuleScope.Global => "Every device",
+            AlertRuleScope.Device =>
                 _devices.FirstOrDefault(d => d.Id == rule.DeviceId)?.Name ?? "One device",
-            AlertRuleScope.Category => rule.DeviceCategory?.ToString() ?? "Category",
+            AlertRuleScope.DeviceCategory => rule.DeviceCategory?.ToString() ?? "Category",
             AlertRuleScope.Vendor => rule.Vendor?.ToString() ?? "Vendor",
             AlertRuleScope.Tag => $"Tag: {rule.Tag}",
             AlertRuleScope.Interface => "Interfaces",
@@ -558,15 +558,15 @@ public class AlertRules : NetMonPage
                 $"{rule.MetricKind} {OperatorSymbol(rule.Operator)} {Number(rule.Threshold)}",
             AlertConditionType.RateOfChange =>
                 $"Change in {rule.MetricKind} {OperatorSymbol(rule.Operator)} {Number(rule.Threshold)}",
-            AlertConditionType.ValueAbsent =>
+            AlertConditionType.NoData =>
                 $"No {rule.MetricKind} for {rule.NoDataAfterSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture)} s",
             AlertConditionType.LogPattern => $"Log matches {rule.LogPattern}",
             AlertConditionType.TrapReceived =>
                 string.IsNullOrWhiteSpace(rule.TrapOid) ? "Any trap" : $"Trap {rule.TrapOid}",
-            AlertConditionType.DeviceUnreachable => "Device unreachable",
+            AlertConditionType.Unreachable => "Device unreachable",
             AlertConditionType.StateChange => "State changed",
-            AlertConditionType.ConfigurationChange => "Configuration changed",
-            AlertConditionType.FlowRate =>
+            AlertConditionType.ConfigurationChanged => "Configuration changed",
+            AlertConditionType.FlowThreshold =>
                 $"Flow {rule.MetricKind} {OperatorSymbol(rule.Operator)} {Number(rule.Threshold)}",
             _ => rule.ConditionType.ToString()
         };
@@ -590,8 +590,8 @@ public class AlertRules : NetMonPage
         ComparisonOperator.Equal => "=",
         ComparisonOperator.NotEqual => "!=",
         ComparisonOperator.Contains => "contains",
-        ComparisonOperator.DoesNotContain => "does not contain",
-        ComparisonOperator.Matches => "matches",
+        ComparisonOperator.NotContains => "does not contain",
+        ComparisonOperator.RegexMatch => "matches",
         ComparisonOperator.Between => "between",
         _ => "not between"
     };
@@ -605,8 +605,8 @@ public class AlertRules : NetMonPage
         ComparisonOperator.Equal => "equals",
         ComparisonOperator.NotEqual => "does not equal",
         ComparisonOperator.Contains => "contains",
-        ComparisonOperator.DoesNotContain => "does not contain",
-        ComparisonOperator.Matches => "matches the expression",
+        ComparisonOperator.NotContains => "does not contain",
+        ComparisonOperator.RegexMatch => "matches the expression",
         ComparisonOperator.Between => "is between",
         _ => "is not between"
     };
@@ -618,12 +618,12 @@ public class AlertRules : NetMonPage
     {
         AlertConditionType.Threshold => "Metric crosses a threshold",
         AlertConditionType.StateChange => "State changes",
-        AlertConditionType.ValueAbsent => "No data arrives",
+        AlertConditionType.NoData => "No data arrives",
         AlertConditionType.RateOfChange => "Metric changes too fast",
         AlertConditionType.LogPattern => "Log message matches a pattern",
         AlertConditionType.TrapReceived => "SNMP trap received",
-        AlertConditionType.DeviceUnreachable => "Device becomes unreachable",
-        AlertConditionType.ConfigurationChange => "Configuration changes",
+        AlertConditionType.Unreachable => "Device becomes unreachable",
+        AlertConditionType.ConfigurationChanged => "Configuration changes",
         _ => "Flow traffic crosses a threshold"
     };
 
@@ -631,12 +631,12 @@ public class AlertRules : NetMonPage
     {
         AlertConditionType.Threshold => "Compares each collected sample against a fixed value.",
         AlertConditionType.StateChange => "Fires when a device or interface changes operational state.",
-        AlertConditionType.ValueAbsent => "Fires when a metric stops arriving, which usually means collection has broken.",
+        AlertConditionType.NoData => "Fires when a metric stops arriving, which usually means collection has broken.",
         AlertConditionType.RateOfChange => "Compares the change between samples rather than the value itself.",
         AlertConditionType.LogPattern => "Matches incoming syslog against a pattern.",
         AlertConditionType.TrapReceived => "Fires on an SNMP trap or inform.",
-        AlertConditionType.DeviceUnreachable => "Fires when ICMP and every other probe fail.",
-        AlertConditionType.ConfigurationChange => "Fires when a configuration backup differs from the previous one.",
+        AlertConditionType.Unreachable => "Fires when ICMP and every other probe fail.",
+        AlertConditionType.ConfigurationChanged => "Fires when a configuration backup differs from the previous one.",
         _ => "Compares aggregated flow traffic against a value."
     };
 
@@ -645,9 +645,9 @@ public class AlertRules : NetMonPage
     /// </summary>
     private static string ScopeTitle(AlertRuleScope scope) => scope switch
     {
-        AlertRuleScope.AllDevices => "Every device",
-        AlertRuleScope.SingleDevice => "One device",
-        AlertRuleScope.Category => "A category of device",
+        AlertRuleScope.Global => "Every device",
+        AlertRuleScope.Device => "One device",
+        AlertRuleScope.DeviceCategory => "A category of device",
         AlertRuleScope.Vendor => "One vendor",
         AlertRuleScope.Tag => "Devices with a tag",
         AlertRuleScope.Interface => "Interfaces on one device",
@@ -940,12 +940,12 @@ public class AlertRules : NetMonPage
         // their fields until ApplyEditorFields discards them.
         switch (_editor.Scope)
         {
-            case AlertRuleScope.SingleDevice:
+            case AlertRuleScope.Device:
             case AlertRuleScope.Interface:
                 IdSelect(builder, 14, "rule-device", "Device", _deviceId, value => _deviceId = value,
                     "Choose a device", _devices.Select(d => (d.Id, d.Name)));
                 break;
-            case AlertRuleScope.Category:
+            case AlertRuleScope.DeviceCategory:
                 EnumSelect(builder, 15, "rule-category", "Category", _category,
                     value => _category = value, value => value.ToString());
                 break;
@@ -1078,7 +1078,7 @@ public class AlertRules : NetMonPage
                 "Leave blank to match any trap from the devices in scope.", "nm-input nm-num");
         }
 
-        if (_editor.ConditionType == AlertConditionType.ValueAbsent)
+        if (_editor.ConditionType == AlertConditionType.NoData)
         {
             // The browser limits the input to 30 to 86400 seconds, from half a minute to one day.
             // The value is not checked again on save.

@@ -1469,7 +1469,7 @@ public class CaptureDetail : NetMonPage, IDisposable
     /// </summary>
     private static string StatusClass(CaptureStatus status) => status switch
     {
-        CaptureStatus.Starting or CaptureStatus.Running => "accent",
+        CaptureStatus.Pending or CaptureStatus.Running => "accent",
         CaptureStatus.Completed => "up",
         CaptureStatus.Failed => "down",
         CaptureStatus.Imported => "info",

@@ -1484,7 +1484,7 @@ public class Charts : NetMonPage, IDisposable
             DeviceId = _devices.FirstOrDefault()?.Id,
             MetricKind = MetricKind.BandwidthInBytesPerSecond,
             Axis = ChartAxis.Left,
-            Aggregation = ChartAggregation.Auto,
+            Aggregation = ChartAggregation.Average,
             Color = ChartPalette.Colors[_series.Count % ChartPalette.Colors.Count],
             Scale = 1.0,
             StrokeWidth = 2.0,
@@ -1521,7 +1521,7 @@ public class Charts : NetMonPage, IDisposable
                 MetricKind = _bulkMetricKind,
                 Label = device.Name,
                 Axis = ChartAxis.Left,
-                Aggregation = ChartAggregation.Auto,
+                Aggregation = ChartAggregation.Average,
                 Color = ChartPalette.Colors[_series.Count % ChartPalette.Colors.Count],
                 Scale = 1.0,
                 StrokeWidth = 2.0,
@@ -1763,11 +1763,11 @@ public class Charts : NetMonPage, IDisposable
         MetricKind.BandwidthInBytesPerSecond,
         MetricKind.BandwidthOutBytesPerSecond,
         MetricKind.BandwidthUsedBytesPerSecond,
-        MetricKind.PingResponseTime,
-        MetricKind.PingPacketLoss,
-        MetricKind.PingJitter,
-        MetricKind.Uptime,
-        MetricKind.AgentCpu
+        MetricKind.IcmpRoundTripMs,
+        MetricKind.IcmpPacketLossPercent,
+        MetricKind.IcmpJitterMs,
+        MetricKind.UptimeSeconds,
+        MetricKind.CpuUtilizationPercent
     };
 
     /// <summary>Renders the page interactively on the server.</summary>

@@ -496,7 +496,7 @@ public partial class ConfigBackups : NetMonPage, IDisposable
     {
         ConfigBackupStatus.Failed => "down",
         ConfigBackupStatus.Skipped => "warn",
-        ConfigBackupStatus.Pending or ConfigBackupStatus.Running => "info",
+        ConfigBackupStatus.Pending => "info",
         _ => "up",
     };
 

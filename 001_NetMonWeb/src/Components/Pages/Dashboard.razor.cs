@@ -200,7 +200,7 @@ public partial class Dashboard : NetMonPage
         return new InstanceSummary(
             0,
             "All instances",
-            InstanceState.Running,
+            InstanceState.Enabled,
             devices,
             summaries.Sum(s => s.DevicesUp),
             summaries.Sum(s => s.DevicesDown),
@@ -237,12 +237,12 @@ public partial class Dashboard : NetMonPage
     }
 
     /// <summary>
-    /// Any state other than running or starting shows as down.
+    /// Any state other than enabled or paused shows as down.
     /// </summary>
     private static string InstanceBadge(InstanceState state) => state switch
     {
-        InstanceState.Running => "up",
-        InstanceState.Starting => "warn",
+        InstanceState.Enabled => "up",
+        InstanceState.Paused => "warn",
         _ => "down"
     };
 

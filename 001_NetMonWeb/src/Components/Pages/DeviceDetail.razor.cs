@@ -179,8 +179,8 @@ public class DeviceDetail : NetMonPage, IDisposable
     /// <summary>The badge colour of the owning instance.</summary>
     private string InstanceBadgeClass => _instance?.State switch
     {
-        InstanceState.Running => "up",
-        InstanceState.Starting => "warn",
+        InstanceState.Enabled => "up",
+        InstanceState.Paused => "warn",
         _ => "down",
     };
 
@@ -2065,7 +2065,7 @@ public class DeviceDetail : NetMonPage, IDisposable
 
             // A partial collection still counts as a success for the message, since some metrics
             // were gathered.
-            if (result.Outcome is PollOutcome.Succeeded or PollOutcome.PartiallyCollected)
+            if (result.Outcome is PollOutcome.Success or PollOutcome.PartialSuccess)
             {
                 Toast.Success($"Polled in {Formatting.Number(result.Duration.TotalMilliseconds, 0)} ms, " +
                               $"{result.Metrics.Count.ToString(CultureInfo.InvariantCulture)} metrics collected.");
@@ -2412,7 +2412,6 @@ public class DeviceDetail : NetMonPage, IDisposable
     private static string BackupClass(ConfigBackupStatus status) => status switch
     {
         ConfigBackupStatus.Failed => "down",
-        ConfigBackupStatus.BlockedByChangeWindow => "warn",
         ConfigBackupStatus.Skipped or ConfigBackupStatus.NoConfigReturned => "info",
         _ => "up",
     };
@@ -2466,11 +2465,11 @@ public class DeviceDetail : NetMonPage, IDisposable
     private static readonly (MetricKind Kind, string Title, string Suffix)[] DeviceMetrics =
     [
         (MetricKind.UdpLatency, "Round-trip time", "ms"),
-        (MetricKind.PacketLoss, "Packet loss", "%"),
+        (MetricKind.IcmpPacketLossPercent, "Packet loss", "%"),
         (MetricKind.UdpJitter, "Jitter", "ms"),
-        (MetricKind.CpuUsage, "CPU", "%"),
-        (MetricKind.MemoryUsage, "Memory", "%"),
-        (MetricKind.Temperature, "Temperature", "°C"),
+        (MetricKind.CpuUtilizationPercent, "CPU", "%"),
+        (MetricKind.MemoryUsedPercent, "Memory", "%"),
+        (MetricKind.TemperatureCelsius, "Temperature", "°C"),
     ];
 
     /// <summary>The ranges the Metrics tab offers.</summary>

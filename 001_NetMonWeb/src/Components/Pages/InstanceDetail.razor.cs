@@ -175,7 +175,7 @@ public class InstanceDetail : NetMonPage
         builder.CloseElement();
 
         // Any state other than Active gets the warning; every non-Paused state reads as disabled.
-        if (instance.State != InstanceState.Active)
+        if (instance.State != InstanceState.Enabled)
         {
             builder.OpenElement(18, "div");
             builder.AddAttribute(19, "class", "nm-alert warning");
@@ -485,7 +485,7 @@ public class InstanceDetail : NetMonPage
     /// </summary>
     private static string StateClass(InstanceState state) => state switch
     {
-        InstanceState.Active => "up",
+        InstanceState.Enabled => "up",
         InstanceState.Paused => "warn",
         _ => "down"
     };

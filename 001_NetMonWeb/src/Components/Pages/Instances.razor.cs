@@ -106,7 +106,7 @@ public class Instances : NetMonPage, IDisposable
         _editor = new MonitoringInstance
         {
             State = InstanceState.Enabled,
-            Kind = InstanceKind.Customer,
+            Kind = InstanceKind.Tenant,
             DefaultPollIntervalSeconds = 60,
             DefaultPingIntervalSeconds = 30,
             DownAfterFailures = 3,

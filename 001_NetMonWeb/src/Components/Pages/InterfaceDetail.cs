@@ -736,21 +736,21 @@ public class InterfaceDetail : NetMonPage
         var throughput = new List<Series>();
         var errors = new List<Series>();
 
-        if (await Load(MetricKind.DeviceInterfaceInBitsPerSecond, "Inbound", ChartPalette.Colors[0]) is {} inbound)
+        if (await Load(MetricKind.IfInBitsPerSecond, "Inbound", ChartPalette.Colors[0]) is {} inbound)
         {
             throughput.Add(inbound);
             // The stat tiles reuse the chart's points as their trends, so a tile trend follows the
             // selected time range.
             _inTrend = inbound.Points;
         }
-        if (await Load(MetricKind.DeviceInterfaceOutBitsPerSecond, "Outbound", ChartPalette.Colors[1]) is {} outbound)
+        if (await Load(MetricKind.IfOutBitsPerSecond, "Outbound", ChartPalette.Colors[1]) is {} outbound)
         {
             throughput.Add(outbound);
             _outTrend = outbound.Points;
         }
-        if (await Load(MetricKind.DeviceInterfaceInErrorRate, "Errors in", ChartPalette.Colors[3]) is {} errorsIn)
+        if (await Load(MetricKind.IfInErrorRate, "Errors in", ChartPalette.Colors[3]) is {} errorsIn)
             errors.Add(errorsIn);
-        if (await Load(MetricKind.DeviceInterfaceOutErrorRate, "Errors out", ChartPalette.Colors[4]) is {} errorsOut)
+        if (await Load(MetricKind.IfOutErrorRate, "Errors out", ChartPalette.Colors[4]) is {} errorsOut)
             errors.Add(errorsOut);
 
         // Both lists are assigned only after all four queries finish, so a render never shows a

@@ -1246,13 +1246,13 @@ public class MonitorLog : NetMonPage, IDisposable
     /// <summary>The wording each entry type is shown under.</summary>
     private static string EntryTypeTitle(MonitorLogEntryType type) => type switch
     {
-        MonitorLogEntryType.Ping => "Ping",
-        MonitorLogEntryType.Snmp => "SNMP poll",
+        MonitorLogEntryType.PingProbe => "Ping",
+        MonitorLogEntryType.SnmpPoll => "SNMP poll",
         MonitorLogEntryType.StatusChange => "Status change",
-        MonitorLogEntryType.Threshold => "Threshold",
-        MonitorLogEntryType.Discovery => "Discovery",
-        MonitorLogEntryType.Backup => "Backup",
-        MonitorLogEntryType.Service => "Service",
+        MonitorLogEntryType.ThresholdBreach => "Threshold",
+        MonitorLogEntryType.DiscoveryEvent => "Discovery",
+        MonitorLogEntryType.ConfigBackup => "Backup",
+        MonitorLogEntryType.ServiceEvent => "Service",
         MonitorLogEntryType.TraceRoute => "Trace route",
         _ => "Port check"
     };

@@ -202,7 +202,7 @@ public partial class Reports : NetMonPage
             IsEnabled = true,
             Type = _supportedTypes.FirstOrDefault(),
             Format = ReportFormat.Html,
-            Schedule = ReportSchedule.None,
+            Schedule = ReportSchedule.Manual,
             RetentionDays = 90,
             TimeZoneId = TimeZoneInfo.Local.Id,
         };
@@ -256,7 +256,7 @@ public partial class Reports : NetMonPage
         _saving = true;
         try
         {
-            _editor.ScheduleTime = _editor.Schedule == ReportSchedule.None ? null : _scheduleTime?.ToTimeSpan();
+            _editor.ScheduleTime = _editor.Schedule == ReportSchedule.Manual ? null : _scheduleTime?.ToTimeSpan();
             _editor.ScheduleDay = _editor.Schedule is ReportSchedule.Weekly or ReportSchedule.Monthly ? _scheduleDay : null;
 
             var isNew = _editor.Id == 0;
@@ -372,7 +372,7 @@ public partial class Reports : NetMonPage
             _runOpen = false;
             var run = result.Value!;
 
-            if (run.Status != ReportRunStatus.Succeeded)
+            if (run.Status != ReportRunStatus.Completed)
             {
                 Toast.Warning($"The run finished as {run.Status}. {run.ErrorMessage}");
                 await LoadAllAsync();
@@ -445,7 +445,7 @@ public partial class Reports : NetMonPage
     /// <summary>A short description of the schedule.</summary>
     private string ScheduleSummary(Report report) => report.Schedule switch
     {
-        ReportSchedule.None => "On demand",
+        ReportSchedule.Manual => "On demand",
         ReportSchedule.Hourly => "Every hour",
         ReportSchedule.Daily => $"Daily at {report.ScheduleTime?.ToString("hh\\:mm", CultureInfo.InvariantCulture) ?? "—"} ({report.TimeZoneId})",
         ReportSchedule.Weekly => $"{DayName(report.ScheduleDay)} at {report.ScheduleTime?.ToString("hh\\:mm", CultureInfo.InvariantCulture) ?? "—"} ({report.TimeZoneId})",
@@ -471,7 +471,7 @@ public partial class Reports : NetMonPage
 
     private static string RunClass(ReportRunStatus? status) => status switch
     {
-        ReportRunStatus.Succeeded => "up",
+        ReportRunStatus.Completed => "up",
         ReportRunStatus.Failed => "down",
         ReportRunStatus.Running => "accent",
         _ => "info",

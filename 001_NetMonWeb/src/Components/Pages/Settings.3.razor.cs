@@ -134,7 +134,7 @@ public partial class Settings : NetMonPage, IDisposable
 
         _canViewSettings = await AllowedAsync(user, Permission.SettingsView);
         _canEditSettings = await AllowedAsync(user, Permission.SettingsEdit);
-        _canViewCredentials = await AllowedAsync(user, Permission.CredentialRead);
+        _canViewCredentials = await AllowedAsync(user, Permission.CredentialView);
         _canEditNotifications = await AllowedAsync(user, Permission.NotificationEdit);
 
         _mustChangePassword = MustChangeQuery;

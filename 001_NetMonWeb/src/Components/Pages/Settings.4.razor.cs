@@ -395,13 +395,13 @@ public partial class Settings : NetMonPage, IDisposable
             _notificationError = "Choose at least one trigger, or the rule can never fire.";
             return;
         }
-        // Smtp2Go needs no destination here; any channel not listed is treated as a webhook and
+        // LogOnly needs no destination; any channel not listed is treated as a webhook and
         // needs a URL.
         bool missingDestination = _notification.Channel switch
         {
             NotificationChannel.Email => string.IsNullOrWhiteSpace(_notification.EmailTo),
             NotificationChannel.Sms => string.IsNullOrWhiteSpace(_notification.SmsTo),
-            NotificationChannel.Smtp2Go => false,
+            NotificationChannel.LogOnly => false,
             _ => string.IsNullOrWhiteSpace(_notification.WebhookUrl)
         };
         if (missingDestination)

@@ -223,11 +223,11 @@ public partial class Settings : NetMonPage
     /// </summary>
     private static string CredentialTypeLabel(CredentialType type) => type switch
     {
-        SnmpV2c => "SNMP v1 or v2c",
+        SnmpV1V2c => "SNMP v1 or v2c",
         SnmpV3 => "SNMP v3",
         SshPassword => "SSH with a password",
-        SshKey => "SSH with a private key",
-        RouteOsApi => "RouterOS API",
+        SshPrivateKey => "SSH with a private key",
+        RouterOsApi => "RouterOS API",
         Telnet => "Telnet",
         HttpBasic => "HTTP basic",
         _ => "API token",
@@ -238,7 +238,7 @@ public partial class Settings : NetMonPage
         NotificationChannel.Email => "E-mail",
         NotificationChannel.Webhook => "Webhook",
         NotificationChannel.Slack => "Slack",
-        NotificationChannel.Teams => "Microsoft Teams",
+        NotificationChannel.MicrosoftTeams => "Microsoft Teams",
         NotificationChannel.Discord => "Discord",
         NotificationChannel.Sms => "SMS",
         _ => "Log only",
@@ -248,7 +248,7 @@ public partial class Settings : NetMonPage
     {
         NotificationTrigger.AlertRaised => "An alert is raised",
         NotificationTrigger.AlertAcknowledged => "An alert is acknowledged",
-        NotificationTrigger.AlertCleared => "An alert clears",
+        NotificationTrigger.AlertResolved => "An alert clears",
         NotificationTrigger.AlertEscalated => "An alert escalates",
         NotificationTrigger.ReportReady => "A report is ready",
         _ => "A device configuration changes",
@@ -272,7 +272,7 @@ public partial class Settings : NetMonPage
     {
         NotificationChannel.Email => rule.EmailTo ?? "—",
         NotificationChannel.Sms => rule.SmsTo ?? "—",
-        NotificationChannel.Log => "the application log",
+        NotificationChannel.LogOnly => "the application log",
         _ => rule.WebhookUrl ?? "—",
     };
 
@@ -400,7 +400,7 @@ public partial class Settings : NetMonPage
         public int Id { get; set; }
         public string Name { get; set; } = string.Empty;
         public string? Description { get; set; }
-        public CredentialType Type { get; set; } = SnmpV2c;
+        public CredentialType Type { get; set; } = SnmpV1V2c;
         public SnmpVersion SnmpVersion { get; set; } = SnmpVersion.V2c;
         public string? ReadCommunity { get; set; }
         public string? WriteCommunity { get; set; }

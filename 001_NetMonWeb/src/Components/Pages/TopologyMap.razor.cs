@@ -540,8 +540,8 @@ public class TopologyMap : NetMonPage, IDisposable
     private static string StatusColour(DeviceStatus status) => status switch
     {
         DeviceStatus.Up => "var(--nm-up)",
-        DeviceStatus.Degraded => "var(--nm-warn)",
-        DeviceStatus.Down or DeviceStatus.Critical or DeviceStatus.Unreachable => "var(--nm-down)",
+        DeviceStatus.Warning => "var(--nm-warn)",
+        DeviceStatus.Down or DeviceStatus.Critical or DeviceStatus.DependencyDown => "var(--nm-down)",
         DeviceStatus.Maintenance => "var(--nm-maint)",
         _ => "var(--nm-unknown)",
     };

@@ -81,13 +81,13 @@ public class Traffic : NetMonPage
     /// </summary>
     private string KeyColumnTitle => _groupField switch
     {
-        FlowGroupField.Source => "Source",
-        FlowGroupField.Destination => "Destination",
+        FlowGroupField.SourceIp => "Source",
+        FlowGroupField.DestinationIp => "Destination",
         FlowGroupField.Conversation => "Source",
         FlowGroupField.Protocol => "Protocol",
         FlowGroupField.Application => "Application",
-        FlowGroupField.Port => "Port",
-        FlowGroupField.SourceAs => "Source AS",
+        FlowGroupField.DestinationPort => "Port",
+        FlowGroupField.SourceAsn => "Source AS",
         _ => "Destination AS",
     };
 
@@ -800,13 +800,13 @@ public class Traffic : NetMonPage
 
     private static string GroupTitle(FlowGroupField field) => field switch
     {
-        FlowGroupField.Source => "Top sources",
-        FlowGroupField.Destination => "Top destinations",
+        FlowGroupField.SourceIp => "Top sources",
+        FlowGroupField.DestinationIp => "Top destinations",
         FlowGroupField.Conversation => "Top conversations",
         FlowGroupField.Protocol => "By protocol",
         FlowGroupField.Application => "By application",
-        FlowGroupField.Port => "By destination port",
-        FlowGroupField.SourceAs => "By source AS",
+        FlowGroupField.DestinationPort => "By destination port",
+        FlowGroupField.SourceAsn => "By source AS",
         _ => "By destination AS",
     };
 

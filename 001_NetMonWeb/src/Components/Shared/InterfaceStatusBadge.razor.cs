@@ -67,7 +67,7 @@ public class InterfaceStatusBadge : ComponentBase
                 InterfaceOperStatus.Dormant => "Dormant",
                 InterfaceOperStatus.NotPresent => "Not present",
                 InterfaceOperStatus.LowerLayerDown => "Lower layer down",
-                InterfaceOperStatus.NotNeeded => "Not applicable",
+                InterfaceOperStatus.NotApplicable => "Not applicable",
                 _ => "Unknown"
             };
 
@@ -112,7 +112,7 @@ public class InterfaceStatusBadge : ComponentBase
         InterfaceOperStatus.Dormant => "dormant",
         InterfaceOperStatus.NotPresent => "not present",
         InterfaceOperStatus.LowerLayerDown => "lower layer down",
-        InterfaceOperStatus.NotNeeded => "not applicable",
+        InterfaceOperStatus.NotApplicable => "not applicable",
         _ => "unknown"
     };
 

@@ -9,7 +9,7 @@ namespace NetMon.Core.Domain.Entities;
 /// config-backup/IP-change event.
 /// </summary>
 /// <remarks>
-/// Alerts are *deduplicated*: while an alert is open (<see cref="AlertState.Triggered"/>,
+/// Alerts are *deduplicated*: while an alert is open (<see cref="AlertState.Active"/>,
 /// <see cref="AlertState.Acknowledged"/> or <see cref="AlertState.Suppressed"/>) the
 /// engine will not raise a second one for the same thing - it bumps
 /// <see cref="OccurrenceCount"/> and <see cref="LastOccurredUtc"/> on the existing
@@ -185,7 +185,7 @@ public class Alert
     /// Suppressed counts as open, so a maintenance-window or flap-damped alert still absorbs
     /// repeats through the fingerprint instead of a fresh alert being raised.
     /// </summary>
-    public bool IsOpen => State is AlertState.Triggered or AlertState.Acknowledged or AlertState.Suppressed;
+    public bool IsOpen => State is AlertState.Active or AlertState.Acknowledged or AlertState.Suppressed;
 
     /// <summary>
     /// An unresolved alert measures against the current clock, so this value grows on each read;

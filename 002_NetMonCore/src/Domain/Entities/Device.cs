@@ -154,8 +154,8 @@ public class Device : EntityBase, IAuditableEntity, ISoftDeletable
     public bool IsDeleted { get; set; }
     public DateTime? DeletedUtc { get; set; }
 
-    /// <summary>Up, degraded and ping-only count as up; Unknown is neither.</summary>
-    public bool IsUp => Status is DeviceStatus.Up or DeviceStatus.Degraded or DeviceStatus.PingOnly;
+    /// <summary>Up and degraded (Warning) count as up; Unknown is neither.</summary>
+    public bool IsUp => Status is DeviceStatus.Up or DeviceStatus.Warning;
 
     // --- Additional statistics ---
     public long? UptimeSeconds { get; set; }

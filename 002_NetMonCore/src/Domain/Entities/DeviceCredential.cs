@@ -17,7 +17,7 @@ public class DeviceCredential : EntityBase, IAuditableEntity
     /// True for both SNMP credential types. SnmpVersion is a separate setting that defaults to V2c
     /// and is not kept in step with Type.
     /// </summary>
-    public bool IsSnmp => Type is CredentialType.Snmp or CredentialType.SnmpV3;
+    public bool IsSnmp => Type is CredentialType.SnmpV1V2c or CredentialType.SnmpV3;
 
     // --- SNMP / SNMPv3 ---
     public SnmpVersion SnmpVersion { get; set; } = SnmpVersion.V2c;

@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations.Schema;
 using NetMon.Core.Domain.Enums;
 
 namespace NetMon.Core.Domain.Entities;
@@ -29,6 +30,10 @@ public class InstanceChart : EntityBase, IAuditableEntity
     /// RangeMinutes.
     /// </summary>
     public DateTime? FixedEndUtc { get; set; }
+
+    /// <summary>True when both ends of the absolute range are set; RangeMinutes is then not used.</summary>
+    [NotMapped]
+    public bool IsFixedRange => FixedStartUtc.HasValue && FixedEndUtc.HasValue;
 
     /// <summary>Refresh interval in seconds.</summary>
     public int RefreshSeconds { get; set; } = 60;

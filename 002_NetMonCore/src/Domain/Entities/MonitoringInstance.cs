@@ -27,7 +27,7 @@ public class MonitoringInstance : EntityBase, IAuditableEntity
     /// New instances start Active, so they poll and notify straight away unless
     /// SuppressNotifications is set.
     /// </summary>
-    public InstanceState State { get; set; } = InstanceState.Active;
+    public InstanceState State { get; set; } = InstanceState.Enabled;
 
     /// <summary>True for the shared instance everything belongs to until someone creates a separate one.</summary>
     public bool IsDefault { get; set; }
@@ -93,10 +93,10 @@ public class MonitoringInstance : EntityBase, IAuditableEntity
     public ICollection<InstanceChart> Charts { get; set; } = new List<InstanceChart>();
 
     /// <summary>True while the instance is Active or Paused.</summary>
-    public bool IsPollingActive => State is InstanceState.Active or InstanceState.Paused;
+    public bool IsPollingActive => State is InstanceState.Enabled or InstanceState.Paused;
 
     /// <summary>True only when Active AND not SuppressNotifications - one obvious expression for "is this instance allowed to generate anything".</summary>
-    public bool AreNotificationsActive => State == InstanceState.Active && !SuppressNotifications;
+    public bool AreNotificationsActive => State == InstanceState.Enabled && !SuppressNotifications;
 
     /// <summary>Live computed display name - Name with the account/site <see cref="Code"/> appended as " (Code)" when one is set.</summary>
     public string DisplayName => string.IsNullOrWhiteSpace(Code) ? Name : $"{Name} ({Code})";

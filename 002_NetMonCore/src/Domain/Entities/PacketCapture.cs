@@ -74,7 +74,7 @@ public class PacketCapture : EntityBase, IAuditableEntity
     public CaptureTrigger Trigger { get; set; }
 
     /// <summary>
-    /// Starts out Pending. IsActive covers Pending and Capturing, and HasFile is false in both
+    /// Starts out Pending. IsActive covers Pending and Running, and HasFile is false in both
     /// Pending and Purged.
     /// </summary>
     public CaptureStatus Status { get; set; } = CaptureStatus.Pending;
@@ -86,12 +86,12 @@ public class PacketCapture : EntityBase, IAuditableEntity
     public DateTime? StartedUtc { get; set; }
     public DateTime? StoppedUtc { get; set; }
 
-    /// <summary>OS process id of the capture child this session spawned while <see cref="Status"/> is <see cref="CaptureStatus.Capturing"/>.
+    /// <summary>OS process id of the capture child this session spawned while <see cref="Status"/> is <see cref="CaptureStatus.Running"/>.
     /// null = not running/never started.</summary>
     public int? ProcessId { get; set; }
 
     /// <summary>Absolute path to the capture file this session produced. Null while <see cref="Status"/> is
-    /// Pending/Capturing - set once capture stops; stays set after <see cref="CaptureStatus.Purged"/> (a record that a file existed at all matters more
+    /// Pending/Running - set once capture stops; stays set after <see cref="CaptureStatus.Purged"/> (a record that a file existed at all matters more
     /// for an audit trail than whether the bytes are still on disk).</summary>
     public string? FilePath { get; set; }
     /// <summary>
@@ -145,9 +145,9 @@ public class PacketCapture : EntityBase, IAuditableEntity
     public string? StartedByUsername { get; set; }
 
     /// <summary>
-    /// True for Pending as well as Capturing, so a queued session already counts as active.
+    /// True for Pending as well as Running, so a queued session already counts as active.
     /// </summary>
-    public bool IsActive => Status is CaptureStatus.Pending or CaptureStatus.Capturing;
+    public bool IsActive => Status is CaptureStatus.Pending or CaptureStatus.Running;
     /// <summary>
     /// Requires a path and excludes Purged, because a purged capture keeps FilePath as its audit
     /// record while the file itself is gone.

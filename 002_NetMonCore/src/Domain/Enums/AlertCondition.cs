@@ -20,7 +20,10 @@ public enum AlertConditionType
     /// <summary>Configuration backup detected a delta.</summary>
     ConfigurationChanged,
     /// <summary>Flow rate exceeds a threshold.</summary>
-    FlowThreshold
+    FlowThreshold,
+
+    /// <summary>A metric reports a reset (a negative "reset" sample); operator and threshold are ignored.</summary>
+    Anomaly
 }
 
 /// <summary>How the evaluated value is compared.</summary>
@@ -97,5 +100,8 @@ public enum SuppressionReason
     FlapDamping,
     DuplicateOfParent,
     RuleDisabled,
-    OutsideActiveHours
+    OutsideActiveHours,
+
+    /// <summary>The device's monitoring instance is paused or disabled, so its alerts are not notified.</summary>
+    InstanceNotEnabled
 }

@@ -21,7 +21,22 @@ public enum AuditAction
     ServiceStop,
     AuthorizationAccepted,
     PermissionDenied,
-    RunTool
+    RunTool,
+
+    /// <summary>An alert was closed by a user.</summary>
+    CloseAlert,
+
+    /// <summary>A device was probed over ICMP and SNMP.</summary>
+    ConnectivityTested,
+
+    /// <summary>An SSH terminal session to a device was opened.</summary>
+    TerminalOpened,
+
+    /// <summary>An SSH terminal session to a device could not be opened.</summary>
+    TerminalRefused,
+
+    /// <summary>An SSH terminal session to a device was closed.</summary>
+    TerminalClosed
 }
 
 public enum Permission

@@ -20,7 +20,10 @@ public enum ConfigBackupStatus
     Failed,
     Unchanged,
     Changed,
-    Skipped
+    Skipped,
+
+    /// <summary>The fetch ran but the device returned no configuration, so nothing was stored.</summary>
+    NoConfigReturned
 }
 
 public enum ConfigKind

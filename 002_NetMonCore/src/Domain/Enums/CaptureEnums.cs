@@ -35,7 +35,10 @@ public enum CaptureStatus
     /// <summary>Process ended with error or was killed unexpectedly.</summary>
     Failed,
     /// <summary>File removed from disk, row retained for audit/history.</summary>
-    Purged
+    Purged,
+
+    /// <summary>Loaded from a capture file rather than captured by NetMon.</summary>
+    Imported
 }
 
 public enum CaptureToolingState

@@ -16,7 +16,10 @@ public enum DeviceStatus
     /// <summary>Present but excluded from polling and alerting.</summary>
     Disabled,
     /// <summary>Down because a device it depends on is down, so alerting is suppressed.</summary>
-    DependencyDown
+    DependencyDown,
+
+    /// <summary>Alternating between up and down too quickly to report a stable state.</summary>
+    Flapping
 }
 
 /// <summary>Manufacturer, with subtypes folded into the parent vendor.</summary>

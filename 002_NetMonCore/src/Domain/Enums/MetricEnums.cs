@@ -27,6 +27,10 @@ public enum MetricKind
     IcmpMinRttMs = 105,
     IcmpMaxRttMs = 106,
     IcmpMeanDeviationMs = 107,
+    /// <summary>Round-trip latency of UDP probes to the device, in milliseconds.</summary>
+    UdpLatency = 108,
+    /// <summary>Jitter of UDP probes to the device, in milliseconds.</summary>
+    UdpJitter = 109,
 
     // ---- 200s: system health ----------------------------------------------
     CpuUtilizationPercent = 200,
@@ -45,6 +49,12 @@ public enum MetricKind
     /// <summary>Load average over one minute.</summary>
     CpuLoad1Min = 212,
     CpuLoad5Min = 213,
+    /// <summary>Fan speed in revolutions per minute.</summary>
+    FanSpeedRpm = 214,
+    /// <summary>Power the device itself draws, in watts.</summary>
+    PowerDrawWatts = 215,
+    /// <summary>Output power reported by a power supply unit, in watts.</summary>
+    PowerSupplyWatts = 216,
 
     // ---- 300s: interfaces --------------------------------------------------
     /// <summary>Raw 32/64-bit octet counter. Useful for totals; usually you want the rate kind below.</summary>
@@ -74,6 +84,16 @@ public enum MetricKind
     IfInMulticastPackets = 318,
     IfOutMulticastPackets = 319,
     IfLastChangeSeconds = 320,
+    /// <summary>Device-level inbound throughput in bytes (not bits) per second.</summary>
+    BandwidthInBytesPerSecond = 321,
+    /// <summary>Device-level outbound throughput in bytes (not bits) per second.</summary>
+    BandwidthOutBytesPerSecond = 322,
+    /// <summary>Device-level total (in + out) throughput in bytes per second.</summary>
+    BandwidthUsedBytesPerSecond = 323,
+    /// <summary>Inbound packets per second on an interface (all casts).</summary>
+    IfInPacketsPerSecond = 324,
+    /// <summary>Outbound packets per second on an interface (all casts).</summary>
+    IfOutPacketsPerSecond = 325,
 
     // ---- 400s: power over Ethernet ----------------------------------------
     PoePortPowerWatts = 400,
@@ -94,6 +114,16 @@ public enum MetricKind
     EigrpNeighborCount = 503,
     RouteCount = 504,
     ArpEntryCount = 505,
+    /// <summary>OSPF neighbours in the Full state.</summary>
+    OspfNeighborsUp = 506,
+    /// <summary>BGP peers in the established state.</summary>
+    BgpPeersEstablished = 507,
+    /// <summary>Prefixes received from BGP peers.</summary>
+    BgpPrefixCount = 508,
+    /// <summary>Entries in the bridge MAC address table.</summary>
+    MacTableCount = 509,
+    /// <summary>Active DHCP leases served by the device.</summary>
+    DhcpLeaseCount = 510,
 
     // ---- 600s: wireless ----------------------------------------------------
     WirelessClientCount = 600,
@@ -111,6 +141,14 @@ public enum MetricKind
     /// </summary>
     QueuePackets = 701,
     QueueDroppedPackets = 702,
+
+    // ---- 800s: instance aggregates ------------------------------------------
+    /// <summary>Monitored devices in the instance.</summary>
+    InstanceDeviceCount = 800,
+    /// <summary>Devices of the instance that are down.</summary>
+    InstanceDownCount = 801,
+    /// <summary>Bytes of data received for the instance.</summary>
+    InstanceDataReceivedBytes = 802,
 
     // ---- 900s: vendor-specific and unknown ----------------------------------
     CustomOid = 900
@@ -157,7 +195,10 @@ public enum MetricValueSemantics
     /// <summary>Not numerically meaningful; kept for reference only (sysName, sysDescr).</summary>
     Text,
     /// <summary>A figure derived by us, e.g. bits/sec computed from an octet counter.</summary>
-    Derived
+    Derived,
+
+    /// <summary>Not resolved yet: the collector picks Counter64 or Gauge from the SNMP type; other types stay Auto.</summary>
+    Auto
 }
 
 /// <summary>The outcome attached to every poll cycle, recorded against the device.</summary>

@@ -17,8 +17,8 @@ public sealed record CollectedMetric
     /// Required even when TextValue is also set, so every sample carries a number.
     /// </summary>
     public required double Value { get; init; }
-    public MetricValueSemantics Semantics { get; init; } = MetricValueSemantics.Unspecified;
-    public MetricUnit Unit { get; init; } = MetricUnit.Unspecified;
+    public MetricValueSemantics Semantics { get; init; } = MetricValueSemantics.Auto;
+    public MetricUnit Unit { get; init; } = MetricUnit.None;
     public string? TextValue { get; init; }
     /// <summary>
     /// Defaults to the moment of construction; with-expression copies keep the original time.

@@ -169,17 +169,17 @@ public sealed class CiscoCollector : IMetricCollector
                     var baseName = "cisco.cpu." + index;
                     if (oneMin.HasValue)
                     {
-                        result.AddMetric(MetricKind.Custom, oneMin.Value,
+                        result.AddMetric(MetricKind.CustomOid, oneMin.Value,
                             metricName: baseName + ".1min", friendlyName: "CPU " + index + " 1min");
                     }
                     if (fiveSec.HasValue)
                     {
-                        result.AddMetric(MetricKind.Custom, fiveSec.Value,
+                        result.AddMetric(MetricKind.CustomOid, fiveSec.Value,
                             metricName: baseName + ".5sec", friendlyName: "CPU " + index + " 5sec");
                     }
                     if (fiveMin.HasValue)
                     {
-                        result.AddMetric(MetricKind.Custom, fiveMin.Value,
+                        result.AddMetric(MetricKind.CustomOid, fiveMin.Value,
                             metricName: baseName + ".5min", friendlyName: "CPU " + index + " 5min");
                     }
                 }
@@ -187,12 +187,12 @@ public sealed class CiscoCollector : IMetricCollector
                 {
                     if (fiveSec.HasValue)
                     {
-                        result.AddMetric(MetricKind.Custom, fiveSec.Value,
+                        result.AddMetric(MetricKind.CustomOid, fiveSec.Value,
                             metricName: "cisco.cpu.5sec", friendlyName: "CPU 5sec");
                     }
                     if (fiveMin.HasValue)
                     {
-                        result.AddMetric(MetricKind.Custom, fiveMin.Value,
+                        result.AddMetric(MetricKind.CustomOid, fiveMin.Value,
                             metricName: "cisco.cpu.5min", friendlyName: "CPU 5min");
                     }
                 }
@@ -202,7 +202,7 @@ public sealed class CiscoCollector : IMetricCollector
             {
                 // DeviceCpu is the highest 1-minute load across rows, not an average. For example,
                 // rows at 12.0 and 47.53 give 47.5.
-                result.AddMetric(MetricKind.DeviceCpu, Math.Round(values.Max(), 1));
+                result.AddMetric(MetricKind.CpuUtilizationPercent, Math.Round(values.Max(), 1));
                 // The note formats the unrounded maximum with no decimals.
                 return $"cpu {values.Max():0}%";
             }
@@ -212,7 +212,7 @@ public sealed class CiscoCollector : IMetricCollector
         var scalar = (await _snmp.GetOneAsync(target, LegacyCpuBusy, ct))?.AsDouble();
         if (scalar.HasValue)
         {
-            result.AddMetric(MetricKind.DeviceCpu, scalar.Value);
+            result.AddMetric(MetricKind.CpuUtilizationPercent, scalar.Value);
             return $"cpu {scalar:0}% (legacy)";
         }
 
@@ -317,7 +317,7 @@ public sealed class CiscoCollector : IMetricCollector
         // For example, 300 used and 700 free give 30.0. A zero total reports 0 instead of
         // dividing.
         var pct = total > 0 ? Math.Round(100.0 * totalUsed / total, 1) : 0;
-        result.AddMetric(MetricKind.MemoryUtilization, pct);
+        result.AddMetric(MetricKind.MemoryUsedPercent, pct);
         result.AddMetric(MetricKind.MemoryUsedBytes, totalUsed, unit: MetricUnit.Bytes);
         result.AddMetric(MetricKind.MemoryTotalBytes, total, unit: MetricUnit.Bytes);
         return $"mem {pct:0}%";
@@ -336,7 +336,7 @@ public sealed class CiscoCollector : IMetricCollector
         // Only spaces are replaced. For example, "Processor Pool" becomes
         // "cisco.mem.processor_pool".
         var key = "cisco.mem." + name.ToLowerInvariant().Replace(' ', '_');
-        r.AddMetric(MetricKind.Custom, Math.Round(100.0 * used / total, 1),
+        r.AddMetric(MetricKind.CustomOid, Math.Round(100.0 * used / total, 1),
             metricName: key, friendlyName: name + " pool");
     }
 
@@ -399,8 +399,8 @@ public sealed class CiscoCollector : IMetricCollector
 
                 var descr = row.TryGetValue(CiscoEnvFanDescr, out var d) ? d.AsString() : "fan " + key;
                 // 1 normal, 2 warning, 3 critical, 4 shutdown, 5 notPresent, 6 notFunctioning
-                result.AddMetric(MetricKind.FanState, state.Value,
-                    valueSemantics: MetricValueSemantics.EnumText, unit: MetricUnit.None,
+                result.AddMetric(MetricKind.FanStatus, state.Value,
+                    valueSemantics: MetricValueSemantics.Status, unit: MetricUnit.None,
                     metricName: descr, friendlyName: descr);
                 count++;
             }
@@ -419,8 +419,8 @@ public sealed class CiscoCollector : IMetricCollector
                     // Any code other than 2, 3 or 4 reads as normal(1).
                     var stateCode = d.Value switch { 2 => 1, 4 => 2, 3 => 3, _ => 1 };
                     var descr = "fan tray " + OidHelper.LastIndex(vb.Oid);
-                    result.AddMetric(MetricKind.FanState, stateCode,
-                        valueSemantics: MetricValueSemantics.EnumText, unit: MetricUnit.None,
+                    result.AddMetric(MetricKind.FanStatus, stateCode,
+                        valueSemantics: MetricValueSemantics.Status, unit: MetricUnit.None,
                         metricName: descr, friendlyName: descr);
                     count++;
                 }
@@ -448,8 +448,8 @@ public sealed class CiscoCollector : IMetricCollector
 
                 // Same state scale as the fans.
                 var descr = row.TryGetValue(CiscoEnvPowerDescr, out var d) ? d.AsString() : "psu " + key;
-                result.AddMetric(MetricKind.PowerSupplyState, state.Value,
-                    valueSemantics: MetricValueSemantics.EnumText, unit: MetricUnit.None,
+                result.AddMetric(MetricKind.PowerSupplyStatus, state.Value,
+                    valueSemantics: MetricValueSemantics.Status, unit: MetricUnit.None,
                     metricName: descr, friendlyName: descr);
                 count++;
             }
@@ -469,8 +469,8 @@ public sealed class CiscoCollector : IMetricCollector
                     // 2 → normal(1); 3 → absent(5); 5/6/7/8 → critical(3); anything else → warning(2)
                     int stateCode = d.Value switch { 2 => 1, 3 => 5, 5 or 6 or 7 or 8 => 3, _ => 2 };
                     var descr = "psu " + OidHelper.LastIndex(vb.Oid);
-                    result.AddMetric(MetricKind.PowerSupplyState, stateCode,
-                        valueSemantics: MetricValueSemantics.EnumText, unit: MetricUnit.None,
+                    result.AddMetric(MetricKind.PowerSupplyStatus, stateCode,
+                        valueSemantics: MetricValueSemantics.Status, unit: MetricUnit.None,
                         metricName: descr, friendlyName: descr);
                     count++;
                 }
@@ -694,7 +694,7 @@ public sealed class CiscoCollector : IMetricCollector
         }
 
         // Unlike the other tables, this count metric is recorded even when it is zero.
-        result.AddMetric(MetricKind.RoutingNeighborCount, count, unit: MetricUnit.Count);
+        result.AddMetric(MetricKind.EigrpNeighborCount, count, unit: MetricUnit.Count);
         return count > 0 ? $"{count} eigrp" : string.Empty;
     }
 

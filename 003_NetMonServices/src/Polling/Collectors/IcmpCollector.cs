@@ -38,29 +38,29 @@ public sealed class IcmpCollector : IMetricCollector
 
         // Reachability and loss are always recorded, even with no reply. Reachability is stored as
         // 1 or 0.
-        context.Result.AddMetric(MetricKind.PingReachable, probe.IsReachable ? 1 : 0,
-            MetricValueSemantics.Boolean, MetricUnit.None);
-        context.Result.AddMetric(MetricKind.PingPacketLoss, probe.PacketLossPercent,
+        context.Result.AddMetric(MetricKind.IcmpReachable, probe.IsReachable ? 1 : 0,
+            MetricValueSemantics.Status, MetricUnit.None);
+        context.Result.AddMetric(MetricKind.IcmpPacketLossPercent, probe.PacketLossPercent,
             MetricValueSemantics.Gauge, MetricUnit.Percent);
 
         if (probe.IsReachable)
         {
             // A missing RTT is recorded as 0 here, unlike jitter, deviation and TTL below, which
             // are skipped when absent.
-            context.Result.AddMetric(MetricKind.PingAvgRtt, probe.AvgRttMs.GetValueOrDefault(),
+            context.Result.AddMetric(MetricKind.IcmpRoundTripMs, probe.AvgRttMs.GetValueOrDefault(),
                 MetricValueSemantics.Gauge, MetricUnit.Milliseconds);
-            context.Result.AddMetric(MetricKind.PingMinRtt, probe.MinRttMs.GetValueOrDefault(),
+            context.Result.AddMetric(MetricKind.IcmpMinRttMs, probe.MinRttMs.GetValueOrDefault(),
                 MetricValueSemantics.Gauge, MetricUnit.Milliseconds);
-            context.Result.AddMetric(MetricKind.PingMaxRtt, probe.MaxRttMs.GetValueOrDefault(),
+            context.Result.AddMetric(MetricKind.IcmpMaxRttMs, probe.MaxRttMs.GetValueOrDefault(),
                 MetricValueSemantics.Gauge, MetricUnit.Milliseconds);
             if (probe.JitterMs.HasValue)
-                context.Result.AddMetric(MetricKind.PingJitter, probe.JitterMs.Value,
+                context.Result.AddMetric(MetricKind.IcmpJitterMs, probe.JitterMs.Value,
                     MetricValueSemantics.Gauge, MetricUnit.Milliseconds);
             if (probe.MeanDeviationMs.HasValue)
-                context.Result.AddMetric(MetricKind.PingMeanDeviation, probe.MeanDeviationMs.Value,
+                context.Result.AddMetric(MetricKind.IcmpMeanDeviationMs, probe.MeanDeviationMs.Value,
                     MetricValueSemantics.Gauge, MetricUnit.Milliseconds);
             if (probe.Ttl.HasValue)
-                context.Result.AddMetric(MetricKind.PingTtl, probe.Ttl.Value,
+                context.Result.AddMetric(MetricKind.IcmpTtl, probe.Ttl.Value,
                     MetricValueSemantics.Gauge, MetricUnit.Count);
 
             // Keyed by Name, so this replaces any earlier note for the key. A null average prints

@@ -160,25 +160,25 @@ public sealed class MikroTikCollector : IMetricCollector
                 switch (unit)
                 {
                     case 1: // celsius
-                        result.AddMetric(MetricKind.Temperature, value.Value, MetricValueSemantics.Gauge,
+                        result.AddMetric(MetricKind.TemperatureCelsius, value.Value, MetricValueSemantics.Gauge,
                             MetricUnit.Celsius, key: name, label: name);
                         break;
                     case 2: // rpm
-                        result.AddMetric(MetricKind.FanSpeed, value.Value, MetricValueSemantics.Gauge,
+                        result.AddMetric(MetricKind.FanSpeedRpm, value.Value, MetricValueSemantics.Gauge,
                             MetricUnit.Rpm, key: name, label: name);
                         break;
                     case 3: // voltage
                         // Stored in tenths (e.g. 119 → 11.9 V); normalise.
-                        result.AddMetric(MetricKind.Voltage, value.Value / 10d, MetricValueSemantics.Gauge,
+                        result.AddMetric(MetricKind.VoltageVolts, value.Value / 10d, MetricValueSemantics.Gauge,
                             MetricUnit.Volts, key: name, label: name);
                         break;
                     case 4:
-                        result.AddMetric(MetricKind.Custom, value.Value / 10d, MetricValueSemantics.Gauge,
+                        result.AddMetric(MetricKind.CustomOid, value.Value / 10d, MetricValueSemantics.Gauge,
                             MetricUnit.None, key: $"mt.{name}", label: name);
                         break;
                     case 5: // watts
                         // Stored in tenths of a watt (e.g. 21 → 2.1 W).
-                        result.AddMetric(MetricKind.Custom, value.Value / 10d, MetricValueSemantics.Gauge,
+                        result.AddMetric(MetricKind.CustomOid, value.Value / 10d, MetricValueSemantics.Gauge,
                             MetricUnit.Watts, key: $"mt.{name}", label: name);
                         break;
                     case 6:
@@ -193,12 +193,12 @@ public sealed class MikroTikCollector : IMetricCollector
                         }
                         else
                         {
-                            result.AddMetric(MetricKind.Custom, value.Value, MetricValueSemantics.Status,
+                            result.AddMetric(MetricKind.CustomOid, value.Value, MetricValueSemantics.Status,
                                 MetricUnit.None, key: $"mt.{name}", label: name);
                         }
                         break;
                     default:
-                        result.AddMetric(MetricKind.Custom, value.Value, MetricValueSemantics.Gauge,
+                        result.AddMetric(MetricKind.CustomOid, value.Value, MetricValueSemantics.Gauge,
                             MetricUnit.None, key: $"mt.{name}", label: name);
                         break;
                 }
@@ -224,7 +224,7 @@ public sealed class MikroTikCollector : IMetricCollector
             var value = scalars.Find(oid)?.AsDouble();
             if (value is not null && value > 0)
             {
-                result.AddMetric(MetricKind.Temperature, value.Value / 10d, MetricValueSemantics.Gauge, MetricUnit.Celsius,
+                result.AddMetric(MetricKind.TemperatureCelsius, value.Value / 10d, MetricValueSemantics.Gauge, MetricUnit.Celsius,
                     key: key, label: label);
                 count++;
             }
@@ -239,7 +239,7 @@ public sealed class MikroTikCollector : IMetricCollector
         var voltage = scalars.Find("1.3.6.1.4.1.14988.1.1.3.8.0")?.AsDouble();
         if (voltage is > 0)
         {
-            result.AddMetric(MetricKind.Voltage, voltage.Value / 10d, MetricValueSemantics.Gauge, MetricUnit.Volts,
+            result.AddMetric(MetricKind.VoltageVolts, voltage.Value / 10d, MetricValueSemantics.Gauge, MetricUnit.Volts,
                 key: "voltage", label: "Voltage");
             count++;
         }
@@ -247,7 +247,7 @@ public sealed class MikroTikCollector : IMetricCollector
         var watts = scalars.Find("1.3.6.1.4.1.14988.1.1.3.12.0")?.AsDouble();
         if (watts is > 0)
         {
-            result.AddMetric(MetricKind.Custom, watts.Value / 10d, MetricValueSemantics.Gauge, MetricUnit.Watts,
+            result.AddMetric(MetricKind.CustomOid, watts.Value / 10d, MetricValueSemantics.Gauge, MetricUnit.Watts,
                 key: "mt.power-consumption", label: "Power consumption");
             count++;
         }
@@ -255,14 +255,14 @@ public sealed class MikroTikCollector : IMetricCollector
         var fan = scalars.Find("1.3.6.1.4.1.14988.1.1.3.17.0")?.AsDouble();
         if (fan is > 0)
         {
-            result.AddMetric(MetricKind.FanSpeed, fan.Value, MetricValueSemantics.Gauge, MetricUnit.Rpm,
+            result.AddMetric(MetricKind.FanSpeedRpm, fan.Value, MetricValueSemantics.Gauge, MetricUnit.Rpm,
                 key: "fan1", label: "Fan 1");
             count++;
         }
         var fan2 = scalars.Find("1.3.6.1.4.1.14988.1.1.3.18.0")?.AsDouble();
         if (fan2 is > 0)
         {
-            result.AddMetric(MetricKind.FanSpeed, fan2.Value, MetricValueSemantics.Gauge, MetricUnit.Rpm,
+            result.AddMetric(MetricKind.FanSpeedRpm, fan2.Value, MetricValueSemantics.Gauge, MetricUnit.Rpm,
                 key: "fan2", label: "Fan 2");
             count++;
         }
@@ -327,10 +327,10 @@ public sealed class MikroTikCollector : IMetricCollector
 
             foreach (var (radio, value) in perRadio)
             {
-                result.AddMetric(MetricKind.WirelessClients, value.Clients, MetricValueSemantics.Gauge,
+                result.AddMetric(MetricKind.WirelessClientCount, value.Clients, MetricValueSemantics.Gauge,
                     MetricUnit.Count, index: radio);
                 if (value.Signals.Count > 0)
-                    result.AddMetric(MetricKind.WirelessSignal, Math.Round(value.Signals.Average(), 1), MetricValueSemantics.Gauge,
+                    result.AddMetric(MetricKind.WirelessSignalDbm, Math.Round(value.Signals.Average(), 1), MetricValueSemantics.Gauge,
                         MetricUnit.Dbm, index: radio);
                 hostTotal += value.Clients;
             }
@@ -345,10 +345,10 @@ public sealed class MikroTikCollector : IMetricCollector
             var ccq = row.TryGetValue(ccqOid, out var q) ? q.AsDouble() : null;
 
             if (noise is not null)
-                result.AddMetric(MetricKind.WirelessNoiseFloor, noise.Value, MetricValueSemantics.Gauge,
+                result.AddMetric(MetricKind.WirelessNoiseFloorDbm, noise.Value, MetricValueSemantics.Gauge,
                     MetricUnit.Dbm, index: index);
             if (ccq is not null)
-                result.AddMetric(MetricKind.WirelessCcq, ccq.Value, MetricValueSemantics.Gauge,
+                result.AddMetric(MetricKind.WirelessTxCcq, ccq.Value, MetricValueSemantics.Gauge,
                     MetricUnit.Percent, index: index);
         }
 
@@ -365,20 +365,20 @@ public sealed class MikroTikCollector : IMetricCollector
 
             if (clients is not null)
             {
-                result.AddMetric(MetricKind.WirelessClients, clients.Value, MetricValueSemantics.Gauge,
+                result.AddMetric(MetricKind.WirelessClientCount, clients.Value, MetricValueSemantics.Gauge,
                     MetricUnit.Count, key: "capsman", index: index);
                 // Fractional client values are truncated when added to the total.
                 capsTotal += (int)clients.Value;
             }
 
             if (auth is not null)
-                result.AddMetric(MetricKind.Custom, auth.Value, MetricValueSemantics.Gauge,
+                result.AddMetric(MetricKind.CustomOid, auth.Value, MetricValueSemantics.Gauge,
                     MetricUnit.Count, key: "mt.capsman.auth", index: index, label: "CAPsMAN authenticated clients");
         }
 
         // The combined total is emitted only when it is positive.
         if (hostTotal + capsTotal > 0)
-            result.AddMetric(MetricKind.WirelessClients, hostTotal + capsTotal, MetricValueSemantics.Gauge,
+            result.AddMetric(MetricKind.WirelessClientCount, hostTotal + capsTotal, MetricValueSemantics.Gauge,
                 MetricUnit.Count, key: "total", label: "Wireless clients");
 
         return hostTotal + capsTotal > 0 ? $"{hostTotal + capsTotal} wireless clients" : string.Empty;
@@ -411,18 +411,18 @@ public sealed class MikroTikCollector : IMetricCollector
                     result.Metrics.Add(new CollectedMetric
                     {
                         Kind = kind, Key = k, Label = label, Value = value, Unit = unit,
-                        Semantics = v.Type == SnmpDataType.Counter64 ? MetricValueSemantics.Counter64 : MetricValueSemantics.Counter
+                        Semantics = v.Type == SnmpDataType.Counter64 ? MetricValueSemantics.Counter64 : MetricValueSemantics.Counter32
                     });
             }
 
             // In and out bytes, packets and drops share the keys queue.<name>.in and .out. Only
             // the kind tells them apart.
-            Counter(bytesIn, MetricKind.QueueThroughput, key + ".in", $"{name} bytes in", MetricUnit.Octets);
-            Counter(bytesOut, MetricKind.QueueThroughput, key + ".out", $"{name} bytes out", MetricUnit.Octets);
+            Counter(bytesIn, MetricKind.QueueBytes, key + ".in", $"{name} bytes in", MetricUnit.Bytes);
+            Counter(bytesOut, MetricKind.QueueBytes, key + ".out", $"{name} bytes out", MetricUnit.Bytes);
             Counter(packetsIn, MetricKind.QueuePackets, key + ".in", $"{name} packets in", MetricUnit.Packets);
             Counter(packetsOut, MetricKind.QueuePackets, key + ".out", $"{name} packets out", MetricUnit.Packets);
-            Counter(dropsIn, MetricKind.QueueDrops, key + ".in", $"{name} drops in", MetricUnit.Packets);
-            Counter(dropsOut, MetricKind.QueueDrops, key + ".out", $"{name} drops out", MetricUnit.Packets);
+            Counter(dropsIn, MetricKind.QueueDroppedPackets, key + ".in", $"{name} drops in", MetricUnit.Packets);
+            Counter(dropsOut, MetricKind.QueueDroppedPackets, key + ".out", $"{name} drops out", MetricUnit.Packets);
             count++;
         }
 
@@ -455,7 +455,7 @@ public sealed class MikroTikCollector : IMetricCollector
             if (watts is not null && watts.Value > 0)
             {
                 var value = watts.Value / 10d;
-                result.AddMetric(MetricKind.PoePower, value, MetricValueSemantics.Gauge, MetricUnit.Watts,
+                result.AddMetric(MetricKind.PoePortPowerWatts, value, MetricValueSemantics.Gauge, MetricUnit.Watts,
                     key: port, index: index, label: port);
                 total += value;
             }
@@ -471,7 +471,7 @@ public sealed class MikroTikCollector : IMetricCollector
                     4 or 5 or 6 or 7 => 4,
                     _ => 0,
                 };
-                result.AddMetric(MetricKind.Custom, code, MetricValueSemantics.Status,
+                result.AddMetric(MetricKind.CustomOid, code, MetricValueSemantics.Status,
                     MetricUnit.None, key: $"mt.poe.status.{port}", index: index, label: $"{port} PoE status");
             }
             // A port is counted even when it reports neither power nor status.
@@ -480,7 +480,7 @@ public sealed class MikroTikCollector : IMetricCollector
 
         // The total is rounded to 0.1 W and emitted only when positive.
         if (total > 0)
-            result.AddMetric(MetricKind.PoePowerTotal, Math.Round(total, 1), MetricValueSemantics.Gauge, MetricUnit.Watts);
+            result.AddMetric(MetricKind.PoeConsumedWatts, Math.Round(total, 1), MetricValueSemantics.Gauge, MetricUnit.Watts);
 
         return count > 0 ? $"{count} poe ports" : string.Empty;
     }
@@ -514,7 +514,7 @@ public sealed class MikroTikCollector : IMetricCollector
 
             result.Neighbors.Add(new NeighborSnapshot
             {
-                Protocol = TopologyProtocol.Mndp,
+                Protocol = TopologyProtocol.MikroTikNeighbor,
                 LocalIfIndex = row.TryGetValue(ifaceOid, out var i) ? (int?)i.AsInt64() : null,
                 RemoteChassisId = chassisBytes,
                 RemoteSystemName = name,
@@ -559,30 +559,30 @@ public sealed class MikroTikCollector : IMetricCollector
 
                 // Adds API CPU load only when no keyless CPU metric is already in the result, so
                 // an existing host-level value is kept and not duplicated.
-                if (resource.GetDouble("cpu-load") is { } cpuLoad && !result.Metrics.Any(m => m.Kind == MetricKind.CpuUtilization && m.Key is null))
-                    result.AddMetric(MetricKind.CpuUtilization, cpuLoad, MetricValueSemantics.Gauge, MetricUnit.Percent);
+                if (resource.GetDouble("cpu-load") is { } cpuLoad && !result.Metrics.Any(m => m.Kind == MetricKind.CpuUtilizationPercent && m.Key is null))
+                    result.AddMetric(MetricKind.CpuUtilizationPercent, cpuLoad, MetricValueSemantics.Gauge, MetricUnit.Percent);
 
                 // total > 0 guards the division. Skipped when any MemoryUtilization metric already
                 // exists, whatever its key. Example: total 256 MiB, free 64 MiB → used 192 MiB,
                 // 75.0 %.
                 if (resource.GetDouble("free-memory") is { } free && resource.GetDouble("total-memory") is { } total && total > 0
-                    && !result.Metrics.Any(m => m.Kind == MetricKind.MemoryUtilization))
+                    && !result.Metrics.Any(m => m.Kind == MetricKind.MemoryUsedPercent))
                 {
                     var used = total - free;
-                    result.AddMetric(MetricKind.MemoryUtilization, Math.Round(100d * used / total, 1), MetricValueSemantics.Gauge, MetricUnit.Percent);
-                    result.AddMetric(MetricKind.MemoryUsed, used, MetricValueSemantics.Gauge, MetricUnit.Bytes);
-                    result.AddMetric(MetricKind.MemoryTotal, total, MetricValueSemantics.Gauge, MetricUnit.Bytes);
+                    result.AddMetric(MetricKind.MemoryUsedPercent, Math.Round(100d * used / total, 1), MetricValueSemantics.Gauge, MetricUnit.Percent);
+                    result.AddMetric(MetricKind.MemoryUsedBytes, used, MetricValueSemantics.Gauge, MetricUnit.Bytes);
+                    result.AddMetric(MetricKind.MemoryTotalBytes, total, MetricValueSemantics.Gauge, MetricUnit.Bytes);
                 }
 
                 // Same rule as memory, keyed "flash". Example: total 16 MiB, free 4 MiB → used 12
                 // MiB, 75.0 %.
                 if (resource.GetDouble("free-hdd-space") is { } freeDisk && resource.GetDouble("total-hdd-space") is { } totalDisk && totalDisk > 0
-                    && !result.Metrics.Any(m => m.Kind == MetricKind.DiskUtilization))
+                    && !result.Metrics.Any(m => m.Kind == MetricKind.StorageUsedPercent))
                 {
                     var used = totalDisk - freeDisk;
-                    result.AddMetric(MetricKind.DiskUtilization, Math.Round(100d * used / totalDisk, 1), MetricValueSemantics.Gauge, MetricUnit.Percent, key: "flash", label: "Flash");
-                    result.AddMetric(MetricKind.DiskUsed, used, MetricValueSemantics.Gauge, MetricUnit.Bytes, key: "flash", label: "Flash");
-                    result.AddMetric(MetricKind.DiskTotal, totalDisk, MetricValueSemantics.Gauge, MetricUnit.Bytes, key: "flash", label: "Flash");
+                    result.AddMetric(MetricKind.StorageUsedPercent, Math.Round(100d * used / totalDisk, 1), MetricValueSemantics.Gauge, MetricUnit.Percent, key: "flash", label: "Flash");
+                    result.AddMetric(MetricKind.StorageUsedBytes, used, MetricValueSemantics.Gauge, MetricUnit.Bytes, key: "flash", label: "Flash");
+                    result.AddMetric(MetricKind.StorageTotalBytes, totalDisk, MetricValueSemantics.Gauge, MetricUnit.Bytes, key: "flash", label: "Flash");
                 }
             }
 
@@ -636,7 +636,7 @@ public sealed class MikroTikCollector : IMetricCollector
                 });
             }
             // Counts every OSPF row, whatever its state.
-            result.AddMetric(MetricKind.OspfNeighbors, ospf.Count, MetricValueSemantics.Gauge, MetricUnit.Count, key: "api");
+            result.AddMetric(MetricKind.OspfNeighborCount, ospf.Count, MetricValueSemantics.Gauge, MetricUnit.Count, key: "api");
         }
         catch (RouterOsException) { }
 
@@ -667,7 +667,7 @@ public sealed class MikroTikCollector : IMetricCollector
                     PrefixesReceived = sentence.GetInt64("prefix-count")
                 });
             }
-            result.AddMetric(MetricKind.BgpPeers, bgp.Count, MetricValueSemantics.Gauge, MetricUnit.Count, key: "api");
+            result.AddMetric(MetricKind.BgpPeerCount, bgp.Count, MetricValueSemantics.Gauge, MetricUnit.Count, key: "api");
         }
         catch (RouterOsException) { }
     }

@@ -46,14 +46,14 @@ public sealed class SystemInfoCollector : IMetricCollector
             result.CollectorNotes[Name] = $"SNMP failed: {resp.Error}";
             // A fatal network error marks the device down; if ping still reached it,
             // it is reported as reachable but degraded.
-            if (resp.ErrorKind == SnmpErrorKind.FatalNetwork)
+            if (resp.ErrorKind == SnmpErrorKind.Network)
             {
-                result.Outcome = Core.Domain.Enums.PollOutcome.Down;
+                result.Outcome = Core.Domain.Enums.PollOutcome.Unreachable;
                 result.ErrorMessage = resp.Error;
             }
             else if (result.Ping?.IsReachable == true)
             {
-                result.Outcome = Core.Domain.Enums.PollOutcome.DegradedReachable;
+                result.Outcome = Core.Domain.Enums.PollOutcome.PartialSuccess;
                 result.ErrorMessage = $"ICMP reachable but SNMP failed: {resp.Error}";
             }
             return;
@@ -83,7 +83,7 @@ public sealed class SystemInfoCollector : IMetricCollector
         };
 
         if (upSeconds.HasValue)
-            result.AddMetric(Core.Domain.Enums.MetricKind.SystemUptimeSeconds, upSeconds.Value,
+            result.AddMetric(Core.Domain.Enums.MetricKind.UptimeSeconds, upSeconds.Value,
                 Core.Domain.Enums.MetricValueSemantics.Gauge, Core.Domain.Enums.MetricUnit.Seconds);
 
         // Best-effort: entity MIB enrichment for serial + model + firmware.

@@ -273,7 +273,7 @@ public sealed class TableCollector : IMetricCollector
             });
             // One per-peer state metric is recorded, with the peer address as the target, in
             // addition to the total.
-            result.AddMetric(MetricKind.BgpPeerState, state, MetricValueSemantics.Binary,
+            result.AddMetric(MetricKind.BgpPeerState, state, MetricValueSemantics.Status,
                 MetricUnit.None, target: peerAddr, displayName: $"BGP {peerAddr}");
             total++;
             // Only peers in state 6 (established) count as up.

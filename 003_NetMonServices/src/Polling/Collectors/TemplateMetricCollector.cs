@@ -70,7 +70,7 @@ public sealed class TemplateMetricCollector : IMetricCollector
                         var custom = customScalars.FirstOrDefault(c => OidHelper.EnsureScalar(c.Oid) == vb.Oid);
                         if (custom is not null)
                         {
-                            if (Emit(result, MetricKind.Custom, custom.Key, custom.Name, vb,
+                            if (Emit(result, MetricKind.CustomOid, custom.Key, custom.Name, vb,
                                     custom.Semantics, custom.Unit, custom.Scale, custom.Offset))
                             {
                                 collected++;
@@ -118,7 +118,7 @@ public sealed class TemplateMetricCollector : IMetricCollector
                 if (loads.Count > 0)
                 {
                     // Example: loads 10, 20 and 35 give one HostCpu value of 21.7.
-                    result.AddMetric(MetricKind.HostCpu, Math.Round(loads.Average(), 1),
+                    result.AddMetric(MetricKind.CpuUtilizationPercent, Math.Round(loads.Average(), 1),
                         MetricValueSemantics.Auto, MetricUnit.Percent);
                     collected++;
                     // With a single processor the per-CPU series would duplicate the summary, so
@@ -130,7 +130,7 @@ public sealed class TemplateMetricCollector : IMetricCollector
                             // Per-processor indices are positions in the walk order, not the
                             // hrDevice index, and these values are not counted in the collector
                             // total.
-                            result.AddMetric(MetricKind.Custom, loads[i], MetricValueSemantics.Auto, MetricUnit.Percent,
+                            result.AddMetric(MetricKind.CustomOid, loads[i], MetricValueSemantics.Auto, MetricUnit.Percent,
                                 key: $"hr.cpu.{i}", label: $"CPU {i}");
                         }
                     }
@@ -149,7 +149,7 @@ public sealed class TemplateMetricCollector : IMetricCollector
                 // Rows get a suffixed key when there is more than one, so each row is a separate
                 // series; Custom metrics are always suffixed even with one row. A single-row
                 // template metric keeps its bare key, which Emit then nulls.
-                var uniqueKey = metric.Kind == MetricKind.Custom || rows.Count > 1
+                var uniqueKey = metric.Kind == MetricKind.CustomOid || rows.Count > 1
                     ? $"{metric.Key}.{suffix}"
                     : metric.Key;
                 if (Emit(result, metric.Kind, uniqueKey, $"{metric.DisplayName} {suffix}", vb,
@@ -173,7 +173,7 @@ public sealed class TemplateMetricCollector : IMetricCollector
             foreach (var vb in response.VarBinds.Where(v => !v.IsError))
             {
                 var suffix = OidHelper.SuffixAfter(vb.Oid, custom.Oid) ?? OidHelper.LastIndex(vb.Oid).ToString();
-                if (Emit(result, MetricKind.Custom, $"{custom.Key}.{suffix}", $"{custom.Name} {suffix}", vb,
+                if (Emit(result, MetricKind.CustomOid, $"{custom.Key}.{suffix}", $"{custom.Name} {suffix}", vb,
                         custom.Semantics, custom.Unit, custom.Scale, custom.Offset))
                 {
                     collected++;
@@ -263,7 +263,7 @@ public sealed class TemplateMetricCollector : IMetricCollector
             // filesystem.
             if (isRam && context.Template.CollectMemory && !memEmitted)
             {
-                result.AddMetric(MetricKind.MemoryUsed, pct, MetricValueSemantics.Auto, MetricUnit.Percent);
+                result.AddMetric(MetricKind.MemoryUsedPercent, pct, MetricValueSemantics.Auto, MetricUnit.Percent);
                 result.AddMetric(MetricKind.MemoryUsedBytes, usedBytes, MetricValueSemantics.Auto, MetricUnit.Bytes);
                 result.AddMetric(MetricKind.MemoryTotalBytes, totalBytes, MetricValueSemantics.Auto, MetricUnit.Bytes);
                 memEmitted = true;
@@ -287,9 +287,9 @@ public sealed class TemplateMetricCollector : IMetricCollector
                 // The description doubles as the series key, so two rows with the same description
                 // share one key.
                 var fsName = desc ?? index;
-                result.AddMetric(MetricKind.FilesystemUsed, pct, MetricValueSemantics.Auto, MetricUnit.Percent, key: fsName, label: fsName);
-                result.AddMetric(MetricKind.FilesystemUsedBytes, usedBytes, MetricValueSemantics.Auto, MetricUnit.Bytes, key: fsName, label: fsName);
-                result.AddMetric(MetricKind.FilesystemTotalBytes, totalBytes, MetricValueSemantics.Auto, MetricUnit.Bytes, key: fsName, label: fsName);
+                result.AddMetric(MetricKind.StorageUsedPercent, pct, MetricValueSemantics.Auto, MetricUnit.Percent, key: fsName, label: fsName);
+                result.AddMetric(MetricKind.StorageUsedBytes, usedBytes, MetricValueSemantics.Auto, MetricUnit.Bytes, key: fsName, label: fsName);
+                result.AddMetric(MetricKind.StorageTotalBytes, totalBytes, MetricValueSemantics.Auto, MetricUnit.Bytes, key: fsName, label: fsName);
                 collected += 3;
             }
         }
@@ -305,14 +305,14 @@ public sealed class TemplateMetricCollector : IMetricCollector
         // the text with a zero value and still counts as collected.
         if (numeric is null)
         {
-            if (semantics == MetricValueSemantics.AverageText)
+            if (semantics == MetricValueSemantics.Text)
             {
                 result.Metrics.Add(new CollectedMetric
                 {
                     Kind = kind,
                     Key = key,
                     Value = 0,
-                    Semantics = MetricValueSemantics.AverageText,
+                    Semantics = MetricValueSemantics.Text,
                     TextValue = vb.AsString(),
                     Label = label,
                     IfIndex = ifIndex
@@ -330,17 +330,17 @@ public sealed class TemplateMetricCollector : IMetricCollector
         // and types other than Counter64 and Gauge stay Auto.
         if (semantics == MetricValueSemantics.Auto && vb.Type == SnmpDataType.Counter64)
         {
-            resolvedSemantics = MetricValueSemantics.CounterDelta;
+            resolvedSemantics = MetricValueSemantics.Counter64;
         }
-        else if (semantics == MetricValueSemantics.Auto && vb.Type == SnmpDataType.Gauge)
+        else if (semantics == MetricValueSemantics.Auto && vb.Type == SnmpDataType.Gauge32)
         {
-            resolvedSemantics = MetricValueSemantics.InstantGauge;
+            resolvedSemantics = MetricValueSemantics.Gauge;
         }
 
         result.Metrics.Add(new CollectedMetric
         {
             Kind = kind,
-            Key = kind == MetricKind.Custom || (!string.IsNullOrEmpty(key) && key.Contains('.')) ? key : null,
+            Key = kind == MetricKind.CustomOid || (!string.IsNullOrEmpty(key) && key.Contains('.')) ? key : null,
             Value = value,
             Semantics = resolvedSemantics,
             Unit = unit,
