@@ -114,10 +114,17 @@ public class PlatformPathsTests
     public void Configured_files_resolve_against_the_base_and_name_a_file_in_a_directory()
     {
         var baseDirectory = Directory.CreateTempSubdirectory("netmon-config").FullName;
-        Directory.CreateDirectory(Path.Combine(baseDirectory, "certs"));
+        try
+        {
+            Directory.CreateDirectory(Path.Combine(baseDirectory, "certs"));
 
-        Assert.Equal(Path.Combine(baseDirectory, "site.pfx"), PlatformPaths.ResolveFile("site.pfx", "netmon.pfx", baseDirectory));
-        Assert.Equal(Path.Combine(baseDirectory, "certs", "netmon.pfx"), PlatformPaths.ResolveFile("certs", "netmon.pfx", baseDirectory));
-        Assert.Equal(Path.Combine(baseDirectory, "new", "netmon.pfx"), PlatformPaths.ResolveFile("new/", "netmon.pfx", baseDirectory));
+            Assert.Equal(Path.Combine(baseDirectory, "site.pfx"), PlatformPaths.ResolveFile("site.pfx", "netmon.pfx", baseDirectory));
+            Assert.Equal(Path.Combine(baseDirectory, "certs", "netmon.pfx"), PlatformPaths.ResolveFile("certs", "netmon.pfx", baseDirectory));
+            Assert.Equal(Path.Combine(baseDirectory, "new", "netmon.pfx"), PlatformPaths.ResolveFile("new/", "netmon.pfx", baseDirectory));
+        }
+        finally
+        {
+            Directory.Delete(baseDirectory, recursive: true);
+        }
     }
 }
