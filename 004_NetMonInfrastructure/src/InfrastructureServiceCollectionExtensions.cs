@@ -4,6 +4,8 @@ using Microsoft.Extensions.DependencyInjection;
 using NetMon.Core.Abstractions;
 using NetMon.Core.Domain.Entities;
 using NetMon.Infrastructure.Data;
+using NetMon.Infrastructure.Metrics;
+using NetMon.Infrastructure.Security;
 
 namespace NetMon.Infrastructure;
 
@@ -23,6 +25,32 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddScoped(typeof(IRepository<>), typeof(Repository<>));
         services.AddScoped<IRepository<MaintenanceWindow>, MaintenanceWindowRepository>();
         services.AddScoped<IUnitOfWork, UnitOfWork>();
+        services.AddScoped<IDeviceRepository, DeviceRepository>();
+        services.AddScoped<IInterfaceRepository, InterfaceRepository>();
+        services.AddScoped<IMonitoringInstanceRepository, MonitoringInstanceRepository>();
+        services.AddScoped<IInstanceChartRepository, InstanceChartRepository>();
+        services.AddScoped<INetworkTableRepository, NetworkTableRepository>();
+        services.AddScoped<ITopologyRepository, TopologyRepository>();
+        services.AddScoped<IPacketCaptureRepository, PacketCaptureRepository>();
+        services.AddScoped<IConfigBackupRepository, ConfigBackupRepository>();
+        services.AddScoped<IMetricRepository, MetricRepository>();
+        services.AddScoped<IMonitorLogRepository, MonitorLogRepository>();
+        services.AddScoped<ISyslogRepository, SyslogRepository>();
+        services.AddScoped<ITrapRepository, TrapRepository>();
+        services.AddScoped<IFlowRepository, FlowRepository>();
+        services.AddScoped<IAlertRepository, AlertRepository>();
+        services.AddScoped<IAuditRepository, AuditRepository>();
+        services.AddScoped<IUserRepository, UserRepository>();
+        services.AddScoped<IRoleRepository, RoleRepository>();
+        services.AddScoped<ISettingRepository, SettingRepository>();
+        services.AddScoped<ISettingService, SettingService>();
+        services.AddScoped<DbInitializer>();
+
+        services.AddSingleton<IClock, SystemClock>();
+        services.AddSingleton<IEventBus, EventBus>();
+        services.AddSingleton<ISecretProtector, SecretProtector>();
+        services.AddSingleton<IPasswordHasher, PasswordHasher>();
+        services.AddSingleton<ICredentialResolver, CredentialResolver>();
 
         return services;
     }
