@@ -44,7 +44,7 @@ public sealed class AlertRepository(NetMonDbContext db) : IAlertRepository
             .ToListAsync(ct);
 
     public Task<PagedResult<Alert>> SearchAsync(AlertQuery query, CancellationToken ct = default) =>
-        LogPaging.PageAsync(Sort(WithDetails(Filter(query)), query), query, ct);
+        Paging.PageAsync(Sort(WithDetails(Filter(query)), query), query, ct);
 
     public async Task<IReadOnlyList<Alert>> ExportAsync(AlertQuery query, int maxRows, CancellationToken ct = default) =>
         await Sort(WithDetails(Filter(query)), query).Take(maxRows).ToListAsync(ct);
@@ -121,33 +121,26 @@ public sealed class AlertRepository(NetMonDbContext db) : IAlertRepository
         if (query.ConditionType is { } conditionType) rows = rows.Where(a => a.ConditionType == conditionType);
         if (!string.IsNullOrWhiteSpace(query.Search))
         {
-            var pattern = LogPaging.ContainsPattern(query.Search.Trim());
-            rows = rows.Where(a => EF.Functions.ILike(a.Title, pattern, LogPaging.Escape)
-                || EF.Functions.ILike(a.Message, pattern, LogPaging.Escape)
-                || (a.DeviceName != null && EF.Functions.ILike(a.DeviceName, pattern, LogPaging.Escape))
-                || (a.IpAddress != null && EF.Functions.ILike(a.IpAddress, pattern, LogPaging.Escape)));
+            var pattern = Paging.ContainsPattern(query.Search.Trim());
+            rows = rows.Where(a => EF.Functions.ILike(a.Title, pattern, Paging.Escape)
+                || EF.Functions.ILike(a.Message, pattern, Paging.Escape)
+                || (a.DeviceName != null && EF.Functions.ILike(a.DeviceName, pattern, Paging.Escape))
+                || (a.IpAddress != null && EF.Functions.ILike(a.IpAddress, pattern, Paging.Escape)));
         }
         return rows;
     }
+
+    /// <summary>The columns SortBy may name.</summary>
+    private static readonly string[] SortColumns =
+    [
+        nameof(Alert.RaisedUtc), nameof(Alert.LastOccurredUtc), nameof(Alert.ResolvedUtc), nameof(Alert.Severity),
+        nameof(Alert.State), nameof(Alert.Title), nameof(Alert.DeviceName), nameof(Alert.OccurrenceCount),
+    ];
 
     /// <summary>
     /// Newest raised first unless SortBy names a known column (case-insensitive); "Severity"
     /// with SortDescending puts the worst first.
     /// </summary>
-    private static IQueryable<Alert> Sort(IQueryable<Alert> rows, PagedRequest request)
-    {
-        var descending = request.SortDescending;
-        return request.SortBy?.ToLowerInvariant() switch
-        {
-            "raisedutc" => LogPaging.Order(rows, a => a.RaisedUtc, descending, a => a.Id),
-            "lastoccurredutc" => LogPaging.Order(rows, a => a.LastOccurredUtc, descending, a => a.Id),
-            "resolvedutc" => LogPaging.Order(rows, a => a.ResolvedUtc, descending, a => a.Id),
-            "severity" => LogPaging.Order(rows, a => a.Severity, descending, a => a.Id),
-            "state" => LogPaging.Order(rows, a => a.State, descending, a => a.Id),
-            "title" => LogPaging.Order(rows, a => a.Title, descending, a => a.Id),
-            "devicename" => LogPaging.Order(rows, a => a.DeviceName, descending, a => a.Id),
-            "occurrencecount" => LogPaging.Order(rows, a => a.OccurrenceCount, descending, a => a.Id),
-            _ => LogPaging.Order(rows, a => a.RaisedUtc, true, a => a.Id),
-        };
-    }
+    private static IQueryable<Alert> Sort(IQueryable<Alert> rows, PagedRequest request) =>
+        Paging.OrderByColumn(rows, request, SortColumns, nameof(Alert.RaisedUtc), a => a.Id);
 }

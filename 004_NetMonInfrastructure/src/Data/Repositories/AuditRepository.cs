@@ -47,24 +47,15 @@ public sealed class AuditRepository(NetMonDbContext db) : IAuditRepository
         if (query.ToUtc is { } to) rows = rows.Where(e => e.TimestampUtc <= to);
         if (!string.IsNullOrWhiteSpace(query.Search))
         {
-            var pattern = LogPaging.ContainsPattern(query.Search.Trim());
-            rows = rows.Where(e => EF.Functions.ILike(e.Description, pattern, LogPaging.Escape)
-                || EF.Functions.ILike(e.Username, pattern, LogPaging.Escape)
-                || (e.EntityName != null && EF.Functions.ILike(e.EntityName, pattern, LogPaging.Escape))
-                || (e.EntityId != null && EF.Functions.ILike(e.EntityId, pattern, LogPaging.Escape)));
+            var pattern = Paging.ContainsPattern(query.Search.Trim());
+            rows = rows.Where(e => EF.Functions.ILike(e.Description, pattern, Paging.Escape)
+                || EF.Functions.ILike(e.Username, pattern, Paging.Escape)
+                || (e.EntityName != null && EF.Functions.ILike(e.EntityName, pattern, Paging.Escape))
+                || (e.EntityId != null && EF.Functions.ILike(e.EntityId, pattern, Paging.Escape)));
         }
 
-        var descending = query.SortDescending;
-        var sorted = query.SortBy?.ToLowerInvariant() switch
-        {
-            "timestamputc" => LogPaging.Order(rows, e => e.TimestampUtc, descending, e => e.Id),
-            "username" => LogPaging.Order(rows, e => e.Username, descending, e => e.Id),
-            "action" => LogPaging.Order(rows, e => e.Action, descending, e => e.Id),
-            "entitytype" => LogPaging.Order(rows, e => e.EntityType, descending, e => e.Id),
-            "success" => LogPaging.Order(rows, e => e.Success, descending, e => e.Id),
-            _ => LogPaging.Order(rows, e => e.TimestampUtc, true, e => e.Id),
-        };
-        return LogPaging.PageAsync(sorted, query, ct);
+        var sorted = Paging.OrderByColumn(rows, query, SortColumns, nameof(AuditLog.TimestampUtc), e => e.Id);
+        return Paging.PageAsync(sorted, query, ct);
     }
 
     public Task<int> DeleteOlderThanAsync(DateTime olderThanUtc, CancellationToken ct = default)
@@ -72,4 +63,11 @@ public sealed class AuditRepository(NetMonDbContext db) : IAuditRepository
         olderThanUtc = NetMonDbContext.ToUtc(olderThanUtc);
         return db.AuditLogs.Where(e => e.TimestampUtc < olderThanUtc).ExecuteDeleteAsync(ct);
     }
+
+    /// <summary>The columns SortBy may name.</summary>
+    private static readonly string[] SortColumns =
+    [
+        nameof(AuditLog.TimestampUtc), nameof(AuditLog.Username), nameof(AuditLog.Action),
+        nameof(AuditLog.EntityType), nameof(AuditLog.Success),
+    ];
 }

@@ -46,21 +46,15 @@ public sealed class ConfigBackupRepository(NetMonDbContext db) : IConfigBackupRe
 
         if (!string.IsNullOrWhiteSpace(request.Search))
         {
-            var like = "%" + request.Search.Trim().Replace(@"\", @"\\").Replace("%", @"\%").Replace("_", @"\_") + "%";
-            rows = rows.Where(b => EF.Functions.ILike(b.DeviceName!, like, @"\") || EF.Functions.ILike(b.Device!.Name, like, @"\") ||
-                                   EF.Functions.ILike(b.Label!, like, @"\") || EF.Functions.ILike(b.ChangeSummary!, like, @"\") ||
-                                   EF.Functions.ILike(b.ErrorMessage!, like, @"\"));
+            var like = Paging.ContainsPattern(request.Search.Trim());
+            rows = rows.Where(b => EF.Functions.ILike(b.DeviceName!, like, Paging.Escape) || EF.Functions.ILike(b.Device!.Name, like, Paging.Escape) ||
+                                   EF.Functions.ILike(b.Label!, like, Paging.Escape) || EF.Functions.ILike(b.ChangeSummary!, like, Paging.Escape) ||
+                                   EF.Functions.ILike(b.ErrorMessage!, like, Paging.Escape));
         }
 
-        var page = Math.Max(1, request.Page);
-        var pageSize = Math.Max(1, request.PageSize);
-        var total = await rows.CountAsync(ct);
-        var items = await Sort(rows, request)
-            .Include(b => b.Device)
-            .Skip((page - 1) * pageSize)
-            .Take(pageSize)
-            .ToListAsync(ct);
-        return new PagedResult<ConfigBackup>(items, total, page, pageSize);
+        var sorted = Paging.SortByProperty(rows, request, db.Model, b => b.Id, idDescending: true)
+            ?? rows.OrderByDescending(b => b.StartedUtc).ThenByDescending(b => b.Id);
+        return await Paging.PageAsync(sorted.Include(b => b.Device), request, ct);
     }
 
     public async Task AddAsync(ConfigBackup backup, CancellationToken ct = default) => await db.ConfigBackups.AddAsync(backup, ct);
@@ -83,30 +77,4 @@ public sealed class ConfigBackupRepository(NetMonDbContext db) : IConfigBackupRe
             .ToListAsync(ct);
 
     public void Remove(ConfigBackup backup) => db.ConfigBackups.Remove(backup);
-
-    private IQueryable<ConfigBackup> Sort(IQueryable<ConfigBackup> rows, PagedRequest request)
-    {
-        var property = db.Model.FindEntityType(typeof(ConfigBackup))!.GetProperties()
-            .FirstOrDefault(p => string.Equals(p.Name, request.SortBy?.Trim(), StringComparison.OrdinalIgnoreCase));
-        if (property is null) return rows.OrderByDescending(b => b.StartedUtc).ThenByDescending(b => b.Id);
-
-        var name = property.Name;
-        IOrderedQueryable<ConfigBackup> ordered;
-        if (property.IsNullable)
-        {
-            // Empty values last in either direction.
-            var nullsLast = rows.OrderBy(b => EF.Property<object>(b, name) == null);
-            ordered = request.SortDescending
-                ? nullsLast.ThenByDescending(b => EF.Property<object>(b, name))
-                : nullsLast.ThenBy(b => EF.Property<object>(b, name));
-        }
-        else
-        {
-            ordered = request.SortDescending
-                ? rows.OrderByDescending(b => EF.Property<object>(b, name))
-                : rows.OrderBy(b => EF.Property<object>(b, name));
-        }
-
-        return ordered.ThenByDescending(b => b.Id);
-    }
 }

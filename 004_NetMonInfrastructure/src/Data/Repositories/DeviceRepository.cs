@@ -77,25 +77,18 @@ public sealed class DeviceRepository(NetMonDbContext db) : Repository<Device>(db
 
         if (!string.IsNullOrWhiteSpace(query.Search))
         {
-            var like = $"%{EscapeLike(query.Search.Trim())}%";
+            var like = Paging.ContainsPattern(query.Search.Trim());
             rows = rows.Where(d =>
-                EF.Functions.ILike(d.Name, like, @"\") || EF.Functions.ILike(d.IpAddress, like, @"\") ||
-                EF.Functions.ILike(d.Hostname!, like, @"\") || EF.Functions.ILike(d.SysName!, like, @"\") ||
-                EF.Functions.ILike(d.MacAddress!, like, @"\") || EF.Functions.ILike(d.SerialNumber!, like, @"\") ||
-                EF.Functions.ILike(d.Model!, like, @"\") || EF.Functions.ILike(d.Site!, like, @"\") ||
-                EF.Functions.ILike(d.Location!, like, @"\") || EF.Functions.ILike(d.Tags!, like, @"\"));
+                EF.Functions.ILike(d.Name, like, Paging.Escape) || EF.Functions.ILike(d.IpAddress, like, Paging.Escape) ||
+                EF.Functions.ILike(d.Hostname!, like, Paging.Escape) || EF.Functions.ILike(d.SysName!, like, Paging.Escape) ||
+                EF.Functions.ILike(d.MacAddress!, like, Paging.Escape) || EF.Functions.ILike(d.SerialNumber!, like, Paging.Escape) ||
+                EF.Functions.ILike(d.Model!, like, Paging.Escape) || EF.Functions.ILike(d.Site!, like, Paging.Escape) ||
+                EF.Functions.ILike(d.Location!, like, Paging.Escape) || EF.Functions.ILike(d.Tags!, like, Paging.Escape));
         }
 
-        var page = Math.Max(1, query.Page);
-        var pageSize = Math.Max(1, query.PageSize);
-        var total = await rows.CountAsync(ct);
-        var items = await WithCredentials(Sort(rows, query))
-            .Include(d => d.Template)
-            .Include(d => d.Instance)
-            .Skip((page - 1) * pageSize)
-            .Take(pageSize)
-            .ToListAsync(ct);
-        return new PagedResult<Device>(items, total, page, pageSize);
+        var sorted = Paging.SortByProperty(rows, query, Db.Model, d => d.Id)
+            ?? (query.SortDescending ? rows.OrderByDescending(d => d.Name) : rows.OrderBy(d => d.Name)).ThenBy(d => d.Id);
+        return await Paging.PageAsync(WithCredentials(sorted).Include(d => d.Template).Include(d => d.Instance), query, ct);
     }
 
     /// <summary>Only statuses that occur are present; deleted devices are not counted.</summary>
@@ -162,31 +155,4 @@ public sealed class DeviceRepository(NetMonDbContext db) : Repository<Device>(db
 
     private static IQueryable<Device> WithCredentials(IQueryable<Device> query) =>
         query.Include(d => d.SnmpCredential).Include(d => d.CliCredential).Include(d => d.ApiCredential);
-
-    private IQueryable<Device> Sort(IQueryable<Device> rows, PagedRequest request)
-    {
-        var property = Db.Model.FindEntityType(typeof(Device))!.GetProperties()
-            .FirstOrDefault(p => string.Equals(p.Name, request.SortBy?.Trim(), StringComparison.OrdinalIgnoreCase));
-        var name = property?.Name ?? nameof(Device.Name);
-        IOrderedQueryable<Device> ordered;
-        if (property?.IsNullable == true)
-        {
-            var nullsLast = rows.OrderBy(d => EF.Property<object>(d, name) == null);
-            ordered = request.SortDescending
-                ? nullsLast.ThenByDescending(d => EF.Property<object>(d, name))
-                : nullsLast.ThenBy(d => EF.Property<object>(d, name));
-        }
-        else
-        {
-            ordered = request.SortDescending
-                ? rows.OrderByDescending(d => EF.Property<object>(d, name))
-                : rows.OrderBy(d => EF.Property<object>(d, name));
-        }
-
-        return ordered.ThenBy(d => d.Id);
-    }
-
-    /// <summary>Escapes LIKE wildcards so the search text matches literally.</summary>
-    private static string EscapeLike(string text) =>
-        text.Replace(@"\", @"\\").Replace("%", @"\%").Replace("_", @"\_");
 }

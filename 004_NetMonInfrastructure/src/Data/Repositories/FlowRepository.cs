@@ -37,7 +37,7 @@ public sealed class FlowRepository(NetMonDbContext db) : IFlowRepository
     }
 
     public Task<PagedResult<NetFlowRecord>> SearchAsync(FlowQuery query, CancellationToken ct = default) =>
-        LogPaging.PageAsync(Sort(Filter(query).Include(f => f.Device), query), query, ct);
+        Paging.PageAsync(Sort(Filter(query).Include(f => f.Device), query), query, ct);
 
     /// <summary>
     /// The busiest conversations: Key is the source address, SecondaryKey the destination (one
@@ -171,35 +171,28 @@ public sealed class FlowRepository(NetMonDbContext db) : IFlowRepository
         if (query.IfIndex is { } ifIndex) rows = rows.Where(f => f.InputIfIndex == ifIndex || f.OutputIfIndex == ifIndex);
         if (!string.IsNullOrWhiteSpace(query.Search))
         {
-            var pattern = LogPaging.ContainsPattern(query.Search.Trim());
-            rows = rows.Where(f => EF.Functions.ILike(f.SourceIp, pattern, LogPaging.Escape)
-                || EF.Functions.ILike(f.DestinationIp, pattern, LogPaging.Escape)
-                || (f.SourceHostname != null && EF.Functions.ILike(f.SourceHostname, pattern, LogPaging.Escape))
-                || (f.DestinationHostname != null && EF.Functions.ILike(f.DestinationHostname, pattern, LogPaging.Escape))
-                || (f.ApplicationName != null && EF.Functions.ILike(f.ApplicationName, pattern, LogPaging.Escape)));
+            var pattern = Paging.ContainsPattern(query.Search.Trim());
+            rows = rows.Where(f => EF.Functions.ILike(f.SourceIp, pattern, Paging.Escape)
+                || EF.Functions.ILike(f.DestinationIp, pattern, Paging.Escape)
+                || (f.SourceHostname != null && EF.Functions.ILike(f.SourceHostname, pattern, Paging.Escape))
+                || (f.DestinationHostname != null && EF.Functions.ILike(f.DestinationHostname, pattern, Paging.Escape))
+                || (f.ApplicationName != null && EF.Functions.ILike(f.ApplicationName, pattern, Paging.Escape)));
         }
         return rows;
     }
 
+    /// <summary>The columns SortBy may name.</summary>
+    private static readonly string[] SortColumns =
+    [
+        nameof(NetFlowRecord.ReceivedUtc), nameof(NetFlowRecord.FlowStartUtc), nameof(NetFlowRecord.FlowEndUtc),
+        nameof(NetFlowRecord.SourceIp), nameof(NetFlowRecord.DestinationIp), nameof(NetFlowRecord.SourcePort),
+        nameof(NetFlowRecord.DestinationPort), nameof(NetFlowRecord.IpProtocol), nameof(NetFlowRecord.Bytes),
+        nameof(NetFlowRecord.Packets),
+    ];
+
     /// <summary>Newest first unless SortBy names a known column (case-insensitive).</summary>
-    private static IQueryable<NetFlowRecord> Sort(IQueryable<NetFlowRecord> rows, PagedRequest request)
-    {
-        var descending = request.SortDescending;
-        return request.SortBy?.ToLowerInvariant() switch
-        {
-            "receivedutc" => LogPaging.Order(rows, f => f.ReceivedUtc, descending, f => f.Id),
-            "flowstartutc" => LogPaging.Order(rows, f => f.FlowStartUtc, descending, f => f.Id),
-            "flowendutc" => LogPaging.Order(rows, f => f.FlowEndUtc, descending, f => f.Id),
-            "sourceip" => LogPaging.Order(rows, f => f.SourceIp, descending, f => f.Id),
-            "destinationip" => LogPaging.Order(rows, f => f.DestinationIp, descending, f => f.Id),
-            "sourceport" => LogPaging.Order(rows, f => f.SourcePort, descending, f => f.Id),
-            "destinationport" => LogPaging.Order(rows, f => f.DestinationPort, descending, f => f.Id),
-            "ipprotocol" => LogPaging.Order(rows, f => f.IpProtocol, descending, f => f.Id),
-            "bytes" => LogPaging.Order(rows, f => f.Bytes, descending, f => f.Id),
-            "packets" => LogPaging.Order(rows, f => f.Packets, descending, f => f.Id),
-            _ => LogPaging.Order(rows, f => f.ReceivedUtc, true, f => f.Id),
-        };
-    }
+    private static IQueryable<NetFlowRecord> Sort(IQueryable<NetFlowRecord> rows, PagedRequest request) =>
+        Paging.OrderByColumn(rows, request, SortColumns, nameof(NetFlowRecord.ReceivedUtc), f => f.Id);
 
     /// <summary>One group's totals as SQL returns them.</summary>
     private sealed class FlowGroup<TKey>

@@ -61,20 +61,12 @@ public sealed class InterfaceRepository(NetMonDbContext db) : Repository<Network
 
         if (!string.IsNullOrWhiteSpace(query.Search))
         {
-            var like = $"%{EscapeLike(query.Search.Trim())}%";
-            rows = rows.Where(i => EF.Functions.ILike(i.Name, like, @"\") || EF.Functions.ILike(i.Alias!, like, @"\") ||
-                                   EF.Functions.ILike(i.Description!, like, @"\"));
+            var like = Paging.ContainsPattern(query.Search.Trim());
+            rows = rows.Where(i => EF.Functions.ILike(i.Name, like, Paging.Escape) || EF.Functions.ILike(i.Alias!, like, Paging.Escape) ||
+                                   EF.Functions.ILike(i.Description!, like, Paging.Escape));
         }
 
-        var page = Math.Max(1, query.Page);
-        var pageSize = Math.Max(1, query.PageSize);
-        var total = await rows.CountAsync(ct);
-        var items = await Sort(rows, query)
-            .Include(i => i.Device)
-            .Skip((page - 1) * pageSize)
-            .Take(pageSize)
-            .ToListAsync(ct);
-        return new PagedResult<NetworkInterface>(items, total, page, pageSize);
+        return await Paging.PageAsync(Sort(rows, query).Include(i => i.Device), query, ct);
     }
 
     /// <summary>
@@ -102,6 +94,10 @@ public sealed class InterfaceRepository(NetMonDbContext db) : Repository<Network
     /// <summary>Interfaces still reported by devices that are not deleted.</summary>
     private IQueryable<NetworkInterface> Fleet() => Set.Where(i => i.IsPresent && !i.Device!.IsDeleted);
 
+    /// <summary>
+    /// "SpeedBps" and "InUtilizationPercent" by the values the list shows, any other mapped property
+    /// by <see cref="Paging.SortByProperty"/>, Name when SortBy names none; Id breaks ties.
+    /// </summary>
     private IQueryable<NetworkInterface> Sort(IQueryable<NetworkInterface> rows, PagedRequest request)
     {
         var sortBy = request.SortBy?.Trim();
@@ -118,29 +114,10 @@ public sealed class InterfaceRepository(NetMonDbContext db) : Repository<Network
         }
         else
         {
-            var property = Db.Model.FindEntityType(typeof(NetworkInterface))!.GetProperties()
-                .FirstOrDefault(p => string.Equals(p.Name, sortBy, StringComparison.OrdinalIgnoreCase));
-            var name = property?.Name ?? nameof(NetworkInterface.Name);
-            if (property?.IsNullable == true)
-            {
-                // Empty values last in either direction.
-                var nullsLast = rows.OrderBy(i => EF.Property<object>(i, name) == null);
-                ordered = request.SortDescending
-                    ? nullsLast.ThenByDescending(i => EF.Property<object>(i, name))
-                    : nullsLast.ThenBy(i => EF.Property<object>(i, name));
-            }
-            else
-            {
-                ordered = request.SortDescending
-                    ? rows.OrderByDescending(i => EF.Property<object>(i, name))
-                    : rows.OrderBy(i => EF.Property<object>(i, name));
-            }
+            return Paging.SortByProperty(rows, request, Db.Model, i => i.Id)
+                ?? (request.SortDescending ? rows.OrderByDescending(i => i.Name) : rows.OrderBy(i => i.Name)).ThenBy(i => i.Id);
         }
 
         return ordered.ThenBy(i => i.Id);
     }
-
-    /// <summary>Escapes LIKE wildcards so the search text matches literally.</summary>
-    private static string EscapeLike(string text) =>
-        text.Replace(@"\", @"\\").Replace("%", @"\%").Replace("_", @"\_");
 }

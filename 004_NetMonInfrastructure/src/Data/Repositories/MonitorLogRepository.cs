@@ -30,7 +30,7 @@ public sealed class MonitorLogRepository(NetMonDbContext db) : IMonitorLogReposi
     }
 
     public Task<PagedResult<MonitorLogEntry>> SearchAsync(MonitorLogQuery query, CancellationToken ct = default) =>
-        LogPaging.PageAsync(Sort(Filter(query), query), query, ct);
+        Paging.PageAsync(Sort(Filter(query), query), query, ct);
 
     public async Task<IReadOnlyList<MonitorLogEntry>> ExportAsync(MonitorLogQuery query, int maxRows, CancellationToken ct = default) =>
         await Sort(Filter(query), query).Take(maxRows).ToListAsync(ct);
@@ -72,29 +72,24 @@ public sealed class MonitorLogRepository(NetMonDbContext db) : IMonitorLogReposi
         if (query.ToUtc is { } to) rows = rows.Where(e => e.TimestampUtc <= to);
         if (!string.IsNullOrWhiteSpace(query.Search))
         {
-            var pattern = LogPaging.ContainsPattern(query.Search.Trim());
-            rows = rows.Where(e => EF.Functions.ILike(e.DeviceName, pattern, LogPaging.Escape)
-                || EF.Functions.ILike(e.IpAddress, pattern, LogPaging.Escape)
-                || (e.Message != null && EF.Functions.ILike(e.Message, pattern, LogPaging.Escape))
-                || (e.StatusText != null && EF.Functions.ILike(e.StatusText, pattern, LogPaging.Escape)));
+            var pattern = Paging.ContainsPattern(query.Search.Trim());
+            rows = rows.Where(e => EF.Functions.ILike(e.DeviceName, pattern, Paging.Escape)
+                || EF.Functions.ILike(e.IpAddress, pattern, Paging.Escape)
+                || (e.Message != null && EF.Functions.ILike(e.Message, pattern, Paging.Escape))
+                || (e.StatusText != null && EF.Functions.ILike(e.StatusText, pattern, Paging.Escape)));
         }
         return rows;
     }
 
+    /// <summary>The columns SortBy may name.</summary>
+    private static readonly string[] SortColumns =
+    [
+        nameof(MonitorLogEntry.TimestampUtc), nameof(MonitorLogEntry.DeviceName), nameof(MonitorLogEntry.IpAddress),
+        nameof(MonitorLogEntry.EntryType), nameof(MonitorLogEntry.Success), nameof(MonitorLogEntry.RttMs),
+        nameof(MonitorLogEntry.PacketLossPercent),
+    ];
+
     /// <summary>Newest first unless SortBy names a known column (case-insensitive).</summary>
-    private static IQueryable<MonitorLogEntry> Sort(IQueryable<MonitorLogEntry> rows, PagedRequest request)
-    {
-        var descending = request.SortDescending;
-        return request.SortBy?.ToLowerInvariant() switch
-        {
-            "timestamputc" => LogPaging.Order(rows, e => e.TimestampUtc, descending, e => e.Id),
-            "devicename" => LogPaging.Order(rows, e => e.DeviceName, descending, e => e.Id),
-            "ipaddress" => LogPaging.Order(rows, e => e.IpAddress, descending, e => e.Id),
-            "entrytype" => LogPaging.Order(rows, e => e.EntryType, descending, e => e.Id),
-            "success" => LogPaging.Order(rows, e => e.Success, descending, e => e.Id),
-            "rttms" => LogPaging.Order(rows, e => e.RttMs, descending, e => e.Id),
-            "packetlosspercent" => LogPaging.Order(rows, e => e.PacketLossPercent, descending, e => e.Id),
-            _ => LogPaging.Order(rows, e => e.TimestampUtc, true, e => e.Id),
-        };
-    }
+    private static IQueryable<MonitorLogEntry> Sort(IQueryable<MonitorLogEntry> rows, PagedRequest request) =>
+        Paging.OrderByColumn(rows, request, SortColumns, nameof(MonitorLogEntry.TimestampUtc), e => e.Id);
 }

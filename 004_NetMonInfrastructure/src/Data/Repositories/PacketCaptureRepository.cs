@@ -28,22 +28,15 @@ public sealed class PacketCaptureRepository(NetMonDbContext db) : Repository<Pac
 
         if (!string.IsNullOrWhiteSpace(query.Search))
         {
-            var like = "%" + query.Search.Trim().Replace(@"\", @"\\").Replace("%", @"\%").Replace("_", @"\_") + "%";
-            rows = rows.Where(c => EF.Functions.ILike(c.Name, like, @"\") || EF.Functions.ILike(c.Description!, like, @"\") ||
-                                   EF.Functions.ILike(c.InterfaceId, like, @"\") || EF.Functions.ILike(c.InterfaceName!, like, @"\") ||
-                                   EF.Functions.ILike(c.CaptureFilter!, like, @"\") || EF.Functions.ILike(c.StartedByUsername!, like, @"\"));
+            var like = Paging.ContainsPattern(query.Search.Trim());
+            rows = rows.Where(c => EF.Functions.ILike(c.Name, like, Paging.Escape) || EF.Functions.ILike(c.Description!, like, Paging.Escape) ||
+                                   EF.Functions.ILike(c.InterfaceId, like, Paging.Escape) || EF.Functions.ILike(c.InterfaceName!, like, Paging.Escape) ||
+                                   EF.Functions.ILike(c.CaptureFilter!, like, Paging.Escape) || EF.Functions.ILike(c.StartedByUsername!, like, Paging.Escape));
         }
 
-        var page = Math.Max(1, query.Page);
-        var pageSize = Math.Max(1, query.PageSize);
-        var total = await rows.CountAsync(ct);
-        var items = await Sort(rows, query)
-            .Include(c => c.Instance)
-            .Include(c => c.Device)
-            .Skip((page - 1) * pageSize)
-            .Take(pageSize)
-            .ToListAsync(ct);
-        return new PagedResult<PacketCapture>(items, total, page, pageSize);
+        var sorted = Paging.SortByProperty(rows, query, Db.Model, c => c.Id)
+            ?? rows.OrderByDescending(c => c.CreatedUtc).ThenByDescending(c => c.Id);
+        return await Paging.PageAsync(sorted.Include(c => c.Instance).Include(c => c.Device), query, ct);
     }
 
     /// <summary>Pending and Running captures, oldest first.</summary>
@@ -68,30 +61,4 @@ public sealed class PacketCaptureRepository(NetMonDbContext db) : Repository<Pac
         Set.Where(c => c.FilePath != null && c.FilePath.Trim() != "" &&
                        c.Status != CaptureStatus.Purged && c.Status != CaptureStatus.Pending)
             .SumAsync(c => c.FileSizeBytes, ct);
-
-    private IQueryable<PacketCapture> Sort(IQueryable<PacketCapture> rows, PagedRequest request)
-    {
-        var property = Db.Model.FindEntityType(typeof(PacketCapture))!.GetProperties()
-            .FirstOrDefault(p => string.Equals(p.Name, request.SortBy?.Trim(), StringComparison.OrdinalIgnoreCase));
-        if (property is null) return rows.OrderByDescending(c => c.CreatedUtc).ThenByDescending(c => c.Id);
-
-        var name = property.Name;
-        IOrderedQueryable<PacketCapture> ordered;
-        if (property.IsNullable)
-        {
-            // Empty values last in either direction.
-            var nullsLast = rows.OrderBy(c => EF.Property<object>(c, name) == null);
-            ordered = request.SortDescending
-                ? nullsLast.ThenByDescending(c => EF.Property<object>(c, name))
-                : nullsLast.ThenBy(c => EF.Property<object>(c, name));
-        }
-        else
-        {
-            ordered = request.SortDescending
-                ? rows.OrderByDescending(c => EF.Property<object>(c, name))
-                : rows.OrderBy(c => EF.Property<object>(c, name));
-        }
-
-        return ordered.ThenBy(c => c.Id);
-    }
 }

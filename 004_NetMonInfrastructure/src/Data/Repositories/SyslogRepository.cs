@@ -33,7 +33,7 @@ public sealed class SyslogRepository(NetMonDbContext db) : ISyslogRepository
     }
 
     public Task<PagedResult<SyslogEntry>> SearchAsync(SyslogQuery query, CancellationToken ct = default) =>
-        LogPaging.PageAsync(Sort(Filter(query).Include(e => e.Device), query), query, ct);
+        Paging.PageAsync(Sort(Filter(query).Include(e => e.Device), query), query, ct);
 
     public async Task<IReadOnlyList<SyslogEntry>> ExportAsync(SyslogQuery query, int maxRows, CancellationToken ct = default) =>
         await Sort(Filter(query).Include(e => e.Device), query).Take(maxRows).ToListAsync(ct);
@@ -132,34 +132,27 @@ public sealed class SyslogRepository(NetMonDbContext db) : ISyslogRepository
             }
             else
             {
-                var pattern = LogPaging.ContainsPattern(search);
-                rows = rows.Where(e => EF.Functions.ILike(e.Message, pattern, LogPaging.Escape)
-                    || (e.Hostname != null && EF.Functions.ILike(e.Hostname, pattern, LogPaging.Escape))
-                    || (e.AppName != null && EF.Functions.ILike(e.AppName, pattern, LogPaging.Escape))
-                    || EF.Functions.ILike(e.SourceIp, pattern, LogPaging.Escape)
-                    || (e.DeviceName != null && EF.Functions.ILike(e.DeviceName, pattern, LogPaging.Escape))
-                    || (e.Mnemonic != null && EF.Functions.ILike(e.Mnemonic, pattern, LogPaging.Escape)));
+                var pattern = Paging.ContainsPattern(search);
+                rows = rows.Where(e => EF.Functions.ILike(e.Message, pattern, Paging.Escape)
+                    || (e.Hostname != null && EF.Functions.ILike(e.Hostname, pattern, Paging.Escape))
+                    || (e.AppName != null && EF.Functions.ILike(e.AppName, pattern, Paging.Escape))
+                    || EF.Functions.ILike(e.SourceIp, pattern, Paging.Escape)
+                    || (e.DeviceName != null && EF.Functions.ILike(e.DeviceName, pattern, Paging.Escape))
+                    || (e.Mnemonic != null && EF.Functions.ILike(e.Mnemonic, pattern, Paging.Escape)));
             }
         }
         return rows;
     }
 
+    /// <summary>The columns SortBy may name.</summary>
+    private static readonly string[] SortColumns =
+    [
+        nameof(SyslogEntry.ReceivedUtc), nameof(SyslogEntry.DeviceTimestampUtc), nameof(SyslogEntry.Severity),
+        nameof(SyslogEntry.Facility), nameof(SyslogEntry.SourceIp), nameof(SyslogEntry.DeviceName),
+        nameof(SyslogEntry.Hostname), nameof(SyslogEntry.AppName), nameof(SyslogEntry.Mnemonic),
+    ];
+
     /// <summary>Newest first unless SortBy names a known column (case-insensitive).</summary>
-    private static IQueryable<SyslogEntry> Sort(IQueryable<SyslogEntry> rows, PagedRequest request)
-    {
-        var descending = request.SortDescending;
-        return request.SortBy?.ToLowerInvariant() switch
-        {
-            "receivedutc" => LogPaging.Order(rows, e => e.ReceivedUtc, descending, e => e.Id),
-            "devicetimestamputc" => LogPaging.Order(rows, e => e.DeviceTimestampUtc, descending, e => e.Id),
-            "severity" => LogPaging.Order(rows, e => e.Severity, descending, e => e.Id),
-            "facility" => LogPaging.Order(rows, e => e.Facility, descending, e => e.Id),
-            "sourceip" => LogPaging.Order(rows, e => e.SourceIp, descending, e => e.Id),
-            "devicename" => LogPaging.Order(rows, e => e.DeviceName, descending, e => e.Id),
-            "hostname" => LogPaging.Order(rows, e => e.Hostname, descending, e => e.Id),
-            "appname" => LogPaging.Order(rows, e => e.AppName, descending, e => e.Id),
-            "mnemonic" => LogPaging.Order(rows, e => e.Mnemonic, descending, e => e.Id),
-            _ => LogPaging.Order(rows, e => e.ReceivedUtc, true, e => e.Id),
-        };
-    }
+    private static IQueryable<SyslogEntry> Sort(IQueryable<SyslogEntry> rows, PagedRequest request) =>
+        Paging.OrderByColumn(rows, request, SortColumns, nameof(SyslogEntry.ReceivedUtc), e => e.Id);
 }

@@ -31,7 +31,7 @@ public sealed class TrapRepository(NetMonDbContext db) : ITrapRepository
     }
 
     public Task<PagedResult<TrapEntry>> SearchAsync(TrapQuery query, CancellationToken ct = default) =>
-        LogPaging.PageAsync(Sort(Filter(query).Include(e => e.Device), query), query, ct);
+        Paging.PageAsync(Sort(Filter(query).Include(e => e.Device), query), query, ct);
 
     public Task<int> DeleteOlderThanAsync(DateTime olderThanUtc, CancellationToken ct = default) =>
         OlderThan(olderThanUtc).ExecuteDeleteAsync(ct);
@@ -67,29 +67,24 @@ public sealed class TrapRepository(NetMonDbContext db) : ITrapRepository
         if (query.ToUtc is { } to) rows = rows.Where(e => e.ReceivedUtc <= to);
         if (!string.IsNullOrWhiteSpace(query.Search))
         {
-            var pattern = LogPaging.ContainsPattern(query.Search.Trim());
-            rows = rows.Where(e => EF.Functions.ILike(e.Summary, pattern, LogPaging.Escape)
-                || (e.TrapName != null && EF.Functions.ILike(e.TrapName, pattern, LogPaging.Escape))
-                || (e.TrapOid != null && EF.Functions.ILike(e.TrapOid, pattern, LogPaging.Escape))
-                || EF.Functions.ILike(e.SourceIp, pattern, LogPaging.Escape)
-                || (e.DeviceName != null && EF.Functions.ILike(e.DeviceName, pattern, LogPaging.Escape)));
+            var pattern = Paging.ContainsPattern(query.Search.Trim());
+            rows = rows.Where(e => EF.Functions.ILike(e.Summary, pattern, Paging.Escape)
+                || (e.TrapName != null && EF.Functions.ILike(e.TrapName, pattern, Paging.Escape))
+                || (e.TrapOid != null && EF.Functions.ILike(e.TrapOid, pattern, Paging.Escape))
+                || EF.Functions.ILike(e.SourceIp, pattern, Paging.Escape)
+                || (e.DeviceName != null && EF.Functions.ILike(e.DeviceName, pattern, Paging.Escape)));
         }
         return rows;
     }
 
+    /// <summary>The columns SortBy may name.</summary>
+    private static readonly string[] SortColumns =
+    [
+        nameof(TrapEntry.ReceivedUtc), nameof(TrapEntry.SourceIp), nameof(TrapEntry.DeviceName),
+        nameof(TrapEntry.TrapOid), nameof(TrapEntry.TrapName), nameof(TrapEntry.MappedSeverity),
+    ];
+
     /// <summary>Newest first unless SortBy names a known column (case-insensitive).</summary>
-    private static IQueryable<TrapEntry> Sort(IQueryable<TrapEntry> rows, PagedRequest request)
-    {
-        var descending = request.SortDescending;
-        return request.SortBy?.ToLowerInvariant() switch
-        {
-            "receivedutc" => LogPaging.Order(rows, e => e.ReceivedUtc, descending, e => e.Id),
-            "sourceip" => LogPaging.Order(rows, e => e.SourceIp, descending, e => e.Id),
-            "devicename" => LogPaging.Order(rows, e => e.DeviceName, descending, e => e.Id),
-            "trapoid" => LogPaging.Order(rows, e => e.TrapOid, descending, e => e.Id),
-            "trapname" => LogPaging.Order(rows, e => e.TrapName, descending, e => e.Id),
-            "mappedseverity" => LogPaging.Order(rows, e => e.MappedSeverity, descending, e => e.Id),
-            _ => LogPaging.Order(rows, e => e.ReceivedUtc, true, e => e.Id),
-        };
-    }
+    private static IQueryable<TrapEntry> Sort(IQueryable<TrapEntry> rows, PagedRequest request) =>
+        Paging.OrderByColumn(rows, request, SortColumns, nameof(TrapEntry.ReceivedUtc), e => e.Id);
 }
