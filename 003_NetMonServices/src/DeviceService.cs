@@ -457,7 +457,7 @@ public sealed class DeviceService : IDeviceService
         if (device.SnmpCredential is not null)
         {
             // When the resolver returns null, no SNMP note is added at all.
-            var target = _credentialResolver.BuildSnmpTarget(device, device.SnmpCredential, timeoutMs: 2_000, retries: 1);
+            var target = _credentialResolver.BuildSnmpTarget(device, device.SnmpCredential, defaultTimeoutMs: 2_000, defaultRetries: 1);
             if (target is not null)
             {
                 var snmp = await _snmp.ProbeAsync(target, ct);

@@ -4,8 +4,17 @@ using Microsoft.Extensions.DependencyInjection;
 using NetMon.Core.Abstractions;
 using NetMon.Core.Domain.Entities;
 using NetMon.Infrastructure.Data;
+using NetMon.Infrastructure.Flow;
+using NetMon.Infrastructure.Listeners;
 using NetMon.Infrastructure.Metrics;
+using NetMon.Infrastructure.Mib;
+using NetMon.Infrastructure.Network;
+using NetMon.Infrastructure.RouterOs;
 using NetMon.Infrastructure.Security;
+using NetMon.Infrastructure.Snmp;
+using NetMon.Infrastructure.Ssh;
+using NetMon.Infrastructure.Syslog;
+using NetMon.Infrastructure.Wireshark;
 
 namespace NetMon.Infrastructure;
 
@@ -51,6 +60,25 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddSingleton<ISecretProtector, SecretProtector>();
         services.AddSingleton<IPasswordHasher, PasswordHasher>();
         services.AddSingleton<ICredentialResolver, CredentialResolver>();
+
+        // Clients of the devices and tools NetMon talks to; the SNMP client is shared so its engine
+        // and key caches are.
+        services.AddSingleton<ISnmpClient, SnmpClient>();
+        services.AddSingleton<IInterfaceTableReader, InterfaceTableReader>();
+        services.AddSingleton<IPingService, PingService>();
+        services.AddSingleton<IMibResolver, MibResolver>();
+        services.AddSingleton<ISshCommandRunner, SshCommandRunner>();
+        services.AddSingleton<ISshTerminalConnector, SshTerminalConnector>();
+        services.AddSingleton<IRouterOsClientFactory, RouterOsClientFactory>();
+        services.AddSingleton<IWiresharkIntegration, WiresharkIntegration>();
+        services.AddSingleton<ICaptureAnalyzer, CaptureAnalyzer>();
+        services.AddSingleton<ISyslogParser, SyslogParser>();
+        services.AddSingleton<IFlowDecoder, FlowDecoder>();
+
+        // The UDP listeners, each switched on and bound by its Listeners:* section.
+        services.AddHostedService<SyslogListener>();
+        services.AddHostedService<TrapListener>();
+        services.AddHostedService<FlowListener>();
 
         return services;
     }

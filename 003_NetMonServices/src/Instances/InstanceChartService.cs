@@ -104,7 +104,7 @@ public sealed class InstanceChartService : IInstanceChartService
             AuditAction.Create,
             $"Created chart {chart.Name} in instance {instance.DisplayName}",
             "InstanceChart", chart.Id.ToString(), chart.Name,
-            changes: null, ex: null, success: true, ct: ct);
+            success: true, ct: ct);
         return Result<InstanceChart>.Success(chart);
     }
 
@@ -172,7 +172,7 @@ public sealed class InstanceChartService : IInstanceChartService
             AuditAction.Update,
             $"Updated chart {existing.Name}",
             "InstanceChart", existing.Id.ToString(), existing.Name,
-            changes: null, ex: null, success: true, ct: ct);
+            success: true, ct: ct);
 
         // The chart is re-read after saving so the caller gets the replaced series. The tracked
         // entity is returned if the read yields nothing.
@@ -193,7 +193,7 @@ public sealed class InstanceChartService : IInstanceChartService
             AuditAction.Delete,
             $"Deleted chart {chart.Name}",
             "InstanceChart", chartId.ToString(), chart.Name,
-            changes: null, ex: null, success: true, ct: ct);
+            success: true, ct: ct);
         return Result.Success();
     }
 
@@ -291,7 +291,7 @@ public sealed class InstanceChartService : IInstanceChartService
             AuditAction.Create,
             $"Copied chart {source.Name} to {copy.Name} in instance {instance.DisplayName}",
             "InstanceChart", copy.Id.ToString(), copy.Name,
-            changes: null, ex: null, success: true, ct: ct);
+            success: true, ct: ct);
         return Result<InstanceChart>.Success(copy);
     }
 
@@ -334,7 +334,7 @@ public sealed class InstanceChartService : IInstanceChartService
             AuditAction.ExportData,
             $"Exported chart {chart.Name} as {request.Format}",
             "InstanceChart", chartId.ToString(), chart.Name,
-            changes: null, ex: null, success: true, ct: ct);
+            success: true, ct: ct);
         return export;
     }
 
@@ -368,7 +368,7 @@ public sealed class InstanceChartService : IInstanceChartService
             AuditAction.Create,
             $"Created {charts.Count} starter charts for instance {instance.DisplayName}",
             "InstanceChart", null, instance.Name,
-            changes: null, ex: null, success: true, ct: ct);
+            success: true, ct: ct);
         _logger.LogInformation("Created {Count} starter charts for monitoring instance {Instance}",
             charts.Count, instance.Name);
         return charts.Count;
@@ -467,7 +467,7 @@ public sealed class InstanceChartService : IInstanceChartService
     {
         var points = await _metrics.QueryAsync(
             deviceId, series.MetricKind, from, to,
-            interfaceId: series.InterfaceId, keyFilter: series.MetricKey,
+            interfaceId: series.InterfaceId, key: series.MetricKey,
             rollup: rollup, maxPoints: maxPoints, ct);
         return ApplyScale(points, series.Scale);
     }
@@ -504,7 +504,7 @@ public sealed class InstanceChartService : IInstanceChartService
             // definition names an interface.
             var points = await _metrics.QueryAsync(
                 device.Id, series.MetricKind, from, to,
-                interfaceId: null, keyFilter: series.MetricKey,
+                interfaceId: null, key: series.MetricKey,
                 rollup: rollup, maxPoints: maxPoints, ct);
             foreach (var point in points)
             {

@@ -134,7 +134,7 @@ public sealed class MonitoringInstanceService : IMonitoringInstanceService
         await _audit.RecordAsync(
             AuditAction.Create, "Created monitoring instance " + instance.DisplayName,
             entityType: "MonitoringInstance", entityId: instance.Id.ToString(), entityName: instance.Name,
-            before: null, after: Snapshot(instance), ct: ct);
+            oldValues: null, newValues: Snapshot(instance), ct: ct);
         _events.Publish(new RulesChangedEvent("instance"));
         return Result<MonitoringInstance>.Success(instance);
     }
@@ -204,7 +204,7 @@ public sealed class MonitoringInstanceService : IMonitoringInstanceService
         await _audit.RecordAsync(
             AuditAction.Update, "Updated monitoring instance " + existing.DisplayName,
             entityType: "MonitoringInstance", entityId: existing.Id.ToString(), entityName: existing.Name,
-            before: before, after: Snapshot(existing), ct: ct);
+            oldValues: before, newValues: Snapshot(existing), ct: ct);
 
         // A rename or kind change must not confuse consumers that key on the instance id.
         PublishInstanceChanged(existing.Id);
@@ -240,7 +240,7 @@ public sealed class MonitoringInstanceService : IMonitoringInstanceService
         await _audit.RecordAsync(
             AuditAction.Update, $"Moved {moved} device(s) to monitoring instance {target.DisplayName}",
             entityType: "MonitoringInstance", entityId: targetInstanceId.ToString(), entityName: target.Name,
-            before: null, after: null, ct: ct);
+            oldValues: null, newValues: null, ct: ct);
 
         _logger.LogInformation("Moved {Count} device(s) into instance {Instance}.", moved, target.DisplayName);
         return Result<int>.Success(moved);
@@ -296,7 +296,7 @@ public sealed class MonitoringInstanceService : IMonitoringInstanceService
         await _audit.RecordAsync(
             AuditAction.Delete, $"Deleted monitoring instance {instance.DisplayName} and moved {moved} device(s) to {target.DisplayName}",
             entityType: "MonitoringInstance", entityId: id.ToString(), entityName: instance.Name,
-            before: null, after: null, ct: ct);
+            oldValues: null, newValues: null, ct: ct);
 
         // Consumers are told about the instance that gained the devices.
         PublishInstanceChanged(target.Id);
@@ -329,7 +329,7 @@ public sealed class MonitoringInstanceService : IMonitoringInstanceService
             $"Changed monitoring instance {instance.DisplayName} from {previous} to {state}"
                 + (instance.StateReason is null ? string.Empty : ": " + instance.StateReason),
             entityType: "MonitoringInstance", entityId: id.ToString(), entityName: instance.Name,
-            before: new { State = previous }, after: new { State = state, instance.StateReason }, ct: ct);
+            oldValues: new { State = previous }, newValues: new { State = state, instance.StateReason }, ct: ct);
 
         PublishInstanceChanged(id);
         _logger.LogInformation("Monitoring instance {Instance} moved from {Previous} to {State}", instance.Name, previous, state);
@@ -372,7 +372,7 @@ public sealed class MonitoringInstanceService : IMonitoringInstanceService
         await _audit.RecordAsync(
             AuditAction.Update, $"Made monitoring instance {target.DisplayName} the default",
             entityType: "MonitoringInstance", entityId: id.ToString(), entityName: target.Name,
-            before: null, after: null, ct: ct);
+            oldValues: null, newValues: null, ct: ct);
 
         _events.Publish(new RulesChangedEvent("instance"));
         return Result.Success();
@@ -421,7 +421,7 @@ public sealed class MonitoringInstanceService : IMonitoringInstanceService
         await _audit.RecordAsync(
             AuditAction.Update, $"Moved {moved} device(s) into monitoring instance {instance.DisplayName}",
             entityType: "MonitoringInstance", entityId: instanceId.ToString(), entityName: instance.Name,
-            before: null, after: devices.Select(d => d.Id).ToArray(), ct: ct);
+            oldValues: null, newValues: devices.Select(d => d.Id).ToArray(), ct: ct);
 
         // One event covers the whole batch, keyed by the instance rather than by a device.
         _events.Publish(new DeviceChangedEvent(0, $"instance:{instanceId}"));
@@ -482,16 +482,16 @@ public sealed class MonitoringInstanceService : IMonitoringInstanceService
             InstanceId: instance.Id,
             Name: instance.Name,
             State: instance.State,
-            DeviceTotal: devices.Count,
+            DeviceCount: devices.Count,
             DevicesUp: up,
             DevicesDown: down,
             DevicesWarning: warning,
             InterfacesTotal: interfacesTotal,
             InterfacesDown: interfacesDown,
-            AlertsOpen: openForInstance.Count,
-            AlertsCritical: openForInstance.Count(a => a.Severity == AlertSeverity.Critical),
+            OpenAlerts: openForInstance.Count,
+            CriticalAlerts: openForInstance.Count(a => a.Severity == AlertSeverity.Critical),
             AvailabilityPercent: availability,
-            AverageResponseMs: Average(reachable.Select(d => d.LastResponseMs)),
+            AverageLatencyMs: Average(reachable.Select(d => d.LastResponseMs)),
             AveragePacketLossPercent: Average(reachable.Select(d => d.LastPacketLossPercent)));
     }
 

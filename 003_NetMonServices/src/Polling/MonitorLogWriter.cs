@@ -12,7 +12,6 @@ namespace NetMon.Services.Polling;
 
 public sealed class MonitorLogWriter : IMonitorLogWriter
 {
-    private readonly IMonitorLogRepository _repository;
     private readonly IServiceScopeFactory _scopeFactory;
     private readonly IEventBus _events;
     private readonly ILogger<MonitorLogWriter> _logger;
@@ -21,10 +20,12 @@ public sealed class MonitorLogWriter : IMonitorLogWriter
     private volatile IReadOnlyList<MonitorLogProfile> _profiles = Array.Empty<MonitorLogProfile>();
     private DateTime _profilesLoadedUtc = DateTime.MinValue;
 
-    public MonitorLogWriter(IMonitorLogRepository repository, IServiceScopeFactory scopeFactory,
-        IEventBus events, ILogger<MonitorLogWriter> logger)
+    /// <summary>
+    /// A singleton: the scoped <see cref="IMonitorLogRepository"/> is taken from a scope of its own
+    /// per write.
+    /// </summary>
+    public MonitorLogWriter(IServiceScopeFactory scopeFactory, IEventBus events, ILogger<MonitorLogWriter> logger)
     {
-        _repository = repository;
         _scopeFactory = scopeFactory;
         _events = events;
         _logger = logger;
@@ -173,7 +174,9 @@ public sealed class MonitorLogWriter : IMonitorLogWriter
 
         try
         {
-            await _repository.AppendAsync(entries.Select(e => e.Entry).ToList(), ct);
+            using var scope = _scopeFactory.CreateScope();
+            await scope.ServiceProvider.GetRequiredService<IMonitorLogRepository>()
+                .AppendAsync(entries.Select(e => e.Entry).ToList(), ct);
         }
         catch (Exception ex)
         {

@@ -362,10 +362,10 @@ public sealed class AuthenticationService : IAuthenticationService
         // A user with no resolvable role gets the name "Unassigned" and an empty permission set.
         var role = user.Role ?? await _roles.GetWithPermissionsAsync(user.RoleId, ct);
 
-        // The built-in Administrator role receives every defined permission regardless of what is
-        // stored for it. A permission added to the enum is granted to administrators
-        // automatically.
-        var builtIn = role?.BuiltInKind == BuiltInRole.Administrator;
+        // The built-in SuperAdmin role (the one /setup gives the first administrator) receives every
+        // defined permission regardless of what is stored for it, and the super-admin flag. A
+        // permission added to the enum is granted to super administrators automatically.
+        var builtIn = role?.BuiltInKind == BuiltInRole.SuperAdmin;
         var permissions = builtIn
             ? Enum.GetValues<Permission>().ToHashSet()
             : (role?.Permissions.Select(p => p.Permission).ToHashSet() ?? new HashSet<Permission>());

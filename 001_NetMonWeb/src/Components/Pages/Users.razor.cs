@@ -486,7 +486,7 @@ public partial class Users
         await LoadAsync(async (services, ct) =>
         {
             _sessions = await services.GetRequiredService<IUserService>()
-                .ListSessionsAsync(user.Id, includeExpired: false, ct);
+                .ListSessionsAsync(user.Id, activeOnly: true, ct);
         }, firstLoad: true);
     }
 
@@ -520,7 +520,7 @@ public partial class Users
             await LoadAsync(async (services, ct) =>
             {
                 _sessions = await services.GetRequiredService<IUserService>()
-                    .ListSessionsAsync(id, includeExpired: false, ct);
+                    .ListSessionsAsync(id, activeOnly: true, ct);
             }, firstLoad: true);
         }
         catch (Exception exception)

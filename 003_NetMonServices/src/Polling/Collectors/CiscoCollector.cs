@@ -170,17 +170,17 @@ public sealed class CiscoCollector : IMetricCollector
                     if (oneMin.HasValue)
                     {
                         result.AddMetric(MetricKind.CustomOid, oneMin.Value,
-                            metricName: baseName + ".1min", friendlyName: "CPU " + index + " 1min");
+                            key: baseName + ".1min", label: "CPU " + index + " 1min");
                     }
                     if (fiveSec.HasValue)
                     {
                         result.AddMetric(MetricKind.CustomOid, fiveSec.Value,
-                            metricName: baseName + ".5sec", friendlyName: "CPU " + index + " 5sec");
+                            key: baseName + ".5sec", label: "CPU " + index + " 5sec");
                     }
                     if (fiveMin.HasValue)
                     {
                         result.AddMetric(MetricKind.CustomOid, fiveMin.Value,
-                            metricName: baseName + ".5min", friendlyName: "CPU " + index + " 5min");
+                            key: baseName + ".5min", label: "CPU " + index + " 5min");
                     }
                 }
                 else
@@ -188,12 +188,12 @@ public sealed class CiscoCollector : IMetricCollector
                     if (fiveSec.HasValue)
                     {
                         result.AddMetric(MetricKind.CustomOid, fiveSec.Value,
-                            metricName: "cisco.cpu.5sec", friendlyName: "CPU 5sec");
+                            key: "cisco.cpu.5sec", label: "CPU 5sec");
                     }
                     if (fiveMin.HasValue)
                     {
                         result.AddMetric(MetricKind.CustomOid, fiveMin.Value,
-                            metricName: "cisco.cpu.5min", friendlyName: "CPU 5min");
+                            key: "cisco.cpu.5min", label: "CPU 5min");
                     }
                 }
             }
@@ -337,7 +337,7 @@ public sealed class CiscoCollector : IMetricCollector
         // "cisco.mem.processor_pool".
         var key = "cisco.mem." + name.ToLowerInvariant().Replace(' ', '_');
         r.AddMetric(MetricKind.CustomOid, Math.Round(100.0 * used / total, 1),
-            metricName: key, friendlyName: name + " pool");
+            key: key, label: name + " pool");
     }
 
     // --- Environment (temperature / fans / PSU) ------------------------------
@@ -366,7 +366,7 @@ public sealed class CiscoCollector : IMetricCollector
                     ? d.AsString()
                     : "sensor " + key;
                 result.AddMetric(MetricKind.TemperatureCelsius, value.Value, unit: MetricUnit.Celsius,
-                    metricName: descr, friendlyName: descr);
+                    key: descr, label: descr);
                 added++;
             }
 
@@ -400,8 +400,8 @@ public sealed class CiscoCollector : IMetricCollector
                 var descr = row.TryGetValue(CiscoEnvFanDescr, out var d) ? d.AsString() : "fan " + key;
                 // 1 normal, 2 warning, 3 critical, 4 shutdown, 5 notPresent, 6 notFunctioning
                 result.AddMetric(MetricKind.FanStatus, state.Value,
-                    valueSemantics: MetricValueSemantics.Status, unit: MetricUnit.None,
-                    metricName: descr, friendlyName: descr);
+                    semantics: MetricValueSemantics.Status, unit: MetricUnit.None,
+                    key: descr, label: descr);
                 count++;
             }
 
@@ -420,8 +420,8 @@ public sealed class CiscoCollector : IMetricCollector
                     var stateCode = d.Value switch { 2 => 1, 4 => 2, 3 => 3, _ => 1 };
                     var descr = "fan tray " + OidHelper.LastIndex(vb.Oid);
                     result.AddMetric(MetricKind.FanStatus, stateCode,
-                        valueSemantics: MetricValueSemantics.Status, unit: MetricUnit.None,
-                        metricName: descr, friendlyName: descr);
+                        semantics: MetricValueSemantics.Status, unit: MetricUnit.None,
+                        key: descr, label: descr);
                     count++;
                 }
             }
@@ -449,8 +449,8 @@ public sealed class CiscoCollector : IMetricCollector
                 // Same state scale as the fans.
                 var descr = row.TryGetValue(CiscoEnvPowerDescr, out var d) ? d.AsString() : "psu " + key;
                 result.AddMetric(MetricKind.PowerSupplyStatus, state.Value,
-                    valueSemantics: MetricValueSemantics.Status, unit: MetricUnit.None,
-                    metricName: descr, friendlyName: descr);
+                    semantics: MetricValueSemantics.Status, unit: MetricUnit.None,
+                    key: descr, label: descr);
                 count++;
             }
 
@@ -470,8 +470,8 @@ public sealed class CiscoCollector : IMetricCollector
                     int stateCode = d.Value switch { 2 => 1, 3 => 5, 5 or 6 or 7 or 8 => 3, _ => 2 };
                     var descr = "psu " + OidHelper.LastIndex(vb.Oid);
                     result.AddMetric(MetricKind.PowerSupplyStatus, stateCode,
-                        valueSemantics: MetricValueSemantics.Status, unit: MetricUnit.None,
-                        metricName: descr, friendlyName: descr);
+                        semantics: MetricValueSemantics.Status, unit: MetricUnit.None,
+                        key: descr, label: descr);
                     count++;
                 }
             }
@@ -543,7 +543,7 @@ public sealed class CiscoCollector : IMetricCollector
                 ? n
                 : "sensor " + key;
             result.AddMetric(MetricKind.TemperatureCelsius, Math.Round(celsius, 1), unit: MetricUnit.Celsius,
-                metricName: descr, friendlyName: descr);
+                key: descr, label: descr);
             count++;
         }
 

@@ -328,10 +328,10 @@ public sealed class MikroTikCollector : IMetricCollector
             foreach (var (radio, value) in perRadio)
             {
                 result.AddMetric(MetricKind.WirelessClientCount, value.Clients, MetricValueSemantics.Gauge,
-                    MetricUnit.Count, index: radio);
+                    MetricUnit.Count, ifIndex: radio);
                 if (value.Signals.Count > 0)
                     result.AddMetric(MetricKind.WirelessSignalDbm, Math.Round(value.Signals.Average(), 1), MetricValueSemantics.Gauge,
-                        MetricUnit.Dbm, index: radio);
+                        MetricUnit.Dbm, ifIndex: radio);
                 hostTotal += value.Clients;
             }
         }
@@ -346,10 +346,10 @@ public sealed class MikroTikCollector : IMetricCollector
 
             if (noise is not null)
                 result.AddMetric(MetricKind.WirelessNoiseFloorDbm, noise.Value, MetricValueSemantics.Gauge,
-                    MetricUnit.Dbm, index: index);
+                    MetricUnit.Dbm, ifIndex: index);
             if (ccq is not null)
                 result.AddMetric(MetricKind.WirelessTxCcq, ccq.Value, MetricValueSemantics.Gauge,
-                    MetricUnit.Percent, index: index);
+                    MetricUnit.Percent, ifIndex: index);
         }
 
         var capsTable = await _snmp.WalkTableAsync(target, new[]
@@ -366,14 +366,14 @@ public sealed class MikroTikCollector : IMetricCollector
             if (clients is not null)
             {
                 result.AddMetric(MetricKind.WirelessClientCount, clients.Value, MetricValueSemantics.Gauge,
-                    MetricUnit.Count, key: "capsman", index: index);
+                    MetricUnit.Count, key: "capsman", ifIndex: index);
                 // Fractional client values are truncated when added to the total.
                 capsTotal += (int)clients.Value;
             }
 
             if (auth is not null)
                 result.AddMetric(MetricKind.CustomOid, auth.Value, MetricValueSemantics.Gauge,
-                    MetricUnit.Count, key: "mt.capsman.auth", index: index, label: "CAPsMAN authenticated clients");
+                    MetricUnit.Count, key: "mt.capsman.auth", ifIndex: index, label: "CAPsMAN authenticated clients");
         }
 
         // The combined total is emitted only when it is positive.
@@ -456,7 +456,7 @@ public sealed class MikroTikCollector : IMetricCollector
             {
                 var value = watts.Value / 10d;
                 result.AddMetric(MetricKind.PoePortPowerWatts, value, MetricValueSemantics.Gauge, MetricUnit.Watts,
-                    key: port, index: index, label: port);
+                    key: port, ifIndex: index, label: port);
                 total += value;
             }
 
@@ -472,7 +472,7 @@ public sealed class MikroTikCollector : IMetricCollector
                     _ => 0,
                 };
                 result.AddMetric(MetricKind.CustomOid, code, MetricValueSemantics.Status,
-                    MetricUnit.None, key: $"mt.poe.status.{port}", index: index, label: $"{port} PoE status");
+                    MetricUnit.None, key: $"mt.poe.status.{port}", ifIndex: index, label: $"{port} PoE status");
             }
             // A port is counted even when it reports neither power nor status.
             count++;

@@ -201,7 +201,8 @@ public sealed class TableCollector : IMetricCollector
                 nextHop == "0.0.0.0" ? null : nextHop,
                 row.TryGetValue("1.3.6.1.2.1.4.24.4.1.5", out var me) ? (int?)me.AsInt64() : null,
                 RouteProtocolName(routeProto),
-                row.TryGetValue("1.3.6.1.2.1.4.24.4.1.11", out var age) ? (int?)age.AsInt64() : null));
+                row.TryGetValue("1.3.6.1.2.1.4.24.4.1.11", out var age) ? (int?)age.AsInt64() : null,
+                null));
             count++;
             // Rows past 20,000 are dropped, so RouteCount never goes above 20,000 even when the
             // device holds more routes.
@@ -271,10 +272,10 @@ public sealed class TableCollector : IMetricCollector
                 StateName = BgpStateName(state),
                 UptimeSeconds = row.TryGetValue("1.3.6.1.2.1.15.3.1.16", out var lr) ? lr.AsInt64() : null,
             });
-            // One per-peer state metric is recorded, with the peer address as the target, in
+            // One per-peer state metric is recorded, with the peer address as the key, in
             // addition to the total.
             result.AddMetric(MetricKind.BgpPeerState, state, MetricValueSemantics.Status,
-                MetricUnit.None, target: peerAddr, displayName: $"BGP {peerAddr}");
+                MetricUnit.None, key: peerAddr, label: $"BGP {peerAddr}");
             total++;
             // Only peers in state 6 (established) count as up.
             if (state == 6) up++; // established
