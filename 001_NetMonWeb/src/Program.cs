@@ -263,7 +263,7 @@ static void ConfigureHttps(WebApplicationBuilder builder)
         kestrel.AddServerHeader = false;
     });
 
-    if (resolved.Source == HttpsCertificateSource.File)
+    if (resolved.Source == HttpsCertificateSource.Configured)
     {
         Log.Information("Loaded the HTTPS certificate {Subject} expiring {Expiry:yyyy-MM-dd}", certificate.Subject, certificate.NotAfter);
     }

@@ -47,7 +47,7 @@ public sealed class BackupEndpoints : IApiEndpointGroup
                 var backup = await backups.GetAsync(id, ct);
 
                 return backup is null
-                    ? ToHttpResult(Result<ConfigBackupDto>.NotFound($"Backup {id}"))
+                    ? Result<ConfigBackupDto>.NotFound($"Backup {id}").ToHttpResult()
                     : Results.Ok(ConfigBackupDto.From(backup));
             })
             .WithName("GetConfigBackup")
@@ -79,7 +79,7 @@ public sealed class BackupEndpoints : IApiEndpointGroup
 
                 if (backup is null)
                 {
-                    return ToHttpResult(Result.NotFound($"Backup {id}"));
+                    return Result.NotFound($"Backup {id}").ToHttpResult();
                 }
 
                 var content = await service.ReadContentAsync(id, ct);
@@ -88,7 +88,7 @@ public sealed class BackupEndpoints : IApiEndpointGroup
                 // with the Validation kind rather than as not found.
                 if (content is null)
                 {
-                    return ToHttpResult(Result.Failure("The stored configuration file is missing from the backup root.", ResultErrorKind.Validation));
+                    return Result.Failure("The stored configuration file is missing from the backup root.", ResultErrorKind.Validation).ToHttpResult();
                 }
 
                 // The text is encoded as UTF-8 to match the charset declared in the content type.
@@ -104,7 +104,7 @@ public sealed class BackupEndpoints : IApiEndpointGroup
             {
                 var result = await service.CompareAsync(left, right, ct);
 
-                return ToHttpResult(result);
+                return result.ToHttpResult();
             })
             .WithName("CompareConfigBackups")
             .WithSummary("Returns the unified difference between two stored configurations.")
@@ -117,7 +117,7 @@ public sealed class BackupEndpoints : IApiEndpointGroup
             {
                 var result = await service.BackupNowAsync(deviceId, label, ct);
 
-                return ToHttpResult(result.Map(ConfigBackupDto.From));
+                return result.Map(ConfigBackupDto.From).ToHttpResult();
             })
             .WithName("RunConfigBackup")
             .WithSummary("Retrieves the device configuration now and stores it as a new backup.")
@@ -134,7 +134,7 @@ public sealed class BackupEndpoints : IApiEndpointGroup
                 // Pinned value of false.
                 var result = await service.PinAsync(id, request?.Pinned ?? true, ct);
 
-                return ToHttpResult(result);
+                return result.ToHttpResult();
             })
             .WithName("PinConfigBackup")
             .WithSummary("Exempts a backup from retention clean-up, or releases it again.")
@@ -146,7 +146,7 @@ public sealed class BackupEndpoints : IApiEndpointGroup
             {
                 var result = await service.DeleteAsync(id, ct);
 
-                return ToHttpResult(result);
+                return result.ToHttpResult();
             })
             .WithName("DeleteConfigBackup")
             .WithSummary("Deletes a backup and its stored file.")

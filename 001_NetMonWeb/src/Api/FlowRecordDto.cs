@@ -89,3 +89,13 @@ public sealed record FlowRecordDto(
 public sealed record FlowTrendDto(
     int BucketSeconds,
     IReadOnlyList<FlowTrendPointDto> Points);
+
+/// <summary>
+/// One trend bucket: its start, the bytes and flows counted in it, and the bytes as an average
+/// rate over the bucket.
+/// </summary>
+public sealed record FlowTrendPointDto(
+    DateTime BucketStartUtc,
+    long Bytes,
+    long Flows,
+    double BitsPerSecond);

@@ -115,7 +115,7 @@ public sealed class MetricEndpoints : IApiEndpointGroup
         // and before the file is built, so an export is audited even if building the response
         // fails.
         await audit.RecordAsync(AuditAction.ExportData, $"Exported {entries.Count} monitoring log row(s) as {fileName}",
-            nameof(MonitorLogEntry), null, fileName, cancellationToken: ct);
+            nameof(MonitorLogEntry), null, fileName, ct: ct);
 
         var preamble = Encoding.UTF8.GetPreamble();
         // The UTF-8 byte order mark is prepended so spreadsheet tools detect the encoding; without

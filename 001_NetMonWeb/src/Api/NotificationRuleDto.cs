@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Mvc;
 using NetMon.Core.Domain.Entities;
 using NetMon.Core.Domain.Enums;
-using NetMon.Core.Interfaces;
 
 namespace NetMon.Web.Api;
 

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Routing;
 using NetMon.Core.Abstractions;
 using NetMon.Core.Common;
-using NetMon.Core.Domain.Authorization;
 using NetMon.Core.Domain.Entities;
 using NetMon.Core.Domain.Enums;
 
@@ -33,7 +32,7 @@ public sealed class ReportEndpoints : IApiEndpointGroup
         })
         .WithName("ListReports")
         .WithSummary("Lists every saved report definition.")
-        .RequireAuthorization(Permissions.ReportView)
+        .RequireAuthorization("ReportView")
         .Produces<IReadOnlyList<ReportDto>>();
 
         group.MapGet("/{id:int}", async Task<IResult> (int id, IRepository<Report> reports, CancellationToken ct) =>
@@ -45,7 +44,7 @@ public sealed class ReportEndpoints : IApiEndpointGroup
         })
         .WithName("GetReport")
         .WithSummary("Returns one report definition.")
-        .RequireAuthorization(Permissions.ReportView)
+        .RequireAuthorization("ReportView")
         .Produces<ReportDto>()
         .ProducesProblem(StatusCodes.Status404NotFound);
 
@@ -68,7 +67,7 @@ public sealed class ReportEndpoints : IApiEndpointGroup
         })
         .WithName("CreateReport")
         .WithSummary("Creates a report definition.")
-        .RequireAuthorization(Permissions.ReportEdit)
+        .RequireAuthorization("ReportEdit")
         .Produces<ReportDto>(StatusCodes.Status201Created)
         .ProducesProblem(StatusCodes.Status400BadRequest);
 
@@ -94,7 +93,7 @@ public sealed class ReportEndpoints : IApiEndpointGroup
         })
         .WithName("UpdateReport")
         .WithSummary("Updates a report definition.")
-        .RequireAuthorization(Permissions.ReportEdit)
+        .RequireAuthorization("ReportEdit")
         .Produces<ReportDto>()
         .ProducesProblem(StatusCodes.Status404NotFound);
 
@@ -111,7 +110,7 @@ public sealed class ReportEndpoints : IApiEndpointGroup
         })
         .WithName("DeleteReport")
         .WithSummary("Deletes a report definition and its run history.")
-        .RequireAuthorization(Permissions.ReportEdit)
+        .RequireAuthorization("ReportEdit")
         .Produces(StatusCodes.Status204NoContent)
         .ProducesProblem(StatusCodes.Status404NotFound);
     }
@@ -132,7 +131,7 @@ public sealed class ReportEndpoints : IApiEndpointGroup
         })
         .WithName("RunReport")
         .WithSummary("Generates a report now over an optional range and format, and returns the run.")
-        .RequireAuthorization(Permissions.ReportView)
+        .RequireAuthorization("ReportView")
         .Produces<ReportRunDto>()
         .ProducesProblem(StatusCodes.Status404NotFound)
         .ProducesProblem(StatusCodes.Status400BadRequest);
@@ -149,7 +148,7 @@ public sealed class ReportEndpoints : IApiEndpointGroup
         })
         .WithName("DownloadReportRun")
         .WithSummary("Downloads the file a report run generated, in the format it was generated in.")
-        .RequireAuthorization(Permissions.ReportView)
+        .RequireAuthorization("ReportView")
         .Produces(StatusCodes.Status200OK, contentType: "application/octet-stream")
         .ProducesProblem(StatusCodes.Status404NotFound);
 
@@ -157,7 +156,7 @@ public sealed class ReportEndpoints : IApiEndpointGroup
                 Results.Ok(service.SupportedTypes.Select(ReportTypeDto.From).ToList()))
             .WithName("ListReportTypes")
             .WithSummary("Lists the report types this installation can generate.")
-            .RequireAuthorization(Permissions.ReportView)
+            .RequireAuthorization("ReportView")
             .Produces<IReadOnlyList<ReportTypeDto>>();
     }
 

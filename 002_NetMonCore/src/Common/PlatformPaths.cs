@@ -33,6 +33,8 @@ public static class PlatformPaths
 
     public static string CaptureDirectory { get; } = Path.Combine(DataDirectory, "captures");
 
+    public static string BackupDirectory { get; } = Path.Combine(DataDirectory, "backups");
+
     public static string MibDirectory { get; } = Path.Combine(DataDirectory, "mibs");
 
     public static string TempDirectory { get; } = Path.Combine(Path.GetTempPath(), "netmon");

@@ -216,9 +216,9 @@ public sealed partial class AlertEngine : IAlertEngine
         var now = DateTime.UtcNow;
 
         var wentDown = current == DeviceStatus.Down;
-        // Only a recovery from Down or Unreachable counts as coming up. Online to Degraded neither
-        // resolves nor clears dependents.
-        var cameUp = previous is DeviceStatus.Down or DeviceStatus.DependencyDown
+        // Only a recovery from Down, DependencyDown or Unknown (where ClearDependentsAsync leaves a
+        // restored child) counts as coming up. Up to Warning neither resolves nor clears dependents.
+        var cameUp = previous is DeviceStatus.Down or DeviceStatus.DependencyDown or DeviceStatus.Unknown
             && current is DeviceStatus.Up or DeviceStatus.Warning or DeviceStatus.Maintenance;
 
         foreach (var rule in _rules.Where(r => r.IsEnabled && r.ConditionType == AlertConditionType.Unreachable))
@@ -921,6 +921,10 @@ public sealed partial class AlertEngine : IAlertEngine
         }
         return null;
     }
+
+    /// <summary>True when the device's monitoring instance is paused or disabled (cached instance states).</summary>
+    private bool IsInstanceSuppressed(Device device) =>
+        _instanceStates.TryGetValue(device.InstanceId, out var state) && state != InstanceState.Enabled;
 
     /// <summary>Returns the covering maintenance window, if any, honouring site/tag context.</summary>
     private MaintenanceWindow? IsInMaintenance(int deviceId, Device? device, DateTime now)

@@ -315,9 +315,9 @@ public sealed class InstanceChartService : IInstanceChartService
 
         var instance = await _instances.GetByIdAsync(chart.InstanceId, ct);
         ChartData? data = null;
-        // Only PNG and print exports render points; other formats reach the exporter with null
-        // data.
-        if (request.Format is ChartExportFormat.Png or ChartExportFormat.Pdf)
+        // PNG and print exports render points and the CSV file is built from them; SVG reaches the
+        // exporter with null data.
+        if (request.Format is ChartExportFormat.Png or ChartExportFormat.Pdf or ChartExportFormat.Csv)
         {
             data = await BuildDataAsync(chart, request.FromUtc, request.ToUtc, ct);
         }

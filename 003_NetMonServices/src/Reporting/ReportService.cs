@@ -3,17 +3,16 @@ using System.IO.Compression;
 using System.Linq.Expressions;
 using System.Text;
 using System.Text.Json;
-using MailKit.Net.Smtp;
 using MimeKit;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using MailKit.Security;
 using NetMon.Core.Abstractions;
 using NetMon.Core.Common;
 using NetMon.Core.Domain.Entities;
 using NetMon.Core.Domain.Enums;
 using NetMon.Infrastructure.Data;
+using NetMon.Services.Notifications;
 
 namespace NetMon.Services.Reporting;
 
@@ -168,7 +167,7 @@ public sealed class ReportService : IReportService
             // the UTC timestamp with seconds keeps repeated runs from reusing a name.
             var baseName = string.Concat(report.Name.Split(Path.GetInvalidFileNameChars())).Replace(' ', '_');
             var fileName = $"{baseName}_{now:yyyyMMdd-HHmmss}.{Extension(format)}";
-            await File.WriteAllBytesAsync(Path.Combine(OutputRoot, fileName), bytes, ct);
+            await File.WriteAllBytesAsync(Path.Combine(PlatformPaths.EnsureDirectory(OutputRoot), fileName), bytes, ct);
 
             // Only the file name is stored; readers join it with OutputRoot, so moving the reports
             // directory also moves every earlier output.
@@ -203,7 +202,6 @@ public sealed class ReportService : IReportService
         try
         {
             var mail = new MimeMessage { Subject = $"[NetMon] Report: {report.Name} ({run.RangeStartUtc:yyyy-MM-dd} to {run.RangeEndUtc:yyyy-MM-dd})" };
-            mail.From.Add(MailboxAddress.Parse(_settings.GetString("Smtp.From", "netmon@localhost")));
             foreach (var to in report.EmailTo.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                 mail.To.Add(MailboxAddress.Parse(to));
             var body = new BodyBuilder
@@ -212,18 +210,8 @@ public sealed class ReportService : IReportService
             };
             body.Attachments.Add(fileName, bytes);
             mail.Body = body.ToMessageBody();
-            using var client = new SmtpClient();
-            var port = _settings.GetInt("Smtp.Port", 587);
-            // Port 465 uses TLS from the start; other ports use STARTTLS when the server offers
-            // it, or plain text when Smtp.UseStartTls is false.
-            var options = port == 465 ? SecureSocketOptions.SslOnConnect : _settings.GetBool("Smtp.UseStartTls", true) ? SecureSocketOptions.StartTlsWhenAvailable : SecureSocketOptions.None;
-            await client.ConnectAsync(host, port, options, ct);
-            var user = _settings.GetString("Smtp.Username");
-            // Authentication runs only when a username is configured; a missing password is sent
-            // as empty.
-            if (!string.IsNullOrWhiteSpace(user)) await client.AuthenticateAsync(user, _settings.GetSecret("Smtp.Password") ?? string.Empty, ct);
-            await client.SendAsync(mail, ct);
-            await client.DisconnectAsync(true, ct);
+            // Sender, port, TLS and sign-in follow the Smtp.* settings, as for e-mail notifications.
+            await SmtpDelivery.SendAsync(_settings, host, mail, ct);
             run.WasDelivered = true;
             // This saves WasDelivered on the same scoped context that tracks the run.
             await sp.GetRequiredService<NetMonDbContext>().SaveChangesAsync(ct);

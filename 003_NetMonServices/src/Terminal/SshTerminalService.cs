@@ -106,7 +106,7 @@ public sealed class SshTerminalService
         }
 
         // Prefers the IP address and falls back to the hostname; the offer check above is relied
-        // on to guarantee one exists, as it is for CliPort.
+        // on to guarantee one exists, as it is for a valid SshPort.
         var host = TunnelSession.DialHost(device.IpAddress ?? device.Hostname)!;
         // A stored login wins over anything typed; a typed username is trimmed but a typed
         // password is passed as entered.
@@ -119,12 +119,12 @@ public sealed class SshTerminalService
         ISshTerminal? terminal = null;
         try
         {
-            terminal = await _connector.ConnectAsync(
-                host, device.CliPort!.Value, resolvedUser!, resolvedPassword, size,
-                TimeSpan.FromSeconds(_settings.GetInt(ConnectTimeoutKey, 15)), ct);
+            terminal = await _connector.OpenAsync(new SshConnection(
+                host, device.SshPort, resolvedUser!, resolvedPassword, stored?.PrivateKeyPem, stored?.PrivateKeyPassphrase,
+                TimeoutMs: _settings.GetInt(ConnectTimeoutKey, 15) * 1000), size, ct);
 
             var session = new SshTerminalSession(
-                terminal, actor, device.Id, device.Name, host, device.CliPort!.Value,
+                terminal, actor, device.Id, device.Name, host, device.SshPort,
                 resolvedUser!, login,
                 TimeSpan.FromMinutes(Math.Max(1, _settings.GetInt(IdleTimeoutKey, 30))),
                 TimeSpan.FromMinutes(Math.Max(1, _settings.GetInt(MaxDurationKey, 480))),
@@ -137,16 +137,16 @@ public sealed class SshTerminalService
             // Not awaited, so a slow audit write does not delay handing the session to the caller;
             // AuditAsync catches its own failures.
             _ = AuditAsync(actor, AuditAction.TerminalOpened, true, device,
-                $"Opened an SSH terminal on {device.Name} as {resolvedUser} ({host}:{device.CliPort})",
-                new { host, device.CliPort, credentialUsed = stored is not null }, CancellationToken.None);
+                $"Opened an SSH terminal on {device.Name} as {resolvedUser} ({host}:{device.SshPort})",
+                new { host, device.SshPort, credentialUsed = stored is not null }, CancellationToken.None);
 
             return session;
         }
-        catch (SshTerminalException e)
+        catch (Exception e) when (e is SshTerminalException or SshTerminalConnectException)
         {
             await AuditAsync(actor, AuditAction.TerminalRefused, false, device,
                 $"Could not open an SSH terminal on {device.Name}: {e.Message}", null, CancellationToken.None);
-            throw;
+            throw e as SshTerminalException ?? new SshTerminalException(e.Message, e);
         }
         finally
         {

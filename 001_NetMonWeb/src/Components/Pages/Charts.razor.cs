@@ -1148,7 +1148,7 @@ public class Charts : NetMonPage, IDisposable
         {
             _data = null;
         }
-    }, quietRefresh: true);
+    }, showSpinner: true);
 
     private void ScheduleAutoRefresh()
     {
@@ -1167,7 +1167,7 @@ public class Charts : NetMonPage, IDisposable
     private Task ReloadDataAsync() => ReloadDataAsync(quiet: false);
 
     /// <summary>
-    /// The quiet flag is inverted when handed to quietRefresh. The timer passes quiet: true, and
+    /// The quiet flag is inverted when handed to showSpinner. The timer passes quiet: true, and
     /// the buttons and range changes pass quiet: false. Keep that inversion in mind before changing
     /// either call.
     /// </summary>
@@ -1183,7 +1183,7 @@ public class Charts : NetMonPage, IDisposable
         // refresh at 12:00 UTC asks for 06:00 to 12:00.
         var from = to.AddMinutes(-_rangeMinutes);
         _data = await charts.GetDataAsync(_selected.Id, from, to, ct);
-    }, quietRefresh: !quiet);
+    }, showSpinner: !quiet);
 
     private async Task OnChartChangedAsync(ChangeEventArgs args)
     {

@@ -13,7 +13,7 @@ using NetMon.Core.Common;
 using NetMon.Core.Domain.Entities;
 using NetMon.Core.Domain.Enums;
 using NetMon.Web.Components.Shared;
-using NetMon.Web.Components.Shared.InstanceSwitcher;
+using InstanceState = NetMon.Web.Components.Shared.InstanceSwitcher.InstanceState;
 
 /// <summary>
 /// Configuration backup history with per-backup retrieval and a line-level comparison
@@ -140,7 +140,7 @@ public partial class ConfigBackups : NetMonPage, IDisposable
         // In the filter, 0 means "any device" and is sent as null. Any other value is sent as the
         // device id.
         _page = await repo.SearchAsync(_request, _deviceFilter != 0 ? _deviceFilter : null, _status, Selection.SelectedInstanceId, ct);
-    }, silent: true);
+    }, showSpinner: false);
 
     private Task OnDeviceChangedAsync(ChangeEventArgs args)
     {
@@ -488,6 +488,11 @@ public partial class ConfigBackups : NetMonPage, IDisposable
         ConfigDiffKind.Removed => "nm-diff-removed",
         _ => string.Empty,
     };
+
+    /// <summary>
+    /// A device the backup service can capture: it needs a CLI (SSH) credential.
+    /// </summary>
+    private static bool IsBackupCandidate(Device device) => device.CliCredentialId != null;
 
     /// <summary>
     /// Succeeded, Unchanged and any status not listed here all fall through to "up".

@@ -121,7 +121,7 @@ public partial class Dashboard : NetMonPage
         // Every instance, including ones turned off: hiding them here would make
         // "all instances" mean "all running instances", which is rarely what an
         // operator wants when one instance is deliberately paused.
-        IReadOnlyList<MonitoringInstance> all = await instances.ListAsync(includeInactive: true, ct);
+        IReadOnlyList<MonitoringInstance> all = await instances.ListAsync(includeDisabled: true, ct);
         // Summaries are fetched one instance after another, so load time grows with the number of
         // instances.
         var summaries = new List<InstanceSummary>(all.Count);
@@ -163,7 +163,7 @@ public partial class Dashboard : NetMonPage
         // charts.
         _charts = selected is { } instanceId ? await LoadChartsAsync(charts, instanceId, ct) : Array.Empty<DashboardChart>();
         _refreshedUtc = DateTime.UtcNow;
-    }, showBusy: !quiet);
+    }, showSpinner: !quiet);
 
     private static async Task<IReadOnlyList<DashboardChart>> LoadChartsAsync(IInstanceChartService charts, int instanceId, CancellationToken ct)
     {

@@ -1915,7 +1915,7 @@ public class DeviceDetail : NetMonPage, IDisposable
         // whatever range the Metrics tab is set to.
         _latencyTrend = await metrics.QueryAsync(
             _device.Id, MetricKind.UdpLatency, DateTime.UtcNow.AddHours(-6), DateTime.UtcNow,
-            maxPoints: 60, cancellationToken: ct);
+            maxPoints: 60, ct: ct);
     }, true);
 
     /// <summary>Switches to a tab and loads its data the first time it is shown.</summary>
@@ -1986,7 +1986,7 @@ public class DeviceDetail : NetMonPage, IDisposable
         // stay consecutive among the charts actually shown.
         foreach (var (kind, title, suffix) in DeviceMetrics)
         {
-            var points = await metrics.QueryAsync(Id, kind, from, to, maxPoints: MetricPoints, cancellationToken: ct);
+            var points = await metrics.QueryAsync(Id, kind, from, to, maxPoints: MetricPoints, ct: ct);
             if (points.Count == 0)
             {
                 continue;
@@ -2061,7 +2061,7 @@ public class DeviceDetail : NetMonPage, IDisposable
         try
         {
             var result = await InScopeAsync((services, ct) =>
-                services.GetRequiredService<IPollingEngine>().PollNowAsync(Id, force: true, ct));
+                services.GetRequiredService<IPollingEngine>().PollNowAsync(Id, fullInventory: true, ct));
 
             // A partial collection still counts as a success for the message, since some metrics
             // were gathered.
@@ -2128,7 +2128,7 @@ public class DeviceDetail : NetMonPage, IDisposable
         try
         {
             var result = await InScopeAsync((services, ct) =>
-                services.GetRequiredService<IConfigBackupService>().BackupNowAsync(Id, cancellationToken: ct));
+                services.GetRequiredService<IConfigBackupService>().BackupNowAsync(Id, ct: ct));
 
             if (result.IsFailure)
             {
@@ -2192,7 +2192,7 @@ public class DeviceDetail : NetMonPage, IDisposable
         {
             _trace = await InScopeAsync((services, ct) =>
                 services.GetRequiredService<IPingService>().TraceRouteAsync(
-                    _device!.IpAddress, 30, 1500, resolveNames: true, cancellationToken: ct));
+                    _device!.IpAddress, 30, 1500, resolveNames: true, ct: ct));
         }
         catch (Exception ex)
         {
@@ -2223,7 +2223,7 @@ public class DeviceDetail : NetMonPage, IDisposable
         {
             _ports = await InScopeAsync((services, ct) =>
                 services.GetRequiredService<IPingService>().ProbePortsAsync(
-                    _device!.IpAddress, ports, 1500, cancellationToken: ct));
+                    _device!.IpAddress, ports, 1500, ct: ct));
         }
         catch (Exception ex)
         {

@@ -55,7 +55,7 @@ public class InstanceDetail : NetMonPage
                 return;
             }
             _summary = await instances.GetSummaryAsync(Id, ct);
-            _charts = await charts.ListAsync(Id, includeInactive: false, ct);
+            _charts = await charts.ListAsync(Id, dashboardOnly: false, ct);
             // One page of at most 1000 devices sorted by name; any beyond that are not listed
             // here, only through the device list link.
             var deviceList = await devices.SearchAsync(
@@ -348,7 +348,7 @@ public class InstanceDetail : NetMonPage
 
         builder.OpenElement(9, "div");
         builder.AddAttribute(10, "class", "nm-card-body");
-        // An empty list shows a hint instead of an empty card body; only active charts were
+        // An empty list shows a hint instead of an empty card body; every chart of the instance was
         // loaded.
         if (_charts.Count == 0)
         {

@@ -99,7 +99,7 @@ public class Instances : NetMonPage, IDisposable
         }
 
         _summaries = summaries;
-    }, showLoading: !quiet);
+    }, showSpinner: !quiet);
 
     private void OpenCreate()
     {

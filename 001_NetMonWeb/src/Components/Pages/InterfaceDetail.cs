@@ -8,7 +8,6 @@ using NetMon.Core.Domain.Entities;
 using NetMon.Core.Domain.Enums;
 using NetMon.Web.Components.Charts;
 using NetMon.Web.Components.Shared;
-using NetMon.Web.Services;
 using System.Globalization;
 
 namespace NetMon.Web.Components.Pages;
@@ -761,15 +760,15 @@ public class InterfaceDetail : NetMonPage
         async Task<Series?> Load(MetricKind kind, string title, string colour)
         {
             // Each metric is scoped to the device and filtered to this interface through
-            // subjectId, over [from, to] with at most MaxPoints rows.
+            // interfaceId, over [from, to] with at most MaxPoints rows.
             var points = await metrics.QueryAsync(
                 _interface.DeviceId,
                 kind,
                 from,
                 to,
-                subjectId: _interface.Id,
-                limit: MaxPoints,
-                cancellationToken: ct);
+                interfaceId: _interface.Id,
+                maxPoints: MaxPoints,
+                ct: ct);
 
             // A kind with no points becomes null and is left out of its chart. Max on an empty
             // sequence would throw, so the Count check has to come first.

@@ -6,7 +6,7 @@ using NetMon.Core.Common;
 using NetMon.Core.Domain.Entities;
 using NetMon.Core.Domain.Enums;
 using NetMon.Web.Components.Shared;
-using NetMon.Web.Components.Shared.InstanceSwitcher;
+using InstanceState = NetMon.Web.Components.Shared.InstanceSwitcher.InstanceState;
 
 namespace NetMon.Web.Components.Pages;
 
@@ -99,7 +99,7 @@ public partial class Interfaces : NetMonPage
         // The down count is read without the page's filters, so the header figure covers all
         // interfaces regardless of the current search.
         _downCount = await interfaces.CountDownAsync(ct);
-    }, blocking: true);
+    }, showSpinner: true);
 
     private async Task OnSearchInput(ChangeEventArgs args)
     {

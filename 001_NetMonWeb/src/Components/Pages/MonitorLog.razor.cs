@@ -11,7 +11,7 @@ using NetMon.Core.Common;
 using NetMon.Core.Domain.Entities;
 using NetMon.Core.Domain.Enums;
 using NetMon.Web.Components.Shared;
-using NetMon.Web.Components.Shared.InstanceSwitcher;
+using InstanceState = NetMon.Web.Components.Shared.InstanceSwitcher.InstanceState;
 using System.Globalization;
 using System.Text;
 

@@ -72,9 +72,11 @@ public abstract class NetMonPage : ComponentBase, IDisposable
 
     /// <summary>
     /// Loads the page off-thread: shows the spinner, loads inside a scope,
-    /// then renders. A load that fails says so as the page itself.
+    /// then renders. A load that fails says so as the page itself, and with
+    /// <paramref name="throwOnError"/> also throws to the caller.
     /// </summary>
-    protected async Task LoadAsync(Func<IServiceProvider, CancellationToken, Task> load, bool showSpinner = true)
+    protected async Task LoadAsync(Func<IServiceProvider, CancellationToken, Task> load, bool showSpinner = true,
+        bool throwOnError = false)
     {
         if (showSpinner)
         {
@@ -104,6 +106,10 @@ public abstract class NetMonPage : ComponentBase, IDisposable
         {
             Logger.LogError(ex, "Loading {Page} failed.", GetType().Name);
             LoadError = ex.Message;
+            if (throwOnError)
+            {
+                throw;
+            }
         }
         finally
         {

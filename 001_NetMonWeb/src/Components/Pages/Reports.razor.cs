@@ -408,7 +408,7 @@ public partial class Reports : NetMonPage
             var repository = services.GetRequiredService<IRepository<ReportRun>>();
             var runs = await repository.FindAsync(r => r.ReportId == report.Id, ct);
             _runs = runs.OrderByDescending(r => r.StartedUtc).Take(50).ToArray();
-        }, announce: false);
+        }, showSpinner: false);
     }
 
     private async Task DownloadRunAsync(ReportRun run)

@@ -86,7 +86,7 @@ public partial class Settings : NetMonPage, IDisposable
                     {
                         _passwordRules = DescribePasswordPolicy(services.GetRequiredService<IPasswordHasher>());
                         return Task.CompletedTask;
-                    }, requireDatabase: false);
+                    });
                 break;
         }
     }

@@ -92,7 +92,7 @@ public partial class Settings : NetMonPage
     private Task DetectWiresharkAsync() =>
         LoadAsync(async (services, ct) =>
         {
-            _wireshark = await services.GetRequiredService<IWiresharkIntegration>().DetectAsync(refresh: true, ct);
+            _wireshark = await services.GetRequiredService<IWiresharkIntegration>().DetectAsync(force: true, ct);
         }, true);
 
     private async Task CheckWiresharkUpdateAsync()

@@ -172,7 +172,7 @@ public class Setup : ComponentBase
             request.Password,
             ipAddress: HttpContext!.Connection.RemoteIpAddress?.ToString(),
             userAgent: HttpContext.Request.Headers.UserAgent.ToString(),
-            cancellationToken: HttpContext.RequestAborted);
+            ct: HttpContext.RequestAborted);
 
         // forceLoad makes the browser do a full request, so the login page renders fresh rather
         // than inside this form's response.

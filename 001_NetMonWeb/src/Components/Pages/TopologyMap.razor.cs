@@ -105,7 +105,7 @@ public class TopologyMap : NetMonPage, IDisposable
     /// </summary>
     private Task LoadLinksAsync() => LoadAsync(async (services, ct) =>
     {
-        var links = await Topology.ListLinksAsync(includeDiscovered: true, ct);
+        var links = await Topology.ListLinksAsync(activeOnly: true, ct);
 
         // The sort runs before the device list below is re-read, so its names come from the
         // previous load or, on the first load, from the map, and then from the "Device {id}"
@@ -121,7 +121,7 @@ public class TopologyMap : NetMonPage, IDisposable
             .FindAsync(d => !d.IsDeleted, ct);
 
         _devices = devices.OrderBy(d => d.Name, StringComparer.OrdinalIgnoreCase).ToArray();
-    }, standalone: false);
+    }, showSpinner: false);
 
     /// <summary>The device's name, falling back to the map before the device list loads.</summary>
     private string DeviceName(int deviceId)
@@ -255,7 +255,7 @@ public class TopologyMap : NetMonPage, IDisposable
     private Task LoadSitesAsync() => LoadAsync(async (services, ct) =>
     {
         _sites = await services.GetRequiredService<IDeviceRepository>().ListSitesAsync(ct);
-    }, standalone: false);
+    }, showSpinner: false);
 
     private Task LoadMapAsync() => LoadAsync(async (_, ct) =>
     {
@@ -286,7 +286,7 @@ public class TopologyMap : NetMonPage, IDisposable
         // The selected node came from the previous map, so it is dropped rather than left pointing
         // at an object that is no longer drawn.
         _selected = null;
-    }, standalone: true);
+    }, showSpinner: true);
 
     private async Task RefreshAllAsync()
     {

@@ -121,7 +121,7 @@ public partial class Users
             // the first load.
             _passwordRules = DescribePasswordPolicy(services.GetRequiredService<IPasswordHasher>());
         }
-    }, firstLoad: true);
+    }, showSpinner: true);
 
     // ---- Accounts ----
 
@@ -487,7 +487,7 @@ public partial class Users
         {
             _sessions = await services.GetRequiredService<IUserService>()
                 .ListSessionsAsync(user.Id, activeOnly: true, ct);
-        }, firstLoad: true);
+        }, showSpinner: true);
     }
 
     private async Task RevokeSessionsAsync()
@@ -521,7 +521,7 @@ public partial class Users
             {
                 _sessions = await services.GetRequiredService<IUserService>()
                     .ListSessionsAsync(id, activeOnly: true, ct);
-            }, firstLoad: true);
+            }, showSpinner: true);
         }
         catch (Exception exception)
         {

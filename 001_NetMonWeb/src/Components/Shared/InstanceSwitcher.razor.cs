@@ -128,7 +128,7 @@ public class InstanceSwitcher : ComponentBase, IDisposable
             var service = scope.ServiceProvider.GetRequiredService<IMonitoringInstanceService>();
 
             // Disabled instances are listed too, so their pills can be shown as suspended.
-            var instances = await service.ListAsync(includeDisabled: true, cancellationToken: _stopping.Token);
+            var instances = await service.ListAsync(includeDisabled: true, ct: _stopping.Token);
 
             // Sorted by SortOrder, then by Name ignoring case, so instances with equal SortOrder
             // still keep a stable pill order.
