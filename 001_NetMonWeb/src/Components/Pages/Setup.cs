@@ -577,10 +577,11 @@ public class Setup : ComponentBase
         public string DisplayName { get; set; } = string.Empty;
 
         /// <summary>
-        /// A null or empty e-mail passes this attribute, so the field stays optional.
+        /// A blank field posts an empty string, which is kept as null: only null passes this
+        /// attribute, and the field is optional.
         /// </summary>
         [EmailAddress(ErrorMessage = "Enter a valid e-mail address, or leave it blank.")]
-        public string? Email { get; set; }
+        public string? Email { get; set => field = string.IsNullOrWhiteSpace(value) ? null : value; }
 
         public string Password { get; set; } = string.Empty;
 
