@@ -234,6 +234,9 @@ public sealed class BackupChangeTests(TestDatabase database) : IClassFixture<Tes
 }
 
 /// <summary>Pinning, deletion and retention over backup rows and files written by the test.</summary>
+/// <remarks>In the same collection as the other backup tests: every test database numbers its
+/// devices from 1, so their files share folders under the backup directory.</remarks>
+[Collection("Backup over SSH")]
 public sealed class BackupRetentionTests(TestDatabase database) : IClassFixture<TestDatabase>
 {
     [Fact]
