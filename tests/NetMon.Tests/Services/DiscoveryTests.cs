@@ -258,10 +258,15 @@ public class DiscoveryJobTests : IClassFixture<TestDatabase>
         }
 
         await host.Worker.StartAsync(CancellationToken.None);
-        await Task.Delay(500);
+        DiscoveryJob stranded;
+        for (var i = 0; ; i++)
+        {
+            stranded = (await host.Discovery.ListRecentAsync(50)).Single(j => j.Name == "stranded");
+            if (stranded.Status != DiscoveryStatus.Running || i == 100) break;
+            await Task.Delay(100);
+        }
         await host.Worker.StopAsync(CancellationToken.None);
 
-        var stranded = (await host.Discovery.ListRecentAsync(50)).Single(j => j.Name == "stranded");
         Assert.Equal(DiscoveryStatus.Failed, stranded.Status);
         Assert.StartsWith("Interrupted", stranded.ErrorMessage);
     }
