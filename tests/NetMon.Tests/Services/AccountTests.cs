@@ -1,17 +1,12 @@
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 using NetMon.Core.Abstractions;
 using NetMon.Core.Common;
 using NetMon.Core.Domain.Entities;
 using NetMon.Core.Domain.Enums;
-using NetMon.Infrastructure;
 using NetMon.Infrastructure.Data;
-using NetMon.Infrastructure.Network;
 using NetMon.Infrastructure.RouterOs;
 using NetMon.Infrastructure.Security;
-using NetMon.Infrastructure.Snmp;
 using NetMon.Infrastructure.Ssh;
 using NetMon.Services.Hosting;
 using NetMon.Services.Security;
@@ -24,39 +19,18 @@ namespace NetMon.Tests.Services;
 /// registers it (the secret key file in a temporary folder, the protocol clients where it does not
 /// register them yet), the system user as the actor, and the user, credential and purge services.
 /// </summary>
-file sealed class AccountHost : IAsyncDisposable
+file sealed class AccountHost() : ServiceHost("account")
 {
-    private readonly string _directory;
-
-    private AccountHost(ServiceProvider services, string directory) => (Services, _directory) = (services, directory);
-
-    public ServiceProvider Services { get; }
-
     public static async Task<AccountHost> StartAsync(TestDatabase database)
     {
-        var configuration = new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:NetMon"] = database.ConnectionString })
-            .Build();
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.AddNetMonInfrastructure(configuration);
-        var directory = Path.Combine(Path.GetTempPath(), "netmon-account-" + Guid.NewGuid().ToString("N"));
-        services.AddSingleton<ISecretProtector>(new SecretProtector(Path.Combine(directory, "secrets.key")));
-        services.AddSingleton<ICurrentUser>(SystemUser.Instance);
-        services.AddScoped<IAuditService, AuditService>();
-        services.AddScoped<IUserService, UserService>();
-        services.AddScoped<ICredentialService, CredentialService>();
-        services.AddScoped<IRecordPurgeService, RecordPurgeService>();
-
-        var host = new AccountHost(services.BuildServiceProvider(), directory);
-        await host.InScopeAsync(sp => sp.GetRequiredService<DbInitializer>().InitializeAsync("Account-test-1!"));
+        var host = new AccountHost();
+        await host.BuildAsync(database, "Account-test-1!", services =>
+        {
+            services.AddScoped<IUserService, UserService>();
+            services.AddScoped<ICredentialService, CredentialService>();
+            services.AddScoped<IRecordPurgeService, RecordPurgeService>();
+        });
         return host;
-    }
-
-    public async Task<T> InScopeAsync<T>(Func<IServiceProvider, Task<T>> action)
-    {
-        await using var scope = Services.CreateAsyncScope();
-        return await action(scope.ServiceProvider);
     }
 
     public Task<T> Users<T>(Func<IUserService, Task<T>> action) => InScopeAsync(sp => action(sp.GetRequiredService<IUserService>()));
@@ -69,12 +43,6 @@ file sealed class AccountHost : IAsyncDisposable
     public Task<User> UserAsync(string username) =>
         InScopeAsync(async sp => (await sp.GetRequiredService<IUserRepository>().GetByUsernameAsync(username))!);
 
-    public async ValueTask DisposeAsync()
-    {
-        await Services.DisposeAsync();
-        if (Directory.Exists(_directory)) Directory.Delete(_directory, recursive: true);
-    }
-
     public static UserInput Input(string username, int roleId, string? password = "Account-pass-1", bool enabled = true) => new()
     {
         Username = username,
@@ -85,16 +53,12 @@ file sealed class AccountHost : IAsyncDisposable
     };
 }
 
-public class AccountUserTests : IClassFixture<TestDatabase>
+public class AccountUserTests(TestDatabase database) : IClassFixture<TestDatabase>
 {
-    private readonly TestDatabase _database;
-
-    public AccountUserTests(TestDatabase database) => _database = database;
-
     [Fact]
     public async Task Roles_carry_their_grants_users_hold_roles_and_names_are_unique()
     {
-        await using var host = await AccountHost.StartAsync(_database);
+        await using var host = await AccountHost.StartAsync(database);
 
         var role = await host.Users(u => u.CreateRoleAsync(" Auditors ", "Reads the trail", [Permission.AuditView, Permission.DeviceView, Permission.AuditView]));
         Assert.True(role.IsSuccess, role.Error);
@@ -128,7 +92,7 @@ public class AccountUserTests : IClassFixture<TestDatabase>
     [Fact]
     public async Task An_api_token_is_returned_once_and_only_its_hash_is_kept()
     {
-        await using var host = await AccountHost.StartAsync(_database);
+        await using var host = await AccountHost.StartAsync(database);
         var user = (await host.Users(async u => await u.CreateAsync(AccountHost.Input("tokens", await host.RoleIdAsync(BuiltInRole.Operator))))).Value;
 
         Assert.Equal(ResultErrorKind.Validation, (await host.Users(u => u.GenerateApiTokenAsync(user.Id, DateTime.UtcNow.AddDays(-1)))).ErrorKind);
@@ -151,7 +115,7 @@ public class AccountUserTests : IClassFixture<TestDatabase>
     [Fact]
     public async Task Unlock_and_password_reset_clear_a_lockout_and_a_reset_ends_the_sessions()
     {
-        await using var host = await AccountHost.StartAsync(_database);
+        await using var host = await AccountHost.StartAsync(database);
         var user = (await host.Users(async u => await u.CreateAsync(AccountHost.Input("locked", await host.RoleIdAsync(BuiltInRole.Operator))))).Value;
 
         async Task LockAsync() => await host.InScopeAsync(async sp =>
@@ -188,7 +152,7 @@ public class AccountUserTests : IClassFixture<TestDatabase>
     [Fact]
     public async Task The_last_super_administrator_cannot_be_disabled_demoted_or_deleted()
     {
-        await using var host = await AccountHost.StartAsync(_database);
+        await using var host = await AccountHost.StartAsync(database);
         var admin = await host.UserAsync(DbInitializer.AdminUsername);
         var superAdmin = await host.RoleIdAsync(BuiltInRole.SuperAdmin);
         var administrator = await host.RoleIdAsync(BuiltInRole.Administrator);
@@ -209,12 +173,8 @@ public class AccountUserTests : IClassFixture<TestDatabase>
     }
 }
 
-public class AccountCredentialTests : IClassFixture<TestDatabase>
+public class AccountCredentialTests(TestDatabase database) : IClassFixture<TestDatabase>
 {
-    private readonly TestDatabase _database;
-
-    public AccountCredentialTests(TestDatabase database) => _database = database;
-
     private static CredentialInput Snmp(string name, string? community, string? write = null) => new()
     {
         Name = name,
@@ -227,7 +187,7 @@ public class AccountCredentialTests : IClassFixture<TestDatabase>
     [Fact]
     public async Task Secrets_are_stored_protected_kept_when_left_null_and_a_used_profile_stays()
     {
-        await using var host = await AccountHost.StartAsync(_database);
+        await using var host = await AccountHost.StartAsync(database);
         var protector = host.Services.GetRequiredService<ISecretProtector>();
 
         var created = await host.Credentials(c => c.CreateAsync(Snmp("office", "r3ad-secret", "wr1te-secret")));
@@ -269,7 +229,7 @@ public class AccountCredentialTests : IClassFixture<TestDatabase>
     {
         if (!File.Exists(Path.Combine(StandIns.Root, "stubs", "snmp", "start"))) return;
         StandIns.Start("snmp");
-        await using var host = await AccountHost.StartAsync(_database);
+        await using var host = await AccountHost.StartAsync(database);
 
         var good = (await host.Credentials(c => c.CreateAsync(Snmp("agent-public", "public")))).Value;
         var answer = await host.Credentials(c => c.TestAsync(good.Id, "127.0.0.1"));
@@ -281,19 +241,15 @@ public class AccountCredentialTests : IClassFixture<TestDatabase>
     }
 }
 
-public class AccountPurgeTests : IClassFixture<TestDatabase>
+public class AccountPurgeTests(TestDatabase database) : IClassFixture<TestDatabase>
 {
-    private readonly TestDatabase _database;
-
-    public AccountPurgeTests(TestDatabase database) => _database = database;
-
     [Fact]
     public async Task Each_scope_counts_and_purges_by_age_and_open_alerts_are_kept()
     {
-        await using var host = await AccountHost.StartAsync(_database);
+        await using var host = await AccountHost.StartAsync(database);
         var old = DateTime.UtcNow.AddDays(-40);
         var recent = DateTime.UtcNow.AddDays(-1);
-        await using (var db = _database.NewContext())
+        await using (var db = database.NewContext())
         {
             db.SyslogEntries.AddRange(new SyslogEntry { ReceivedUtc = old }, new SyslogEntry { ReceivedUtc = old }, new SyslogEntry { ReceivedUtc = recent });
             db.TrapEntries.AddRange(new TrapEntry { ReceivedUtc = old }, new TrapEntry { ReceivedUtc = recent });
@@ -323,7 +279,7 @@ public class AccountPurgeTests : IClassFixture<TestDatabase>
         // Everything: the age of zero takes every row of the scope, and still no open alert.
         Assert.Equal(2, (await Purge(p => p.PurgeAsync(PurgeScope.Flows, TimeSpan.Zero))).Value);
         Assert.Equal(1, (await Purge(p => p.PurgeAsync(PurgeScope.Alerts, TimeSpan.Zero))).Value);
-        await using (var db = _database.NewContext())
+        await using (var db = database.NewContext())
         {
             Assert.Equal(new[] { "old open" }, await db.Alerts.Select(a => a.Title).ToListAsync());
             Assert.Equal(1, await db.SyslogEntries.CountAsync());

@@ -1,15 +1,12 @@
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using NetMon.Core.Abstractions;
 using NetMon.Core.Domain.Entities;
 using NetMon.Core.Domain.Enums;
 using NetMon.Core.Domain.ValueObjects;
-using NetMon.Infrastructure;
 using NetMon.Infrastructure.Data;
 using NetMon.Infrastructure.Listeners;
-using NetMon.Infrastructure.Security;
 using NetMon.Services.Alerting;
 using NetMon.Services.Hosting;
 using NetMon.Services.Notifications;
@@ -27,12 +24,12 @@ namespace NetMon.Tests.Services;
 /// </summary>
 public sealed class AlertFixture : IAsyncLifetime
 {
-    private readonly string _directory = Path.Combine(Path.GetTempPath(), "netmon-alerts-" + Guid.NewGuid().ToString("N"));
+    private readonly ServiceHost _host = new("alerts");
     private int _nextAddress = 10;
 
     public TestDatabase Database { get; } = new();
 
-    public ServiceProvider Services { get; private set; } = null!;
+    public ServiceProvider Services => _host.Services;
 
     public int SyslogPort { get; } = ListenerHost.FreePort();
 
@@ -41,36 +38,25 @@ public sealed class AlertFixture : IAsyncLifetime
     public async Task InitializeAsync()
     {
         await Database.InitializeAsync();
-        var configuration = new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?>
-            {
-                ["ConnectionStrings:NetMon"] = Database.ConnectionString,
-                ["Listeners:Syslog:UdpPort"] = SyslogPort.ToString(),
-                ["Listeners:Syslog:BindAddress"] = "127.0.0.1",
-            })
-            .Build();
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.AddSingleton<IConfiguration>(configuration);
-        services.AddNetMonInfrastructure(configuration);
-        services.AddSingleton<ISecretProtector>(new SecretProtector(Path.Combine(_directory, "secrets.key")));
-        services.AddSingleton<ICurrentUser>(SystemUser.Instance);
-        services.AddScoped<IAuditService, AuditService>();
-        services.AddSingleton<ISettingsProvider, SettingsProvider>();
-        services.AddSingleton<IMonitorLogWriter, MonitorLogWriter>();
-        services.AddSingleton<INotificationDispatcher, NotificationDispatcher>();
-        services.AddSingleton<IAlertEngine, AlertEngine>();
-        services.AddScoped<CollectionPersister>();
-        Services = services.BuildServiceProvider();
-        await using var scope = Services.CreateAsyncScope();
-        await scope.ServiceProvider.GetRequiredService<DbInitializer>().InitializeAsync("Alert-test-1!");
+        var settings = new Dictionary<string, string?>
+        {
+            ["Listeners:Syslog:UdpPort"] = SyslogPort.ToString(),
+            ["Listeners:Syslog:BindAddress"] = "127.0.0.1",
+        };
+        await _host.BuildAsync(Database, "Alert-test-1!", services =>
+        {
+            services.AddSingleton<ISettingsProvider, SettingsProvider>();
+            services.AddSingleton<IMonitorLogWriter, MonitorLogWriter>();
+            services.AddSingleton<INotificationDispatcher, NotificationDispatcher>();
+            services.AddSingleton<IAlertEngine, AlertEngine>();
+            services.AddScoped<CollectionPersister>();
+        }, settings: settings);
     }
 
     public async Task DisposeAsync()
     {
-        await Services.DisposeAsync();
+        await _host.DisposeAsync();
         await Database.DisposeAsync();
-        if (Directory.Exists(_directory)) Directory.Delete(_directory, recursive: true);
     }
 
     /// <summary>A device of the default instance, on an address of its own unless one is given.</summary>

@@ -1,16 +1,13 @@
 using System.Collections.Concurrent;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.EntityFrameworkCore;
 using NetMon.Core.Abstractions;
 using NetMon.Core.Common;
 using NetMon.Core.Domain.Entities;
 using NetMon.Core.Domain.Enums;
-using NetMon.Infrastructure;
 using NetMon.Infrastructure.Data;
 using NetMon.Infrastructure.Security;
 using NetMon.Services.Backup;
-using NetMon.Services.Hosting;
 using NetMon.Tests.Infrastructure;
 
 namespace NetMon.Tests.Services;
@@ -20,37 +17,16 @@ namespace NetMon.Tests.Services;
 /// registers it, the secret key file in a temporary folder). Backup files land in
 /// PlatformPaths.BackupDirectory; the host deletes the ones its database names when it ends.
 /// </summary>
-internal sealed class BackupHost : IAsyncDisposable
+internal sealed class BackupHost(TestDatabase database) : ServiceHost("backup")
 {
-    private readonly string _directory;
-    private readonly TestDatabase _database;
-
-    private BackupHost(ServiceProvider services, string directory, TestDatabase database) =>
-        (Services, _directory, _database) = (services, directory, database);
-
-    public ServiceProvider Services { get; }
-
     public ConcurrentQueue<ConfigBackupCompletedEvent> Completed { get; } = new();
 
     public static async Task<BackupHost> StartAsync(TestDatabase database)
     {
-        var configuration = new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:NetMon"] = database.ConnectionString })
-            .Build();
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.AddSingleton<IConfiguration>(configuration);
-        services.AddNetMonInfrastructure(configuration);
-        var directory = Path.Combine(Path.GetTempPath(), "netmon-backup-" + Guid.NewGuid().ToString("N"));
-        services.AddSingleton<ISecretProtector>(new SecretProtector(Path.Combine(directory, "secrets.key")));
-        services.AddSingleton<ICurrentUser>(SystemUser.Instance);
-        services.AddScoped<IAuditService, AuditService>();
-        services.AddScoped<IConfigBackupService, ConfigBackupService>();
-
-        var host = new BackupHost(services.BuildServiceProvider(), directory, database);
+        var host = new BackupHost(database);
+        await host.BuildAsync(database, "Backup-test-1!",
+            services => services.AddScoped<IConfigBackupService, ConfigBackupService>());
         host.Services.GetRequiredService<IEventBus>().Subscribe<ConfigBackupCompletedEvent>(host.Completed.Enqueue);
-        await using var scope = host.Services.CreateAsyncScope();
-        await scope.ServiceProvider.GetRequiredService<DbInitializer>().InitializeAsync("Backup-test-1!");
         return host;
     }
 
@@ -91,9 +67,9 @@ internal sealed class BackupHost : IAsyncDisposable
 
     public static string FullPath(ConfigBackup backup) => Path.Combine(PlatformPaths.BackupDirectory, backup.StoragePath!);
 
-    public async ValueTask DisposeAsync()
+    public override async ValueTask DisposeAsync()
     {
-        await using (var db = _database.NewContext())
+        await using (var db = database.NewContext())
         {
             foreach (var path in await db.ConfigBackups.Where(b => b.StoragePath != null).Select(b => b.StoragePath!).Distinct().ToListAsync())
             {
@@ -106,8 +82,7 @@ internal sealed class BackupHost : IAsyncDisposable
                 }
             }
         }
-        await Services.DisposeAsync();
-        if (Directory.Exists(_directory)) Directory.Delete(_directory, recursive: true);
+        await base.DisposeAsync();
     }
 }
 

@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using NetMon.Core.Abstractions;
@@ -9,11 +8,9 @@ using NetMon.Core.Common;
 using NetMon.Core.Domain.Entities;
 using NetMon.Core.Domain.Enums;
 using NetMon.Core.Domain.ValueObjects;
-using NetMon.Infrastructure;
 using NetMon.Infrastructure.Data;
 using NetMon.Infrastructure.Security;
 using NetMon.Services.Capture;
-using NetMon.Services.Hosting;
 using NetMon.Tests.Infrastructure;
 
 namespace NetMon.Tests.Services;
@@ -23,38 +20,21 @@ namespace NetMon.Tests.Services;
 /// Traffic is UDP to 127.0.0.1 on a port of the test's own, so the capture filter keeps it apart
 /// from anything else on the loopback.
 /// </summary>
-file sealed class CaptureHost : IAsyncDisposable
+file sealed class CaptureHost() : ServiceHost("capture")
 {
-    private readonly string _directory;
-
-    private CaptureHost(ServiceProvider services, string directory) => (Services, _directory) = (services, directory);
-
-    public ServiceProvider Services { get; }
-
     public IPacketCaptureService Captures => Services.GetRequiredService<IPacketCaptureService>();
 
     public IHostedService Worker => Services.GetServices<IHostedService>().OfType<CaptureHostedService>().Single();
 
     public static async Task<CaptureHost> StartAsync(TestDatabase database)
     {
-        var configuration = new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:NetMon"] = database.ConnectionString })
-            .Build();
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.AddSingleton<IConfiguration>(configuration);
-        services.AddNetMonInfrastructure(configuration);
-        var directory = Path.Combine(Path.GetTempPath(), "netmon-capture-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(directory);
-        services.AddSingleton<ISecretProtector>(new SecretProtector(Path.Combine(directory, "secrets.key")));
-        services.AddSingleton<ICurrentUser>(SystemUser.Instance);
-        services.AddScoped<IAuditService, AuditService>();
-        services.AddSingleton<IPacketCaptureService, PacketCaptureService>();
-        services.AddHostedService<CaptureHostedService>();
-
-        var host = new CaptureHost(services.BuildServiceProvider(), directory);
-        await using var scope = host.Services.CreateAsyncScope();
-        await scope.ServiceProvider.GetRequiredService<DbInitializer>().InitializeAsync("Capture-test-1!");
+        var host = new CaptureHost();
+        Directory.CreateDirectory(host.TempDirectory);
+        await host.BuildAsync(database, "Capture-test-1!", services =>
+        {
+            services.AddSingleton<IPacketCaptureService, PacketCaptureService>();
+            services.AddHostedService<CaptureHostedService>();
+        });
         return host;
     }
 
@@ -64,7 +44,7 @@ file sealed class CaptureHost : IAsyncDisposable
 
     public string TempFile(string name, string content)
     {
-        var path = Path.Combine(_directory, name);
+        var path = Path.Combine(TempDirectory, name);
         File.WriteAllText(path, content);
         return path;
     }
@@ -93,12 +73,6 @@ file sealed class CaptureHost : IAsyncDisposable
             await Task.Delay(100);
         }
     }
-
-    public async ValueTask DisposeAsync()
-    {
-        await Services.DisposeAsync();
-        if (Directory.Exists(_directory)) Directory.Delete(_directory, recursive: true);
-    }
 }
 
 /// <summary>A UDP receiver on a free loopback port and a sender to it.</summary>
@@ -125,16 +99,12 @@ file sealed class UdpTraffic : IDisposable
     }
 }
 
-public class CaptureRunTests : IClassFixture<TestDatabase>
+public class CaptureRunTests(TestDatabase database) : IClassFixture<TestDatabase>
 {
-    private readonly TestDatabase _database;
-
-    public CaptureRunTests(TestDatabase database) => _database = database;
-
     [Fact]
     public async Task A_capture_with_a_packet_limit_finishes_by_itself_with_a_readable_analysed_file()
     {
-        await using var host = await CaptureHost.StartAsync(_database);
+        await using var host = await CaptureHost.StartAsync(database);
         if (!await host.CanCaptureAsync()) return;
         using var traffic = new UdpTraffic();
 
@@ -194,7 +164,7 @@ public class CaptureRunTests : IClassFixture<TestDatabase>
     [Fact]
     public async Task A_capture_without_limits_runs_until_stopped_by_hand_and_holds_its_interface()
     {
-        await using var host = await CaptureHost.StartAsync(_database);
+        await using var host = await CaptureHost.StartAsync(database);
         if (!await host.CanCaptureAsync()) return;
         using var traffic = new UdpTraffic();
 
@@ -248,7 +218,7 @@ public class CaptureRunTests : IClassFixture<TestDatabase>
     [Fact]
     public async Task An_invalid_capture_filter_is_refused_with_dumpcaps_message()
     {
-        await using var host = await CaptureHost.StartAsync(_database);
+        await using var host = await CaptureHost.StartAsync(database);
         if (!await host.CanCaptureAsync()) return;
 
         Assert.True((await host.Captures.ValidateCaptureFilterAsync("udp port 5000 and host 127.0.0.1")).IsSuccess);
@@ -274,16 +244,12 @@ public class CaptureRunTests : IClassFixture<TestDatabase>
     }
 }
 
-public class CaptureHousekeepingTests : IClassFixture<TestDatabase>
+public class CaptureHousekeepingTests(TestDatabase database) : IClassFixture<TestDatabase>
 {
-    private readonly TestDatabase _database;
-
-    public CaptureHousekeepingTests(TestDatabase database) => _database = database;
-
     [Fact]
     public async Task Retention_purges_old_unpinned_files_and_keeps_pinned_and_recent_ones()
     {
-        await using var host = await CaptureHost.StartAsync(_database);
+        await using var host = await CaptureHost.StartAsync(database);
         var old = new PacketCapture
         {
             Name = "old", InterfaceId = "lo", Status = CaptureStatus.Completed, FilePath = host.TempFile("old.pcapng", "old"),
@@ -299,7 +265,7 @@ public class CaptureHousekeepingTests : IClassFixture<TestDatabase>
             Name = "recent", InterfaceId = "lo", Status = CaptureStatus.Completed, FilePath = host.TempFile("recent.pcapng", "recent"),
             StartedUtc = DateTime.UtcNow.AddDays(-2), StoppedUtc = DateTime.UtcNow.AddDays(-2), FileSizeBytes = 6,
         };
-        await using (var db = _database.NewContext())
+        await using (var db = database.NewContext())
         {
             db.PacketCaptures.AddRange(old, pinned, recent);
             await db.SaveChangesAsync();
@@ -336,13 +302,13 @@ public class CaptureHousekeepingTests : IClassFixture<TestDatabase>
     [Fact]
     public async Task Captures_left_running_by_an_earlier_run_are_closed_as_interrupted_at_start()
     {
-        await using var host = await CaptureHost.StartAsync(_database);
+        await using var host = await CaptureHost.StartAsync(database);
         var stranded = new PacketCapture
         {
             Name = "stranded", InterfaceId = "lo", Status = CaptureStatus.Running, ProcessId = int.MaxValue - 7,
             CreatedUtc = DateTime.UtcNow.AddHours(-1), StartedUtc = DateTime.UtcNow.AddHours(-1),
         };
-        await using (var db = _database.NewContext())
+        await using (var db = database.NewContext())
         {
             db.PacketCaptures.Add(stranded);
             await db.SaveChangesAsync();

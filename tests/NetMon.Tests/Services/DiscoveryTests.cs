@@ -1,13 +1,10 @@
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
 using NetMon.Core.Abstractions;
 using NetMon.Core.Common;
 using NetMon.Core.Domain.Entities;
 using NetMon.Core.Domain.Enums;
-using NetMon.Infrastructure;
 using NetMon.Infrastructure.Data;
 using NetMon.Infrastructure.Network;
 using NetMon.Infrastructure.RouterOs;
@@ -15,7 +12,6 @@ using NetMon.Infrastructure.Security;
 using NetMon.Infrastructure.Snmp;
 using NetMon.Infrastructure.Ssh;
 using NetMon.Services.Discovery;
-using NetMon.Services.Hosting;
 using NetMon.Services.Polling;
 using NetMon.Services.Security;
 using NetMon.Tests.Infrastructure;
@@ -28,38 +24,21 @@ namespace NetMon.Tests.Services;
 /// them yet), the template matcher, the SSH identity probe, the credential service for the
 /// profiles, and the discovery service with its worker.
 /// </summary>
-file sealed class DiscoveryHost : IAsyncDisposable
+file sealed class DiscoveryHost() : ServiceHost("discovery")
 {
-    private readonly string _directory;
-
-    private DiscoveryHost(ServiceProvider services, string directory) => (Services, _directory) = (services, directory);
-
-    public ServiceProvider Services { get; }
-
     public IDiscoveryService Discovery => Services.GetRequiredService<IDiscoveryService>();
 
     public static async Task<DiscoveryHost> StartAsync(TestDatabase database)
     {
-        var configuration = new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:NetMon"] = database.ConnectionString })
-            .Build();
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.AddSingleton<IConfiguration>(configuration);
-        services.AddNetMonInfrastructure(configuration);
-        var directory = Path.Combine(Path.GetTempPath(), "netmon-discovery-" + Guid.NewGuid().ToString("N"));
-        services.AddSingleton<ISecretProtector>(new SecretProtector(Path.Combine(directory, "secrets.key")));
-        services.AddSingleton<ICurrentUser>(SystemUser.Instance);
-        services.AddScoped<IAuditService, AuditService>();
-        services.AddSingleton<ITemplateMatcher, TemplateMatcher>();
-        services.AddSingleton<ISshIdentityProbe, SshIdentityProbe>();
-        services.AddScoped<ICredentialService, CredentialService>();
-        services.AddSingleton<IDiscoveryService, DiscoveryService>();
-        services.AddHostedService<DiscoveryHostedService>();
-
-        var host = new DiscoveryHost(services.BuildServiceProvider(), directory);
-        await using var scope = host.Services.CreateAsyncScope();
-        await scope.ServiceProvider.GetRequiredService<DbInitializer>().InitializeAsync("Discovery-test-1!");
+        var host = new DiscoveryHost();
+        await host.BuildAsync(database, "Discovery-test-1!", services =>
+        {
+            services.AddSingleton<ITemplateMatcher, TemplateMatcher>();
+            services.AddSingleton<ISshIdentityProbe, SshIdentityProbe>();
+            services.AddScoped<ICredentialService, CredentialService>();
+            services.AddSingleton<IDiscoveryService, DiscoveryService>();
+            services.AddHostedService<DiscoveryHostedService>();
+        });
         return host;
     }
 
@@ -89,12 +68,6 @@ file sealed class DiscoveryHost : IAsyncDisposable
             if (job!.Status is not (DiscoveryStatus.Pending or DiscoveryStatus.Running) || DateTime.UtcNow > deadline) return job;
             await Task.Delay(100);
         }
-    }
-
-    public async ValueTask DisposeAsync()
-    {
-        await Services.DisposeAsync();
-        if (Directory.Exists(_directory)) Directory.Delete(_directory, recursive: true);
     }
 }
 
@@ -134,18 +107,14 @@ public class DiscoveryTargetTests
     }
 }
 
-public class DiscoveryJobTests : IClassFixture<TestDatabase>
+public class DiscoveryJobTests(TestDatabase database) : IClassFixture<TestDatabase>
 {
-    private readonly TestDatabase _database;
-
-    public DiscoveryJobTests(TestDatabase database) => _database = database;
-
     [Fact]
     public async Task A_scan_of_127_0_0_1_slash_30_finds_the_agent_and_adds_it()
     {
         if (!File.Exists(Path.Combine(StandIns.Root, "stubs", "snmp", "start"))) return;
         StandIns.Start("snmp");
-        await using var host = await DiscoveryHost.StartAsync(_database);
+        await using var host = await DiscoveryHost.StartAsync(database);
         var credential = await host.AddCommunityAsync("scan-public", "public");
         await host.Worker.StartAsync(CancellationToken.None);
 
@@ -199,7 +168,7 @@ public class DiscoveryJobTests : IClassFixture<TestDatabase>
     {
         if (!File.Exists(Path.Combine(StandIns.Root, "stubs", "snmp", "start"))) return;
         StandIns.Start("snmp");
-        await using var host = await DiscoveryHost.StartAsync(_database);
+        await using var host = await DiscoveryHost.StartAsync(database);
 
         // Communities the agent does not take: each try waits out its timeout.
         var ids = new List<int>();
@@ -250,8 +219,8 @@ public class DiscoveryJobTests : IClassFixture<TestDatabase>
     [Fact]
     public async Task Scans_left_running_by_an_earlier_run_are_marked_interrupted_at_start()
     {
-        await using var host = await DiscoveryHost.StartAsync(_database);
-        await using (var db = _database.NewContext())
+        await using var host = await DiscoveryHost.StartAsync(database);
+        await using (var db = database.NewContext())
         {
             db.DiscoveryJobs.Add(new DiscoveryJob { Name = "stranded", Target = "127.0.0.1", Status = DiscoveryStatus.Running, CreatedUtc = DateTime.UtcNow.AddHours(-1) });
             await db.SaveChangesAsync();
@@ -272,18 +241,14 @@ public class DiscoveryJobTests : IClassFixture<TestDatabase>
     }
 }
 
-public class DiscoverySshIdentityTests : IClassFixture<TestDatabase>
+public class DiscoverySshIdentityTests(TestDatabase database) : IClassFixture<TestDatabase>
 {
-    private readonly TestDatabase _database;
-
-    public DiscoverySshIdentityTests(TestDatabase database) => _database = database;
-
     [Fact]
     public async Task The_ssh_probe_reads_a_cisco_and_a_mikrotik_shell_and_a_refused_login_gives_null()
     {
         if (!File.Exists(Path.Combine(StandIns.Root, "stubs", "ssh", "start"))) return;
         StandIns.Start("ssh");
-        await using var host = await DiscoveryHost.StartAsync(_database);
+        await using var host = await DiscoveryHost.StartAsync(database);
         var probe = host.Services.GetRequiredService<ISshIdentityProbe>();
 
         var cisco = await probe.IdentifyAsync(new SshConnection("127.0.0.1", 2222, "netmon-cisco", "device-secret"));

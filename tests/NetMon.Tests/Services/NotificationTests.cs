@@ -1,14 +1,11 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using MimeKit;
 using NetMon.Core.Abstractions;
 using NetMon.Core.Domain.Entities;
 using NetMon.Core.Domain.Enums;
-using NetMon.Infrastructure;
 using NetMon.Infrastructure.Data;
-using NetMon.Infrastructure.Security;
 using NetMon.Services.Hosting;
 using NetMon.Services.Notifications;
 using NetMon.Tests.Infrastructure;
@@ -21,17 +18,11 @@ namespace NetMon.Tests.Services;
 /// /tmp/netmon-smtp/new) and its webhooks at the stubs/http-receiver stand-in (127.0.0.1:8025,
 /// requests as JSON files in /tmp/netmon-http-receiver).
 /// </summary>
-file sealed class NotificationHost : IAsyncDisposable
+file sealed class NotificationHost() : ServiceHost("notification")
 {
     public const string Receiver = "http://127.0.0.1:8025";
     private const string SmtpFolder = "/tmp/netmon-smtp/new";
     private const string ReceiverFolder = "/tmp/netmon-http-receiver";
-
-    private readonly string _directory;
-
-    private NotificationHost(ServiceProvider services, string directory) => (Services, _directory) = (services, directory);
-
-    public ServiceProvider Services { get; }
 
     public INotificationDispatcher Dispatcher => Services.GetRequiredService<INotificationDispatcher>();
 
@@ -39,32 +30,21 @@ file sealed class NotificationHost : IAsyncDisposable
     {
         StandIns.Start("smtp");
         StandIns.Start("http-receiver");
-        var configuration = new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:NetMon"] = database.ConnectionString })
-            .Build();
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.AddSingleton<IConfiguration>(configuration);
-        services.AddNetMonInfrastructure(configuration);
-        var directory = Path.Combine(Path.GetTempPath(), "netmon-notification-" + Guid.NewGuid().ToString("N"));
-        services.AddSingleton<ISecretProtector>(new SecretProtector(Path.Combine(directory, "secrets.key")));
-        services.AddSingleton<ISettingsProvider, SettingsProvider>();
-        // As ServicesServiceCollectionExtensions registers them.
-        services.AddSingleton<INotificationDispatcher, NotificationDispatcher>();
-        services.AddSingleton<INotificationSender, EmailNotificationSender>();
-        services.AddSingleton<INotificationSender, WebhookNotificationSender>();
-        services.AddSingleton<INotificationSender, SlackNotificationSender>();
-        services.AddSingleton<INotificationSender, TeamsNotificationSender>();
-        services.AddSingleton<INotificationSender, DiscordNotificationSender>();
-        services.AddSingleton<INotificationSender, SmsNotificationSender>();
-        services.AddSingleton<INotificationSender, LogNotificationSender>();
-        services.AddHttpClient();
-
-        var host = new NotificationHost(services.BuildServiceProvider(), directory);
-        using (var scope = host.Services.CreateScope())
+        var host = new NotificationHost();
+        await host.BuildAsync(database, "Notification-test-1!", services =>
         {
-            await scope.ServiceProvider.GetRequiredService<DbInitializer>().InitializeAsync("Notification-test-1!");
-        }
+            services.AddSingleton<ISettingsProvider, SettingsProvider>();
+            // As ServicesServiceCollectionExtensions registers them.
+            services.AddSingleton<INotificationDispatcher, NotificationDispatcher>();
+            services.AddSingleton<INotificationSender, EmailNotificationSender>();
+            services.AddSingleton<INotificationSender, WebhookNotificationSender>();
+            services.AddSingleton<INotificationSender, SlackNotificationSender>();
+            services.AddSingleton<INotificationSender, TeamsNotificationSender>();
+            services.AddSingleton<INotificationSender, DiscordNotificationSender>();
+            services.AddSingleton<INotificationSender, SmsNotificationSender>();
+            services.AddSingleton<INotificationSender, LogNotificationSender>();
+            services.AddHttpClient();
+        }, systemAudit: false);
         var settings = host.Services.GetRequiredService<ISettingsProvider>();
         await settings.SetAsync("Smtp.Host", "127.0.0.1");
         await settings.SetAsync("Smtp.Port", "2525");
@@ -123,12 +103,6 @@ file sealed class NotificationHost : IAsyncDisposable
         .Select(f => JsonDocument.Parse(File.ReadAllText(f)).RootElement)
         .Where(r => r.GetProperty("path").GetString() == path)
         .ToList();
-
-    public async ValueTask DisposeAsync()
-    {
-        await Services.DisposeAsync();
-        if (Directory.Exists(_directory)) Directory.Delete(_directory, recursive: true);
-    }
 }
 
 /// <summary>An alert goes out by e-mail and by webhook, and each delivery is logged.</summary>

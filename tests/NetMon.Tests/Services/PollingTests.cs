@@ -5,7 +5,6 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using NetMon.Core.Abstractions;
 using NetMon.Core.Domain.Entities;
 using NetMon.Core.Domain.Enums;
-using NetMon.Infrastructure;
 using NetMon.Infrastructure.Data;
 using NetMon.Infrastructure.Network;
 using NetMon.Infrastructure.Security;
@@ -22,49 +21,29 @@ namespace NetMon.Tests.Services;
 /// AddNetMonInfrastructure registers it (the secret key file in a temporary folder), the settings
 /// provider, template matcher, monitor-log writer, persister and engine, and the collectors given.
 /// </summary>
-internal sealed class PollingHost : IAsyncDisposable
+internal sealed class PollingHost() : ServiceHost("polling")
 {
-    private readonly string _directory;
-
-    private PollingHost(ServiceProvider services, string directory) => (Services, _directory) = (services, directory);
-
-    public ServiceProvider Services { get; }
-
     public PollingEngine Engine => Services.GetRequiredService<PollingEngine>();
 
     public static async Task<PollingHost> StartAsync(TestDatabase database, bool snmpCollectors = false)
     {
-        var configuration = new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:NetMon"] = database.ConnectionString })
-            .Build();
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.AddNetMonInfrastructure(configuration);
-        var directory = Path.Combine(Path.GetTempPath(), "netmon-polling-" + Guid.NewGuid().ToString("N"));
-        services.AddSingleton<ISecretProtector>(new SecretProtector(Path.Combine(directory, "secrets.key")));
-        services.AddSingleton<ISettingsProvider, SettingsProvider>();
-        services.AddSingleton<ITemplateMatcher, TemplateMatcher>();
-        services.AddSingleton<IMonitorLogWriter, MonitorLogWriter>();
-        services.AddScoped<CollectionPersister>();
-        services.AddSingleton<PollingEngine>();
-        if (snmpCollectors)
+        var host = new PollingHost();
+        await host.BuildAsync(database, "Polling-test-1!", services =>
         {
-            services.AddSingleton<IMetricCollector, IcmpCollector>();
-            services.AddSingleton<IMetricCollector, SystemInfoCollector>();
-            services.AddSingleton<IMetricCollector, InterfaceCollector>();
-            services.AddSingleton<IMetricCollector, TemplateMetricCollector>();
-        }
-
-        var host = new PollingHost(services.BuildServiceProvider(), directory);
-        using var scope = host.Services.CreateScope();
-        await scope.ServiceProvider.GetRequiredService<DbInitializer>().InitializeAsync("Polling-test-1!");
+            services.AddSingleton<ISettingsProvider, SettingsProvider>();
+            services.AddSingleton<ITemplateMatcher, TemplateMatcher>();
+            services.AddSingleton<IMonitorLogWriter, MonitorLogWriter>();
+            services.AddScoped<CollectionPersister>();
+            services.AddSingleton<PollingEngine>();
+            if (snmpCollectors)
+            {
+                services.AddSingleton<IMetricCollector, IcmpCollector>();
+                services.AddSingleton<IMetricCollector, SystemInfoCollector>();
+                services.AddSingleton<IMetricCollector, InterfaceCollector>();
+                services.AddSingleton<IMetricCollector, TemplateMetricCollector>();
+            }
+        }, systemAudit: false);
         return host;
-    }
-
-    public async Task<T> InScopeAsync<T>(Func<IServiceProvider, Task<T>> action)
-    {
-        using var scope = Services.CreateScope();
-        return await action(scope.ServiceProvider);
     }
 
     public Task<Device> AddDeviceAsync(Device device, DeviceCredential? credential = null) => InScopeAsync(async sp =>
@@ -80,12 +59,6 @@ internal sealed class PollingHost : IAsyncDisposable
 
     public Task<Device> ReloadAsync(int deviceId) =>
         InScopeAsync(async sp => (await sp.GetRequiredService<IDeviceRepository>().GetByIdAsync(deviceId))!);
-
-    public async ValueTask DisposeAsync()
-    {
-        await Services.DisposeAsync();
-        if (Directory.Exists(_directory)) Directory.Delete(_directory, recursive: true);
-    }
 }
 
 /// <summary>A poll of the snmpd stand-in (127.0.0.1:161, community public) through the real collectors.</summary>

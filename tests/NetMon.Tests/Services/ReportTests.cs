@@ -7,7 +7,6 @@ using Microsoft.Extensions.DependencyInjection;
 using NetMon.Core.Abstractions;
 using NetMon.Core.Domain.Entities;
 using NetMon.Core.Domain.Enums;
-using NetMon.Infrastructure;
 using NetMon.Infrastructure.Data;
 using NetMon.Infrastructure.Security;
 using NetMon.Services.Hosting;
@@ -24,45 +23,24 @@ namespace NetMon.Tests.Services;
 /// folder), the settings provider, audit, the notification dispatcher without senders, the report
 /// service and the chart service.
 /// </summary>
-internal sealed class ReportHost : IAsyncDisposable
+internal sealed class ReportHost() : ServiceHost("report")
 {
-    private ReportHost(ServiceProvider services, string directory) => (Services, Directory) = (services, directory);
-
-    public ServiceProvider Services { get; }
-
     /// <summary>The temporary folder; reports are written to its "reports" folder.</summary>
-    public string Directory { get; }
+    public string Directory => TempDirectory;
 
     public static async Task<ReportHost> StartAsync(TestDatabase database)
     {
-        var configuration = new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:NetMon"] = database.ConnectionString })
-            .Build();
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.AddSingleton<IConfiguration>(configuration);
-        services.AddNetMonInfrastructure(configuration);
-        var directory = Path.Combine(Path.GetTempPath(), "netmon-report-" + Guid.NewGuid().ToString("N"));
-        services.AddSingleton<ISecretProtector>(new SecretProtector(Path.Combine(directory, "secrets.key")));
-        services.AddSingleton<ISettingsProvider, SettingsProvider>();
-        services.AddSingleton<ICurrentUser>(SystemUser.Instance);
-        services.AddScoped<IAuditService, AuditService>();
-        services.AddSingleton<INotificationDispatcher, NotificationDispatcher>();
-        services.AddSingleton<ReportService>();
-        services.AddScoped<InstanceChartService>();
-
-        var host = new ReportHost(services.BuildServiceProvider(), directory);
-        await using var scope = host.Services.CreateAsyncScope();
-        await scope.ServiceProvider.GetRequiredService<DbInitializer>().InitializeAsync("Report-test-1!");
+        var host = new ReportHost();
+        await host.BuildAsync(database, "Report-test-1!", services =>
+        {
+            services.AddSingleton<ISettingsProvider, SettingsProvider>();
+            services.AddSingleton<INotificationDispatcher, NotificationDispatcher>();
+            services.AddSingleton<ReportService>();
+            services.AddScoped<InstanceChartService>();
+        });
         // An absolute folder wins over the platform's report folder; ReportService creates it.
-        await host.Services.GetRequiredService<ISettingsProvider>().SetAsync("Reports.Directory", Path.Combine(directory, "reports"));
+        await host.Services.GetRequiredService<ISettingsProvider>().SetAsync("Reports.Directory", Path.Combine(host.Directory, "reports"));
         return host;
-    }
-
-    public async Task<T> InScopeAsync<T>(Func<IServiceProvider, Task<T>> action)
-    {
-        await using var scope = Services.CreateAsyncScope();
-        return await action(scope.ServiceProvider);
     }
 
     public Task<Device> AddDeviceAsync(Device device) => InScopeAsync(async sp =>
@@ -72,12 +50,6 @@ internal sealed class ReportHost : IAsyncDisposable
         await sp.GetRequiredService<IUnitOfWork>().SaveChangesAsync();
         return device;
     });
-
-    public async ValueTask DisposeAsync()
-    {
-        await Services.DisposeAsync();
-        if (System.IO.Directory.Exists(Directory)) System.IO.Directory.Delete(Directory, recursive: true);
-    }
 }
 
 /// <summary>Runs the poppler tools (Debian poppler-utils) on a PDF and writes small PNGs.</summary>

@@ -1,14 +1,11 @@
 using System.Text;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using NetMon.Core.Abstractions;
 using NetMon.Core.Common;
 using NetMon.Core.Domain.Entities;
 using NetMon.Core.Domain.Enums;
-using NetMon.Infrastructure;
 using NetMon.Infrastructure.Data;
-using NetMon.Infrastructure.Security;
 using NetMon.Services.Hosting;
 using NetMon.Services.Terminal;
 using NetMon.Tests.Infrastructure;
@@ -21,14 +18,8 @@ namespace NetMon.Tests.Services;
 /// folder), the settings provider, and one device at 127.0.0.1:2222 whose CLI credential is the
 /// stand-in's netmon-cisco login.
 /// </summary>
-file sealed class TerminalHost : IAsyncDisposable
+file sealed class TerminalHost() : ServiceHost("terminal")
 {
-    private readonly string _directory;
-
-    private TerminalHost(ServiceProvider services, string directory) => (Services, _directory) = (services, directory);
-
-    public ServiceProvider Services { get; }
-
     public SshTerminalService Terminals => Services.GetRequiredService<SshTerminalService>();
 
     public int DeviceId { get; private set; }
@@ -36,23 +27,15 @@ file sealed class TerminalHost : IAsyncDisposable
     public static async Task<TerminalHost> StartAsync(TestDatabase database)
     {
         StandIns.Start("ssh");
-        var configuration = new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:NetMon"] = database.ConnectionString })
-            .Build();
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.AddSingleton<IConfiguration>(configuration);
-        services.AddNetMonInfrastructure(configuration);
-        var directory = Path.Combine(Path.GetTempPath(), "netmon-terminal-" + Guid.NewGuid().ToString("N"));
-        var protector = new SecretProtector(Path.Combine(directory, "secrets.key"));
-        services.AddSingleton<ISecretProtector>(protector);
-        services.AddSingleton<ISettingsProvider, SettingsProvider>();
-        services.AddSingleton<SshTerminalService>();
-
-        var host = new TerminalHost(services.BuildServiceProvider(), directory);
+        var host = new TerminalHost();
+        await host.BuildAsync(database, "Terminal-test-1!", services =>
+        {
+            services.AddSingleton<ISettingsProvider, SettingsProvider>();
+            services.AddSingleton<SshTerminalService>();
+        }, systemAudit: false);
         await using var scope = host.Services.CreateAsyncScope();
         var sp = scope.ServiceProvider;
-        await sp.GetRequiredService<DbInitializer>().InitializeAsync("Terminal-test-1!");
+        var protector = sp.GetRequiredService<ISecretProtector>();
         var device = new Device
         {
             Name = "router",
@@ -86,11 +69,10 @@ file sealed class TerminalHost : IAsyncDisposable
             .Where(a => a.Action == action).OrderBy(a => a.Id).ToListAsync();
     }
 
-    public async ValueTask DisposeAsync()
+    public override async ValueTask DisposeAsync()
     {
         foreach (var session in Terminals.OpenSessions) await session.CloseAsync("The test ended.");
-        await Services.DisposeAsync();
-        if (Directory.Exists(_directory)) Directory.Delete(_directory, recursive: true);
+        await base.DisposeAsync();
     }
 }
 
