@@ -81,7 +81,10 @@ try
     builder.Services.AddNetMonAuthentication(builder.Configuration);
     builder.Services.AddNetMonUi();
 
-    builder.Services.AddRazorComponents().AddInteractiveServerComponents();
+    // PNG and PDF exports (Charts, TopologyMap) return the rasterised image as base64 through JS
+    // interop, far above SignalR's 32 KB default for one incoming message.
+    builder.Services.AddRazorComponents().AddInteractiveServerComponents()
+        .AddHubOptions(o => o.MaximumReceiveMessageSize = 16 * 1024 * 1024);
     builder.Services.AddCascadingAuthenticationState();
     builder.Services.AddScoped<CircuitIdentityHandler>();
     // Blazor runs every registered CircuitHandler, so the handler is registered once as itself and

@@ -132,6 +132,9 @@ public sealed class DeviceService : IDeviceService
             return Result<Device>.Conflict($"A device with IP address {device.IpAddress} already exists.");
         }
 
+        // As on create, a blank name falls back to the address.
+        if (string.IsNullOrWhiteSpace(device.Name)) device.Name = device.IpAddress;
+
         // The "before" snapshot is taken before any field is copied, so the audit record shows the
         // old values.
         var before = Snapshot(existing);

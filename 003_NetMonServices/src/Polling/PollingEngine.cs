@@ -449,7 +449,8 @@ public sealed class PollingEngine : BackgroundService, IPollingEngine
     private async Task<DeviceTemplate> LoadTemplateAsync(IServiceProvider services, Device device, CancellationToken ct)
     {
         var template = device.Template;
-        if (template is null)
+        // DeviceService stores the generic template when none is chosen, so that one is matched again.
+        if (template is null || template.Vendor == DeviceVendor.Generic)
         {
             var matched = await _templates.MatchAsync(device.SysObjectId, device.SysDescription, device.Model, ct)
                           ?? await _templates.GetGenericAsync(ct);

@@ -202,7 +202,7 @@ public sealed class ReportService : IReportService
         try
         {
             var mail = new MimeMessage { Subject = $"[NetMon] Report: {report.Name} ({run.RangeStartUtc:yyyy-MM-dd} to {run.RangeEndUtc:yyyy-MM-dd})" };
-            foreach (var to in report.EmailTo.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            foreach (var to in report.EmailTo.Split([';', ','], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                 mail.To.Add(MailboxAddress.Parse(to));
             var body = new BodyBuilder
             {

@@ -84,6 +84,8 @@ public class NetMonDbContext(DbContextOptions<NetMonDbContext> options) : DbCont
         model.Entity<NetFlowRecord>().HasIndex(e => e.ReceivedUtc);
         model.Entity<MonitorLogEntry>().HasIndex(e => e.TimestampUtc);
         model.Entity<AuditLog>().HasIndex(e => e.TimestampUtc);
+        // AuditLog.EntityType has no initialiser and AuditService passes null for entries about no entity.
+        model.Entity<AuditLog>().Property(e => e.EntityType).IsRequired(false);
 
         // An optional reference is cleared in the database when its target row is deleted.
         foreach (var foreignKey in model.Model.GetEntityTypes().SelectMany(e => e.GetForeignKeys()))

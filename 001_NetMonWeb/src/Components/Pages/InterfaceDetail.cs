@@ -821,6 +821,8 @@ public class InterfaceDetail : NetMonPage
 
                 interfaces.Update(row);
                 await unitOfWork.SaveChangesAsync(ct);
+                await services.GetRequiredService<IAuditService>().RecordAsync(AuditAction.Update,
+                    $"Updated interface {row.DisplayName} on device {row.DeviceId}", "Interface", row.Id.ToString(), row.Name, ct: ct);
                 return true;
             });
 

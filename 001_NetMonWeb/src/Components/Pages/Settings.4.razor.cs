@@ -190,6 +190,8 @@ public partial class Settings : NetMonPage, IDisposable
                         || !string.Equals(result.EffectiveValue, definition.DefaultValue, StringComparison.Ordinal))
                         restartNeeded = true;
                 }
+
+                _settings = await services.GetRequiredService<ISettingRepository>().ListAsync(null, ct);
             });
 
             // Edits are cleared only once every update has succeeded; after any failure they stay

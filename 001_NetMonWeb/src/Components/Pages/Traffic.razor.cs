@@ -286,7 +286,7 @@ public class Traffic : NetMonPage
         builder.AddMarkupContent(129, "\n        ");
 
         builder.OpenComponent<StatTile>(130);
-        builder.AddComponentParameter(131, "Label", "Packets");
+        builder.AddComponentParameter(131, "Label", "Flows");
         builder.AddComponentParameter(132, "Value", Invariant(_totalPackets));
         builder.AddComponentParameter(133, "Sub", "In this window");
         builder.AddComponentParameter(134, "Status", "accent");
