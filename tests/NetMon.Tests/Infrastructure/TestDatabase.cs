@@ -26,11 +26,32 @@ public sealed class TestDatabase : IAsyncLifetime
         await context.Database.EnsureCreatedAsync();
     }
 
+    /// <summary>
+    /// Drops the database. A background service of the class under test may still be opening a
+    /// connection while the drop runs, so it is tried a few times; a database that is still left
+    /// over is only clutter and does not fail the run.
+    /// </summary>
     public async Task DisposeAsync()
     {
         await using var connection = new NpgsqlConnection(Server);
         await connection.OpenAsync();
         await using var drop = new NpgsqlCommand($"DROP DATABASE IF EXISTS \"{_name}\" WITH (FORCE)", connection);
-        await drop.ExecuteNonQueryAsync();
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                await drop.ExecuteNonQueryAsync();
+                return;
+            }
+            catch (PostgresException) when (attempt < 5)
+            {
+                await Task.Delay(500);
+            }
+            catch (PostgresException exception)
+            {
+                Console.Error.WriteLine($"The test database {_name} was left behind: {exception.MessageText}");
+                return;
+            }
+        }
     }
 }

@@ -1,8 +1,15 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
 using Microsoft.AspNetCore.Components.Server;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
+using NetMon.Core.Abstractions;
+using NetMon.Core.Domain.Entities;
+using NetMon.Core.Domain.Enums;
+using NetMon.Services.Topology;
 using NetMon.Tests.Infrastructure;
 
 namespace NetMon.Tests.Jobs;
@@ -12,6 +19,7 @@ namespace NetMon.Tests.Jobs;
 /// image (base64, about 120 KB for one chart) back through the Blazor circuit, so the circuit hub
 /// must accept messages far above SignalR's 32 KB default, or the circuit drops on "Save as image".
 /// </summary>
+[Collection("Program")]
 public class Issue10Tests : IClassFixture<TestDatabase>, IDisposable
 {
     private readonly WebApplicationFactory<Program> _factory;
@@ -46,5 +54,293 @@ public class Issue10Tests : IClassFixture<TestDatabase>, IDisposable
         Assert.Equal(new[] { "127.0.0.1", "127.0.0.2" }, discovery.ExpandTarget("127.0.0.1, 127.0.0.2", 65536));
         Assert.ThrowsAny<ArgumentException>(() => discovery.ExpandTarget("127.0.0.0/8", 65536));
         Assert.ThrowsAny<FormatException>(() => discovery.ExpandTarget("127.0.0.300", 65536));
+    }
+
+    /// <summary>A program on its own test database, set up and signed in as the administrator.</summary>
+    internal static WebApplicationFactory<Program> Start(TestDatabase database) =>
+        new WebApplicationFactory<Program>().WithWebHostBuilder(host => host
+            .UseSetting("ConnectionStrings:NetMon", database.ConnectionString)
+            .UseSetting("Listeners:Syslog:Enabled", "false")
+            .UseSetting("Listeners:Traps:Enabled", "false")
+            .UseSetting("Listeners:Flow:Enabled", "false"));
+
+    internal static async Task<HttpClient> SignInAsync(WebApplicationFactory<Program> factory)
+    {
+        var client = factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        var setup = await client.PostAsJsonAsync("/api/v1/auth/setup", new
+        {
+            username = "owner", displayName = "Owner", email = "", password = "Str0ng-Passw0rd!",
+            authorizationAccepted = true, authorizedBy = "Owner",
+        });
+        // 409: an earlier test of the class has already set this database up.
+        Assert.True(setup.IsSuccessStatusCode || setup.StatusCode == HttpStatusCode.Conflict, await setup.Content.ReadAsStringAsync());
+        var login = await client.PostAsJsonAsync("/api/v1/auth/login", new { username = "owner", password = "Str0ng-Passw0rd!" });
+        login.EnsureSuccessStatusCode();
+        client.DefaultRequestHeaders.Add("Cookie",
+            login.Headers.GetValues("Set-Cookie").First(c => c.StartsWith("NetMon.Session=")).Split(';')[0]);
+        return client;
+    }
+
+    internal static async Task<JsonElement> Json(HttpResponseMessage response)
+    {
+        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+        return await response.Content.ReadFromJsonAsync<JsonElement>();
+    }
+
+    internal static async Task<int> AddDeviceAsync(HttpClient client, object body) =>
+        (await Json(await client.PostAsJsonAsync("/api/v1/devices", body))).GetProperty("id").GetInt32();
+
+    internal static async Task<int> AddCommunityAsync(HttpClient client, string community) =>
+        (await Json(await client.PostAsJsonAsync("/api/v1/credentials", new
+        {
+            name = "snmp-" + community, type = "SnmpV1V2c", snmpVersion = "V2c", readCommunity = community, isEnabled = true,
+        }))).GetProperty("id").GetInt32();
+
+    /// <summary>Reads every 100 ms until the condition holds, for at most 30 seconds.</summary>
+    internal static async Task<T> Until<T>(Func<Task<T>> read, Func<T, bool> done)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (true)
+        {
+            var value = await read();
+            if (done(value) || DateTime.UtcNow > deadline) return value;
+            await Task.Delay(100);
+        }
+    }
+
+    /// <summary>Job 1: a scan of 127.0.0.1/30 finds the snmpd agent; the job is renamed, repeated and deleted, one host probed and the find added.</summary>
+    [Collection("Program")]
+    public class Discovery(TestDatabase database) : IClassFixture<TestDatabase>
+    {
+        [Fact]
+        public async Task A_scan_finds_the_agent_which_is_probed_and_added_and_the_job_renamed_repeated_and_deleted()
+        {
+            StandIns.Start("snmp");
+            using var factory = Start(database);
+            var client = await SignInAsync(factory);
+            var credential = await AddCommunityAsync(client, "public");
+            using var scope = factory.Services.CreateScope();
+            var discovery = scope.ServiceProvider.GetRequiredService<IDiscoveryService>();
+            DiscoveryJob Job(string name) => new()
+            {
+                Name = name, Target = "127.0.0.1/30", UseIcmp = true, UseSnmp = true, ProbeTcpPorts = false,
+                CredentialIds = credential.ToString(), AutoAddDevices = false, SnmpTimeoutMs = 1000,
+            };
+            async Task<DiscoveryJob> RunAsync(string name)
+            {
+                var started = await discovery.StartAsync(Job(name));
+                Assert.True(started.IsSuccess, started.Error);
+                var job = await Until(() => discovery.GetAsync(started.Value!.Id),
+                    j => j!.Status is not (DiscoveryStatus.Pending or DiscoveryStatus.Running));
+                Assert.Equal(DiscoveryStatus.Completed, job!.Status);
+                return job;
+            }
+
+            var first = await RunAsync("loopback");
+            var agent = first.Results.Single(r => r.IpAddress == "127.0.0.1");
+            Assert.Equal("netmon-snmpd", agent.SysName);
+            Assert.NotEqual(DeviceVendor.Unknown, agent.DetectedVendor);
+
+            Assert.True((await discovery.RenameAsync(first.Id, "loopback scan")).IsSuccess);
+            Assert.Equal("loopback scan", (await discovery.GetAsync(first.Id))!.Name);
+            var repeat = await RunAsync("loopback scan (repeat)");
+            Assert.Contains(repeat.Results, r => r.IpAddress == "127.0.0.1" && r.SysName == "netmon-snmpd");
+            Assert.Equal("netmon-snmpd", (await discovery.ProbeSingleAsync("127.0.0.1", [credential])).SysName);
+
+            var device = await AddDeviceAsync(client, new { ipAddress = agent.IpAddress, name = agent.SysName, snmpCredentialId = credential });
+            Assert.Equal("netmon-snmpd", (await Json(await client.GetAsync($"/api/v1/devices/{device}"))).GetProperty("name").GetString());
+            Assert.True((await discovery.DeleteAsync(first.Id)).IsSuccess);
+            Assert.Null(await discovery.GetAsync(first.Id));
+        }
+    }
+
+    /// <summary>Job 2: an instance is created, edited, made the default, paused and resumed, given a device and summarised; an empty one is deleted.</summary>
+    [Collection("Program")]
+    public class Instances(TestDatabase database) : IClassFixture<TestDatabase>
+    {
+        [Fact]
+        public async Task An_instance_is_created_edited_made_default_paused_resumed_assigned_and_an_empty_one_deleted()
+        {
+            using var factory = Start(database);
+            var client = await SignInAsync(factory);
+            using var scope = factory.Services.CreateScope();
+            var instances = scope.ServiceProvider.GetRequiredService<IMonitoringInstanceService>();
+
+            var created = await instances.CreateAsync(new MonitoringInstance { Name = "Branch", Code = "BR" });
+            Assert.True(created.IsSuccess, created.Error);
+            var id = created.Value!.Id;
+            var edit = (await instances.GetAsync(id))!;
+            edit.Description = "Branch office";
+            Assert.True((await instances.UpdateAsync(edit)).IsSuccess);
+            Assert.Equal("Branch office", (await instances.GetAsync(id))!.Description);
+
+            Assert.True((await instances.SetDefaultAsync(id)).IsSuccess);
+            Assert.Equal(id, (await instances.GetDefaultAsync()).Id);
+            Assert.True((await instances.SetStateAsync(id, InstanceState.Paused, "test")).IsSuccess);
+            Assert.Equal(InstanceState.Paused, (await instances.GetAsync(id))!.State);
+            Assert.True((await instances.SetStateAsync(id, InstanceState.Enabled)).IsSuccess);
+            Assert.Equal(InstanceState.Enabled, (await instances.GetAsync(id))!.State);
+
+            var device = await AddDeviceAsync(client, new { ipAddress = "127.0.0.2", name = "branch-host" });
+            var assigned = await instances.AssignDevicesAsync(id, [device]);
+            Assert.True(assigned.IsSuccess, assigned.Error);
+            var summary = await instances.GetSummaryAsync(id);
+            Assert.Equal(("Branch", 1), (summary.Name, summary.DeviceCount));
+
+            var empty = await instances.CreateAsync(new MonitoringInstance { Name = "Empty" });
+            Assert.True((await instances.DeleteAsync(empty.Value!.Id)).IsSuccess);
+            Assert.Null(await instances.GetAsync(empty.Value.Id));
+        }
+    }
+
+    /// <summary>Job 3 through /api/v1/charts, and the series planning rules of GET /api/v1/charts/{id}/data.</summary>
+    [Collection("Program")]
+    public class Charts(TestDatabase database) : IClassFixture<TestDatabase>
+    {
+        private static async Task<(HttpClient Client, int InstanceId)> ArrangeAsync(WebApplicationFactory<Program> factory, string name)
+        {
+            var client = await SignInAsync(factory);
+            using var scope = factory.Services.CreateScope();
+            var created = await scope.ServiceProvider.GetRequiredService<IMonitoringInstanceService>()
+                .CreateAsync(new MonitoringInstance { Name = name });
+            Assert.True(created.IsSuccess, created.Error);
+            return (client, created.Value!.Id);
+        }
+
+        private static object Chart(int instanceId, string name, int rangeMinutes = 360, string? rollup = null) => new
+        {
+            instanceId, name, rangeMinutes, rollup,
+            series = new[] { new { metricKind = "IcmpRoundTripMs", metricKey = "" } },
+        };
+
+        [Fact]
+        public async Task Starter_charts_and_a_chart_are_created_edited_duplicated_plotted_exported_and_deleted()
+        {
+            using var factory = Start(database);
+            var (client, instance) = await ArrangeAsync(factory, "Charts");
+
+            var defaults = await Json(await client.PostAsync($"/api/v1/charts/instance/{instance}/defaults", null));
+            Assert.True(defaults.GetProperty("created").GetInt32() > 0);
+            Assert.Equal(0, (await Json(await client.PostAsync($"/api/v1/charts/instance/{instance}/defaults", null))).GetProperty("created").GetInt32());
+
+            Assert.Equal(HttpStatusCode.BadRequest,
+                (await client.PostAsJsonAsync("/api/v1/charts", Chart(instance, "No range", 0))).StatusCode);
+            var id = (await Json(await client.PostAsJsonAsync("/api/v1/charts", Chart(instance, "Latency")))).GetProperty("id").GetInt32();
+            var edited = await Json(await client.PutAsJsonAsync($"/api/v1/charts/{id}", Chart(instance, "Latency (ms)", 60)));
+            Assert.Equal(("Latency (ms)", 60), (edited.GetProperty("name").GetString(), edited.GetProperty("rangeMinutes").GetInt32()));
+            var copy = (await Json(await client.PostAsJsonAsync($"/api/v1/charts/{id}/duplicate", new { name = "Latency copy" }))).GetProperty("id").GetInt32();
+            Assert.NotEqual(id, copy);
+
+            var data = await Json(await client.GetAsync($"/api/v1/charts/{id}/data"));
+            Assert.Equal(1, data.GetProperty("series").GetArrayLength());
+
+            var csv = await client.PostAsJsonAsync($"/api/v1/charts/{id}/export", new { format = "Csv" });
+            Assert.True(csv.IsSuccessStatusCode, await csv.Content.ReadAsStringAsync());
+            Assert.NotEmpty(await csv.Content.ReadAsByteArrayAsync());
+            var svg = await client.PostAsJsonAsync($"/api/v1/charts/{id}/export", new { format = "Svg", svg = "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"10\" height=\"10\"><g/></svg>" });
+            Assert.True(svg.IsSuccessStatusCode, await svg.Content.ReadAsStringAsync());
+            Assert.Contains("<svg", await svg.Content.ReadAsStringAsync());
+
+            Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"/api/v1/charts/{copy}")).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/v1/charts/{copy}")).StatusCode);
+        }
+
+        [Fact]
+        public async Task Series_are_planned_over_the_charts_range_with_a_rollup_chosen_from_the_window()
+        {
+            using var factory = Start(database);
+            var (client, instance) = await ArrangeAsync(factory, "Planning");
+            var id = (await Json(await client.PostAsJsonAsync("/api/v1/charts", Chart(instance, "Planned")))).GetProperty("id").GetInt32();
+            var to = new DateTime(2026, 12, 1, 12, 0, 0, DateTimeKind.Utc);
+            async Task<(TimeSpan Window, string Rollup)> PlanAsync(int chart, DateTime? from, DateTime? until)
+            {
+                var query = string.Join("&", new[] { from is { } f ? "fromUtc=" + Uri.EscapeDataString(f.ToString("o")) : null,
+                    until is { } u ? "toUtc=" + Uri.EscapeDataString(u.ToString("o")) : null }.Where(q => q is not null));
+                var data = await Json(await client.GetAsync($"/api/v1/charts/{chart}/data?{query}"));
+                return (data.GetProperty("toUtc").GetDateTime() - data.GetProperty("fromUtc").GetDateTime(), data.GetProperty("rollup").GetString()!);
+            }
+
+            // The chart's own six hours, ending now, are plotted raw.
+            Assert.Equal((TimeSpan.FromHours(6), "Raw"), await PlanAsync(id, null, null));
+            Assert.Equal((TimeSpan.FromDays(2), "FiveMinutes"), await PlanAsync(id, to.AddDays(-2), to));
+            Assert.Equal((TimeSpan.FromDays(30), "OneHour"), await PlanAsync(id, to.AddDays(-30), to));
+            Assert.Equal((TimeSpan.FromDays(31), "OneDay"), await PlanAsync(id, to.AddDays(-31), to));
+            // A window that ends before it starts falls back to the chart's range ending at toUtc.
+            Assert.Equal((TimeSpan.FromHours(6), "Raw"), await PlanAsync(id, to.AddHours(1), to));
+            // A rollup set on the chart wins over the one the window would choose.
+            var hourly = (await Json(await client.PostAsJsonAsync("/api/v1/charts", Chart(instance, "Hourly", 60, "OneHour")))).GetProperty("id").GetInt32();
+            Assert.Equal((TimeSpan.FromHours(1), "OneHour"), await PlanAsync(hourly, null, null));
+        }
+    }
+
+    /// <summary>Job 4: the snmpsim Cisco agent's neighbours become links; positions are saved and a manual link added, edited and deleted.</summary>
+    [Collection("Program")]
+    public class TopologyMap(TestDatabase database) : IClassFixture<TestDatabase>
+    {
+        [Fact]
+        public async Task Neighbours_are_learned_positions_saved_and_a_manual_link_added_edited_and_deleted()
+        {
+            StandIns.Start("snmp");
+            using var factory = Start(database);
+            var client = await SignInAsync(factory);
+            var topology = factory.Services.GetRequiredService<TopologyService>();
+            var cisco = await AddDeviceAsync(client, new { ipAddress = "127.0.0.1", name = "cisco", snmpPort = 1161, snmpCredentialId = await AddCommunityAsync(client, "cisco") });
+            var peer = await AddDeviceAsync(client, new { ipAddress = "127.0.0.2", name = "peer" });
+
+            await Json(await client.PostAsync($"/api/v1/devices/{cisco}/poll", null));
+            var learned = await Until(() => topology.ListLinksAsync(true),
+                links => links.Any(l => l.LocalDeviceId == cisco && l.Protocol is TopologyProtocol.Lldp or TopologyProtocol.Cdp));
+            Assert.Contains(learned, l => l.LocalDeviceId == cisco && l.Protocol is TopologyProtocol.Lldp or TopologyProtocol.Cdp);
+
+            await topology.SavePositionsAsync("main", [
+                new MapNodePosition { Layout = "main", DeviceId = cisco, X = 100, Y = 200, IsPinned = true },
+                new MapNodePosition { Layout = "main", DeviceId = peer, X = 300, Y = 200 },
+            ]);
+            var added = await topology.AddManualLinkAsync(cisco, peer, "Gi0/1", "eth0", "lab cable");
+            Assert.True(added.IsSuccess, added.Error);
+            Assert.True((await topology.UpdateLinkAsync(added.Value!.Id, "Gi0/2", "eth0", "moved")).IsSuccess);
+
+            var map = await topology.BuildMapAsync();
+            var node = map.Nodes.Single(n => n.DeviceId == cisco);
+            Assert.Equal((100d, 200d, true), (node.X, node.Y, node.Pinned));
+            var edge = map.Edges.Single(e => e.LinkId == added.Value.Id);
+            Assert.Equal(("Gi0/2", TopologyProtocol.Manual), (edge.FromPort, edge.Protocol));
+
+            Assert.True((await topology.DeleteLinkAsync(added.Value.Id)).IsSuccess);
+            Assert.DoesNotContain(await topology.ListLinksAsync(false), l => l.Id == added.Value.Id);
+        }
+    }
+
+    /// <summary>The map's link merging: a link reported from both ends is one edge, a neighbour not in the inventory is listed apart.</summary>
+    [Collection("Program")]
+    public class TopologyLinks(TestDatabase database) : IClassFixture<TestDatabase>
+    {
+        [Fact]
+        public async Task Links_from_both_ends_merge_into_one_edge_and_unknown_neighbours_stay_apart()
+        {
+            using var factory = Start(database);
+            var client = await SignInAsync(factory);
+            var topology = factory.Services.GetRequiredService<TopologyService>();
+            var a = await AddDeviceAsync(client, new { ipAddress = "127.0.0.2", name = "switch-a" });
+            var b = await AddDeviceAsync(client, new { ipAddress = "127.0.0.3", name = "switch-b" });
+
+            using (var scope = factory.Services.CreateScope())
+            {
+                var links = scope.ServiceProvider.GetRequiredService<ITopologyRepository>();
+                await links.AddLinkAsync(new TopologyLink { LocalDeviceId = a, RemoteDeviceId = b, LocalPortName = "1", RemotePortName = "2", Protocol = TopologyProtocol.Lldp });
+                await links.AddLinkAsync(new TopologyLink { LocalDeviceId = b, RemoteDeviceId = a, LocalPortName = "2", RemotePortName = "1", Protocol = TopologyProtocol.Cdp });
+                await links.AddLinkAsync(new TopologyLink { LocalDeviceId = a, LocalPortName = "3", RemoteSystemName = "edge-router", Protocol = TopologyProtocol.Lldp });
+                await links.AddLinkAsync(new TopologyLink { LocalDeviceId = b, RemoteDeviceId = a, Protocol = TopologyProtocol.Lldp, IsActive = false });
+            }
+
+            var map = await topology.BuildMapAsync();
+            var edge = Assert.Single(map.Edges);
+            Assert.Equal((Math.Min(a, b), Math.Max(a, b)), (Math.Min(edge.FromDeviceId, edge.ToDeviceId), Math.Max(edge.FromDeviceId, edge.ToDeviceId)));
+            var neighbour = Assert.Single(map.Unmanaged);
+            Assert.Equal(("edge-router", a), (neighbour.SystemName, neighbour.SeenFromDeviceId));
+
+            Assert.True((await topology.AddManualLinkAsync(a, a, null, null, null)).IsFailure);
+            Assert.True((await topology.AddManualLinkAsync(0, b, null, null, null)).IsFailure);
+        }
     }
 }

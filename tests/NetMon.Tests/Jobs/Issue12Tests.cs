@@ -1,3 +1,10 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using NetMon.Core.Abstractions;
@@ -11,6 +18,7 @@ using NetMon.Tests.Services;
 namespace NetMon.Tests.Jobs;
 
 /// <summary>Rules the syslog, trap, traffic, purge and report jobs rest on.</summary>
+[Collection("Program")]
 public sealed class Issue12ReportDeliveryTests(TestDatabase database) : IClassFixture<TestDatabase>
 {
     /// <summary>The Reports page asks for a comma separated list of addresses; each one gets the mail.</summary>
@@ -44,5 +52,284 @@ public sealed class Issue12ReportDeliveryTests(TestDatabase database) : IClassFi
         var mail = Directory.GetFiles("/tmp/netmon-smtp/new").Select(File.ReadAllText).Single(m => m.Contains($"Inventory {tag}"));
         Assert.Contains($"ops-{tag}@localhost", mail);
         Assert.Contains($"noc-{tag}@localhost", mail);
+    }
+}
+
+/// <summary>The program on a database of its own with its listeners on free loopback ports, set up,
+/// signed in, and 127.0.0.1 added as a flow source.</summary>
+public sealed class Issue12Program : IAsyncLifetime
+{
+    private readonly TestDatabase _database = new();
+    private WebApplicationFactory<Program>? _factory;
+
+    public HttpClient Client { get; private set; } = null!;
+    public IServiceProvider Services => _factory!.Services;
+    public int SyslogPort { get; } = FreeUdpPort();
+    public int TrapPort { get; } = FreeUdpPort();
+    public int NetFlowPort { get; } = FreeUdpPort();
+    public int IpfixPort { get; } = FreeUdpPort();
+    public int SFlowPort { get; } = FreeUdpPort();
+    public int DeviceId { get; private set; }
+
+    private static int FreeUdpPort()
+    {
+        using var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        return ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+    }
+
+    public async Task InitializeAsync()
+    {
+        await _database.InitializeAsync();
+        _factory = new WebApplicationFactory<Program>().WithWebHostBuilder(host => host
+            .UseSetting("ConnectionStrings:NetMon", _database.ConnectionString)
+            .UseSetting("Listeners:Syslog:UdpPort", SyslogPort.ToString())
+            .UseSetting("Listeners:Syslog:BindAddress", "127.0.0.1")
+            .UseSetting("Listeners:Traps:UdpPort", TrapPort.ToString())
+            .UseSetting("Listeners:Traps:BindAddress", "127.0.0.1")
+            .UseSetting("Listeners:Flow:NetFlowPort", NetFlowPort.ToString())
+            .UseSetting("Listeners:Flow:IpfixPort", IpfixPort.ToString())
+            .UseSetting("Listeners:Flow:SFlowPort", SFlowPort.ToString())
+            .UseSetting("Listeners:Flow:BindAddress", "127.0.0.1"));
+        Client = _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+
+        var setup = await Client.PostAsJsonAsync("/api/v1/auth/setup", new
+        {
+            username = "owner", displayName = "Owner", email = "", password = "Str0ng-Passw0rd!",
+            authorizationAccepted = true, authorizedBy = "Owner",
+        });
+        Assert.True(setup.IsSuccessStatusCode, await setup.Content.ReadAsStringAsync());
+        var login = await Client.PostAsJsonAsync("/api/v1/auth/login", new { username = "owner", password = "Str0ng-Passw0rd!" });
+        Assert.True(login.IsSuccessStatusCode, await login.Content.ReadAsStringAsync());
+        Client.DefaultRequestHeaders.Add("Cookie", login.Headers.GetValues("Set-Cookie").First(c => c.StartsWith("NetMon.Session=")).Split(';')[0]);
+
+        var device = await JsonAsync(await Client.PostAsJsonAsync("/api/v1/devices", new
+        {
+            ipAddress = "127.0.0.1", name = "issue12-loopback", isMonitoringEnabled = false, isIcmpEnabled = false,
+            isSnmpEnabled = false, isInterfaceMonitoringEnabled = false, isFlowSourceEnabled = true,
+        }));
+        DeviceId = device.GetProperty("id").GetInt32();
+    }
+
+    public async Task DisposeAsync()
+    {
+        if (_factory is not null) await _factory.DisposeAsync();
+        await _database.DisposeAsync();
+    }
+
+    public static async Task<JsonElement> JsonAsync(HttpResponseMessage response)
+    {
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {text}");
+        return JsonDocument.Parse(text).RootElement.Clone();
+    }
+
+    /// <summary>GETs <paramref name="path"/> every 100 ms for up to 30 s until <paramref name="done"/> holds.</summary>
+    public async Task<JsonElement> PollAsync(string path, Func<JsonElement, bool> done)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (true)
+        {
+            var json = await JsonAsync(await Client.GetAsync(path));
+            if (done(json)) return json;
+            Assert.True(DateTime.UtcNow < deadline, $"{path} did not show the expected rows within 30 s: {json}");
+            await Task.Delay(100);
+        }
+    }
+
+    public static async Task<(int Code, string Output)> RunAsync(string file, params string[] args)
+    {
+        using var process = Process.Start(new ProcessStartInfo(file, args)
+        {
+            RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = StandIns.Root,
+        })!;
+        var output = process.StandardOutput.ReadToEndAsync();
+        var error = process.StandardError.ReadToEndAsync();
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        await process.WaitForExitAsync(cts.Token);
+        return (process.ExitCode, await output + await error);
+    }
+}
+
+/// <summary>Issue 12's jobs through the program: syslog, traps, traffic, purge and reports.</summary>
+[Collection("Program")]
+public sealed class Issue12Tests(Issue12Program program) : IClassFixture<Issue12Program>
+{
+    private HttpClient Client => program.Client;
+
+    private static int Items(JsonElement page) => page.GetProperty("items").GetArrayLength();
+
+    [Fact]
+    public async Task Syslog_lines_in_both_forms_are_stored_listed_filtered_summarised_and_exported()
+    {
+        var tag = Guid.NewGuid().ToString("N")[..8];
+        using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+        {
+            foreach (var line in new[]
+            {
+                $"<13>Dec 14 05:00:00 edge1 app[42]: bsd-{tag} link up",
+                $"<11>1 2026-12-14T05:00:00Z edge1 app 42 ID7 - ietf-{tag} link down",
+            })
+            {
+                var bytes = Encoding.UTF8.GetBytes(line);
+                await udp.SendAsync(bytes, bytes.Length, new IPEndPoint(IPAddress.Loopback, program.SyslogPort));
+            }
+        }
+
+        var page = await program.PollAsync($"/api/v1/logs/syslog?search={tag}&pageSize=10", p => Items(p) == 2);
+        var rows = page.GetProperty("items").EnumerateArray().ToList();
+        var bsd = rows.Single(r => r.GetProperty("message").GetString()!.Contains($"bsd-{tag}"));
+        var ietf = rows.Single(r => r.GetProperty("message").GetString()!.Contains($"ietf-{tag}"));
+        Assert.Equal("Notice", bsd.GetProperty("severity").GetString());
+        Assert.Equal("User", bsd.GetProperty("facility").GetString(), ignoreCase: true);
+        Assert.Equal("edge1", bsd.GetProperty("hostname").GetString());
+        Assert.Equal("Error", ietf.GetProperty("severity").GetString());
+        Assert.All(rows, r => Assert.Equal(program.DeviceId, r.GetProperty("deviceId").GetInt32()));
+
+        // Filters: by device, by the worst severity, by text.
+        Assert.Equal(1, Items(await Issue12Program.JsonAsync(await Client.GetAsync($"/api/v1/logs/syslog?search={tag}&maxSeverity=Error"))));
+        Assert.Equal(2, Items(await Issue12Program.JsonAsync(await Client.GetAsync($"/api/v1/logs/syslog?search={tag}&deviceId={program.DeviceId}"))));
+        Assert.Equal(1, Items(await Issue12Program.JsonAsync(await Client.GetAsync($"/api/v1/logs/syslog?search=ietf-{tag}"))));
+
+        var recent = await Issue12Program.JsonAsync(await Client.GetAsync($"/api/v1/logs/syslog/recent?deviceId={program.DeviceId}&count=500"));
+        Assert.Contains(recent.EnumerateArray(), r => r.GetProperty("message").GetString()!.Contains(tag));
+        Assert.True((await Client.GetAsync("/api/v1/logs/syslog/summary")).IsSuccessStatusCode);
+        var sources = await Issue12Program.JsonAsync(await Client.GetAsync("/api/v1/logs/syslog/top-sources"));
+        Assert.Contains(sources.EnumerateArray(), s => s.GetProperty("sourceIp").GetString() == "127.0.0.1");
+        var csv = await Client.GetStringAsync($"/api/v1/logs/syslog/export?search={tag}");
+        Assert.Contains($"bsd-{tag}", csv);
+        Assert.Contains($"ietf-{tag}", csv);
+    }
+
+    [Fact]
+    public async Task A_v2c_trap_a_v1_trap_and_an_answered_inform_are_stored_and_a_trap_rule_fires()
+    {
+        using (var scope = program.Services.CreateScope())
+        {
+            await scope.ServiceProvider.GetRequiredService<IRepository<AlertRule>>().AddAsync(new AlertRule
+            {
+                Name = "issue12 coldStart... warmStart", Scope = AlertRuleScope.Device, DeviceId = program.DeviceId,
+                ConditionType = AlertConditionType.TrapReceived, TrapOid = "1.3.6.1.6.3.1.1.5.2", Severity = AlertSeverity.Major,
+            });
+            await scope.ServiceProvider.GetRequiredService<IUnitOfWork>().SaveChangesAsync();
+            await scope.ServiceProvider.GetRequiredService<IAlertEngine>().ReloadRulesAsync();
+        }
+        var target = $"127.0.0.1:{program.TrapPort}";
+        var warm = await Issue12Program.RunAsync("snmptrap", "-v", "2c", "-c", "public", target, "", "1.3.6.1.6.3.1.1.5.2");
+        Assert.True(warm.Code == 0, warm.Output);
+        var v2 = await Issue12Program.RunAsync("snmptrap", "-v", "2c", "-c", "public", target, "", "1.3.6.1.6.3.1.1.5.3");
+        Assert.True(v2.Code == 0, v2.Output);
+        var v1 = await Issue12Program.RunAsync("snmptrap", "-v", "1", "-c", "public", target, "1.3.6.1.4.1.8072", "127.0.0.1", "6", "17", "");
+        Assert.True(v1.Code == 0, v1.Output);
+        var inform = await Issue12Program.RunAsync("snmpinform", "-v", "2c", "-c", "public", "-t", "5", "-r", "2", target, "", "1.3.6.1.6.3.1.1.5.4");
+        Assert.True(inform.Code == 0, inform.Output);
+
+        var page = await program.PollAsync($"/api/v1/logs/traps?deviceId={program.DeviceId}&pageSize=100", p =>
+        {
+            var rows = p.GetProperty("items").EnumerateArray().ToList();
+            return rows.Any(r => r.GetProperty("version").GetString() == "V1" && r.GetProperty("specificTrap").ValueKind == JsonValueKind.Number)
+                && rows.Any(r => r.GetProperty("isInform").GetBoolean())
+                && rows.Any(r => r.GetProperty("trapOid").GetString() == "1.3.6.1.6.3.1.1.5.3")
+                && rows.Any(r => r.GetProperty("trapOid").GetString() == "1.3.6.1.6.3.1.1.5.2" && r.GetProperty("alertId").ValueKind == JsonValueKind.Number);
+        });
+        Assert.Contains(page.GetProperty("items").EnumerateArray(), r => r.GetProperty("trapOid").GetString() == "1.3.6.1.6.3.1.1.5.3"
+            && r.GetProperty("alertId").ValueKind == JsonValueKind.Null);
+    }
+
+    [Fact]
+    public async Task An_sflow_datagram_is_stored_for_the_flow_source_and_aggregated()
+    {
+        StandIns.Start("flows");
+        var sflow = await Issue12Program.RunAsync("python3", "stubs/flows/sflow-send.py", program.SFlowPort.ToString());
+        Assert.True(sflow.Code == 0, sflow.Output);
+
+        var query = $"deviceId={program.DeviceId}&port=40001";
+        var page = await program.PollAsync($"/api/v1/flow?{query}", p => p.GetProperty("items").EnumerateArray()
+            .Any(r => r.GetProperty("protocol").GetString() == "SFlowV5"));
+        var record = page.GetProperty("items").EnumerateArray().First(r => r.GetProperty("protocol").GetString() == "SFlowV5");
+        Assert.Equal(80, record.GetProperty("destinationPort").GetInt32());
+        Assert.Equal(512, record.GetProperty("samplingRate").GetInt32());
+
+        Assert.NotEmpty((await Issue12Program.JsonAsync(await Client.GetAsync($"/api/v1/flow/top-talkers?{query}"))).EnumerateArray());
+        Assert.NotEmpty((await Issue12Program.JsonAsync(await Client.GetAsync($"/api/v1/flow/top?field=Conversation&{query}"))).EnumerateArray());
+        var trend = await Issue12Program.JsonAsync(await Client.GetAsync($"/api/v1/flow/trend?bucketSeconds=60&{query}"));
+        Assert.NotEmpty(trend.GetProperty("points").EnumerateArray());
+    }
+
+    [Fact]
+    public async Task Netflow_v5_v9_and_ipfix_exports_from_softflowd_are_stored_for_the_flow_source()
+    {
+        StandIns.Start("flows");
+        var pcap = Path.Combine(Path.GetTempPath(), $"issue12-{Guid.NewGuid():N}.pcap");
+        try
+        {
+            var made = await Issue12Program.RunAsync("python3", "stubs/flows/make-pcap.py", pcap);
+            Assert.True(made.Code == 0, made.Output);
+            foreach (var (version, port) in new[] { ("5", program.NetFlowPort), ("9", program.NetFlowPort), ("10", program.IpfixPort) })
+            {
+                var sent = await Issue12Program.RunAsync("softflowd", "-r", pcap, "-n", $"127.0.0.1:{port}", "-v", version);
+                Assert.True(sent.Code == 0, sent.Output);
+            }
+        }
+        finally
+        {
+            File.Delete(pcap);
+        }
+
+        var page = await program.PollAsync($"/api/v1/flow?deviceId={program.DeviceId}&port=40003&pageSize=100", p =>
+        {
+            var protocols = p.GetProperty("items").EnumerateArray().Select(r => r.GetProperty("protocol").GetString()).ToHashSet();
+            return protocols.IsSupersetOf(["NetFlowV5", "NetFlowV9", "IpfixV10"]);
+        });
+        Assert.All(page.GetProperty("items").EnumerateArray(), r => Assert.Equal(53, r.GetProperty("destinationPort").GetInt32() == 53
+            ? 53 : r.GetProperty("sourcePort").GetInt32()));
+    }
+
+    [Fact]
+    public async Task The_purge_preview_counts_old_syslog_rows_and_the_purge_removes_them()
+    {
+        using var scope = program.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<NetMonDbContext>();
+        db.SyslogEntries.Add(new SyslogEntry
+        {
+            ReceivedUtc = DateTime.UtcNow.AddDays(-400), SourceIp = "127.0.0.1", Message = "issue12 old line",
+            Severity = SyslogSeverity.Informational, Facility = SyslogFacility.User,
+        });
+        await db.SaveChangesAsync();
+
+        var purge = scope.ServiceProvider.GetRequiredService<IRecordPurgeService>();
+        var preview = await purge.CountAsync(PurgeScope.Syslog, TimeSpan.FromDays(365));
+        Assert.True(preview.Matching >= 1);
+        var purged = await purge.PurgeAsync(PurgeScope.Syslog, TimeSpan.FromDays(365));
+        Assert.True(purged.IsSuccess, purged.Error);
+        Assert.Equal(preview.Matching, purged.Value);
+        Assert.Equal(0, (await purge.CountAsync(PurgeScope.Syslog, TimeSpan.FromDays(365))).Matching);
+    }
+
+    [Fact]
+    public async Task A_report_is_refused_without_a_name_created_edited_run_in_each_format_downloaded_and_deleted()
+    {
+        Assert.Equal(HttpStatusCode.BadRequest,
+            (await Client.PostAsJsonAsync("/api/v1/reports", new { name = " ", type = "DeviceInventory", format = "Csv" })).StatusCode);
+        var created = await Client.PostAsJsonAsync("/api/v1/reports", new { name = "issue12 inventory", type = "DeviceInventory", format = "Csv" });
+        Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+        var id = (await Issue12Program.JsonAsync(created)).GetProperty("id").GetInt32();
+        var edited = await Issue12Program.JsonAsync(await Client.PutAsJsonAsync($"/api/v1/reports/{id}",
+            new { name = "issue12 inventory (edited)", type = "DeviceInventory", format = "Csv" }));
+        Assert.Equal("issue12 inventory (edited)", edited.GetProperty("name").GetString());
+
+        var run = await Issue12Program.JsonAsync(await Client.PostAsync($"/api/v1/reports/{id}/run", null));
+        Assert.Equal("Completed", run.GetProperty("status").GetString());
+        var csv = await Client.GetStringAsync(run.GetProperty("downloadUrl").GetString());
+        Assert.Contains("issue12-loopback", csv);
+        foreach (var (format, marker) in new[] { ("Json", "issue12-loopback"), ("Html", "<html"), ("Text", "issue12-loopback"), ("Pdf", "%PDF") })
+        {
+            var other = await Issue12Program.JsonAsync(await Client.PostAsync($"/api/v1/reports/{id}/run?format={format}", null));
+            Assert.Equal(format, other.GetProperty("format").GetString());
+            var bytes = await Client.GetByteArrayAsync(other.GetProperty("downloadUrl").GetString());
+            Assert.Contains(marker, Encoding.UTF8.GetString(bytes), StringComparison.OrdinalIgnoreCase);
+        }
+
+        Assert.Equal(HttpStatusCode.NoContent, (await Client.DeleteAsync($"/api/v1/reports/{id}")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await Client.GetAsync($"/api/v1/reports/{id}")).StatusCode);
     }
 }

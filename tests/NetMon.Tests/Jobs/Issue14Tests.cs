@@ -92,6 +92,7 @@ public sealed class Issue14Program : IAsyncLifetime
 }
 
 /// <summary>Issue 14: packet capture, its analysis and the Wireshark tooling, each through the program's API.</summary>
+[Collection("Program")]
 public class Issue14Tests(Issue14Program program) : IClassFixture<Issue14Program>
 {
     private HttpClient Client => program.Client;

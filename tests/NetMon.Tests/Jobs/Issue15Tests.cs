@@ -20,6 +20,7 @@ namespace NetMon.Tests.Jobs;
 /// 403, API tokens (issue, use, revoke, Security:AllowApiTokens false), changing one's own password,
 /// settings validated and then read by the services, and the audit trail of it all.
 /// </summary>
+[Collection("Program")]
 public class Issue15Tests : IClassFixture<TestDatabase>, IDisposable
 {
     private const string OwnerPassword = "Str0ng-Passw0rd!";

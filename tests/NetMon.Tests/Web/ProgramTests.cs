@@ -1,11 +1,13 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Reflection;
 using Microsoft.AspNetCore.Mvc.Testing;
 using NetMon.Tests.Infrastructure;
 
 namespace NetMon.Tests.Web;
 
 /// <summary>The program as it starts, on a database of its own, driven over HTTP.</summary>
+[Collection("Program")]
 public class ProgramTests : IClassFixture<TestDatabase>, IDisposable
 {
     private readonly WebApplicationFactory<Program> _factory;
@@ -24,6 +26,9 @@ public class ProgramTests : IClassFixture<TestDatabase>, IDisposable
     [Fact]
     public async Task Setup_then_sign_in_then_the_current_user_answers()
     {
+        // The gate remembers a finished setup for the whole process; other test classes of this run
+        // set up programs of their own.
+        typeof(NetMon.Web.Auth.SetupGate).GetField("_setupComplete", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
         var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
 
         // Before setup every page leads to /setup.

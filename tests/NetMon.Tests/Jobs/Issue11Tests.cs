@@ -1,0 +1,317 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using NetMon.Core.Abstractions;
+using NetMon.Core.Domain.Entities;
+using NetMon.Core.Domain.Enums;
+using NetMon.Infrastructure.Data;
+using NetMon.Tests.Infrastructure;
+
+namespace NetMon.Tests.Jobs;
+
+/// <summary>
+/// The program on a database of its own, set up and signed in. Devices are driven through the REST
+/// API; alert rules, alerts, maintenance windows and notification rules have no REST endpoints, so
+/// they are driven through the same program services the Blazor pages call.
+/// </summary>
+public sealed class Issue11Program : IAsyncLifetime
+{
+    private readonly TestDatabase _database = new();
+    private WebApplicationFactory<Program>? _factory;
+
+    public HttpClient Client { get; private set; } = null!;
+
+    public async Task InitializeAsync()
+    {
+        await _database.InitializeAsync();
+        _factory = new WebApplicationFactory<Program>().WithWebHostBuilder(host => host
+            .UseSetting("ConnectionStrings:NetMon", _database.ConnectionString)
+            .UseSetting("Listeners:Syslog:Enabled", "false")
+            .UseSetting("Listeners:Traps:Enabled", "false")
+            .UseSetting("Listeners:Flow:Enabled", "false"));
+        Client = _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        (await Client.PostAsJsonAsync("/api/v1/auth/setup", new
+        {
+            username = "owner", displayName = "Owner", email = "", password = "Str0ng-Passw0rd!",
+            authorizationAccepted = true, authorizedBy = "Owner",
+        })).EnsureSuccessStatusCode();
+        var login = await Client.PostAsJsonAsync("/api/v1/auth/login", new { username = "owner", password = "Str0ng-Passw0rd!" });
+        login.EnsureSuccessStatusCode();
+        Client.DefaultRequestHeaders.Add("Cookie",
+            login.Headers.GetValues("Set-Cookie").First(c => c.StartsWith("NetMon.Session=")).Split(';')[0]);
+    }
+
+    public async Task DisposeAsync()
+    {
+        if (_factory is not null) await _factory.DisposeAsync();
+        await _database.DisposeAsync();
+    }
+
+    public async Task<JsonElement> JsonAsync(HttpResponseMessage response)
+    {
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {text}");
+        return JsonDocument.Parse(text).RootElement.Clone();
+    }
+
+    /// <summary>Runs <paramref name="work"/> in a scope of the program's own services.</summary>
+    public async Task<T> InScopeAsync<T>(Func<IServiceProvider, Task<T>> work)
+    {
+        await using var scope = _factory!.Services.CreateAsyncScope();
+        return await work(scope.ServiceProvider);
+    }
+
+    public Task InScopeAsync(Func<IServiceProvider, Task> work) => InScopeAsync(async sp => { await work(sp); return 0; });
+
+    private int? _credential;
+
+    /// <summary>The SNMP credential for the snmpd stand-in (community public), added once.</summary>
+    public async Task<int> CredentialAsync()
+    {
+        StandIns.Start("snmp");
+        return _credential ??= (await JsonAsync(await Client.PostAsJsonAsync("/api/v1/credentials", new
+        {
+            name = "snmp-public", type = "SnmpV1V2c", snmpVersion = "V2c", readCommunity = "public", isEnabled = true,
+        }))).GetProperty("id").GetInt32();
+    }
+
+    /// <summary>
+    /// A device body polled by SNMP only and marked down at its first failed poll: every 127/8
+    /// address answers ping, so only SNMP can find 127.0.0.9 silent.
+    /// </summary>
+    public async Task<object> BodyAsync(string name, string ip) => new
+    {
+        ipAddress = ip, name, snmpCredentialId = await CredentialAsync(), isIcmpEnabled = false, downAfterFailures = 1,
+    };
+
+    /// <summary>Adds a device polled from the snmpd stand-in (127.0.0.1).</summary>
+    public async Task<int> AddSnmpdAsync(string name) => await AddDeviceAsync(await BodyAsync(name, "127.0.0.1"));
+
+    public async Task<int> AddDeviceAsync(object body) =>
+        (await JsonAsync(await Client.PostAsJsonAsync("/api/v1/devices", body))).GetProperty("id").GetInt32();
+
+    /// <summary>Points the device at <paramref name="ip"/> (127.0.0.9: nothing answers SNMP) and polls it.</summary>
+    public async Task<string?> MoveAndPollAsync(int deviceId, string name, string ip)
+    {
+        await JsonAsync(await Client.PutAsJsonAsync($"/api/v1/devices/{deviceId}", await BodyAsync(name, ip)));
+        return await PollAsync(deviceId);
+    }
+
+    public async Task<string?> PollAsync(int deviceId)
+    {
+        var json = await JsonAsync(await Client.PostAsync($"/api/v1/devices/{deviceId}/poll", null));
+        return json.GetProperty("outcome").GetString();
+    }
+
+    public Task<List<Alert>> AlertsAsync(int deviceId) => InScopeAsync(sp => sp.GetRequiredService<NetMonDbContext>()
+        .Alerts.AsNoTracking().Where(a => a.DeviceId == deviceId).OrderBy(a => a.Id).ToListAsync());
+
+    /// <summary>Waits (every 100 ms, up to 30 s) for the device's alerts to satisfy <paramref name="condition"/>.</summary>
+    public async Task<Alert> WaitForAlertAsync(int deviceId, Func<Alert, bool> condition, string what)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (true)
+        {
+            var found = (await AlertsAsync(deviceId)).FirstOrDefault(condition);
+            if (found is not null) return found;
+            Assert.True(DateTime.UtcNow < deadline, $"Timed out waiting for {what}.");
+            await Task.Delay(100);
+        }
+    }
+
+    /// <summary>Saves a new row as the pages do, then reloads the engine's rules.</summary>
+    public Task<T> AddAsync<T>(T row) where T : class => InScopeAsync(async sp =>
+    {
+        await sp.GetRequiredService<IRepository<T>>().AddAsync(row);
+        await sp.GetRequiredService<IUnitOfWork>().SaveChangesAsync();
+        await sp.GetRequiredService<IAlertEngine>().ReloadRulesAsync();
+        return row;
+    });
+
+    /// <summary>Loads a row, changes it and saves it as the pages do, then reloads the engine's rules.</summary>
+    public Task UpdateAsync<T>(int id, Action<T> change) where T : class => InScopeAsync(async sp =>
+    {
+        var row = await sp.GetRequiredService<IRepository<T>>().GetByIdAsync(id);
+        Assert.NotNull(row);
+        change(row);
+        await sp.GetRequiredService<IUnitOfWork>().SaveChangesAsync();
+        await sp.GetRequiredService<IAlertEngine>().ReloadRulesAsync();
+    });
+
+    public Task DeleteAsync<T>(int id) where T : class => InScopeAsync(async sp =>
+    {
+        var repository = sp.GetRequiredService<IRepository<T>>();
+        var row = await repository.GetByIdAsync(id);
+        Assert.NotNull(row);
+        repository.Remove(row);
+        await sp.GetRequiredService<IUnitOfWork>().SaveChangesAsync();
+        await sp.GetRequiredService<IAlertEngine>().ReloadRulesAsync();
+    });
+}
+
+/// <summary>
+/// Issue 11's jobs, one short test each through the program, each on a database of its own; they
+/// run one after another in one collection.
+/// </summary>
+public static class Issue11Tests
+{
+    /// <summary>Issue 11, job 1: a threshold rule is created, edited, disabled, enabled and deleted, and fires from polled values.</summary>
+    [Collection("Program")]
+    public class AlertRules(Issue11Program program) : IClassFixture<Issue11Program>
+    {
+        [Fact]
+        public async Task A_threshold_rule_is_edited_toggled_fires_from_polled_values_and_is_deleted()
+        {
+            var device = await program.AddSnmpdAsync("snmpd-rules");
+            var rule = await program.AddAsync(new AlertRule
+            {
+                Name = "cpu low", Scope = AlertRuleScope.Device, DeviceId = device, ConditionType = AlertConditionType.Threshold,
+                MetricKind = MetricKind.CpuUtilizationPercent, Operator = ComparisonOperator.GreaterThan, Threshold = -1,
+            });
+            await program.UpdateAsync<AlertRule>(rule.Id, r => { r.Name = "cpu above -1"; r.Severity = AlertSeverity.Major; r.IsEnabled = false; });
+            Assert.Equal("Success", await program.PollAsync(device));
+            Assert.DoesNotContain(await program.AlertsAsync(device), a => a.RuleId == rule.Id);
+
+            await program.UpdateAsync<AlertRule>(rule.Id, r => r.IsEnabled = true);
+            Assert.Equal("Success", await program.PollAsync(device));
+            var raised = await program.WaitForAlertAsync(device, a => a.RuleId == rule.Id, "the threshold alert");
+            Assert.Equal((AlertState.Active, AlertSeverity.Major, -1d), (raised.State, raised.Severity, raised.ThresholdValue));
+
+            var edited = await program.InScopeAsync(sp => sp.GetRequiredService<IRepository<AlertRule>>().GetByIdAsync(rule.Id));
+            Assert.Equal(("cpu above -1", true), (edited!.Name, edited.IsEnabled));
+            await program.DeleteAsync<AlertRule>(rule.Id);
+            Assert.Null(await program.InScopeAsync(sp => sp.GetRequiredService<IRepository<AlertRule>>().GetByIdAsync(rule.Id)));
+        }
+    }
+
+    /// <summary>Issue 11, job 2: a device going down raises the down alert, which is acknowledged, un-acknowledged and resolved when it is back.</summary>
+    [Collection("Program")]
+    public class Alerts(Issue11Program program) : IClassFixture<Issue11Program>
+    {
+        [Fact]
+        public async Task A_down_device_raises_an_alert_acknowledged_and_resolved_when_it_answers_again()
+        {
+            var device = await program.AddSnmpdAsync("snmpd-down");
+            Assert.Equal("Success", await program.PollAsync(device));
+            Assert.NotEqual("Success", await program.MoveAndPollAsync(device, "snmpd-down", "127.0.0.9"));
+
+            var down = await program.WaitForAlertAsync(device,
+                a => a.ConditionType == AlertConditionType.Unreachable && a.State == AlertState.Active, "the down alert");
+            Assert.Equal(AlertSeverity.Critical, down.Severity);
+            var counts = await program.InScopeAsync(sp => sp.GetRequiredService<IAlertRepository>().CountOpenBySeverityAsync());
+            Assert.True(counts.GetValueOrDefault(AlertSeverity.Critical) >= 1);
+
+            await program.InScopeAsync(async sp =>
+            {
+                var engine = sp.GetRequiredService<IAlertEngine>();
+                Assert.True((await engine.AcknowledgeAsync(down.Id, "looking at it")).IsSuccess);
+            });
+            Assert.NotNull((await program.AlertsAsync(device)).Single(a => a.Id == down.Id).AcknowledgedUtc);
+            await program.InScopeAsync(async sp => Assert.True((await sp.GetRequiredService<IAlertEngine>().UnacknowledgeAsync(down.Id)).IsSuccess));
+            Assert.Null((await program.AlertsAsync(device)).Single(a => a.Id == down.Id).AcknowledgedUtc);
+
+            Assert.Equal("Success", await program.MoveAndPollAsync(device, "snmpd-down", "127.0.0.1"));
+            await program.WaitForAlertAsync(device, a => a.Id == down.Id && a.State == AlertState.Resolved, "the down alert to resolve");
+        }
+    }
+
+    /// <summary>Issue 11, job 3: an active one-off window suppresses the down alert; the window is disabled and deleted.</summary>
+    [Collection("Program")]
+    public class Maintenance(Issue11Program program) : IClassFixture<Issue11Program>
+    {
+        [Fact]
+        public async Task A_window_covering_the_device_suppresses_its_down_alert_and_is_disabled_and_deleted()
+        {
+            var device = await program.AddSnmpdAsync("snmpd-maint");
+            Assert.Equal("Success", await program.PollAsync(device));
+            var window = await program.AddAsync(new MaintenanceWindow
+            {
+                Name = "patching", StartUtc = DateTime.UtcNow.AddMinutes(-5), EndUtc = DateTime.UtcNow.AddHours(1),
+                Devices = [new MaintenanceWindowDevice { DeviceId = device }],
+            });
+
+            Assert.NotEqual("Success", await program.MoveAndPollAsync(device, "snmpd-maint", "127.0.0.9"));
+            var alert = await program.WaitForAlertAsync(device, a => a.ConditionType == AlertConditionType.Unreachable, "the down alert");
+            Assert.Equal((AlertState.Suppressed, SuppressionReason.MaintenanceWindow), (alert.State, alert.SuppressionReason));
+
+            await program.UpdateAsync<MaintenanceWindow>(window.Id, w => w.IsEnabled = false);
+            await program.DeleteAsync<MaintenanceWindow>(window.Id);
+            Assert.Null(await program.InScopeAsync(sp => sp.GetRequiredService<IRepository<MaintenanceWindow>>().GetByIdAsync(window.Id)));
+        }
+    }
+
+    /// <summary>Issue 11, job 4: a webhook rule's test reaches the HTTP receiver, a real down alert is delivered and counted, a bad URL fails.</summary>
+    [Collection("Program")]
+    public class Notifications(Issue11Program program) : IClassFixture<Issue11Program>
+    {
+        private static List<JsonElement> RequestsTo(string path) => Directory.GetFiles("/tmp/netmon-http-receiver", "*.json")
+            .Select(f => JsonDocument.Parse(File.ReadAllText(f)).RootElement)
+            .Where(r => r.GetProperty("path").GetString() == path)
+            .ToList();
+
+        [Fact]
+        public async Task Send_test_and_a_real_alert_reach_the_receiver_and_a_bad_url_is_recorded_as_failed()
+        {
+            StandIns.Start("http-receiver");
+            var id = Guid.NewGuid().ToString("N");
+            var hook = await program.AddAsync(new NotificationRule
+            {
+                Name = "hook", Channel = NotificationChannel.Webhook, WebhookUrl = $"http://127.0.0.1:8025/hook/{id}",
+            });
+            var bad = await program.AddAsync(new NotificationRule
+            {
+                Name = "bad", Channel = NotificationChannel.Webhook, WebhookUrl = "http://127.0.0.9:1/nowhere",
+            });
+
+            var test = await program.InScopeAsync(sp => sp.GetRequiredService<INotificationDispatcher>().SendTestAsync(hook));
+            Assert.True(test.Success, test.Error);
+            Assert.Single(RequestsTo($"/hook/{id}"));
+
+            var device = await program.AddSnmpdAsync("snmpd-notify");
+            Assert.Equal("Success", await program.PollAsync(device));
+            Assert.NotEqual("Success", await program.MoveAndPollAsync(device, "snmpd-notify", "127.0.0.9"));
+
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            while (true)
+            {
+                var rules = await program.InScopeAsync(sp => sp.GetRequiredService<NetMonDbContext>()
+                    .NotificationRules.AsNoTracking().Where(r => r.Id == hook.Id || r.Id == bad.Id).ToListAsync());
+                var sent = rules.Single(r => r.Id == hook.Id);
+                var failed = rules.Single(r => r.Id == bad.Id);
+                if (sent.SentCount >= 1 && sent.LastSentUtc is not null && failed.FailureCount >= 1)
+                {
+                    Assert.False(string.IsNullOrEmpty(failed.LastError));
+                    break;
+                }
+                Assert.True(DateTime.UtcNow < deadline, "The down alert was not delivered and counted.");
+                await Task.Delay(100);
+            }
+            Assert.Equal(2, RequestsTo($"/hook/{id}").Count);
+        }
+    }
+
+    /// <summary>Issue 11, job 5: a device whose parent is down gets its down alert suppressed.</summary>
+    [Collection("Program")]
+    public class Dependencies(Issue11Program program) : IClassFixture<Issue11Program>
+    {
+        [Fact]
+        public async Task A_child_of_a_down_parent_gets_its_down_alert_suppressed()
+        {
+            var parent = await program.AddDeviceAsync(await program.BodyAsync("parent", "127.0.0.9"));
+            var child = await program.AddDeviceAsync(await program.BodyAsync("child", "127.0.0.10"));
+            Assert.Equal(HttpStatusCode.NoContent,
+                (await program.Client.PutAsJsonAsync($"/api/v1/devices/{child}/dependencies", new { dependsOnDeviceIds = new[] { parent } })).StatusCode);
+
+            await program.PollAsync(parent);
+            var parentAlert = await program.WaitForAlertAsync(parent, a => a.ConditionType == AlertConditionType.Unreachable, "the parent's down alert");
+            Assert.Equal(AlertState.Active, parentAlert.State);
+
+            await program.PollAsync(child);
+            var childAlert = await program.WaitForAlertAsync(child, a => a.ConditionType == AlertConditionType.Unreachable, "the child's down alert");
+            Assert.Equal((AlertState.Suppressed, SuppressionReason.DependencyDown), (childAlert.State, childAlert.SuppressionReason));
+        }
+    }
+}
