@@ -76,20 +76,20 @@ internal static class ListenerHost
         return ((IPEndPoint)udp.Client.LocalEndPoint!).Port;
     }
 
-    /// <summary>Waits until something has bound 127.0.0.1:<paramref name="port"/>.</summary>
+    /// <summary>
+    /// Waits until something has bound udp <paramref name="port"/>. It looks at the system's list of
+    /// UDP listeners rather than trying to bind the port itself, which could take it away from the
+    /// listener that is starting.
+    /// </summary>
     public static async Task WaitBoundAsync(int port)
     {
-        for (var i = 0; i < 100; i++)
+        for (var i = 0; i < 300; i++)
         {
-            try
-            {
-                new UdpClient(new IPEndPoint(IPAddress.Loopback, port)).Dispose();
-            }
-            catch (SocketException)
+            if (System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners().Any(e => e.Port == port))
             {
                 return;
             }
-            await Task.Delay(50);
+            await Task.Delay(100);
         }
         throw new TimeoutException($"nothing bound udp port {port}");
     }
