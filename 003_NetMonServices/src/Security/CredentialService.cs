@@ -157,10 +157,11 @@ public sealed class CredentialService : ICredentialService
     }
 
     /// <summary>
-    /// SNMP: a probe with each target the resolver builds for the profile. SSH: a login. RouterOS
-    /// API: a login and a print of /system/identity and /system/resource. HTTP basic and API token:
-    /// a GET of the host's root page over HTTPS, then HTTP, with the credential. Telnet: whether the
-    /// port answers (no login is attempted). The message says what answered.
+    /// The ports are those of the device at that address, if there is one. SNMP: a probe with each
+    /// target the resolver builds for the profile. SSH: a login. RouterOS API: a login and a print
+    /// of /system/identity and /system/resource. HTTP basic and API token: a GET of the host's root
+    /// page over HTTPS, then HTTP, with the credential. Telnet: whether the port answers (no login
+    /// is attempted). The message says what answered.
     /// </summary>
     public async Task<Result<string>> TestAsync(int credentialId, string ipAddress, CancellationToken ct = default)
     {
@@ -174,8 +175,14 @@ public sealed class CredentialService : ICredentialService
             return Result<string>.Failure("Type a valid IP address.", ResultErrorKind.Validation);
         }
 
+        // A device NetMon already knows at this address lends its ports; otherwise the defaults.
         var host = address.ToString();
+        var known = await _devices.GetByIpAsync(host, ct);
         var device = new Device { Name = host, IpAddress = host };
+        if (known is not null)
+        {
+            (device.SnmpPort, device.SshPort, device.ApiPort, device.UseApiTls) = (known.SnmpPort, known.SshPort, known.ApiPort, known.UseApiTls);
+        }
         Result<string> result;
         try
         {
