@@ -11,6 +11,7 @@ using NetMon.Core.Domain.Entities;
 using NetMon.Core.Domain.Enums;
 using NetMon.Services.Topology;
 using NetMon.Tests.Infrastructure;
+using NetMon.Tests.Web;
 
 namespace NetMon.Tests.Jobs;
 
@@ -26,11 +27,7 @@ public class Issue10Tests : IClassFixture<TestDatabase>, IDisposable
 
     public Issue10Tests(TestDatabase database)
     {
-        _factory = new WebApplicationFactory<Program>().WithWebHostBuilder(host => host
-            .UseSetting("ConnectionStrings:NetMon", database.ConnectionString)
-            .UseSetting("Listeners:Syslog:Enabled", "false")
-            .UseSetting("Listeners:Traps:Enabled", "false")
-            .UseSetting("Listeners:Flow:Enabled", "false"));
+        _factory = ProgramHost.Start(database.ConnectionString);
     }
 
     public void Dispose() => _factory.Dispose();
@@ -56,36 +53,7 @@ public class Issue10Tests : IClassFixture<TestDatabase>, IDisposable
         Assert.ThrowsAny<FormatException>(() => discovery.ExpandTarget("127.0.0.300", 65536));
     }
 
-    /// <summary>A program on its own test database, set up and signed in as the administrator.</summary>
-    internal static WebApplicationFactory<Program> Start(TestDatabase database) =>
-        new WebApplicationFactory<Program>().WithWebHostBuilder(host => host
-            .UseSetting("ConnectionStrings:NetMon", database.ConnectionString)
-            .UseSetting("Listeners:Syslog:Enabled", "false")
-            .UseSetting("Listeners:Traps:Enabled", "false")
-            .UseSetting("Listeners:Flow:Enabled", "false"));
-
-    internal static async Task<HttpClient> SignInAsync(WebApplicationFactory<Program> factory)
-    {
-        var client = factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-        var setup = await client.PostAsJsonAsync("/api/v1/auth/setup", new
-        {
-            username = "owner", displayName = "Owner", email = "", password = "Str0ng-Passw0rd!",
-            authorizationAccepted = true, authorizedBy = "Owner",
-        });
-        // 409: an earlier test of the class has already set this database up.
-        Assert.True(setup.IsSuccessStatusCode || setup.StatusCode == HttpStatusCode.Conflict, await setup.Content.ReadAsStringAsync());
-        var login = await client.PostAsJsonAsync("/api/v1/auth/login", new { username = "owner", password = "Str0ng-Passw0rd!" });
-        login.EnsureSuccessStatusCode();
-        client.DefaultRequestHeaders.Add("Cookie",
-            login.Headers.GetValues("Set-Cookie").First(c => c.StartsWith("NetMon.Session=")).Split(';')[0]);
-        return client;
-    }
-
-    internal static async Task<JsonElement> Json(HttpResponseMessage response)
-    {
-        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
-        return await response.Content.ReadFromJsonAsync<JsonElement>();
-    }
+    internal static Task<JsonElement> Json(HttpResponseMessage response) => ProgramHost.JsonAsync(response);
 
     internal static async Task<int> AddDeviceAsync(HttpClient client, object body) =>
         (await Json(await client.PostAsJsonAsync("/api/v1/devices", body))).GetProperty("id").GetInt32();
@@ -116,8 +84,8 @@ public class Issue10Tests : IClassFixture<TestDatabase>, IDisposable
         public async Task A_scan_finds_the_agent_which_is_probed_and_added_and_the_job_renamed_repeated_and_deleted()
         {
             StandIns.Start("snmp");
-            using var factory = Start(database);
-            var client = await SignInAsync(factory);
+            using var factory = ProgramHost.Start(database.ConnectionString);
+            var client = await ProgramHost.SignInAsync(factory);
             var credential = await AddCommunityAsync(client, "public");
             using var scope = factory.Services.CreateScope();
             var discovery = scope.ServiceProvider.GetRequiredService<IDiscoveryService>();
@@ -161,8 +129,8 @@ public class Issue10Tests : IClassFixture<TestDatabase>, IDisposable
         [Fact]
         public async Task An_instance_is_created_edited_made_default_paused_resumed_assigned_and_an_empty_one_deleted()
         {
-            using var factory = Start(database);
-            var client = await SignInAsync(factory);
+            using var factory = ProgramHost.Start(database.ConnectionString);
+            var client = await ProgramHost.SignInAsync(factory);
             using var scope = factory.Services.CreateScope();
             var instances = scope.ServiceProvider.GetRequiredService<IMonitoringInstanceService>();
 
@@ -199,7 +167,7 @@ public class Issue10Tests : IClassFixture<TestDatabase>, IDisposable
     {
         private static async Task<(HttpClient Client, int InstanceId)> ArrangeAsync(WebApplicationFactory<Program> factory, string name)
         {
-            var client = await SignInAsync(factory);
+            var client = await ProgramHost.SignInAsync(factory);
             using var scope = factory.Services.CreateScope();
             var created = await scope.ServiceProvider.GetRequiredService<IMonitoringInstanceService>()
                 .CreateAsync(new MonitoringInstance { Name = name });
@@ -216,7 +184,7 @@ public class Issue10Tests : IClassFixture<TestDatabase>, IDisposable
         [Fact]
         public async Task Starter_charts_and_a_chart_are_created_edited_duplicated_plotted_exported_and_deleted()
         {
-            using var factory = Start(database);
+            using var factory = ProgramHost.Start(database.ConnectionString);
             var (client, instance) = await ArrangeAsync(factory, "Charts");
 
             var defaults = await Json(await client.PostAsync($"/api/v1/charts/instance/{instance}/defaults", null));
@@ -248,7 +216,7 @@ public class Issue10Tests : IClassFixture<TestDatabase>, IDisposable
         [Fact]
         public async Task Series_are_planned_over_the_charts_range_with_a_rollup_chosen_from_the_window()
         {
-            using var factory = Start(database);
+            using var factory = ProgramHost.Start(database.ConnectionString);
             var (client, instance) = await ArrangeAsync(factory, "Planning");
             var id = (await Json(await client.PostAsJsonAsync("/api/v1/charts", Chart(instance, "Planned")))).GetProperty("id").GetInt32();
             var to = new DateTime(2026, 12, 1, 12, 0, 0, DateTimeKind.Utc);
@@ -281,8 +249,8 @@ public class Issue10Tests : IClassFixture<TestDatabase>, IDisposable
         public async Task Neighbours_are_learned_positions_saved_and_a_manual_link_added_edited_and_deleted()
         {
             StandIns.Start("snmp");
-            using var factory = Start(database);
-            var client = await SignInAsync(factory);
+            using var factory = ProgramHost.Start(database.ConnectionString);
+            var client = await ProgramHost.SignInAsync(factory);
             var topology = factory.Services.GetRequiredService<TopologyService>();
             var cisco = await AddDeviceAsync(client, new { ipAddress = "127.0.0.1", name = "cisco", snmpPort = 1161, snmpCredentialId = await AddCommunityAsync(client, "cisco") });
             var peer = await AddDeviceAsync(client, new { ipAddress = "127.0.0.2", name = "peer" });
@@ -318,8 +286,8 @@ public class Issue10Tests : IClassFixture<TestDatabase>, IDisposable
         [Fact]
         public async Task Links_from_both_ends_merge_into_one_edge_and_unknown_neighbours_stay_apart()
         {
-            using var factory = Start(database);
-            var client = await SignInAsync(factory);
+            using var factory = ProgramHost.Start(database.ConnectionString);
+            var client = await ProgramHost.SignInAsync(factory);
             var topology = factory.Services.GetRequiredService<TopologyService>();
             var a = await AddDeviceAsync(client, new { ipAddress = "127.0.0.2", name = "switch-a" });
             var b = await AddDeviceAsync(client, new { ipAddress = "127.0.0.3", name = "switch-b" });

@@ -9,6 +9,7 @@ using NetMon.Core.Domain.Entities;
 using NetMon.Core.Domain.Enums;
 using NetMon.Infrastructure.Data;
 using NetMon.Tests.Infrastructure;
+using NetMon.Tests.Web;
 
 namespace NetMon.Tests.Jobs;
 
@@ -27,21 +28,8 @@ public sealed class Issue11Program : IAsyncLifetime
     public async Task InitializeAsync()
     {
         await _database.InitializeAsync();
-        _factory = new WebApplicationFactory<Program>().WithWebHostBuilder(host => host
-            .UseSetting("ConnectionStrings:NetMon", _database.ConnectionString)
-            .UseSetting("Listeners:Syslog:Enabled", "false")
-            .UseSetting("Listeners:Traps:Enabled", "false")
-            .UseSetting("Listeners:Flow:Enabled", "false"));
-        Client = _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-        (await Client.PostAsJsonAsync("/api/v1/auth/setup", new
-        {
-            username = "owner", displayName = "Owner", email = "", password = "Str0ng-Passw0rd!",
-            authorizationAccepted = true, authorizedBy = "Owner",
-        })).EnsureSuccessStatusCode();
-        var login = await Client.PostAsJsonAsync("/api/v1/auth/login", new { username = "owner", password = "Str0ng-Passw0rd!" });
-        login.EnsureSuccessStatusCode();
-        Client.DefaultRequestHeaders.Add("Cookie",
-            login.Headers.GetValues("Set-Cookie").First(c => c.StartsWith("NetMon.Session=")).Split(';')[0]);
+        _factory = ProgramHost.Start(_database.ConnectionString);
+        Client = await ProgramHost.SignInAsync(_factory);
     }
 
     public async Task DisposeAsync()
@@ -50,12 +38,7 @@ public sealed class Issue11Program : IAsyncLifetime
         await _database.DisposeAsync();
     }
 
-    public async Task<JsonElement> JsonAsync(HttpResponseMessage response)
-    {
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {text}");
-        return JsonDocument.Parse(text).RootElement.Clone();
-    }
+    public Task<JsonElement> JsonAsync(HttpResponseMessage response) => ProgramHost.JsonAsync(response);
 
     /// <summary>Runs <paramref name="work"/> in a scope of the program's own services.</summary>
     public async Task<T> InScopeAsync<T>(Func<IServiceProvider, Task<T>> work)

@@ -13,6 +13,7 @@ using NetMon.Core.Domain.Enums;
 using NetMon.Infrastructure.Data;
 using NetMon.Services.Reporting;
 using NetMon.Tests.Infrastructure;
+using NetMon.Tests.Web;
 using NetMon.Tests.Services;
 
 namespace NetMon.Tests.Jobs;
@@ -80,27 +81,12 @@ public sealed class Issue12Program : IAsyncLifetime
     public async Task InitializeAsync()
     {
         await _database.InitializeAsync();
-        _factory = new WebApplicationFactory<Program>().WithWebHostBuilder(host => host
-            .UseSetting("ConnectionStrings:NetMon", _database.ConnectionString)
-            .UseSetting("Listeners:Syslog:UdpPort", SyslogPort.ToString())
-            .UseSetting("Listeners:Syslog:BindAddress", "127.0.0.1")
-            .UseSetting("Listeners:Traps:UdpPort", TrapPort.ToString())
-            .UseSetting("Listeners:Traps:BindAddress", "127.0.0.1")
-            .UseSetting("Listeners:Flow:NetFlowPort", NetFlowPort.ToString())
-            .UseSetting("Listeners:Flow:IpfixPort", IpfixPort.ToString())
-            .UseSetting("Listeners:Flow:SFlowPort", SFlowPort.ToString())
-            .UseSetting("Listeners:Flow:BindAddress", "127.0.0.1"));
-        Client = _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-
-        var setup = await Client.PostAsJsonAsync("/api/v1/auth/setup", new
-        {
-            username = "owner", displayName = "Owner", email = "", password = "Str0ng-Passw0rd!",
-            authorizationAccepted = true, authorizedBy = "Owner",
-        });
-        Assert.True(setup.IsSuccessStatusCode, await setup.Content.ReadAsStringAsync());
-        var login = await Client.PostAsJsonAsync("/api/v1/auth/login", new { username = "owner", password = "Str0ng-Passw0rd!" });
-        Assert.True(login.IsSuccessStatusCode, await login.Content.ReadAsStringAsync());
-        Client.DefaultRequestHeaders.Add("Cookie", login.Headers.GetValues("Set-Cookie").First(c => c.StartsWith("NetMon.Session=")).Split(';')[0]);
+        _factory = ProgramHost.Start(_database.ConnectionString,
+            ("Listeners:Syslog:Enabled", "true"), ("Listeners:Syslog:UdpPort", SyslogPort.ToString()), ("Listeners:Syslog:BindAddress", "127.0.0.1"),
+            ("Listeners:Traps:Enabled", "true"), ("Listeners:Traps:UdpPort", TrapPort.ToString()), ("Listeners:Traps:BindAddress", "127.0.0.1"),
+            ("Listeners:Flow:Enabled", "true"), ("Listeners:Flow:NetFlowPort", NetFlowPort.ToString()), ("Listeners:Flow:IpfixPort", IpfixPort.ToString()),
+            ("Listeners:Flow:SFlowPort", SFlowPort.ToString()), ("Listeners:Flow:BindAddress", "127.0.0.1"));
+        Client = await ProgramHost.SignInAsync(_factory);
 
         var device = await JsonAsync(await Client.PostAsJsonAsync("/api/v1/devices", new
         {
@@ -116,12 +102,7 @@ public sealed class Issue12Program : IAsyncLifetime
         await _database.DisposeAsync();
     }
 
-    public static async Task<JsonElement> JsonAsync(HttpResponseMessage response)
-    {
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {text}");
-        return JsonDocument.Parse(text).RootElement.Clone();
-    }
+    public static Task<JsonElement> JsonAsync(HttpResponseMessage response) => ProgramHost.JsonAsync(response);
 
     /// <summary>GETs <paramref name="path"/> every 100 ms for up to 30 s until <paramref name="done"/> holds.</summary>
     public async Task<JsonElement> PollAsync(string path, Func<JsonElement, bool> done)

@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Mvc.Testing;
 using NetMon.Tests.Infrastructure;
+using NetMon.Tests.Web;
 
 namespace NetMon.Tests.Jobs;
 
@@ -19,23 +20,8 @@ public sealed class Issue14Program : IAsyncLifetime
     public async Task InitializeAsync()
     {
         await _database.InitializeAsync();
-        _factory = new WebApplicationFactory<Program>().WithWebHostBuilder(host => host
-            .UseSetting("ConnectionStrings:NetMon", _database.ConnectionString)
-            .UseSetting("Listeners:Syslog:Enabled", "false")
-            .UseSetting("Listeners:Traps:Enabled", "false")
-            .UseSetting("Listeners:Flow:Enabled", "false"));
-        Client = _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-
-        var setup = await Client.PostAsJsonAsync("/api/v1/auth/setup", new
-        {
-            username = "owner", displayName = "Owner", email = "", password = "Str0ng-Passw0rd!",
-            authorizationAccepted = true, authorizedBy = "Owner",
-        });
-        Assert.True(setup.IsSuccessStatusCode, await setup.Content.ReadAsStringAsync());
-        var login = await Client.PostAsJsonAsync("/api/v1/auth/login", new { username = "owner", password = "Str0ng-Passw0rd!" });
-        Assert.True(login.IsSuccessStatusCode, await login.Content.ReadAsStringAsync());
-        var cookie = login.Headers.GetValues("Set-Cookie").First(c => c.StartsWith("NetMon.Session=")).Split(';')[0];
-        Client.DefaultRequestHeaders.Add("Cookie", cookie);
+        _factory = ProgramHost.Start(_database.ConnectionString);
+        Client = await ProgramHost.SignInAsync(_factory);
     }
 
     public async Task DisposeAsync()
@@ -44,12 +30,7 @@ public sealed class Issue14Program : IAsyncLifetime
         await _database.DisposeAsync();
     }
 
-    public async Task<JsonElement> JsonAsync(HttpResponseMessage response)
-    {
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {text}");
-        return JsonDocument.Parse(text).RootElement.Clone();
-    }
+    public Task<JsonElement> JsonAsync(HttpResponseMessage response) => ProgramHost.JsonAsync(response);
 
     public async Task<bool> CanCaptureAsync() =>
         (await JsonAsync(await Client.PostAsync("/api/v1/wireshark/detect", null))).GetProperty("canCapture").GetBoolean();

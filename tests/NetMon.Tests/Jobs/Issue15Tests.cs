@@ -11,6 +11,7 @@ using NetMon.Core.Domain.Enums;
 using NetMon.Infrastructure.Data;
 using NetMon.Infrastructure.Security;
 using NetMon.Tests.Infrastructure;
+using NetMon.Tests.Web;
 
 namespace NetMon.Tests.Jobs;
 
@@ -23,16 +24,11 @@ namespace NetMon.Tests.Jobs;
 [Collection("Program")]
 public class Issue15Tests : IClassFixture<TestDatabase>, IDisposable
 {
-    private const string OwnerPassword = "Str0ng-Passw0rd!";
     private readonly WebApplicationFactory<Program> _factory;
 
     public Issue15Tests(TestDatabase database)
     {
-        _factory = new WebApplicationFactory<Program>().WithWebHostBuilder(host => host
-            .UseSetting("ConnectionStrings:NetMon", database.ConnectionString)
-            .UseSetting("Listeners:Syslog:Enabled", "false")
-            .UseSetting("Listeners:Traps:Enabled", "false")
-            .UseSetting("Listeners:Flow:Enabled", "false"));
+        _factory = ProgramHost.Start(database.ConnectionString);
     }
 
     public void Dispose() => _factory.Dispose();
@@ -54,13 +50,7 @@ public class Issue15Tests : IClassFixture<TestDatabase>, IDisposable
     [Fact]
     public async Task Users_roles_tokens_password_settings_and_audit_work_through_the_program()
     {
-        var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-        (await client.PostAsJsonAsync("/api/v1/auth/setup", new
-        {
-            username = "owner", displayName = "Owner", email = "", password = OwnerPassword,
-            authorizationAccepted = true, authorizedBy = "Owner",
-        })).EnsureSuccessStatusCode();
-        (await Login(client, "owner", OwnerPassword)).EnsureSuccessStatusCode();
+        var client = await ProgramHost.SignInAsync(_factory);
 
         using var scope = _factory.Services.CreateScope();
         var users = scope.ServiceProvider.GetRequiredService<IUserService>();

@@ -14,11 +14,7 @@ public class ProgramTests : IClassFixture<TestDatabase>, IDisposable
 
     public ProgramTests(TestDatabase database)
     {
-        _factory = new WebApplicationFactory<Program>().WithWebHostBuilder(host => host
-            .UseSetting("ConnectionStrings:NetMon", database.ConnectionString)
-            .UseSetting("Listeners:Syslog:Enabled", "false")
-            .UseSetting("Listeners:Traps:Enabled", "false")
-            .UseSetting("Listeners:Flow:Enabled", "false"));
+        _factory = ProgramHost.Start(database.ConnectionString);
     }
 
     public void Dispose() => _factory.Dispose();
