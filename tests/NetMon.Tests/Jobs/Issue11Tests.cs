@@ -18,32 +18,12 @@ namespace NetMon.Tests.Jobs;
 /// API; alert rules, alerts, maintenance windows and notification rules have no REST endpoints, so
 /// they are driven through the same program services the Blazor pages call.
 /// </summary>
-public sealed class Issue11Program : IAsyncLifetime
+public sealed class Issue11Program : ProgramFixture
 {
-    private readonly TestDatabase _database = new();
-    private WebApplicationFactory<Program>? _factory;
-
-    public HttpClient Client { get; private set; } = null!;
-
-    public async Task InitializeAsync()
-    {
-        await _database.InitializeAsync();
-        _factory = ProgramHost.Start(_database.ConnectionString);
-        Client = await ProgramHost.SignInAsync(_factory);
-    }
-
-    public async Task DisposeAsync()
-    {
-        if (_factory is not null) await _factory.DisposeAsync();
-        await _database.DisposeAsync();
-    }
-
-    public Task<JsonElement> JsonAsync(HttpResponseMessage response) => ProgramHost.JsonAsync(response);
-
     /// <summary>Runs <paramref name="work"/> in a scope of the program's own services.</summary>
     public async Task<T> InScopeAsync<T>(Func<IServiceProvider, Task<T>> work)
     {
-        await using var scope = _factory!.Services.CreateAsyncScope();
+        await using var scope = Services.CreateAsyncScope();
         return await work(scope.ServiceProvider);
     }
 

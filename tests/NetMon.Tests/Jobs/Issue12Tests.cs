@@ -58,13 +58,8 @@ public sealed class Issue12ReportDeliveryTests(TestDatabase database) : IClassFi
 
 /// <summary>The program on a database of its own with its listeners on free loopback ports, set up,
 /// signed in, and 127.0.0.1 added as a flow source.</summary>
-public sealed class Issue12Program : IAsyncLifetime
+public sealed class Issue12Program : ProgramFixture
 {
-    private readonly TestDatabase _database = new();
-    private WebApplicationFactory<Program>? _factory;
-
-    public HttpClient Client { get; private set; } = null!;
-    public IServiceProvider Services => _factory!.Services;
     public int SyslogPort { get; } = FreeUdpPort();
     public int TrapPort { get; } = FreeUdpPort();
     public int NetFlowPort { get; } = FreeUdpPort();
@@ -78,16 +73,17 @@ public sealed class Issue12Program : IAsyncLifetime
         return ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
     }
 
-    public async Task InitializeAsync()
-    {
-        await _database.InitializeAsync();
-        _factory = ProgramHost.Start(_database.ConnectionString,
-            ("Listeners:Syslog:Enabled", "true"), ("Listeners:Syslog:UdpPort", SyslogPort.ToString()), ("Listeners:Syslog:BindAddress", "127.0.0.1"),
-            ("Listeners:Traps:Enabled", "true"), ("Listeners:Traps:UdpPort", TrapPort.ToString()), ("Listeners:Traps:BindAddress", "127.0.0.1"),
-            ("Listeners:Flow:Enabled", "true"), ("Listeners:Flow:NetFlowPort", NetFlowPort.ToString()), ("Listeners:Flow:IpfixPort", IpfixPort.ToString()),
-            ("Listeners:Flow:SFlowPort", SFlowPort.ToString()), ("Listeners:Flow:BindAddress", "127.0.0.1"));
-        Client = await ProgramHost.SignInAsync(_factory);
+    protected override (string Key, string Value)[] Settings =>
+    [
+        ("Listeners:Syslog:Enabled", "true"), ("Listeners:Syslog:UdpPort", SyslogPort.ToString()), ("Listeners:Syslog:BindAddress", "127.0.0.1"),
+        ("Listeners:Traps:Enabled", "true"), ("Listeners:Traps:UdpPort", TrapPort.ToString()), ("Listeners:Traps:BindAddress", "127.0.0.1"),
+        ("Listeners:Flow:Enabled", "true"), ("Listeners:Flow:NetFlowPort", NetFlowPort.ToString()), ("Listeners:Flow:IpfixPort", IpfixPort.ToString()),
+        ("Listeners:Flow:SFlowPort", SFlowPort.ToString()), ("Listeners:Flow:BindAddress", "127.0.0.1"),
+    ];
 
+    public override async Task InitializeAsync()
+    {
+        await base.InitializeAsync();
         var device = await JsonAsync(await Client.PostAsJsonAsync("/api/v1/devices", new
         {
             ipAddress = "127.0.0.1", name = "issue12-loopback", isMonitoringEnabled = false, isIcmpEnabled = false,
@@ -95,14 +91,6 @@ public sealed class Issue12Program : IAsyncLifetime
         }));
         DeviceId = device.GetProperty("id").GetInt32();
     }
-
-    public async Task DisposeAsync()
-    {
-        if (_factory is not null) await _factory.DisposeAsync();
-        await _database.DisposeAsync();
-    }
-
-    public static Task<JsonElement> JsonAsync(HttpResponseMessage response) => ProgramHost.JsonAsync(response);
 
     /// <summary>GETs <paramref name="path"/> every 100 ms for up to 30 s until <paramref name="done"/> holds.</summary>
     public async Task<JsonElement> PollAsync(string path, Func<JsonElement, bool> done)
@@ -167,14 +155,14 @@ public sealed class Issue12Tests(Issue12Program program) : IClassFixture<Issue12
         Assert.All(rows, r => Assert.Equal(program.DeviceId, r.GetProperty("deviceId").GetInt32()));
 
         // Filters: by device, by the worst severity, by text.
-        Assert.Equal(1, Items(await Issue12Program.JsonAsync(await Client.GetAsync($"/api/v1/logs/syslog?search={tag}&maxSeverity=Error"))));
-        Assert.Equal(2, Items(await Issue12Program.JsonAsync(await Client.GetAsync($"/api/v1/logs/syslog?search={tag}&deviceId={program.DeviceId}"))));
-        Assert.Equal(1, Items(await Issue12Program.JsonAsync(await Client.GetAsync($"/api/v1/logs/syslog?search=ietf-{tag}"))));
+        Assert.Equal(1, Items(await program.JsonAsync(await Client.GetAsync($"/api/v1/logs/syslog?search={tag}&maxSeverity=Error"))));
+        Assert.Equal(2, Items(await program.JsonAsync(await Client.GetAsync($"/api/v1/logs/syslog?search={tag}&deviceId={program.DeviceId}"))));
+        Assert.Equal(1, Items(await program.JsonAsync(await Client.GetAsync($"/api/v1/logs/syslog?search=ietf-{tag}"))));
 
-        var recent = await Issue12Program.JsonAsync(await Client.GetAsync($"/api/v1/logs/syslog/recent?deviceId={program.DeviceId}&count=500"));
+        var recent = await program.JsonAsync(await Client.GetAsync($"/api/v1/logs/syslog/recent?deviceId={program.DeviceId}&count=500"));
         Assert.Contains(recent.EnumerateArray(), r => r.GetProperty("message").GetString()!.Contains(tag));
         Assert.True((await Client.GetAsync("/api/v1/logs/syslog/summary")).IsSuccessStatusCode);
-        var sources = await Issue12Program.JsonAsync(await Client.GetAsync("/api/v1/logs/syslog/top-sources"));
+        var sources = await program.JsonAsync(await Client.GetAsync("/api/v1/logs/syslog/top-sources"));
         Assert.Contains(sources.EnumerateArray(), s => s.GetProperty("sourceIp").GetString() == "127.0.0.1");
         var csv = await Client.GetStringAsync($"/api/v1/logs/syslog/export?search={tag}");
         Assert.Contains($"bsd-{tag}", csv);
@@ -230,9 +218,9 @@ public sealed class Issue12Tests(Issue12Program program) : IClassFixture<Issue12
         Assert.Equal(80, record.GetProperty("destinationPort").GetInt32());
         Assert.Equal(512, record.GetProperty("samplingRate").GetInt32());
 
-        Assert.NotEmpty((await Issue12Program.JsonAsync(await Client.GetAsync($"/api/v1/flow/top-talkers?{query}"))).EnumerateArray());
-        Assert.NotEmpty((await Issue12Program.JsonAsync(await Client.GetAsync($"/api/v1/flow/top?field=Conversation&{query}"))).EnumerateArray());
-        var trend = await Issue12Program.JsonAsync(await Client.GetAsync($"/api/v1/flow/trend?bucketSeconds=60&{query}"));
+        Assert.NotEmpty((await program.JsonAsync(await Client.GetAsync($"/api/v1/flow/top-talkers?{query}"))).EnumerateArray());
+        Assert.NotEmpty((await program.JsonAsync(await Client.GetAsync($"/api/v1/flow/top?field=Conversation&{query}"))).EnumerateArray());
+        var trend = await program.JsonAsync(await Client.GetAsync($"/api/v1/flow/trend?bucketSeconds=60&{query}"));
         Assert.NotEmpty(trend.GetProperty("points").EnumerateArray());
     }
 
@@ -293,18 +281,18 @@ public sealed class Issue12Tests(Issue12Program program) : IClassFixture<Issue12
             (await Client.PostAsJsonAsync("/api/v1/reports", new { name = " ", type = "DeviceInventory", format = "Csv" })).StatusCode);
         var created = await Client.PostAsJsonAsync("/api/v1/reports", new { name = "issue12 inventory", type = "DeviceInventory", format = "Csv" });
         Assert.Equal(HttpStatusCode.Created, created.StatusCode);
-        var id = (await Issue12Program.JsonAsync(created)).GetProperty("id").GetInt32();
-        var edited = await Issue12Program.JsonAsync(await Client.PutAsJsonAsync($"/api/v1/reports/{id}",
+        var id = (await program.JsonAsync(created)).GetProperty("id").GetInt32();
+        var edited = await program.JsonAsync(await Client.PutAsJsonAsync($"/api/v1/reports/{id}",
             new { name = "issue12 inventory (edited)", type = "DeviceInventory", format = "Csv" }));
         Assert.Equal("issue12 inventory (edited)", edited.GetProperty("name").GetString());
 
-        var run = await Issue12Program.JsonAsync(await Client.PostAsync($"/api/v1/reports/{id}/run", null));
+        var run = await program.JsonAsync(await Client.PostAsync($"/api/v1/reports/{id}/run", null));
         Assert.Equal("Completed", run.GetProperty("status").GetString());
         var csv = await Client.GetStringAsync(run.GetProperty("downloadUrl").GetString());
         Assert.Contains("issue12-loopback", csv);
         foreach (var (format, marker) in new[] { ("Json", "issue12-loopback"), ("Html", "<html"), ("Text", "issue12-loopback"), ("Pdf", "%PDF") })
         {
-            var other = await Issue12Program.JsonAsync(await Client.PostAsync($"/api/v1/reports/{id}/run?format={format}", null));
+            var other = await program.JsonAsync(await Client.PostAsync($"/api/v1/reports/{id}/run?format={format}", null));
             Assert.Equal(format, other.GetProperty("format").GetString());
             var bytes = await Client.GetByteArrayAsync(other.GetProperty("downloadUrl").GetString());
             Assert.Contains(marker, Encoding.UTF8.GetString(bytes), StringComparison.OrdinalIgnoreCase);

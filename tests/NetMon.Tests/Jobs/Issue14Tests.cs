@@ -10,28 +10,8 @@ using NetMon.Tests.Web;
 namespace NetMon.Tests.Jobs;
 
 /// <summary>The program on a database of its own, set up and signed in once for the capture jobs.</summary>
-public sealed class Issue14Program : IAsyncLifetime
+public sealed class Issue14Program : ProgramFixture
 {
-    private readonly TestDatabase _database = new();
-    private WebApplicationFactory<Program>? _factory;
-
-    public HttpClient Client { get; private set; } = null!;
-
-    public async Task InitializeAsync()
-    {
-        await _database.InitializeAsync();
-        _factory = ProgramHost.Start(_database.ConnectionString);
-        Client = await ProgramHost.SignInAsync(_factory);
-    }
-
-    public async Task DisposeAsync()
-    {
-        if (_factory is not null) await _factory.DisposeAsync();
-        await _database.DisposeAsync();
-    }
-
-    public Task<JsonElement> JsonAsync(HttpResponseMessage response) => ProgramHost.JsonAsync(response);
-
     public async Task<bool> CanCaptureAsync() =>
         (await JsonAsync(await Client.PostAsync("/api/v1/wireshark/detect", null))).GetProperty("canCapture").GetBoolean();
 

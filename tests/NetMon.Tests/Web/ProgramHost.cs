@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Mvc.Testing;
+using NetMon.Tests.Infrastructure;
 
 namespace NetMon.Tests.Web;
 
@@ -52,4 +53,34 @@ internal static class ProgramHost
         Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {text}");
         return JsonDocument.Parse(text).RootElement.Clone();
     }
+}
+
+/// <summary>
+/// One program for a whole test class (an xunit class fixture): on a database of its own, started
+/// through <see cref="ProgramHost"/> with the <see cref="Settings"/> a subclass names, and signed in.
+/// </summary>
+public abstract class ProgramFixture : IAsyncLifetime
+{
+    private readonly TestDatabase _database = new();
+    private WebApplicationFactory<Program>? _factory;
+
+    public HttpClient Client { get; private set; } = null!;
+    public IServiceProvider Services => _factory!.Services;
+
+    protected virtual (string Key, string Value)[] Settings => [];
+
+    public virtual async Task InitializeAsync()
+    {
+        await _database.InitializeAsync();
+        _factory = ProgramHost.Start(_database.ConnectionString, Settings);
+        Client = await ProgramHost.SignInAsync(_factory);
+    }
+
+    public async Task DisposeAsync()
+    {
+        if (_factory is not null) await _factory.DisposeAsync();
+        await _database.DisposeAsync();
+    }
+
+    public Task<JsonElement> JsonAsync(HttpResponseMessage response) => ProgramHost.JsonAsync(response);
 }
