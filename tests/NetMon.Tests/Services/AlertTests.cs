@@ -118,7 +118,7 @@ public sealed class AlertFixture : IAsyncLifetime
     };
 }
 
-/// <summary>Job 34 and issue 11: a poll that finds the device down raises the starter down alert; the next answer resolves it.</summary>
+/// <summary>Job 34: a poll that finds the device down raises the starter down alert; the next answer resolves it.</summary>
 public sealed class AlertDeviceDownTests(AlertFixture fixture) : IClassFixture<AlertFixture>
 {
     [Fact]
@@ -143,7 +143,7 @@ public sealed class AlertDeviceDownTests(AlertFixture fixture) : IClassFixture<A
     }
 }
 
-/// <summary>Issue 11: a threshold rule on a polled metric fires from the collection result and clears past its clear threshold.</summary>
+/// <summary>A threshold rule on a polled metric fires from the collection result and clears past its clear threshold.</summary>
 public sealed class AlertThresholdTests(AlertFixture fixture) : IClassFixture<AlertFixture>
 {
     [Fact]
@@ -259,7 +259,7 @@ public sealed class AlertAcknowledgeTests(AlertFixture fixture) : IClassFixture<
     }
 }
 
-/// <summary>Issue 11: a syslog rule fires on a matching line that the syslog listener receives, and the stored line carries the alert.</summary>
+/// <summary>A syslog rule fires on a matching line that the syslog listener receives, and the stored line carries the alert.</summary>
 public sealed class AlertSyslogTests(AlertFixture fixture) : IClassFixture<AlertFixture>
 {
     [Fact]

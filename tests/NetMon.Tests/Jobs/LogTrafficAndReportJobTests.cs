@@ -20,7 +20,7 @@ namespace NetMon.Tests.Jobs;
 
 /// <summary>Rules the syslog, trap, traffic, purge and report jobs rest on.</summary>
 [Collection("Program")]
-public sealed class Issue12ReportDeliveryTests(TestDatabase database) : IClassFixture<TestDatabase>
+public sealed class ReportDeliveryTests(TestDatabase database) : IClassFixture<TestDatabase>
 {
     /// <summary>The Reports page asks for a comma separated list of addresses; each one gets the mail.</summary>
     [Fact]
@@ -58,7 +58,7 @@ public sealed class Issue12ReportDeliveryTests(TestDatabase database) : IClassFi
 
 /// <summary>The program on a database of its own with its listeners on free loopback ports, set up,
 /// signed in, and 127.0.0.1 added as a flow source.</summary>
-public sealed class Issue12Program : ProgramFixture
+public sealed class LogTrafficAndReportProgram : ProgramFixture
 {
     public int SyslogPort { get; } = FreeUdpPort();
     public int TrapPort { get; } = FreeUdpPort();
@@ -86,7 +86,7 @@ public sealed class Issue12Program : ProgramFixture
         await base.InitializeAsync();
         var device = await JsonAsync(await Client.PostAsJsonAsync("/api/v1/devices", new
         {
-            ipAddress = "127.0.0.1", name = "issue12-loopback", isMonitoringEnabled = false, isIcmpEnabled = false,
+            ipAddress = "127.0.0.1", name = "reports-loopback", isMonitoringEnabled = false, isIcmpEnabled = false,
             isSnmpEnabled = false, isInterfaceMonitoringEnabled = false, isFlowSourceEnabled = true,
         }));
         DeviceId = device.GetProperty("id").GetInt32();
@@ -119,9 +119,9 @@ public sealed class Issue12Program : ProgramFixture
     }
 }
 
-/// <summary>Issue 12's jobs through the program: syslog, traps, traffic, purge and reports.</summary>
+/// <summary>The log, traffic and report jobs through the program: syslog, traps, traffic, purge and reports.</summary>
 [Collection("Program")]
-public sealed class Issue12Tests(Issue12Program program) : IClassFixture<Issue12Program>
+public sealed class LogTrafficAndReportJobTests(LogTrafficAndReportProgram program) : IClassFixture<LogTrafficAndReportProgram>
 {
     private HttpClient Client => program.Client;
 
@@ -176,20 +176,20 @@ public sealed class Issue12Tests(Issue12Program program) : IClassFixture<Issue12
         {
             await scope.ServiceProvider.GetRequiredService<IRepository<AlertRule>>().AddAsync(new AlertRule
             {
-                Name = "issue12 coldStart... warmStart", Scope = AlertRuleScope.Device, DeviceId = program.DeviceId,
+                Name = "traps coldStart... warmStart", Scope = AlertRuleScope.Device, DeviceId = program.DeviceId,
                 ConditionType = AlertConditionType.TrapReceived, TrapOid = "1.3.6.1.6.3.1.1.5.2", Severity = AlertSeverity.Major,
             });
             await scope.ServiceProvider.GetRequiredService<IUnitOfWork>().SaveChangesAsync();
             await scope.ServiceProvider.GetRequiredService<IAlertEngine>().ReloadRulesAsync();
         }
         var target = $"127.0.0.1:{program.TrapPort}";
-        var warm = await Issue12Program.RunAsync("snmptrap", "-v", "2c", "-c", "public", target, "", "1.3.6.1.6.3.1.1.5.2");
+        var warm = await LogTrafficAndReportProgram.RunAsync("snmptrap", "-v", "2c", "-c", "public", target, "", "1.3.6.1.6.3.1.1.5.2");
         Assert.True(warm.Code == 0, warm.Output);
-        var v2 = await Issue12Program.RunAsync("snmptrap", "-v", "2c", "-c", "public", target, "", "1.3.6.1.6.3.1.1.5.3");
+        var v2 = await LogTrafficAndReportProgram.RunAsync("snmptrap", "-v", "2c", "-c", "public", target, "", "1.3.6.1.6.3.1.1.5.3");
         Assert.True(v2.Code == 0, v2.Output);
-        var v1 = await Issue12Program.RunAsync("snmptrap", "-v", "1", "-c", "public", target, "1.3.6.1.4.1.8072", "127.0.0.1", "6", "17", "");
+        var v1 = await LogTrafficAndReportProgram.RunAsync("snmptrap", "-v", "1", "-c", "public", target, "1.3.6.1.4.1.8072", "127.0.0.1", "6", "17", "");
         Assert.True(v1.Code == 0, v1.Output);
-        var inform = await Issue12Program.RunAsync("snmpinform", "-v", "2c", "-c", "public", "-t", "5", "-r", "2", target, "", "1.3.6.1.6.3.1.1.5.4");
+        var inform = await LogTrafficAndReportProgram.RunAsync("snmpinform", "-v", "2c", "-c", "public", "-t", "5", "-r", "2", target, "", "1.3.6.1.6.3.1.1.5.4");
         Assert.True(inform.Code == 0, inform.Output);
 
         var page = await program.PollAsync($"/api/v1/logs/traps?deviceId={program.DeviceId}&pageSize=100", p =>
@@ -208,7 +208,7 @@ public sealed class Issue12Tests(Issue12Program program) : IClassFixture<Issue12
     public async Task An_sflow_datagram_is_stored_for_the_flow_source_and_aggregated()
     {
         StandIns.Start("flows");
-        var sflow = await Issue12Program.RunAsync("python3", "stubs/flows/sflow-send.py", program.SFlowPort.ToString());
+        var sflow = await LogTrafficAndReportProgram.RunAsync("python3", "stubs/flows/sflow-send.py", program.SFlowPort.ToString());
         Assert.True(sflow.Code == 0, sflow.Output);
 
         var query = $"deviceId={program.DeviceId}&port=40001";
@@ -228,14 +228,14 @@ public sealed class Issue12Tests(Issue12Program program) : IClassFixture<Issue12
     public async Task Netflow_v5_v9_and_ipfix_exports_from_softflowd_are_stored_for_the_flow_source()
     {
         StandIns.Start("flows");
-        var pcap = Path.Combine(Path.GetTempPath(), $"issue12-{Guid.NewGuid():N}.pcap");
+        var pcap = Path.Combine(Path.GetTempPath(), $"flows-{Guid.NewGuid():N}.pcap");
         try
         {
-            var made = await Issue12Program.RunAsync("python3", "stubs/flows/make-pcap.py", pcap);
+            var made = await LogTrafficAndReportProgram.RunAsync("python3", "stubs/flows/make-pcap.py", pcap);
             Assert.True(made.Code == 0, made.Output);
             foreach (var (version, port) in new[] { ("5", program.NetFlowPort), ("9", program.NetFlowPort), ("10", program.IpfixPort) })
             {
-                var sent = await Issue12Program.RunAsync("softflowd", "-r", pcap, "-n", $"127.0.0.1:{port}", "-v", version);
+                var sent = await LogTrafficAndReportProgram.RunAsync("softflowd", "-r", pcap, "-n", $"127.0.0.1:{port}", "-v", version);
                 Assert.True(sent.Code == 0, sent.Output);
             }
         }
@@ -260,7 +260,7 @@ public sealed class Issue12Tests(Issue12Program program) : IClassFixture<Issue12
         var db = scope.ServiceProvider.GetRequiredService<NetMonDbContext>();
         db.SyslogEntries.Add(new SyslogEntry
         {
-            ReceivedUtc = DateTime.UtcNow.AddDays(-400), SourceIp = "127.0.0.1", Message = "issue12 old line",
+            ReceivedUtc = DateTime.UtcNow.AddDays(-400), SourceIp = "127.0.0.1", Message = "purge old line",
             Severity = SyslogSeverity.Informational, Facility = SyslogFacility.User,
         });
         await db.SaveChangesAsync();
@@ -279,18 +279,18 @@ public sealed class Issue12Tests(Issue12Program program) : IClassFixture<Issue12
     {
         Assert.Equal(HttpStatusCode.BadRequest,
             (await Client.PostAsJsonAsync("/api/v1/reports", new { name = " ", type = "DeviceInventory", format = "Csv" })).StatusCode);
-        var created = await Client.PostAsJsonAsync("/api/v1/reports", new { name = "issue12 inventory", type = "DeviceInventory", format = "Csv" });
+        var created = await Client.PostAsJsonAsync("/api/v1/reports", new { name = "reports inventory", type = "DeviceInventory", format = "Csv" });
         Assert.Equal(HttpStatusCode.Created, created.StatusCode);
         var id = (await program.JsonAsync(created)).GetProperty("id").GetInt32();
         var edited = await program.JsonAsync(await Client.PutAsJsonAsync($"/api/v1/reports/{id}",
-            new { name = "issue12 inventory (edited)", type = "DeviceInventory", format = "Csv" }));
-        Assert.Equal("issue12 inventory (edited)", edited.GetProperty("name").GetString());
+            new { name = "reports inventory (edited)", type = "DeviceInventory", format = "Csv" }));
+        Assert.Equal("reports inventory (edited)", edited.GetProperty("name").GetString());
 
         var run = await program.JsonAsync(await Client.PostAsync($"/api/v1/reports/{id}/run", null));
         Assert.Equal("Completed", run.GetProperty("status").GetString());
         var csv = await Client.GetStringAsync(run.GetProperty("downloadUrl").GetString());
-        Assert.Contains("issue12-loopback", csv);
-        foreach (var (format, marker) in new[] { ("Json", "issue12-loopback"), ("Html", "<html"), ("Text", "issue12-loopback"), ("Pdf", "%PDF") })
+        Assert.Contains("reports-loopback", csv);
+        foreach (var (format, marker) in new[] { ("Json", "reports-loopback"), ("Html", "<html"), ("Text", "reports-loopback"), ("Pdf", "%PDF") })
         {
             var other = await program.JsonAsync(await Client.PostAsync($"/api/v1/reports/{id}/run?format={format}", null));
             Assert.Equal(format, other.GetProperty("format").GetString());

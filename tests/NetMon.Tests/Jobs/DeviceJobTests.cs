@@ -12,13 +12,13 @@ using NetMon.Tests.Web;
 namespace NetMon.Tests.Jobs;
 
 /// <summary>
-/// Issue 9 through the program: a device polled from the snmpd stand-in gets its HOST-RESOURCES CPU
+/// The device jobs through the program: a device polled from the snmpd stand-in gets its HOST-RESOURCES CPU
 /// (the seeded hrProcessorLoad template metric), a blank name on edit falls back to the address,
 /// and a vendor device left on the generic template is polled with the template its sysObjectID
 /// matches (the Cisco environment readings).
 /// </summary>
 [Collection("Program")]
-public class Issue9Tests(TestDatabase database) : Issue9Job(database)
+public class DeviceJobTests(TestDatabase database) : DeviceJob(database)
 {
     [Fact]
     public async Task Polled_devices_get_host_cpu_and_matched_vendor_metrics_and_a_blank_name_falls_back()
@@ -44,17 +44,17 @@ public class Issue9Tests(TestDatabase database) : Issue9Job(database)
 }
 
 /// <summary>
-/// The program of issue 9 on a test database of its own: listeners off, the administrator set up
+/// The program of the device jobs on a test database of its own: listeners off, the administrator set up
 /// and signed in, and small helpers over the REST API. One subclass per job, so each job has its
 /// own database and no two tests share a device address.
 /// </summary>
-public abstract class Issue9Job : IClassFixture<TestDatabase>, IDisposable
+public abstract class DeviceJob : IClassFixture<TestDatabase>, IDisposable
 {
     protected readonly WebApplicationFactory<Program> Factory;
     protected readonly HttpClient Client;
     protected readonly TestDatabase Database;
 
-    protected Issue9Job(TestDatabase database)
+    protected DeviceJob(TestDatabase database)
     {
         Database = database;
         Factory = ProgramHost.Start(database.ConnectionString);
@@ -97,7 +97,7 @@ public abstract class Issue9Job : IClassFixture<TestDatabase>, IDisposable
 }
 
 [Collection("Program")]
-public class Issue9Tests_AddEditDelete(TestDatabase database) : Issue9Job(database)
+public class DeviceJobTests_AddEditDelete(TestDatabase database) : DeviceJob(database)
 {
     [Fact]
     public async Task Job1_devices_are_added_validated_renamed_and_deleted()
@@ -124,7 +124,7 @@ public class Issue9Tests_AddEditDelete(TestDatabase database) : Issue9Job(databa
 }
 
 [Collection("Program")]
-public class Issue9Tests_Import(TestDatabase database) : Issue9Job(database)
+public class DeviceJobTests_Import(TestDatabase database) : DeviceJob(database)
 {
     [Fact]
     public async Task Job2_a_csv_import_adds_the_good_row_and_reports_the_bad_one()
@@ -143,7 +143,7 @@ public class Issue9Tests_Import(TestDatabase database) : Issue9Job(database)
 }
 
 [Collection("Program")]
-public class Issue9Tests_Connectivity(TestDatabase database) : Issue9Job(database)
+public class DeviceJobTests_Connectivity(TestDatabase database) : DeviceJob(database)
 {
     [Fact]
     public async Task Job3_test_connectivity_reaches_snmpd_and_reports_a_wrong_community()
@@ -165,7 +165,7 @@ public class Issue9Tests_Connectivity(TestDatabase database) : Issue9Job(databas
 }
 
 [Collection("Program")]
-public class Issue9Tests_Polling(TestDatabase database) : Issue9Job(database)
+public class DeviceJobTests_Polling(TestDatabase database) : DeviceJob(database)
 {
     [Fact]
     public async Task Job4_poll_now_brings_snmpd_up_with_system_interfaces_and_host_resources()
@@ -191,7 +191,7 @@ public class Issue9Tests_Polling(TestDatabase database) : Issue9Job(database)
 }
 
 [Collection("Program")]
-public class Issue9Tests_ScheduledPolling(TestDatabase database) : Issue9Job(database)
+public class DeviceJobTests_ScheduledPolling(TestDatabase database) : DeviceJob(database)
 {
     [Fact]
     public async Task Job4_the_scheduler_polls_a_new_device_without_poll_now()
@@ -207,7 +207,7 @@ public class Issue9Tests_ScheduledPolling(TestDatabase database) : Issue9Job(dat
 }
 
 [Collection("Program")]
-public class Issue9Tests_DeviceDetail(TestDatabase database) : Issue9Job(database)
+public class DeviceJobTests_DeviceDetail(TestDatabase database) : DeviceJob(database)
 {
     [Fact]
     public async Task Job5_device_detail_has_overview_interfaces_and_a_metric_range()
@@ -225,7 +225,7 @@ public class Issue9Tests_DeviceDetail(TestDatabase database) : Issue9Job(databas
 }
 
 [Collection("Program")]
-public class Issue9Tests_Interfaces(TestDatabase database) : Issue9Job(database)
+public class DeviceJobTests_Interfaces(TestDatabase database) : DeviceJob(database)
 {
     [Fact]
     public async Task Job6_interfaces_list_filter_page_detail_and_an_audited_edit()
@@ -257,7 +257,7 @@ public class Issue9Tests_Interfaces(TestDatabase database) : Issue9Job(database)
 }
 
 [Collection("Program")]
-public class Issue9Tests_Metrics(TestDatabase database) : Issue9Job(database)
+public class DeviceJobTests_Metrics(TestDatabase database) : DeviceJob(database)
 {
     [Fact]
     public async Task Job7_metrics_query_latest_and_top_return_the_polled_values()
@@ -277,7 +277,7 @@ public class Issue9Tests_Metrics(TestDatabase database) : Issue9Job(database)
 }
 
 [Collection("Program")]
-public class Issue9Tests_Dashboard(TestDatabase database) : Issue9Job(database)
+public class DeviceJobTests_Dashboard(TestDatabase database) : DeviceJob(database)
 {
     [Fact]
     public async Task Job8_the_dashboard_data_shows_the_polled_device()
@@ -292,7 +292,7 @@ public class Issue9Tests_Dashboard(TestDatabase database) : Issue9Job(database)
 }
 
 [Collection("Program")]
-public class Issue9Tests_MonitorLog(TestDatabase database) : Issue9Job(database)
+public class DeviceJobTests_MonitorLog(TestDatabase database) : DeviceJob(database)
 {
     [Fact]
     public async Task Job9_the_monitor_log_filters_and_exports_polling_entries()
@@ -316,7 +316,7 @@ public class Issue9Tests_MonitorLog(TestDatabase database) : Issue9Job(database)
 }
 
 [Collection("Program")]
-public class Issue9Tests_Tools(TestDatabase database) : Issue9Job(database)
+public class DeviceJobTests_Tools(TestDatabase database) : DeviceJob(database)
 {
     [Fact]
     public async Task Job10_ping_traceroute_and_port_probe_of_localhost()
@@ -344,7 +344,7 @@ public class Issue9Tests_Tools(TestDatabase database) : Issue9Job(database)
 }
 
 [Collection("Program")]
-public class Issue9Tests_MonitoringAndDependencies(TestDatabase database) : Issue9Job(database)
+public class DeviceJobTests_MonitoringAndDependencies(TestDatabase database) : DeviceJob(database)
 {
     [Fact]
     public async Task Job11_monitoring_toggles_and_dependencies_are_saved()

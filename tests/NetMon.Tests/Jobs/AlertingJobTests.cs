@@ -18,7 +18,7 @@ namespace NetMon.Tests.Jobs;
 /// API; alert rules, alerts, maintenance windows and notification rules have no REST endpoints, so
 /// they are driven through the same program services the Blazor pages call.
 /// </summary>
-public sealed class Issue11Program : ProgramFixture
+public sealed class AlertingProgram : ProgramFixture
 {
     /// <summary>Runs <paramref name="work"/> in a scope of the program's own services.</summary>
     public async Task<T> InScopeAsync<T>(Func<IServiceProvider, Task<T>> work)
@@ -116,14 +116,14 @@ public sealed class Issue11Program : ProgramFixture
 }
 
 /// <summary>
-/// Issue 11's jobs, one short test each through the program, each on a database of its own; they
+/// The alerting jobs, one short test each through the program, each on a database of its own; they
 /// run one after another in one collection.
 /// </summary>
-public static class Issue11Tests
+public static class AlertingJobTests
 {
-    /// <summary>Issue 11, job 1: a threshold rule is created, edited, disabled, enabled and deleted, and fires from polled values.</summary>
+    /// <summary>Alert rules: a threshold rule is created, edited, disabled, enabled and deleted, and fires from polled values.</summary>
     [Collection("Program")]
-    public class AlertRules(Issue11Program program) : IClassFixture<Issue11Program>
+    public class AlertRules(AlertingProgram program) : IClassFixture<AlertingProgram>
     {
         [Fact]
         public async Task A_threshold_rule_is_edited_toggled_fires_from_polled_values_and_is_deleted()
@@ -150,9 +150,9 @@ public static class Issue11Tests
         }
     }
 
-    /// <summary>Issue 11, job 2: a device going down raises the down alert, which is acknowledged, un-acknowledged and resolved when it is back.</summary>
+    /// <summary>Alerts: a device going down raises the down alert, which is acknowledged, un-acknowledged and resolved when it is back.</summary>
     [Collection("Program")]
-    public class Alerts(Issue11Program program) : IClassFixture<Issue11Program>
+    public class Alerts(AlertingProgram program) : IClassFixture<AlertingProgram>
     {
         [Fact]
         public async Task A_down_device_raises_an_alert_acknowledged_and_resolved_when_it_answers_again()
@@ -181,9 +181,9 @@ public static class Issue11Tests
         }
     }
 
-    /// <summary>Issue 11, job 3: an active one-off window suppresses the down alert; the window is disabled and deleted.</summary>
+    /// <summary>Maintenance windows: an active one-off window suppresses the down alert; the window is disabled and deleted.</summary>
     [Collection("Program")]
-    public class Maintenance(Issue11Program program) : IClassFixture<Issue11Program>
+    public class Maintenance(AlertingProgram program) : IClassFixture<AlertingProgram>
     {
         [Fact]
         public async Task A_window_covering_the_device_suppresses_its_down_alert_and_is_disabled_and_deleted()
@@ -206,9 +206,9 @@ public static class Issue11Tests
         }
     }
 
-    /// <summary>Issue 11, job 4: a webhook rule's test reaches the HTTP receiver, a real down alert is delivered and counted, a bad URL fails.</summary>
+    /// <summary>Notifications: a webhook rule's test reaches the HTTP receiver, a real down alert is delivered and counted, a bad URL fails.</summary>
     [Collection("Program")]
-    public class Notifications(Issue11Program program) : IClassFixture<Issue11Program>
+    public class Notifications(AlertingProgram program) : IClassFixture<AlertingProgram>
     {
         private static List<JsonElement> RequestsTo(string path) => Directory.GetFiles("/tmp/netmon-http-receiver", "*.json")
             .Select(f => JsonDocument.Parse(File.ReadAllText(f)).RootElement)
@@ -256,9 +256,9 @@ public static class Issue11Tests
         }
     }
 
-    /// <summary>Issue 11, job 5: a device whose parent is down gets its down alert suppressed.</summary>
+    /// <summary>Dependencies: a device whose parent is down gets its down alert suppressed.</summary>
     [Collection("Program")]
-    public class Dependencies(Issue11Program program) : IClassFixture<Issue11Program>
+    public class Dependencies(AlertingProgram program) : IClassFixture<AlertingProgram>
     {
         [Fact]
         public async Task A_child_of_a_down_parent_gets_its_down_alert_suppressed()

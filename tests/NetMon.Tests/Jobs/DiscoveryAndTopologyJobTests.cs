@@ -16,16 +16,16 @@ using NetMon.Tests.Web;
 namespace NetMon.Tests.Jobs;
 
 /// <summary>
-/// Issue 10 through the program: the Charts and TopologyMap PNG/PDF exports hand the rasterised
+/// The discovery, instance, chart and topology jobs through the program: the Charts and TopologyMap PNG/PDF exports hand the rasterised
 /// image (base64, about 120 KB for one chart) back through the Blazor circuit, so the circuit hub
 /// must accept messages far above SignalR's 32 KB default, or the circuit drops on "Save as image".
 /// </summary>
 [Collection("Program")]
-public class Issue10Tests : IClassFixture<TestDatabase>, IDisposable
+public class DiscoveryAndTopologyJobTests : IClassFixture<TestDatabase>, IDisposable
 {
     private readonly WebApplicationFactory<Program> _factory;
 
-    public Issue10Tests(TestDatabase database)
+    public DiscoveryAndTopologyJobTests(TestDatabase database)
     {
         _factory = ProgramHost.Start(database.ConnectionString);
     }

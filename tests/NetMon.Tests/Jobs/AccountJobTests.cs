@@ -16,17 +16,17 @@ using NetMon.Tests.Web;
 namespace NetMon.Tests.Jobs;
 
 /// <summary>
-/// Issue 15 through the program: users with the built-in roles (duplicate and weak refused,
+/// The account jobs through the program: users with the built-in roles (duplicate and weak refused,
 /// disable, lockout and unlock), roles and their grants as permission claims, a read-only user's
 /// 403, API tokens (issue, use, revoke, Security:AllowApiTokens false), changing one's own password,
 /// settings validated and then read by the services, and the audit trail of it all.
 /// </summary>
 [Collection("Program")]
-public class Issue15Tests : IClassFixture<TestDatabase>, IDisposable
+public class AccountJobTests : IClassFixture<TestDatabase>, IDisposable
 {
     private readonly WebApplicationFactory<Program> _factory;
 
-    public Issue15Tests(TestDatabase database)
+    public AccountJobTests(TestDatabase database)
     {
         _factory = ProgramHost.Start(database.ConnectionString);
     }

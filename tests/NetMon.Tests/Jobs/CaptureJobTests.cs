@@ -10,7 +10,7 @@ using NetMon.Tests.Web;
 namespace NetMon.Tests.Jobs;
 
 /// <summary>The program on a database of its own, set up and signed in once for the capture jobs.</summary>
-public sealed class Issue14Program : ProgramFixture
+public sealed class CaptureProgram : ProgramFixture
 {
     public async Task<bool> CanCaptureAsync() =>
         (await JsonAsync(await Client.PostAsync("/api/v1/wireshark/detect", null))).GetProperty("canCapture").GetBoolean();
@@ -27,7 +27,7 @@ public sealed class Issue14Program : ProgramFixture
 
         var started = await Client.PostAsJsonAsync("/api/v1/captures", new
         {
-            interfaceId = "lo", name = "issue14", captureFilter = $"udp port {target.Port}", packetLimit, durationLimitSeconds = 60,
+            interfaceId = "lo", name = "capture-job", captureFilter = $"udp port {target.Port}", packetLimit, durationLimitSeconds = 60,
         });
         Assert.Equal(HttpStatusCode.Created, started.StatusCode);
         var id = (await JsonAsync(started)).GetProperty("id").GetInt32();
@@ -46,15 +46,15 @@ public sealed class Issue14Program : ProgramFixture
                 return id;
             }
             Assert.True(DateTime.UtcNow < deadline, "The capture did not finish at its packet limit.");
-            await sender.SendAsync(Encoding.ASCII.GetBytes("issue14"), target);
+            await sender.SendAsync(Encoding.ASCII.GetBytes("capture-job"), target);
             await Task.Delay(100);
         }
     }
 }
 
-/// <summary>Issue 14: packet capture, its analysis and the Wireshark tooling, each through the program's API.</summary>
+/// <summary>The capture jobs: packet capture, its analysis and the Wireshark tooling, each through the program's API.</summary>
 [Collection("Program")]
-public class Issue14Tests(Issue14Program program) : IClassFixture<Issue14Program>
+public class CaptureJobTests(CaptureProgram program) : IClassFixture<CaptureProgram>
 {
     private HttpClient Client => program.Client;
 
