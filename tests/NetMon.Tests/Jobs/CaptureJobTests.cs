@@ -142,3 +142,21 @@ public class CaptureJobTests(CaptureProgram program) : IClassFixture<CaptureProg
         Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
     }
 }
+
+/// <summary>The Wireshark status of a fresh start: the capture worker detects the tooling when it starts.</summary>
+[Collection("Program")]
+public class WiresharkStatusJobTests(CaptureProgram program) : IClassFixture<CaptureProgram>
+{
+    [Fact]
+    public async Task A_fresh_start_answers_the_status_with_the_detected_tooling()
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        string body;
+        while ((body = await program.Client.GetStringAsync("/api/v1/wireshark/status")).Length == 0)
+        {
+            Assert.True(DateTime.UtcNow < deadline, "The status stayed empty.");
+            await Task.Delay(100);
+        }
+        Assert.False(string.IsNullOrEmpty(JsonDocument.Parse(body).RootElement.GetProperty("statusMessage").GetString()));
+    }
+}

@@ -194,6 +194,8 @@ public class DiscoveryAndTopologyJobTests : IClassFixture<TestDatabase>, IDispos
             Assert.Equal(HttpStatusCode.BadRequest,
                 (await client.PostAsJsonAsync("/api/v1/charts", Chart(instance, "No range", 0))).StatusCode);
             var id = (await Json(await client.PostAsJsonAsync("/api/v1/charts", Chart(instance, "Latency")))).GetProperty("id").GetInt32();
+            // The instance page links its chart with the instance, which the chart page opens it in.
+            Assert.Contains($"href=\"/charts/{id}?instanceId={instance}\"", await client.GetStringAsync($"/instances/{instance}"));
             var edited = await Json(await client.PutAsJsonAsync($"/api/v1/charts/{id}", Chart(instance, "Latency (ms)", 60)));
             Assert.Equal(("Latency (ms)", 60), (edited.GetProperty("name").GetString(), edited.GetProperty("rangeMinutes").GetInt32()));
             var copy = (await Json(await client.PostAsJsonAsync($"/api/v1/charts/{id}/duplicate", new { name = "Latency copy" }))).GetProperty("id").GetInt32();

@@ -366,7 +366,7 @@ public class InstanceDetail : NetMonPage
                 builder.OpenElement(14, "div");
                 builder.AddAttribute(15, "class", "nm-row");
                 builder.OpenElement(16, "a");
-                builder.AddAttribute(17, "href", "/charts/" + Invariant(chart.Id));
+                builder.AddAttribute(17, "href", "/charts/" + Invariant(chart.Id) + "?instanceId=" + Invariant(chart.InstanceId));
                 builder.AddContent(18, chart.EffectiveTitle);
                 builder.CloseElement();
                 builder.AddMarkupContent(19, "<span class=\"nm-spacer\"></span>");

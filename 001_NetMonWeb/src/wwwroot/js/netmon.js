@@ -222,6 +222,9 @@
         }
     };
 
-    // The stored theme applies as soon as the page loads, before any component asks for it.
+    // The stored theme applies as soon as the page loads, before any component asks for it, and
+    // again after each enhanced page change, which resets <html>'s attributes to the server's copy.
     setThemeAttribute(readTheme());
+    document.addEventListener("DOMContentLoaded", () =>
+        window.Blazor?.addEventListener("enhancedload", () => setThemeAttribute(readTheme())));
 })();
