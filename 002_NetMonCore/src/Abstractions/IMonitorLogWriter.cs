@@ -14,5 +14,5 @@ public interface IMonitorLogWriter
     /// <summary>
     /// extraJson is optional structured detail passed as a JSON string.
     /// </summary>
-    Task WriteEventAsync(Device device, MonitorLogEntryType type, bool success, string message, string? extraJson = null, CancellationToken ct = default);
+    Task WriteEventAsync(Device? device, MonitorLogEntryType type, bool success, string message, string? extraJson = null, CancellationToken ct = default);
 }

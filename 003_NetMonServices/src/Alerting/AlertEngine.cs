@@ -462,7 +462,7 @@ public sealed partial class AlertEngine : IAlertEngine
         var now = DateTime.UtcNow;
 
         var open = await alerts.ListOpenAsync(null, ct);
-        var rulesById = _rules.ToDictionary(r => r.Id);
+        var rulesById = _rules.Where(r => r.IsEnabled).ToDictionary(r => r.Id);
 
         foreach (var alert in open)
         {
@@ -785,6 +785,9 @@ public sealed partial class AlertEngine : IAlertEngine
         // saved in a second save after dispatch.
         if (alert.State == AlertState.Active)
         {
+            // Reloaded with the stored rule, whose chosen notification rules the dispatcher reads;
+            // the cached rule is never attached, so its counters are not saved.
+            await alerts.GetAsync(alert.Id, ct);
             await NotifyRaisedAsync(alert, device, ct);
             alerts.Update(alert);
             await uow.SaveChangesAsync(ct);

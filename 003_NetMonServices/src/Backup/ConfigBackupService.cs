@@ -46,6 +46,7 @@ public sealed class ConfigBackupService : IConfigBackupService
     private readonly ISshCommandRunner _ssh;
     private readonly IEventBus _events;
     private readonly IAuditService _audit;
+    private readonly IMonitorLogWriter _monitorLog;
     private readonly ICurrentUser _currentUser;
     private readonly IServiceProvider _services;
     private readonly ILogger<ConfigBackupService> _logger;
@@ -60,6 +61,7 @@ public sealed class ConfigBackupService : IConfigBackupService
         ISshCommandRunner ssh,
         IEventBus events,
         IAuditService audit,
+        IMonitorLogWriter monitorLog,
         ICurrentUser currentUser,
         IServiceProvider services,
         ILogger<ConfigBackupService> logger)
@@ -73,6 +75,7 @@ public sealed class ConfigBackupService : IConfigBackupService
         _ssh = ssh;
         _events = events;
         _audit = audit;
+        _monitorLog = monitorLog;
         _currentUser = currentUser;
         _services = services;
         _logger = logger;
@@ -279,6 +282,7 @@ public sealed class ConfigBackupService : IConfigBackupService
         await _unitOfWork.SaveChangesAsync(ct);
 
         _events.Publish(new ConfigBackupCompletedEvent(backup.Id, device.Id, backup.Status, backup.HasChanges));
+        await _monitorLog.WriteEventAsync(device, MonitorLogEntryType.ConfigBackup, Succeeded(backup.Status), $"Backup: {Describe(backup)}", ct: ct);
         if (backup.HasChanges && _services.GetService(typeof(IAlertEngine)) is IAlertEngine alerts)
         {
             try

@@ -51,6 +51,7 @@ public sealed class DiscoveryService : IDiscoveryService
     private readonly ISshIdentityProbe _sshProbe;
     private readonly ITemplateMatcher _templates;
     private readonly IEventBus _events;
+    private readonly IMonitorLogWriter _monitorLog;
     private readonly ILogger<DiscoveryService> _logger;
 
     private readonly Channel<int> _queue = Channel.CreateUnbounded<int>();
@@ -71,6 +72,7 @@ public sealed class DiscoveryService : IDiscoveryService
         ISshIdentityProbe sshProbe,
         ITemplateMatcher templates,
         IEventBus events,
+        IMonitorLogWriter monitorLog,
         ILogger<DiscoveryService> logger)
     {
         _scopeFactory = scopeFactory;
@@ -80,6 +82,7 @@ public sealed class DiscoveryService : IDiscoveryService
         _sshProbe = sshProbe;
         _templates = templates;
         _events = events;
+        _monitorLog = monitorLog;
         _logger = logger;
     }
 
@@ -653,6 +656,11 @@ public sealed class DiscoveryService : IDiscoveryService
             await services.GetRequiredService<IUnitOfWork>().SaveChangesAsync(ct);
 
             Publish(job.Id, DiscoveryStatus.Running, progress.Scanned, progress.Total, progress.Responded, result.IpAddress);
+            if (responded)
+            {
+                await _monitorLog.WriteEventAsync(null, MonitorLogEntryType.DiscoveryEvent, result.Outcome != "Error",
+                    $"Scan '{job.Name}' found {result.IpAddress}: {result.Outcome}{(result.ErrorMessage is { } error ? $" ({error})" : "")}.", ct: ct);
+            }
         }
         finally
         {

@@ -50,6 +50,22 @@ public sealed class MonitorLogWriter : IMonitorLogWriter
             // IsDegraded is false for unreachable probes, so a timeout is reported as TIMEOUT and
             // never as DEGRADED.
             var degraded = IsDegraded(profile, probe);
+            if (degraded && profile.LogThresholdBreaches)
+            {
+                appliedEntries.Add((profile, new MonitorLogEntry
+                {
+                    TimestampUtc = probe.TimestampUtc,
+                    ProfileId = profile.Id,
+                    DeviceId = device.Id,
+                    DeviceName = device.Name,
+                    IpAddress = device.IpAddress,
+                    EntryType = MonitorLogEntryType.ThresholdBreach,
+                    Success = false,
+                    Status = statusAfter,
+                    StatusText = "FAIL",
+                    Message = DescribeDegradation(profile, probe)
+                }));
+            }
             // When LogEveryProbe is set, every probe is logged. Otherwise LogFailuresOnly logs
             // only timeouts or degraded replies, and a profile with neither flag set logs no
             // probes.

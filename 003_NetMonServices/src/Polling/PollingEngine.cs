@@ -337,6 +337,32 @@ public sealed class PollingEngine : BackgroundService, IPollingEngine
             };
         }
 
+        // Enabled windows that are active now and cover the device: one that shows maintenance holds
+        // the device at Maintenance (its polled status comes back after the window), one that
+        // suspends polling skips the run and leaves the last-polled time as it is.
+        var now = DateTime.UtcNow;
+        var windows = (await services.GetRequiredService<IRepository<MaintenanceWindow>>().FindAsync(w => w.IsEnabled, ct))
+            .Where(w => w.IsActiveNow(now) && Covers(w, device)).ToList();
+        var showMaintenance = windows.Any(w => w.ShowMaintenanceStatus);
+        if (showMaintenance != (device.Status == DeviceStatus.Maintenance))
+        {
+            (device.Status, device.PreviousStatus) = showMaintenance
+                ? (DeviceStatus.Maintenance, device.Status)
+                : (device.PreviousStatus, device.Status);
+            device.StatusChangedUtc = now;
+        }
+        if (windows.Any(w => !w.ContinuePolling))
+        {
+            await services.GetRequiredService<IUnitOfWork>().SaveChangesAsync(ct);
+            return new DeviceCollectionResult
+            {
+                DeviceId = deviceId,
+                CompletedUtc = now,
+                Outcome = PollOutcome.Skipped,
+                ErrorMessage = "Polling is suspended by a maintenance window.",
+            };
+        }
+
         var options = PollingOptions.FromSettings(_settings);
         var template = await LoadTemplateAsync(services, device, ct);
         var known = await services.GetRequiredService<IInterfaceRepository>().ListByDeviceAsync(device.Id, includeAbsent: true, ct);
@@ -394,8 +420,24 @@ public sealed class PollingEngine : BackgroundService, IPollingEngine
         result.CompletedUtc = DateTime.UtcNow;
         Conclude(result, applied, failed, timedOut, options);
 
+        // A device on the generic template keeps the vendor template that the identity learned in
+        // this poll matches; the persister saves it with the poll's results.
+        if (device.Template is null or { Vendor: DeviceVendor.Generic } && result.Facts is { } facts
+            && await _templates.MatchAsync(facts.SysObjectId ?? device.SysObjectId, facts.SysDescription ?? device.SysDescription,
+                facts.Model ?? device.Model, ct) is { Id: > 0, Vendor: not DeviceVendor.Generic } match)
+        {
+            device.Template = await services.GetRequiredService<IRepository<DeviceTemplate>>().GetByIdAsync(match.Id, ct);
+        }
+
         var downAfter = FirstSet(device.DownAfterFailures, device.Instance?.DownAfterFailures, options.DownAfterFailures);
         await services.GetRequiredService<CollectionPersister>().PersistAsync(device, result, downAfter, ct);
+        if (context.SnmpTarget is not null && !pingOnly)
+        {
+            await services.GetRequiredService<IMonitorLogWriter>().WriteEventAsync(device, MonitorLogEntryType.SnmpPoll, result.SnmpReachable,
+                result.SnmpReachable
+                    ? $"SNMP poll {result.Outcome}: {result.Metrics.Count} metrics in {result.Duration.TotalMilliseconds:0} ms."
+                    : result.ErrorMessage ?? "The SNMP agent did not answer.", ct: ct);
+        }
         return result;
     }
 
@@ -465,6 +507,13 @@ public sealed class PollingEngine : BackgroundService, IPollingEngine
         await services.GetRequiredService<IRepository<DeviceTemplateMetric>>().FindAsync(m => m.TemplateId == template.Id, ct);
         return template;
     }
+
+    /// <summary>Whether the window covers the device: all devices, the device itself, its site or one of its tags.</summary>
+    private static bool Covers(MaintenanceWindow window, Device device) =>
+        window.AppliesToAllDevices || window.Devices.Any(d => d.DeviceId == device.Id)
+        || (!string.IsNullOrWhiteSpace(window.Site) && string.Equals(window.Site, device.Site, StringComparison.OrdinalIgnoreCase))
+        || (!string.IsNullOrWhiteSpace(window.Tags) && window.Tags.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Intersect(device.TagList, StringComparer.OrdinalIgnoreCase).Any());
 
     /// <summary>
     /// One interval after the time the run was due, so the ticks' lateness does not add up; a

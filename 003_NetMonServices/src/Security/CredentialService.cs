@@ -70,10 +70,22 @@ public sealed class CredentialService : ICredentialService
         _logger = logger;
     }
 
-    /// <summary>In discovery order: lowest priority first, then by name.</summary>
+    /// <summary>
+    /// In discovery order: lowest priority first, then by name. Each carries the number of devices
+    /// that use it and when NetMon last used it: the last poll of those devices or its last test.
+    /// </summary>
     public async Task<IReadOnlyList<DeviceCredential>> ListAsync(bool includeDisabled = true, CancellationToken ct = default)
     {
         var credentials = await _credentials.FindAsync(c => includeDisabled || c.IsEnabled, ct);
+        var devices = await _devices.FindAsync(d => !d.IsDeleted
+            && (d.SnmpCredentialId != null || d.CliCredentialId != null || d.ApiCredentialId != null), ct);
+        foreach (var credential in credentials)
+        {
+            var users = devices.Where(d => d.SnmpCredentialId == credential.Id || d.CliCredentialId == credential.Id
+                || d.ApiCredentialId == credential.Id).ToList();
+            credential.UsageCount = users.Count;
+            credential.LastUsedUtc = users.Select(d => d.LastPolledUtc).Append(credential.LastUsedUtc).Max();
+        }
         return credentials
             .OrderBy(c => c.DiscoveryPriority)
             .ThenBy(c => c.Name, StringComparer.OrdinalIgnoreCase)
@@ -204,6 +216,8 @@ public sealed class CredentialService : ICredentialService
             _logger.LogDebug(ex, "Testing credential {Credential} against {Host} failed", credential.Name, host);
             result = Result<string>.Failure(ex.GetBaseException().Message, ResultErrorKind.Unavailable);
         }
+        credential.LastUsedUtc = DateTime.UtcNow;
+        await _unitOfWork.SaveChangesAsync(ct);
 
         await _audit.RecordAsync(AuditAction.ConnectivityTested,
             $"Tested the credential profile '{credential.Name}' against {host}: {(result.IsSuccess ? result.Value : result.Error)}",

@@ -193,7 +193,7 @@ public static class AlertingJobTests
             var window = await program.AddAsync(new MaintenanceWindow
             {
                 Name = "patching", StartUtc = DateTime.UtcNow.AddMinutes(-5), EndUtc = DateTime.UtcNow.AddHours(1),
-                Devices = [new MaintenanceWindowDevice { DeviceId = device }],
+                Devices = [new MaintenanceWindowDevice { DeviceId = device }], ShowMaintenanceStatus = false,
             });
 
             Assert.NotEqual("Success", await program.MoveAndPollAsync(device, "snmpd-maint", "127.0.0.9"));
@@ -210,7 +210,7 @@ public static class AlertingJobTests
     [Collection("Program")]
     public class Notifications(AlertingProgram program) : IClassFixture<AlertingProgram>
     {
-        private static List<JsonElement> RequestsTo(string path) => Directory.GetFiles("/tmp/netmon-http-receiver", "*.json")
+        internal static List<JsonElement> RequestsTo(string path) => Directory.GetFiles("/tmp/netmon-http-receiver", "*.json")
             .Select(f => JsonDocument.Parse(File.ReadAllText(f)).RootElement)
             .Where(r => r.GetProperty("path").GetString() == path)
             .ToList();
@@ -253,6 +253,98 @@ public static class AlertingJobTests
                 await Task.Delay(100);
             }
             Assert.Equal(2, RequestsTo($"/hook/{id}").Count);
+        }
+    }
+
+    /// <summary>An alert rule's chosen notification rules: the raised alert reaches those and no other.</summary>
+    [Collection("Program")]
+    public class ChosenNotifications(AlertingProgram program) : IClassFixture<AlertingProgram>
+    {
+        [Fact]
+        public async Task A_raised_alert_reaches_only_the_notification_rules_its_rule_chose()
+        {
+            StandIns.Start("http-receiver");
+            var id = Guid.NewGuid().ToString("N");
+            var hooks = new List<NotificationRule>();
+            foreach (var name in new[] { "chosen-a", "chosen-b", "other" })
+            {
+                hooks.Add(await program.AddAsync(new NotificationRule
+                {
+                    Name = name, Channel = NotificationChannel.Webhook, WebhookUrl = $"http://127.0.0.1:8025/{name}/{id}",
+                }));
+            }
+            var device = await program.AddSnmpdAsync("snmpd-chosen");
+            var rule = await program.AddAsync(new AlertRule
+            {
+                Name = "cpu above -1", Scope = AlertRuleScope.Device, DeviceId = device, ConditionType = AlertConditionType.Threshold,
+                MetricKind = MetricKind.CpuUtilizationPercent, Operator = ComparisonOperator.GreaterThan, Threshold = -1,
+                NotificationRuleIds = $"{hooks[0].Id},{hooks[1].Id}",
+            });
+
+            Assert.Equal("Success", await program.PollAsync(device));
+            await program.WaitForAlertAsync(device, a => a.RuleId == rule.Id && a.NotificationsSent >= 1, "the alert's notifications");
+            Assert.Equal([true, true, false], hooks.Select(h => Notifications.RequestsTo($"/{h.Name}/{id}").Count > 0));
+        }
+    }
+
+    /// <summary>Re-notification: an open alert is re-sent while its rule is enabled and no more once it is disabled.</summary>
+    [Collection("Program")]
+    public class Renotify(AlertingProgram program) : IClassFixture<AlertingProgram>
+    {
+        [Fact]
+        public async Task A_disabled_rule_no_longer_re_notifies_its_open_alert()
+        {
+            var device = await program.AddSnmpdAsync("snmpd-renotify");
+            var rule = await program.AddAsync(new AlertRule
+            {
+                Name = "cpu above -1", Scope = AlertRuleScope.Device, DeviceId = device, ConditionType = AlertConditionType.Threshold,
+                MetricKind = MetricKind.CpuUtilizationPercent, Operator = ComparisonOperator.GreaterThan, Threshold = -1,
+                RenotifyIntervalSeconds = 1,
+            });
+            Assert.Equal("Success", await program.PollAsync(device));
+            var alert = await program.WaitForAlertAsync(device, a => a.RuleId == rule.Id && a.NotificationsSent >= 1, "the alert");
+            var engine = program.Services.GetRequiredService<IAlertEngine>();
+            async Task<int> SentAfterSweepAsync()
+            {
+                await Task.Delay(1100);
+                await engine.RunHousekeepingAsync();
+                return (await program.AlertsAsync(device)).Single(a => a.Id == alert.Id).NotificationsSent;
+            }
+
+            var sent = await SentAfterSweepAsync();
+            Assert.True(sent > alert.NotificationsSent);
+            await program.UpdateAsync<AlertRule>(rule.Id, r => r.IsEnabled = false);
+            Assert.Equal(sent, await SentAfterSweepAsync());
+        }
+    }
+
+    /// <summary>
+    /// Maintenance windows' options: a window that suspends polling skips the device's polls, one that
+    /// shows maintenance holds it at Maintenance, and its polled status comes back after the window.
+    /// </summary>
+    [Collection("Program")]
+    public class MaintenanceOptions(AlertingProgram program) : IClassFixture<AlertingProgram>
+    {
+        [Fact]
+        public async Task A_window_suspends_polls_and_shows_maintenance_until_it_ends()
+        {
+            var device = await program.AddSnmpdAsync("snmpd-window");
+            Assert.Equal("Success", await program.PollAsync(device));
+            var window = await program.AddAsync(new MaintenanceWindow
+            {
+                Name = "suspended", StartUtc = DateTime.UtcNow.AddMinutes(-5), EndUtc = DateTime.UtcNow.AddHours(1),
+                Devices = [new MaintenanceWindowDevice { DeviceId = device }], ContinuePolling = false, ShowMaintenanceStatus = true,
+            });
+            async Task<JsonElement> DeviceAsync() => await program.JsonAsync(await program.Client.GetAsync($"/api/v1/devices/{device}"));
+
+            var before = (await DeviceAsync()).GetProperty("lastPolledUtc").GetDateTime();
+            Assert.Equal("Skipped", await program.PollAsync(device));
+            var during = await DeviceAsync();
+            Assert.Equal((before, "Maintenance"), (during.GetProperty("lastPolledUtc").GetDateTime(), during.GetProperty("status").GetString()));
+
+            await program.UpdateAsync<MaintenanceWindow>(window.Id, w => w.EndUtc = DateTime.UtcNow.AddMinutes(-1));
+            Assert.Equal("Success", await program.PollAsync(device));
+            Assert.Equal("Up", (await DeviceAsync()).GetProperty("status").GetString());
         }
     }
 

@@ -6,6 +6,8 @@ using System.Net.Sockets;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using NetMon.Core.Abstractions;
+using NetMon.Core.Domain.Entities;
+using NetMon.Core.Domain.Enums;
 using NetMon.Tests.Infrastructure;
 using NetMon.Tests.Web;
 
@@ -35,8 +37,9 @@ public class DeviceJobTests(TestDatabase database) : DeviceJob(database)
 
         var cisco = await AddDevice(new { ipAddress = "127.0.0.1", name = "cisco", snmpPort = 1161, snmpCredentialId = await Credential("cisco") });
         Assert.Equal("Generic SNMP Device", (await Json(await Client.GetAsync($"/api/v1/devices/{cisco}"))).GetProperty("templateName").GetString());
-        // The first poll learns the sysObjectID; the template is matched on it from the next poll.
+        // The first poll learns the sysObjectID and keeps the template it matches; the next poll uses it.
         await Json(await Client.PostAsync($"/api/v1/devices/{cisco}/poll", null));
+        Assert.Equal("Cisco IOS", (await Json(await Client.GetAsync($"/api/v1/devices/{cisco}"))).GetProperty("templateName").GetString());
         await Json(await Client.PostAsync($"/api/v1/devices/{cisco}/poll", null));
         var temperature = await Json(await Client.GetAsync($"/api/v1/metrics/latest?deviceId={cisco}&kind=TemperatureCelsius&key=Inlet"));
         Assert.Equal(34, temperature.GetProperty("value").GetDouble());
@@ -220,7 +223,8 @@ public class DeviceJobTests_DeviceDetail(TestDatabase database) : DeviceJob(data
         var to = DateTime.UtcNow.AddMinutes(5).ToString("O");
         var series = await Get($"/api/v1/metrics/query?deviceId={id}&kind=CpuUtilizationPercent&fromUtc={Uri.EscapeDataString(from)}&toUtc={Uri.EscapeDataString(to)}");
         Assert.True(series.GetProperty("count").GetInt32() >= 1);
-        Assert.Equal(HttpStatusCode.OK, (await Client.GetAsync($"/devices/{id}")).StatusCode);
+        // The round-trip tile draws the ICMP round-trip samples as its trend.
+        Assert.Contains("class=\"nm-sparkline\"", await Client.GetStringAsync($"/devices/{id}"));
     }
 }
 
@@ -312,6 +316,60 @@ public class DeviceJobTests_MonitorLog(TestDatabase database) : DeviceJob(databa
         Assert.True(lines.Length >= 2, string.Join("\n", lines));
         await using var db = Database.NewContext();
         Assert.True(await db.AuditLogs.AnyAsync(a => a.Description.StartsWith("Exported")), "export audited");
+    }
+}
+
+[Collection("Program")]
+public class DeviceJobTests_MonitorLogEvents(TestDatabase database) : DeviceJob(database)
+{
+    [Fact]
+    public async Task The_monitor_log_records_snmp_polls_threshold_breaches_and_discovery_finds()
+    {
+        await using (var db = Database.NewContext())
+        {
+            var profile = await db.MonitorLogProfiles.SingleAsync();
+            (profile.LogSnmpPolls, profile.LogDiscoveryEvents, profile.LossWarningPercent) = (true, true, -1);
+            await db.SaveChangesAsync();
+        }
+        Factory.Services.GetRequiredService<IEventBus>().Publish(new RulesChangedEvent("monitorlog"));
+        var snmpd = await PolledSnmpd();
+        var silent = await AddDevice(new { ipAddress = "127.0.0.9", name = "silent", snmpCredentialId = await Credential("silent"), isIcmpEnabled = false });
+        await Json(await Client.PostAsync($"/api/v1/devices/{silent}/poll", null));
+        using (var scope = Factory.Services.CreateScope())
+        {
+            var discovery = scope.ServiceProvider.GetRequiredService<IDiscoveryService>();
+            var started = await discovery.StartAsync(new DiscoveryJob { Name = "loopback", Target = "127.0.0.1/32", UseSnmp = false, ProbeTcpPorts = false });
+            Assert.True(started.IsSuccess, started.Error);
+            await Eventually(async () => (await discovery.GetAsync(started.Value!.Id))!.Status == DiscoveryStatus.Completed, "the scan");
+        }
+
+        async Task<List<JsonElement>> Entries(string type) =>
+            (await Get($"/api/v1/metrics/monitor-log?entryType={type}")).GetProperty("items").EnumerateArray().ToList();
+        var polls = await Entries("SnmpPoll");
+        Assert.Contains(polls, e => e.GetProperty("deviceId").GetInt32() == snmpd && e.GetProperty("success").GetBoolean());
+        Assert.Contains(polls, e => e.GetProperty("deviceId").GetInt32() == silent && !e.GetProperty("success").GetBoolean()
+            && !string.IsNullOrEmpty(e.GetProperty("message").GetString()));
+        Assert.Contains(await Entries("ThresholdBreach"), e => e.GetProperty("message").GetString()!.StartsWith("loss 0% > -1%"));
+        Assert.Contains(await Entries("DiscoveryEvent"), e => e.GetProperty("message").GetString()!.Contains("found 127.0.0.1"));
+    }
+}
+
+[Collection("Program")]
+public class DeviceJobTests_CredentialUse(TestDatabase database) : DeviceJob(database)
+{
+    [Fact]
+    public async Task A_profile_lists_how_many_devices_use_it_and_when_it_was_last_used()
+    {
+        StandIns.Start("snmp");
+        var credential = await Credential("public");
+        var snmpd = await AddDevice(new { ipAddress = "127.0.0.1", name = "snmpd", snmpCredentialId = credential });
+        await AddDevice(new { ipAddress = "127.0.0.9", name = "silent", snmpCredentialId = credential });
+        var before = DateTime.UtcNow;
+        await Json(await Client.PostAsync($"/api/v1/devices/{snmpd}/poll", null));
+
+        var listed = (await Get("/api/v1/credentials")).EnumerateArray().Single(c => c.GetProperty("id").GetInt32() == credential);
+        Assert.Equal(2, listed.GetProperty("usageCount").GetInt32());
+        Assert.True(listed.GetProperty("lastUsedUtc").GetDateTime().ToUniversalTime() >= before, listed.ToString());
     }
 }
 

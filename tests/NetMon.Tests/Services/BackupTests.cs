@@ -8,6 +8,7 @@ using NetMon.Core.Domain.Enums;
 using NetMon.Infrastructure.Data;
 using NetMon.Infrastructure.Security;
 using NetMon.Services.Backup;
+using NetMon.Services.Polling;
 using NetMon.Tests.Infrastructure;
 
 namespace NetMon.Tests.Services;
@@ -25,7 +26,7 @@ internal sealed class BackupHost(TestDatabase database) : ServiceHost("backup")
     {
         var host = new BackupHost(database);
         await host.BuildAsync(database, "Backup-test-1!",
-            services => services.AddScoped<IConfigBackupService, ConfigBackupService>());
+            services => services.AddScoped<IConfigBackupService, ConfigBackupService>().AddSingleton<IMonitorLogWriter, MonitorLogWriter>());
         host.Services.GetRequiredService<IEventBus>().Subscribe<ConfigBackupCompletedEvent>(host.Completed.Enqueue);
         return host;
     }

@@ -36,6 +36,7 @@ file sealed class DiscoveryHost() : ServiceHost("discovery")
             services.AddSingleton<ITemplateMatcher, TemplateMatcher>();
             services.AddSingleton<ISshIdentityProbe, SshIdentityProbe>();
             services.AddScoped<ICredentialService, CredentialService>();
+            services.AddSingleton<IMonitorLogWriter, MonitorLogWriter>();
             services.AddSingleton<IDiscoveryService, DiscoveryService>();
             services.AddHostedService<DiscoveryHostedService>();
         });
@@ -73,7 +74,7 @@ file sealed class DiscoveryHost() : ServiceHost("discovery")
 
 public class DiscoveryTargetTests
 {
-    private readonly DiscoveryService _discovery = new(null!, null!, null!, null!, null!, null!, null!, NullLogger<DiscoveryService>.Instance);
+    private readonly DiscoveryService _discovery = new(null!, null!, null!, null!, null!, null!, null!, null!, NullLogger<DiscoveryService>.Instance);
 
     [Fact]
     public void Addresses_blocks_ranges_and_lists_expand_in_order_without_repeats()

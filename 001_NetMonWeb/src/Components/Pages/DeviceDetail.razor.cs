@@ -1911,10 +1911,10 @@ public class DeviceDetail : NetMonPage, IDisposable
         _dependencies = await devices.ListByIdsAsync(_device.Dependencies.Select(d => d.DependsOnDeviceId), ct);
         _dependents = await devices.ListDependentsAsync(_device.Id, ct);
 
-        // The headline tile always shows the last six hours of UDP latency at up to 60 points,
+        // The headline tile always shows the last six hours of round-trip time at up to 60 points,
         // whatever range the Metrics tab is set to.
         _latencyTrend = await metrics.QueryAsync(
-            _device.Id, MetricKind.UdpLatency, DateTime.UtcNow.AddHours(-6), DateTime.UtcNow,
+            _device.Id, MetricKind.IcmpRoundTripMs, DateTime.UtcNow.AddHours(-6), DateTime.UtcNow,
             maxPoints: 60, ct: ct);
     }, true);
 
@@ -2464,9 +2464,9 @@ public class DeviceDetail : NetMonPage, IDisposable
     /// <summary>The metric series the Metrics tab charts, in the order they are listed.</summary>
     private static readonly (MetricKind Kind, string Title, string Suffix)[] DeviceMetrics =
     [
-        (MetricKind.UdpLatency, "Round-trip time", "ms"),
+        (MetricKind.IcmpRoundTripMs, "Round-trip time", "ms"),
         (MetricKind.IcmpPacketLossPercent, "Packet loss", "%"),
-        (MetricKind.UdpJitter, "Jitter", "ms"),
+        (MetricKind.IcmpJitterMs, "Jitter", "ms"),
         (MetricKind.CpuUtilizationPercent, "CPU", "%"),
         (MetricKind.MemoryUsedPercent, "Memory", "%"),
         (MetricKind.TemperatureCelsius, "Temperature", "°C"),

@@ -27,10 +27,6 @@ public enum MetricKind
     IcmpMinRttMs = 105,
     IcmpMaxRttMs = 106,
     IcmpMeanDeviationMs = 107,
-    /// <summary>Round-trip latency of UDP probes to the device, in milliseconds.</summary>
-    UdpLatency = 108,
-    /// <summary>Jitter of UDP probes to the device, in milliseconds.</summary>
-    UdpJitter = 109,
 
     // ---- 200s: system health ----------------------------------------------
     CpuUtilizationPercent = 200,
