@@ -85,6 +85,18 @@ public sealed class AlertingProgram : ProgramFixture
         }
     }
 
+    /// <summary>Adds a threshold rule that every poll of the device breaches (CPU above -1).</summary>
+    public Task<AlertRule> AddCpuRuleAsync(int deviceId, Action<AlertRule>? shape = null)
+    {
+        var rule = new AlertRule
+        {
+            Name = "cpu above -1", Scope = AlertRuleScope.Device, DeviceId = deviceId, ConditionType = AlertConditionType.Threshold,
+            MetricKind = MetricKind.CpuUtilizationPercent, Operator = ComparisonOperator.GreaterThan, Threshold = -1,
+        };
+        shape?.Invoke(rule);
+        return AddAsync(rule);
+    }
+
     /// <summary>Saves a new row as the pages do, then reloads the engine's rules.</summary>
     public Task<T> AddAsync<T>(T row) where T : class => InScopeAsync(async sp =>
     {
@@ -129,11 +141,7 @@ public static class AlertingJobTests
         public async Task A_threshold_rule_is_edited_toggled_fires_from_polled_values_and_is_deleted()
         {
             var device = await program.AddSnmpdAsync("snmpd-rules");
-            var rule = await program.AddAsync(new AlertRule
-            {
-                Name = "cpu low", Scope = AlertRuleScope.Device, DeviceId = device, ConditionType = AlertConditionType.Threshold,
-                MetricKind = MetricKind.CpuUtilizationPercent, Operator = ComparisonOperator.GreaterThan, Threshold = -1,
-            });
+            var rule = await program.AddCpuRuleAsync(device, r => r.Name = "cpu low");
             await program.UpdateAsync<AlertRule>(rule.Id, r => { r.Name = "cpu above -1"; r.Severity = AlertSeverity.Major; r.IsEnabled = false; });
             Assert.Equal("Success", await program.PollAsync(device));
             Assert.DoesNotContain(await program.AlertsAsync(device), a => a.RuleId == rule.Id);
@@ -274,12 +282,7 @@ public static class AlertingJobTests
                 }));
             }
             var device = await program.AddSnmpdAsync("snmpd-chosen");
-            var rule = await program.AddAsync(new AlertRule
-            {
-                Name = "cpu above -1", Scope = AlertRuleScope.Device, DeviceId = device, ConditionType = AlertConditionType.Threshold,
-                MetricKind = MetricKind.CpuUtilizationPercent, Operator = ComparisonOperator.GreaterThan, Threshold = -1,
-                NotificationRuleIds = $"{hooks[0].Id},{hooks[1].Id}",
-            });
+            var rule = await program.AddCpuRuleAsync(device, r => r.NotificationRuleIds = $"{hooks[0].Id},{hooks[1].Id}");
 
             Assert.Equal("Success", await program.PollAsync(device));
             await program.WaitForAlertAsync(device, a => a.RuleId == rule.Id && a.NotificationsSent >= 1, "the alert's notifications");
@@ -295,12 +298,7 @@ public static class AlertingJobTests
         public async Task A_disabled_rule_no_longer_re_notifies_its_open_alert()
         {
             var device = await program.AddSnmpdAsync("snmpd-renotify");
-            var rule = await program.AddAsync(new AlertRule
-            {
-                Name = "cpu above -1", Scope = AlertRuleScope.Device, DeviceId = device, ConditionType = AlertConditionType.Threshold,
-                MetricKind = MetricKind.CpuUtilizationPercent, Operator = ComparisonOperator.GreaterThan, Threshold = -1,
-                RenotifyIntervalSeconds = 1,
-            });
+            var rule = await program.AddCpuRuleAsync(device, r => r.RenotifyIntervalSeconds = 1);
             Assert.Equal("Success", await program.PollAsync(device));
             var alert = await program.WaitForAlertAsync(device, a => a.RuleId == rule.Id && a.NotificationsSent >= 1, "the alert");
             var engine = program.Services.GetRequiredService<IAlertEngine>();
