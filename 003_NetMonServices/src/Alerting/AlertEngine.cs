@@ -785,8 +785,8 @@ public sealed partial class AlertEngine : IAlertEngine
         // saved in a second save after dispatch.
         if (alert.State == AlertState.Active)
         {
-            // Reloaded with the stored rule, whose chosen notification rules the dispatcher reads;
-            // the cached rule is never attached, so its counters are not saved.
+            // GetAsync fills this tracked alert's Rule from the stored row, whose chosen notification
+            // rules the dispatcher reads; the cached rule is never attached, so its counters are not saved.
             await alerts.GetAsync(alert.Id, ct);
             await NotifyRaisedAsync(alert, device, ct);
             alerts.Update(alert);
