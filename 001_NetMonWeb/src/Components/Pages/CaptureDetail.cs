@@ -1307,15 +1307,16 @@ public class CaptureDetail : NetMonPage, IDisposable
     }
 
     /// <summary>
-    /// Builds a display filter matching this flow in both directions. ip.addr matches either side,
-    /// so swapping source and destination gives the same packets.
+    /// Builds a display filter matching this flow in both directions. ip.addr (ipv6.addr for an
+    /// IPv6 flow) matches either side, so swapping source and destination gives the same packets.
     /// </summary>
     private async Task FilterConversationAsync(CaptureConversation conversation)
     {
+        var address = conversation.SourceAddress.Contains(':') ? "ipv6.addr == " : "ip.addr == ";
         var clauses = new List<string>
         {
-            "ip.addr == " + conversation.SourceAddress,
-            "ip.addr == " + conversation.DestinationAddress,
+            address + conversation.SourceAddress,
+            address + conversation.DestinationAddress,
         };
 
         // Port clauses are added only when both ports are known. A portless flow filters on the

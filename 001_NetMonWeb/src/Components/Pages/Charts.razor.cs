@@ -66,6 +66,7 @@ public class Charts : NetMonPage, IDisposable
     private int _selectedId;
     private ChartData? _data;
     private int _rangeMinutes = 6 * 60;
+    private bool _rangePicked;
 
     private IReadOnlyList<Device> _devices = Array.Empty<Device>();
     private readonly Dictionary<int, IReadOnlyList<NetMon.Core.Domain.Entities.NetworkInterface>> _interfacesByDevice = new();
@@ -1138,9 +1139,8 @@ public class Charts : NetMonPage, IDisposable
             // selector always shows one of its own options. For example, a chart saved with 300
             // minutes opens at 360, and one saved with 100 minutes opens at 60.
             _rangeMinutes = NearestRange(_selected.RangeMinutes);
-            // This first fetch passes no from or to values, so the service picks the window for
-            // it. ReloadDataAsync instead sends an explicit window that ends at the current time.
-            _data = await charts.GetDataAsync(_selected.Id, ct: ct);
+            _rangePicked = false;
+            _data = await FetchDataAsync(charts, ct);
             // Each load replaces the timer, so the page never holds two refresh timers at once.
             ScheduleAutoRefresh();
         }
@@ -1176,14 +1176,21 @@ public class Charts : NetMonPage, IDisposable
         // The refresh timer can fire after the last chart was deleted or the instance lost its
         // charts, so this reloads nothing then.
         if (_selected is null) return;
-        var charts = services.GetRequiredService<IInstanceChartService>();
-
-        var to = DateTime.UtcNow;
-        // The window always ends at the current time. For example, with a 360-minute range, a
-        // refresh at 12:00 UTC asks for 06:00 to 12:00.
-        var from = to.AddMinutes(-_rangeMinutes);
-        _data = await charts.GetDataAsync(_selected.Id, from, to, ct);
+        _data = await FetchDataAsync(services.GetRequiredService<IInstanceChartService>(), ct);
     }, showSpinner: !quiet);
+
+    /// <summary>
+    /// Every fetch passes no from or to values, so the service uses the chart's stored range or
+    /// fixed window, until a range is picked in the selector; a picked range ends at the current
+    /// time. For example, with 360 minutes picked, a refresh at 12:00 UTC asks for 06:00 to 12:00.
+    /// </summary>
+    private Task<ChartData> FetchDataAsync(IInstanceChartService charts, CancellationToken ct)
+    {
+        var to = DateTime.UtcNow;
+        return _rangePicked
+            ? charts.GetDataAsync(_selected!.Id, to.AddMinutes(-_rangeMinutes), to, ct)
+            : charts.GetDataAsync(_selected!.Id, ct: ct);
+    }
 
     private async Task OnChartChangedAsync(ChangeEventArgs args)
     {
@@ -1202,6 +1209,7 @@ public class Charts : NetMonPage, IDisposable
         if (_selected is not null)
         {
             _rangeMinutes = NearestRange(_selected.RangeMinutes);
+            _rangePicked = false;
             ScheduleAutoRefresh();
         }
 
@@ -1215,6 +1223,7 @@ public class Charts : NetMonPage, IDisposable
             // The parsed minutes are taken as they are, without snapping to the Ranges list. Only
             // the selector's own options are expected to arrive here.
             _rangeMinutes = minutes;
+            _rangePicked = true;
             await ReloadDataAsync();
         }
     }
@@ -1619,12 +1628,12 @@ public class Charts : NetMonPage, IDisposable
             return;
         }
 
-        // Series without a device are left out and not reported. The remaining series are
+        // Series without a device are kept and plot the whole instance. The series are
         // renumbered so their sort order has no gaps: 0, 1, 2 and so on.
-        var series = _series.Where(s => s.DeviceId.HasValue).ToList();
+        var series = _series.ToList();
         if (series.Count == 0)
         {
-            _editorError = "Add at least one series with a device chosen.";
+            _editorError = "Add at least one series.";
             return;
         }
 

@@ -1931,7 +1931,7 @@ public class DeviceDetail : NetMonPage, IDisposable
     private async Task EnsureTabLoadedAsync(Tab tab)
     {
         // HashSet.Add returns false for a tab already present, which makes this both the check and
-        // the mark; a load that later fails still counts as loaded until the set is cleared.
+        // the mark; a load that fails is unmarked below, so the tab loads again when reopened.
         if (_device is null || !_loadedTabs.Add(tab))
         {
             return;
@@ -1963,6 +1963,11 @@ public class DeviceDetail : NetMonPage, IDisposable
                 // is picked only when none was chosen, so a user's choice survives a reload.
                 _torchInterface ??= _interfaces.FirstOrDefault()?.Name;
                 break;
+        }
+
+        if (LoadError is not null)
+        {
+            _loadedTabs.Remove(tab);
         }
     }
 
@@ -2317,11 +2322,12 @@ public class DeviceDetail : NetMonPage, IDisposable
 
             await foreach (var entry in client.TorchAsync(options, token))
             {
-                // A torch row is keyed by source and destination address and port, so a fresh
-                // reading for the same flow replaces the old one instead of stacking a duplicate;
-                // the protocol is not part of the key.
+                // A torch row is keyed by protocol, source and destination address and port, so a
+                // fresh reading for the same flow replaces the old one instead of stacking a
+                // duplicate.
                 _torch.RemoveAll(existing =>
-                    existing.SourceAddress == entry.SourceAddress
+                    existing.Protocol == entry.Protocol
+                    && existing.SourceAddress == entry.SourceAddress
                     && existing.DestinationAddress == entry.DestinationAddress
                     && existing.SourcePort == entry.SourcePort
                     && existing.DestinationPort == entry.DestinationPort);

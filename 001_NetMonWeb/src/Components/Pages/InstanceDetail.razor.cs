@@ -308,18 +308,17 @@ public class InstanceDetail : NetMonPage
             builder.CloseElement();
         }
 
-        if (!string.IsNullOrWhiteSpace(instance.ContactName))
+        if (!string.IsNullOrWhiteSpace(instance.ContactName) || !string.IsNullOrWhiteSpace(instance.ContactEmail))
         {
             builder.AddMarkupContent(35, "<dt>Contact</dt>");
             builder.OpenElement(36, "dd");
             builder.AddContent(37, instance.ContactName);
-            // The email is only shown beside a contact name; an email without a name is not
-            // displayed.
+            // The email is shown beside the contact name, or alone when no name was saved.
             if (!string.IsNullOrWhiteSpace(instance.ContactEmail))
             {
                 builder.OpenElement(38, "span");
                 builder.AddAttribute(39, "class", "nm-muted");
-                builder.AddContent(40, " — ");
+                builder.AddContent(40, string.IsNullOrWhiteSpace(instance.ContactName) ? null : " — ");
                 builder.AddContent(41, instance.ContactEmail);
                 builder.CloseElement();
             }

@@ -364,14 +364,52 @@ public partial class Settings : NetMonPage, IDisposable
 
     private void OpenNotificationEdit(NotificationRule rule)
     {
-        // The dialog edits the listed instance itself, so edits show in the list before a save; a
-        // failed save leaves them until the list reloads.
-        _notification = rule;
+        // The dialog edits a copy, so a cancel or a failed save leaves the listed rule alone.
+        _notification = Clone(rule);
         // A null category maps to -1 to match the picker's "any" choice.
         _notificationCategory = rule.DeviceCategory is null ? -1 : (int)rule.DeviceCategory;
         _notificationError = null;
         _notificationOpen = true;
     }
+
+    /// <summary>A copy of the rule so cancelling the dialog leaves the row alone.</summary>
+    private static NotificationRule Clone(NotificationRule source) => new()
+    {
+        Id = source.Id,
+        Name = source.Name,
+        Description = source.Description,
+        Channel = source.Channel,
+        IsEnabled = source.IsEnabled,
+        TriggerMask = source.TriggerMask,
+        MinimumSeverity = source.MinimumSeverity,
+        QuietHoursOverrideOnCritical = source.QuietHoursOverrideOnCritical,
+        DeviceIds = source.DeviceIds,
+        Tags = source.Tags,
+        DeviceCategory = source.DeviceCategory,
+        Sites = source.Sites,
+        EmailTo = source.EmailTo,
+        EmailCc = source.EmailCc,
+        SubjectTemplate = source.SubjectTemplate,
+        WebhookUrl = source.WebhookUrl,
+        HttpMethod = source.HttpMethod,
+        HeadersJson = source.HeadersJson,
+        BodyTemplate = source.BodyTemplate,
+        AllowUntrustedCertificate = source.AllowUntrustedCertificate,
+        SmsProvider = source.SmsProvider,
+        SmsTo = source.SmsTo,
+        ThrottleSeconds = source.ThrottleSeconds,
+        MaxPerHour = source.MaxPerHour,
+        RespectQuietHours = source.RespectQuietHours,
+        QuietHoursStart = source.QuietHoursStart,
+        QuietHoursEnd = source.QuietHoursEnd,
+        LastSentUtc = source.LastSentUtc,
+        SentCount = source.SentCount,
+        FailureCount = source.FailureCount,
+        LastError = source.LastError,
+        CreatedByUserId = source.CreatedByUserId,
+        UpdatedByUserId = source.UpdatedByUserId,
+        CreatedUtc = source.CreatedUtc
+    };
 
     private void ToggleTrigger(NotificationTrigger trigger, object? value)
     {
@@ -516,11 +554,61 @@ public partial class Settings : NetMonPage, IDisposable
 
     private void OpenProfileEdit(MonitorLogProfile profile)
     {
-        // Like notification rules, the profile in the list is edited in place and not copied.
-        _profile = profile;
+        // Like notification rules, the dialog edits a copy of the profile in the list.
+        _profile = Clone(profile);
         _profileError = null;
         _profileOpen = true;
     }
+
+    /// <summary>A copy of the profile so cancelling the dialog leaves the row alone.</summary>
+    private static MonitorLogProfile Clone(MonitorLogProfile source) => new()
+    {
+        Id = source.Id,
+        Name = source.Name,
+        Description = source.Description,
+        IsEnabled = source.IsEnabled,
+        InstanceId = source.InstanceId,
+        AppliesToAllDevices = source.AppliesToAllDevices,
+        DeviceIds = source.DeviceIds,
+        Tags = source.Tags,
+        Site = source.Site,
+        LogFailuresOnly = source.LogFailuresOnly,
+        LogEveryProbe = source.LogEveryProbe,
+        LogSnmpPolls = source.LogSnmpPolls,
+        LogStatusChanges = source.LogStatusChanges,
+        LogThresholdBreaches = source.LogThresholdBreaches,
+        LogConfigBackups = source.LogConfigBackups,
+        LogDiscoveryEvents = source.LogDiscoveryEvents,
+        ProbeCount = source.ProbeCount,
+        ProbeIntervalSeconds = source.ProbeIntervalSeconds,
+        ProbePayloadBytes = source.ProbePayloadBytes,
+        ProbeTimeoutMs = source.ProbeTimeoutMs,
+        RttWarningMs = source.RttWarningMs,
+        JitterWarningMs = source.JitterWarningMs,
+        LossWarningPercent = source.LossWarningPercent,
+        TtlMinimum = source.TtlMinimum,
+        ColumnTimestamp = source.ColumnTimestamp,
+        ColumnDevice = source.ColumnDevice,
+        ColumnIpAddress = source.ColumnIpAddress,
+        ColumnEntryType = source.ColumnEntryType,
+        ColumnStatus = source.ColumnStatus,
+        ColumnRtt = source.ColumnRtt,
+        ColumnJitter = source.ColumnJitter,
+        ColumnPacketLoss = source.ColumnPacketLoss,
+        ColumnTtl = source.ColumnTtl,
+        ColumnMinMaxAvg = source.ColumnMinMaxAvg,
+        ColumnSentReceived = source.ColumnSentReceived,
+        ColumnMessage = source.ColumnMessage,
+        TimestampFormat = source.TimestampFormat,
+        TimeZoneId = source.TimeZoneId,
+        Delimiter = source.Delimiter,
+        WriteToFile = source.WriteToFile,
+        FileNameTemplate = source.FileNameTemplate,
+        RetentionDays = source.RetentionDays,
+        CreatedByUserId = source.CreatedByUserId,
+        UpdatedByUserId = source.UpdatedByUserId,
+        CreatedUtc = source.CreatedUtc
+    };
 
     private async Task SaveProfileAsync()
     {

@@ -553,8 +553,8 @@ public partial class Users
 
     private void OpenRoleEdit(Role role)
     {
-        // The dialog binds to this Role object directly rather than to a copy.
-        _role = role;
+        // The dialog binds to a copy, so a cancel or a failed save leaves the listed role alone.
+        _role = new Role { Id = role.Id, Name = role.Name, Description = role.Description, IsBuiltIn = role.IsBuiltIn };
         _rolePermissions.Clear();
 
         // The checkbox set is rebuilt from the role's stored grants, so any earlier unsaved ticks
