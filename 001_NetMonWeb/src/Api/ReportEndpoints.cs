@@ -185,10 +185,10 @@ public sealed class ReportEndpoints : IApiEndpointGroup
             return Result.Failure("A weekly report needs a day of week from 0 (Sunday) to 6 (Saturday).",
                 ResultErrorKind.Validation);
 
-        // Day 31 is accepted here even though some months are shorter; this check looks only at
-        // the range.
-        if (request.Schedule == ReportSchedule.Monthly && request.ScheduleDay is null or < 1 or > 31)
-            return Result.Failure("A monthly report needs a day of month from 1 to 31.", ResultErrorKind.Validation);
+        // Days stop at 28, as on the Reports page, so the report runs in every month.
+        if (request.Schedule == ReportSchedule.Monthly && request.ScheduleDay is null or < 1 or > 28)
+            return Result.Failure("The day of the month is limited to 1-28 so the report runs in every month, February included.",
+                ResultErrorKind.Validation);
 
         if (!string.IsNullOrWhiteSpace(request.ParametersJson))
         {

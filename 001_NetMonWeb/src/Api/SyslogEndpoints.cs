@@ -76,7 +76,7 @@ public sealed class SyslogEndpoints : IApiEndpointGroup
                     var since = NormaliseSince(sinceUtc);
                     // Defaults to 10 sources, clamped to the same 1..500 range as the recent list.
                     var sources = await syslog.TopSourcesAsync(since, Clamp(count ?? 10, 1, MaxListCount),
-                        instanceId, ct);
+                        instanceId, ct: ct);
                     return Results.Ok(sources.Select(s => new SyslogSourceDto(s.DeviceId, s.SourceIp, s.Count))
                         .ToList());
                 })
@@ -136,6 +136,7 @@ public sealed class SyslogEndpoints : IApiEndpointGroup
         // viewing.
         var page = new SyslogQuery
         {
+            InstanceId = query.InstanceId,
             DeviceId = query.DeviceId,
             SourceIp = query.SourceIp,
             MaxSeverity = query.MaxSeverity,

@@ -23,9 +23,10 @@ public interface ISyslogRepository
         DateTime sinceUtc, int? instanceId = null, CancellationToken ct = default);
     /// <summary>
     /// DeviceId is null for sources that don't map to a known device, so SourceIp identifies them.
+    /// A given untilUtc ends the range, inclusive.
     /// </summary>
     Task<IReadOnlyList<(int? DeviceId, string SourceIp, int Count)>> TopSourcesAsync(
-        DateTime sinceUtc, int count, int? instanceId = null, CancellationToken ct = default);
+        DateTime sinceUtc, int count, int? instanceId = null, DateTime? untilUtc = null, CancellationToken ct = default);
 
     /// <summary>
     /// Returns rows removed; CountOlderThanAsync with the same cutoff previews this number.

@@ -369,9 +369,8 @@ public sealed class ReportService : IReportService
         var syslog = sp.GetRequiredService<ISyslogRepository>();
         var devices = sp.GetRequiredService<IDeviceRepository>();
         var instanceId = ScopedInstanceId(p);
-        // The top 200 sources are chosen starting from the range start only; their per-severity
-        // counts are then limited to the range below.
-        var sources = await syslog.TopSourcesAsync(from, 200, instanceId, ct);
+        // The top 200 sources of the range, with their per-severity counts in the same range below.
+        var sources = await syslog.TopSourcesAsync(from, 200, instanceId, to, ct);
         var all = await devices.ListAsync(ct);
         var nameById = all.ToDictionary(d => d.Id, d => d.Name);
         var table = new ReportTable("Syslog Summary", "Source", "Device", "Messages", "Emergency-Critical", "Error", "Warning", "Notice-Debug");

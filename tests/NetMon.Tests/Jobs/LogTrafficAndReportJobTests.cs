@@ -170,6 +170,16 @@ public sealed class LogTrafficAndReportJobTests(LogTrafficAndReportProgram progr
     }
 
     [Fact]
+    public async Task The_syslog_export_keeps_the_instance_filter()
+    {
+        var tag = Guid.NewGuid().ToString("N")[..8];
+        await AddSyslogAsync(new SyslogEntry { ReceivedUtc = DateTime.UtcNow, SourceIp = "127.0.0.1", DeviceId = program.DeviceId, Message = $"instance-{tag}" });
+        var instanceId = (await program.JsonAsync(await Client.GetAsync($"/api/v1/devices/{program.DeviceId}"))).GetProperty("instanceId").GetInt32();
+        Assert.Contains(tag, await Client.GetStringAsync($"/api/v1/logs/syslog/export?search={tag}&instanceId={instanceId}"));
+        Assert.DoesNotContain(tag, await Client.GetStringAsync($"/api/v1/logs/syslog/export?search={tag}&instanceId={instanceId + 1}"));
+    }
+
+    [Fact]
     public async Task A_v2c_trap_a_v1_trap_and_an_answered_inform_are_stored_and_a_trap_rule_fires()
     {
         using (var scope = program.Services.CreateScope())
@@ -300,5 +310,42 @@ public sealed class LogTrafficAndReportJobTests(LogTrafficAndReportProgram progr
 
         Assert.Equal(HttpStatusCode.NoContent, (await Client.DeleteAsync($"/api/v1/reports/{id}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await Client.GetAsync($"/api/v1/reports/{id}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_monthly_report_takes_a_day_from_1_to_28_as_the_reports_page_does()
+    {
+        var day31 = await Client.PostAsJsonAsync("/api/v1/reports", new
+        {
+            name = "reports day 31", type = "DeviceInventory", format = "Csv", schedule = "Monthly", scheduleTime = "06:00:00", scheduleDay = 31,
+        });
+        Assert.Equal(HttpStatusCode.BadRequest, day31.StatusCode);
+        Assert.Contains("limited to 1-28", await day31.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task A_syslog_summary_counts_only_the_sources_and_severities_of_its_range()
+    {
+        var from = DateTime.UtcNow.Date.AddDays(-30);
+        await AddSyslogAsync(new SyslogEntry { ReceivedUtc = from.AddMinutes(10), SourceIp = "127.0.0.21", Message = "in the range" },
+            new SyslogEntry { ReceivedUtc = from.AddHours(2), SourceIp = "127.0.0.22", Message = "after the range" });
+        var id = (await program.JsonAsync(await Client.PostAsJsonAsync("/api/v1/reports",
+            new { name = "reports syslog summary", type = "SyslogSummary", format = "Csv" }))).GetProperty("id").GetInt32();
+
+        var run = await program.JsonAsync(await Client.PostAsync(
+            $"/api/v1/reports/{id}/run?from={from:O}&to={from.AddHours(1):O}", null));
+        var csv = await Client.GetStringAsync(run.GetProperty("downloadUrl").GetString());
+        Assert.Contains("127.0.0.21,,1,0,1,0,0", csv);
+        Assert.DoesNotContain("127.0.0.22", csv);
+    }
+
+    /// <summary>Stores syslog rows as received, each an Error from the User facility.</summary>
+    private async Task AddSyslogAsync(params SyslogEntry[] entries)
+    {
+        using var scope = program.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<NetMonDbContext>();
+        foreach (var entry in entries) (entry.Severity, entry.Facility) = (SyslogSeverity.Error, SyslogFacility.User);
+        db.SyslogEntries.AddRange(entries);
+        await db.SaveChangesAsync();
     }
 }

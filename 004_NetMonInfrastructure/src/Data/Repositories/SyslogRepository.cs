@@ -48,9 +48,10 @@ public sealed class SyslogRepository(NetMonDbContext db) : ISyslogRepository
 
     /// <summary>Sources are grouped by device and address; the busiest come first.</summary>
     public async Task<IReadOnlyList<(int? DeviceId, string SourceIp, int Count)>> TopSourcesAsync(
-        DateTime sinceUtc, int count, int? instanceId = null, CancellationToken ct = default)
+        DateTime sinceUtc, int count, int? instanceId = null, DateTime? untilUtc = null, CancellationToken ct = default)
     {
         var sources = await Since(sinceUtc, instanceId)
+            .Where(e => untilUtc == null || e.ReceivedUtc <= untilUtc)
             .GroupBy(e => new { e.DeviceId, e.SourceIp })
             .Select(g => new { g.Key.DeviceId, g.Key.SourceIp, Count = g.Count() })
             .OrderByDescending(s => s.Count).ThenBy(s => s.SourceIp)
