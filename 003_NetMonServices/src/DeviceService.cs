@@ -140,8 +140,8 @@ public sealed class DeviceService : IDeviceService
         var before = Snapshot(existing);
 
         // Fields are copied one by one onto the tracked entity. Status, InstanceId, Source,
-        // creation data and delete flags are not copied, so callers cannot change them through an
-        // update.
+        // AllowConfigurationChanges, creation data and delete flags are not copied, so callers
+        // cannot change them through an update.
         existing.Name = device.Name;
         existing.IpAddress = device.IpAddress;
         existing.Hostname = device.Hostname;
@@ -162,7 +162,6 @@ public sealed class DeviceService : IDeviceService
         existing.IsInterfaceMonitoringEnabled = device.IsInterfaceMonitoringEnabled;
         existing.IsConfigBackupEnabled = device.IsConfigBackupEnabled;
         existing.IsFlowSourceEnabled = device.IsFlowSourceEnabled;
-        existing.AllowConfigurationChanges = device.AllowConfigurationChanges;
         existing.SnmpPort = device.SnmpPort;
         existing.SshPort = device.SshPort;
         existing.ApiPort = device.ApiPort;

@@ -419,6 +419,12 @@ public sealed class PollingEngine : BackgroundService, IPollingEngine
 
         result.CompletedUtc = DateTime.UtcNow;
         Conclude(result, applied, failed, timedOut, options);
+        // A ping-only run that answers leaves a Warning from the last full poll, and its reason, as
+        // they are; a Down device still comes back.
+        if (pingOnly && result.Outcome == PollOutcome.Success && device.Status == DeviceStatus.Warning)
+        {
+            (result.Outcome, result.ErrorMessage) = (PollOutcome.PartialSuccess, device.LastErrorMessage);
+        }
 
         // A device on the generic template keeps the vendor template that the identity learned in
         // this poll matches; the persister saves it with the poll's results.

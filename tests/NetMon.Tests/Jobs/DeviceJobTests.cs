@@ -229,6 +229,22 @@ public class DeviceJobTests_DeviceDetail(TestDatabase database) : DeviceJob(data
 }
 
 [Collection("Program")]
+public class DeviceJobTests_PingBetweenPolls(TestDatabase database) : DeviceJob(database)
+{
+    [Fact]
+    public async Task A_ping_between_polls_leaves_the_warning_of_a_failing_snmp_poll()
+    {
+        StandIns.Start("snmp");
+        var id = await AddDevice(new { ipAddress = "127.0.0.1", name = "snmpd", snmpCredentialId = await Credential("wrong"), pollIntervalSeconds = 3600, pingIntervalSeconds = 2 });
+        JsonElement device = default;
+        await Eventually(async () => (device = await Get($"/api/v1/devices/{id}")).GetProperty("status").GetString() == "Warning", "the poll's Warning");
+        var polled = device.GetProperty("lastPolledUtc").GetDateTime();
+        await Eventually(async () => (await Get($"/api/v1/devices/{id}")).GetProperty("lastPolledUtc").GetDateTime() > polled, "a ping between polls");
+        Assert.Equal("Warning", (await Get($"/api/v1/devices/{id}")).GetProperty("status").GetString());
+    }
+}
+
+[Collection("Program")]
 public class DeviceJobTests_Interfaces(TestDatabase database) : DeviceJob(database)
 {
     [Fact]
@@ -422,5 +438,19 @@ public class DeviceJobTests_MonitoringAndDependencies(TestDatabase database) : D
         Assert.True((await Client.PutAsJsonAsync($"/api/v1/devices/{edge}/dependencies", new { dependsOnDeviceIds = Array.Empty<int>() })).IsSuccessStatusCode);
         await using (var db = Database.NewContext())
             Assert.False(await db.DeviceDependencies.AnyAsync(d => d.DeviceId == edge && d.IsEnabled));
+    }
+
+    [Fact]
+    public async Task An_update_keeps_the_stored_allow_configuration_changes()
+    {
+        var id = await AddDevice(new { ipAddress = "127.0.0.7", name = "changeable" });
+        await using (var db = Database.NewContext())
+        {
+            (await db.Devices.SingleAsync(d => d.Id == id)).AllowConfigurationChanges = true;
+            await db.SaveChangesAsync();
+        }
+        await Json(await Client.PutAsJsonAsync($"/api/v1/devices/{id}", new { ipAddress = "127.0.0.7", name = "changed" }));
+        await using (var db = Database.NewContext())
+            Assert.True((await db.Devices.SingleAsync(d => d.Id == id)).AllowConfigurationChanges);
     }
 }
