@@ -187,8 +187,7 @@ public sealed class ReportEndpoints : IApiEndpointGroup
 
         // Days stop at 28, as on the Reports page, so the report runs in every month.
         if (request.Schedule == ReportSchedule.Monthly && request.ScheduleDay is null or < 1 or > 28)
-            return Result.Failure("The day of the month is limited to 1-28 so the report runs in every month, February included.",
-                ResultErrorKind.Validation);
+            return Result.Failure("Limited to 28 so the report runs in every month, February included.", ResultErrorKind.Validation);
 
         if (!string.IsNullOrWhiteSpace(request.ParametersJson))
         {

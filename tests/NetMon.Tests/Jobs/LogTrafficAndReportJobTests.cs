@@ -320,7 +320,7 @@ public sealed class LogTrafficAndReportJobTests(LogTrafficAndReportProgram progr
             name = "reports day 31", type = "DeviceInventory", format = "Csv", schedule = "Monthly", scheduleTime = "06:00:00", scheduleDay = 31,
         });
         Assert.Equal(HttpStatusCode.BadRequest, day31.StatusCode);
-        Assert.Contains("limited to 1-28", await day31.Content.ReadAsStringAsync());
+        Assert.Contains("Limited to 28 so the report runs in every month", await day31.Content.ReadAsStringAsync());
     }
 
     [Fact]
