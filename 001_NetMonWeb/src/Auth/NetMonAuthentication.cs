@@ -151,6 +151,11 @@ public static class NetMonAuthentication
         {
             claims.Add(new Claim(ClaimTypes.Email, user.Email));
         }
+        // A pending password change sends every page to the Account tab (Routes) until it is made.
+        if (user.MustChangePassword)
+        {
+            claims.Add(new Claim("netmon:mustChange", "true"));
+        }
 
         // A super administrator gets a single claim in place of the individual permissions.
         if (user.IsSuperAdmin)

@@ -14,7 +14,8 @@ public sealed record AuthenticatedUser(
     int RoleId,
     string RoleName,
     IReadOnlySet<Permission> Permissions,
-    bool IsSuperAdmin)
+    bool IsSuperAdmin,
+    bool MustChangePassword)
 {
     // Super-admin always wins, even if its permission set is somehow empty.
     public bool HasPermission(Permission permission)

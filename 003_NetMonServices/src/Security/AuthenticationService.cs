@@ -372,7 +372,7 @@ public sealed class AuthenticationService : IAuthenticationService
 
         return new AuthenticatedUser(
             user.Id, user.Username, user.DisplayName, user.Email,
-            user.RoleId, role?.Name ?? "Unassigned", permissions, builtIn);
+            user.RoleId, role?.Name ?? "Unassigned", permissions, builtIn, user.MustChangePassword);
     }
 
     private static string? Truncate(string? value, int maxLength)

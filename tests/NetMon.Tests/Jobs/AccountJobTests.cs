@@ -18,8 +18,8 @@ namespace NetMon.Tests.Jobs;
 /// <summary>
 /// The account jobs through the program: users with the built-in roles (duplicate and weak refused,
 /// disable, lockout and unlock), roles and their grants as permission claims, a read-only user's
-/// 403, API tokens (issue, use, revoke, Security:AllowApiTokens false), changing one's own password,
-/// settings validated and then read by the services, and the audit trail of it all.
+/// 403, API tokens (issue, use, revoke, Security:AllowApiTokens false), changing one's own password
+/// (a pending change holds every page on the Account tab), settings validated and then read by the services, and the audit trail of it all.
 /// </summary>
 [Collection("Program")]
 public class AccountJobTests : IClassFixture<TestDatabase>, IDisposable
@@ -135,6 +135,30 @@ public class AccountJobTests : IClassFixture<TestDatabase>, IDisposable
         Assert.Contains(audited, a => a.Description.StartsWith("Revoked the API token"));
         Assert.Contains(db.AuditLogs, a => a.EntityName == "Security.MaxFailedLogins");
         Assert.All(audited, a => Assert.NotEqual(default, a.TimestampUtc));
+    }
+
+    [Fact]
+    public async Task A_pending_password_change_holds_every_page_on_the_account_tab_until_it_is_made()
+    {
+        await ProgramHost.SignInAsync(_factory);
+        using var scope = _factory.Services.CreateScope();
+        var users = scope.ServiceProvider.GetRequiredService<IUserService>();
+        var readOnly = (await users.ListRolesAsync()).Single(r => r.BuiltInKind == BuiltInRole.ReadOnly);
+        Assert.True((await users.CreateAsync(new UserInput
+        {
+            Username = "newcomer", DisplayName = "newcomer", RoleId = readOnly.Id, Password = "Newc0mer-Passw0rd",
+            IsEnabled = true, MustChangePassword = true, TimeZoneId = "UTC", Theme = "system", DashboardRefreshSeconds = 30,
+        })).IsSuccess);
+
+        var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        await Login(client, "newcomer", "Newc0mer-Passw0rd");
+        Assert.EndsWith("/settings?tab=account&mustChange=true", (await client.GetAsync("/devices")).Headers.Location?.ToString());
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/settings?tab=account&mustChange=true")).StatusCode);
+
+        var changed = await client.PostAsJsonAsync("/api/v1/auth/change-password", new { currentPassword = "Newc0mer-Passw0rd", newPassword = "N3wcomer-Passw0rd" });
+        Assert.True(changed.IsSuccessStatusCode, await changed.Content.ReadAsStringAsync());
+        await Login(client, "newcomer", "N3wcomer-Passw0rd");
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/devices")).StatusCode);
     }
 
     [Fact]

@@ -144,7 +144,7 @@ public partial class Settings : NetMonPage, IDisposable
         // added unconditionally in VisibleTabs, so this choice is always a tab the user can see.
         if (_mustChangePassword)
         {
-            // The guard would only redirect the browser back to this URL, so
+            // The guard in Routes sends every other page back to this URL, so
             // the page must open on the one tab a pending change is allowed to
             // use.
             _tab = Tab.Account;
