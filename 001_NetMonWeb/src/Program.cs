@@ -86,6 +86,8 @@ try
     builder.Services.AddRazorComponents().AddInteractiveServerComponents()
         .AddHubOptions(o => o.MaximumReceiveMessageSize = 16 * 1024 * 1024);
     builder.Services.AddCascadingAuthenticationState();
+    // An open page re-checks its session as the cookie does, and loses its sign-in when it is gone.
+    builder.Services.AddScoped<Microsoft.AspNetCore.Components.Authorization.AuthenticationStateProvider, SessionRevalidatingAuthenticationStateProvider>();
     builder.Services.AddScoped<CircuitIdentityHandler>();
     // Blazor runs every registered CircuitHandler, so the handler is registered once as itself and
     // forwarded here. That way the circuit pipeline and any component that injects

@@ -92,8 +92,9 @@ public static class NetMonAuthentication
                     return Task.CompletedTask;
                 };
 
-                // The cookie identifies a session. It is re-validated on each request, so a
-                // revoked session ends the login.
+                // The cookie identifies a session. It is re-validated on each request, and an open
+                // page re-checks it (SessionRevalidatingAuthenticationStateProvider), so a revoked
+                // session ends the login.
                 options.Events.OnValidatePrincipal = ValidateSessionAsync;
             })
             .AddScheme<AuthenticationSchemeOptions, ApiTokenAuthenticationHandler>(ApiTokenScheme, _ => { });

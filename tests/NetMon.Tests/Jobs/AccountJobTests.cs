@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -12,6 +13,7 @@ using NetMon.Infrastructure.Data;
 using NetMon.Infrastructure.Security;
 using NetMon.Tests.Infrastructure;
 using NetMon.Tests.Web;
+using NetMon.Web.Auth;
 
 namespace NetMon.Tests.Jobs;
 
@@ -19,7 +21,8 @@ namespace NetMon.Tests.Jobs;
 /// The account jobs through the program: users with the built-in roles (duplicate and weak refused,
 /// disable, lockout and unlock), roles and their grants as permission claims, a read-only user's
 /// 403, API tokens (issue, use, revoke, Security:AllowApiTokens false), changing one's own password
-/// (a pending change holds every page on the Account tab), settings validated and then read by the services, and the audit trail of it all.
+/// (a pending change holds every page on the Account tab), an open page's sign-in ending with its
+/// session, settings validated and then read by the services, and the audit trail of it all.
 /// </summary>
 [Collection("Program")]
 public class AccountJobTests : IClassFixture<TestDatabase>, IDisposable
@@ -159,6 +162,23 @@ public class AccountJobTests : IClassFixture<TestDatabase>, IDisposable
         Assert.True(changed.IsSuccessStatusCode, await changed.Content.ReadAsStringAsync());
         await Login(client, "newcomer", "N3wcomer-Passw0rd");
         Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/devices")).StatusCode);
+    }
+
+    [Fact]
+    public async Task An_open_page_loses_its_sign_in_once_its_session_is_revoked()
+    {
+        await ProgramHost.SignInAsync(_factory);
+        using var scope = _factory.Services.CreateScope();
+        var signIn = (await scope.ServiceProvider.GetRequiredService<IAuthenticationService>()
+            .SignInAsync("owner", ProgramHost.OwnerPassword, "127.0.0.1", "page")).Value!;
+        var page = scope.ServiceProvider.GetRequiredService<AuthenticationStateProvider>();
+        ((IHostEnvironmentAuthenticationStateProvider)page).SetAuthenticationState(Task.FromResult(new AuthenticationState(
+            NetMonAuthentication.BuildPrincipal(signIn.User, signIn.SessionToken, NetMonAuthentication.CookieScheme))));
+        var signedOut = new TaskCompletionSource<AuthenticationState>();
+        page.AuthenticationStateChanged += async state => signedOut.TrySetResult(await state);
+
+        Assert.True((await scope.ServiceProvider.GetRequiredService<IUserService>().RevokeSessionsAsync(signIn.User.Id, "test")).IsSuccess);
+        Assert.False((await signedOut.Task.WaitAsync(TimeSpan.FromMinutes(1))).User.Identity?.IsAuthenticated);
     }
 
     [Fact]
