@@ -92,8 +92,9 @@ public static class NetMonAuthentication
                     return Task.CompletedTask;
                 };
 
-                // The cookie identifies a session. It is re-validated on each request, so a
-                // revoked session ends the login.
+                // The cookie identifies a session. It is re-validated on each request, and an open
+                // page re-checks it (SessionRevalidatingAuthenticationStateProvider), so a revoked
+                // session ends the login.
                 options.Events.OnValidatePrincipal = ValidateSessionAsync;
             })
             .AddScheme<AuthenticationSchemeOptions, ApiTokenAuthenticationHandler>(ApiTokenScheme, _ => { });
@@ -150,6 +151,11 @@ public static class NetMonAuthentication
         if (!string.IsNullOrWhiteSpace(user.Email))
         {
             claims.Add(new Claim(ClaimTypes.Email, user.Email));
+        }
+        // A pending password change sends every page to the Account tab (Routes) until it is made.
+        if (user.MustChangePassword)
+        {
+            claims.Add(new Claim("netmon:mustChange", "true"));
         }
 
         // A super administrator gets a single claim in place of the individual permissions.
