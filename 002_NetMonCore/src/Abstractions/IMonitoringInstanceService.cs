@@ -37,5 +37,6 @@ public interface IMonitoringInstanceService
     Task<Result<int>> AssignDevicesAsync(int instanceId, IReadOnlyList<int> deviceIds, CancellationToken ct = default);
 
     Task RefreshCountersAsync(CancellationToken ct = default);
-    Task<InstanceSummary> GetSummaryAsync(int instanceId, CancellationToken ct = default);
+    /// <summary>A null instance id summarises every instance's devices together, as "All instances".</summary>
+    Task<InstanceSummary> GetSummaryAsync(int? instanceId, CancellationToken ct = default);
 }

@@ -434,15 +434,15 @@ public sealed class MonitoringInstanceService : IMonitoringInstanceService
         await _unitOfWork.SaveChangesAsync(ct);
     }
 
-    public async Task<InstanceSummary> GetSummaryAsync(int instanceId, CancellationToken ct = default)
+    public async Task<InstanceSummary> GetSummaryAsync(int? instanceId, CancellationToken ct = default)
     {
         // Unlike the mutating methods, a missing instance throws here instead of returning a
-        // Result.
-        MonitoringInstance instance = await _instances.GetByIdAsync(instanceId, ct)
+        // Result. No instance id summarises the devices of every instance by the same rule.
+        MonitoringInstance? instance = instanceId is null ? null : await _instances.GetByIdAsync(instanceId.Value, ct)
             ?? throw new InvalidOperationException($"Monitoring instance {instanceId} was not found.");
 
         IReadOnlyList<Device> devices = await _devices.FindAsync(
-            d => d.InstanceId == instanceId && !d.IsDeleted, ct);
+            d => (instanceId == null || d.InstanceId == instanceId) && !d.IsDeleted, ct);
 
         // A set keeps the Contains checks in the interface and alert filters cheap.
         var deviceIds = devices.Select(d => d.Id).ToHashSet();
@@ -479,9 +479,9 @@ public sealed class MonitoringInstanceService : IMonitoringInstanceService
             : Math.Round(100.0 * reachable.Count / monitored.Count, 2);
 
         return new InstanceSummary(
-            InstanceId: instance.Id,
-            Name: instance.Name,
-            State: instance.State,
+            InstanceId: instance?.Id ?? 0,
+            Name: instance?.Name ?? "All instances",
+            State: instance?.State ?? InstanceState.Enabled,
             DeviceCount: devices.Count,
             DevicesUp: up,
             DevicesDown: down,

@@ -161,6 +161,33 @@ public class DiscoveryAndTopologyJobTests : IClassFixture<TestDatabase>, IDispos
         }
     }
 
+    /// <summary>Job 2: the summary of all instances counts every instance's devices by the rule of an instance's own summary.</summary>
+    [Collection("Program")]
+    public class InstanceSummaries(TestDatabase database) : IClassFixture<TestDatabase>
+    {
+        [Fact]
+        public async Task All_instances_are_summarised_by_the_rule_of_each_instance()
+        {
+            using var factory = ProgramHost.Start(database.ConnectionString);
+            using var scope = factory.Services.CreateScope();
+            var instances = scope.ServiceProvider.GetRequiredService<IMonitoringInstanceService>();
+            var main = (await instances.GetDefaultAsync()).Id;
+            var branch = (await instances.CreateAsync(new MonitoringInstance { Name = "Branch" })).Value!.Id;
+            await using (var db = database.NewContext())
+            {
+                // Warning counts as reachable; an instance whose only device is not monitored is at 100 %.
+                db.Devices.AddRange(
+                    new Device { Name = "warned", IpAddress = "127.0.0.3", InstanceId = main, Status = DeviceStatus.Warning, LastResponseMs = 4 },
+                    new Device { Name = "unwatched", IpAddress = "127.0.0.4", InstanceId = branch, IsMonitoringEnabled = false, LastResponseMs = 40 });
+                await db.SaveChangesAsync();
+            }
+
+            Assert.Equal(100, (await instances.GetSummaryAsync(branch)).AvailabilityPercent);
+            var all = await instances.GetSummaryAsync(null);
+            Assert.Equal(("All instances", 2, 100d, (double?)4), (all.Name, all.DeviceCount, all.AvailabilityPercent, all.AverageLatencyMs));
+        }
+    }
+
     /// <summary>Job 3 through /api/v1/charts, and the series planning rules of GET /api/v1/charts/{id}/data.</summary>
     [Collection("Program")]
     public class Charts(TestDatabase database) : IClassFixture<TestDatabase>

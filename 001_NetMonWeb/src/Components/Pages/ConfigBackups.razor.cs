@@ -192,6 +192,9 @@ public partial class ConfigBackups : NetMonPage, IDisposable
             return;
         }
 
+        // With the left one unticked, the one still held moves left and the new tick is placed
+        // beside it below.
+        if (_compareLeft is null && _compareRight is not null) { _compareLeft = _compareRight; _compareRight = null; }
         if (_compareLeft is null) { _compareLeft = backup; return; }
         if (_compareRight is null)
         {
@@ -201,11 +204,11 @@ public partial class ConfigBackups : NetMonPage, IDisposable
             return;
         }
 
-        // A third tick shifts the pair: the old right becomes the left and the new tick becomes
-        // the right. Unlike the second tick, this branch does not reorder by StartedUtc, so after
-        // it the order follows the ticking rather than the time taken.
+        // A third tick shifts the pair: the old right and the new tick remain, and like the second
+        // tick the older of the two goes on the left.
         _compareLeft = _compareRight;
         _compareRight = backup;
+        if (backup.StartedUtc < _compareLeft.StartedUtc) { _compareRight = _compareLeft; _compareLeft = backup; }
     }
 
     private void ClearComparison()

@@ -133,11 +133,15 @@ public partial class Dashboard : NetMonPage
 
         // A selected instance missing from the list falls back to the combined view rather than
         // leaving every tile empty; with no selection the tiles always show the combined view.
-        _summary = selected is { } id ? summaries.FirstOrDefault(s => s.InstanceId == id) ?? Combine(summaries) : Combine(summaries);
+        // A single instance is shown as itself; otherwise the service summarises every instance's
+        // devices by the rule each instance's own summary uses.
+        _summary = (selected is { } id ? summaries.FirstOrDefault(s => s.InstanceId == id) : null)
+            ?? (summaries.Count == 1 ? summaries[0] : await instances.GetSummaryAsync(null, ct));
         _engine = engine.GetStatus();
 
         PagedResult<Alert> openAlerts = await alerts.SearchAsync(new AlertQuery
         {
+            InstanceId = selected,
             OpenOnly = true,
             Page = 1,
             PageSize = AlertRows,
@@ -146,12 +150,23 @@ public partial class Dashboard : NetMonPage
         }, ct);
         _alerts = openAlerts.Items;
 
-        // The busiest interfaces stay fleet-wide; only the charts are scoped
-        // to the selected instance.
-        _topInterfaces = await interfaces.TopByUtilizationAsync(InterfaceRows, ct);
+        // The lists follow the selected instance like the tiles. The busiest interfaces are the
+        // monitored ones that are up and have a reading, busiest first.
+        PagedResult<NetworkInterface> busiest = await interfaces.SearchAsync(new InterfaceQuery
+        {
+            InstanceId = selected,
+            Monitored = true,
+            OperStatus = InterfaceOperStatus.Up,
+            Page = 1,
+            PageSize = InterfaceRows,
+            SortBy = nameof(NetworkInterface.InUtilizationPercent),
+            SortDescending = true
+        }, ct);
+        _topInterfaces = busiest.Items.Where(i => i.InUtilizationPercent is not null || i.OutUtilizationPercent is not null).ToList();
 
         PagedResult<MonitorLogEntry> log = await monitorLog.SearchAsync(new MonitorLogQuery
         {
+            InstanceId = selected,
             Page = 1,
             PageSize = LogRows,
             SortBy = "TimestampUtc",
@@ -174,66 +189,6 @@ public partial class Dashboard : NetMonPage
             loaded.Add(new DashboardChart(definition, await charts.GetDataAsync(definition.Id, ct: ct)));
         }
         return loaded;
-    }
-
-    /// <summary>
-    /// The "all instances" view. Averaging a percentage across instances of
-    /// different sizes would lie: a 20-device instance would weigh as much as a
-    /// 2-device one. Counts sum; latency and loss are averaged per device.
-    /// </summary>
-    private static InstanceSummary Combine(IReadOnlyList<InstanceSummary> summaries)
-    {
-        // A single instance is shown as itself, keeping its own name, state and identifier instead
-        // of "All instances".
-        if (summaries.Count == 1)
-        {
-            return summaries[0];
-        }
-
-        // Zero instances give zero devices; availability then reads 0 rather than dividing by
-        // zero.
-        int devices = summaries.Sum(s => s.DeviceCount);
-        // Latency and loss stay null when no instance reports them, so the tiles show a dash
-        // instead of a false zero.
-        bool anyLoss = summaries.Any(s => s.AveragePacketLossPercent is not null);
-        bool anyLatency = summaries.Any(s => s.AverageLatencyMs is not null);
-        return new InstanceSummary(
-            0,
-            "All instances",
-            InstanceState.Enabled,
-            devices,
-            summaries.Sum(s => s.DevicesUp),
-            summaries.Sum(s => s.DevicesDown),
-            summaries.Sum(s => s.DevicesWarning),
-            summaries.Sum(s => s.InterfacesTotal),
-            summaries.Sum(s => s.InterfacesDown),
-            summaries.Sum(s => s.OpenAlerts),
-            summaries.Sum(s => s.CriticalAlerts),
-            devices == 0 ? 0 : Math.Round(100.0 * summaries.Sum(s => s.DevicesUp) / devices, 1),
-            anyLatency ? WeightedAverage(s => s.AverageLatencyMs, summaries) : null,
-            anyLoss ? WeightedAverage(s => s.AveragePacketLossPercent, summaries) : null);
-    }
-
-    /// <summary>
-    /// Each instance's value counts once per device: 10 ms over 20 devices and 50 ms over 2 devices
-    /// gives 460 / 22, about 20.91 ms.
-    /// </summary>
-    private static double WeightedAverage(Func<InstanceSummary, double?> select, IReadOnlyList<InstanceSummary> summaries)
-    {
-        double sum = 0;
-        int weight = 0;
-        foreach (InstanceSummary summary in summaries)
-        {
-            // Instances with no value or no devices add nothing to the sum or the weight.
-            if (select(summary) is { } value && summary.DeviceCount > 0)
-            {
-                sum += value * summary.DeviceCount;
-                weight += summary.DeviceCount;
-            }
-        }
-        // Returns 0 when every reporting instance has no devices, even though the caller found
-        // some value present.
-        return weight == 0 ? 0 : Math.Round(sum / weight, 2);
     }
 
     /// <summary>

@@ -44,6 +44,7 @@ public class InterfaceDetail : NetMonPage
 
     /// <summary>Override edits hold Mbit/s because that is how operators read port speed.</summary>
     private int? _speedOverrideMbps;
+    private bool _speedOverrideChanged;
     private bool _isMonitored;
     private bool _isUplink;
     private bool _alertsSuppressed;
@@ -155,9 +156,9 @@ public class InterfaceDetail : NetMonPage
         builder.CloseElement();
         builder.CloseElement();
 
-        // A missing utilisation counts as 0 %, so the tile reads "0.0 %" and is classed "up".
-        var inUtilisation = iface.InUtilizationPercent.GetValueOrDefault();
-        var outUtilisation = iface.OutUtilizationPercent.GetValueOrDefault();
+        // A missing rate or utilisation reads "—", and a tile without a utilisation has no status.
+        var inUtilisation = iface.InUtilizationPercent;
+        var outUtilisation = iface.OutUtilizationPercent;
         // These are lifetime counters, not rates. Any error or discard ever recorded keeps the
         // tile on "warn".
         var totalErrors = iface.TotalInErrors + iface.TotalOutErrors;
@@ -168,18 +169,18 @@ public class InterfaceDetail : NetMonPage
 
         builder.OpenComponent<StatTile>(47);
         builder.AddComponentParameter(48, "Label", "Inbound");
-        builder.AddComponentParameter(49, "Value", Formatting.FormatBits(iface.InBitsPerSecond.GetValueOrDefault()));
-        builder.AddComponentParameter(50, "Sub", Formatting.Number(inUtilisation, 1) + " % of the link");
+        builder.AddComponentParameter(49, "Value", iface.InBitsPerSecond is double inBits ? Formatting.FormatBits(inBits) : Formatting.NoValue);
+        builder.AddComponentParameter(50, "Sub", inUtilisation is double inPercent ? Formatting.Number(inPercent, 1) + " % of the link" : Formatting.NoValue);
         builder.AddComponentParameter(51, "Trend", _inTrend);
-        builder.AddComponentParameter(52, "Status", UtilisationClass(inUtilisation));
+        builder.AddComponentParameter(52, "Status", inUtilisation is double ? UtilisationClass(inUtilisation.Value) : null);
         builder.CloseComponent();
 
         builder.OpenComponent<StatTile>(54);
         builder.AddComponentParameter(55, "Label", "Outbound");
-        builder.AddComponentParameter(56, "Value", Formatting.FormatBits(iface.OutBitsPerSecond.GetValueOrDefault()));
-        builder.AddComponentParameter(57, "Sub", Formatting.Number(outUtilisation, 1) + " % of the link");
+        builder.AddComponentParameter(56, "Value", iface.OutBitsPerSecond is double outBits ? Formatting.FormatBits(outBits) : Formatting.NoValue);
+        builder.AddComponentParameter(57, "Sub", outUtilisation is double outPercent ? Formatting.Number(outPercent, 1) + " % of the link" : Formatting.NoValue);
         builder.AddComponentParameter(58, "Trend", _outTrend);
-        builder.AddComponentParameter(59, "Status", UtilisationClass(outUtilisation));
+        builder.AddComponentParameter(59, "Status", outUtilisation is double ? UtilisationClass(outUtilisation.Value) : null);
         builder.CloseComponent();
 
         builder.OpenComponent<StatTile>(61);
@@ -219,9 +220,9 @@ public class InterfaceDetail : NetMonPage
         builder.OpenElement(84, "button");
         builder.AddAttribute(85, "type", "button");
         builder.AddAttribute(86, "class", "nm-btn nm-btn-sm");
-        // Refresh reloads only the charts and trends. The tiles and detail cards keep the values
-        // from the last interface load.
-        builder.AddAttribute(87, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, LoadSeriesAsync));
+        // Refresh reloads the interface as well as the charts and trends, so the tiles and detail
+        // cards move with them.
+        builder.AddAttribute(87, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, async () => { await LoadInterfaceAsync(); await LoadSeriesAsync(); }));
         builder.AddContent(88, "Refresh");
         builder.CloseElement();
         builder.CloseElement();
@@ -592,7 +593,7 @@ public class InterfaceDetail : NetMonPage
         // uses the invariant culture so the number format does not depend on the server's locale.
         builder.AddAttribute(309, "value", BindConverter.FormatValue(_speedOverrideMbps, CultureInfo.InvariantCulture));
         // An empty entry binds back as null, and SaveAsync treats null and zero the same.
-        builder.AddAttribute(310, "onchange", EventCallback.Factory.CreateBinder(this, (int? value) => _speedOverrideMbps = value, _speedOverrideMbps, CultureInfo.InvariantCulture));
+        builder.AddAttribute(310, "onchange", EventCallback.Factory.CreateBinder(this, (int? value) => { _speedOverrideMbps = value; _speedOverrideChanged = true; }, _speedOverrideMbps, CultureInfo.InvariantCulture));
         // This tells the renderer the browser updates this attribute itself, so the diff does not
         // overwrite what the user is typing.
         builder.SetUpdatesAttributeName("value");
@@ -710,6 +711,7 @@ public class InterfaceDetail : NetMonPage
         _speedOverrideMbps = _interface.SpeedOverrideBps is long bps
             ? (int)(bps / 1_000_000)
             : null;
+        _speedOverrideChanged = false;
         _isMonitored = _interface.IsMonitored;
         _isUplink = _interface.IsUplink;
         _alertsSuppressed = _interface.AreAlertsSuppressed;
@@ -807,10 +809,12 @@ public class InterfaceDetail : NetMonPage
                 var row = await interfaces.GetByIdAsync(Id, ct);
                 if (row is null) return false;
 
-                // Mbit/s onto bits per second. Blank or zero removes the override.
-                row.SpeedOverrideBps = _speedOverrideMbps is { } mbps and > 0
-                    ? (long)mbps * 1_000_000
-                    : null;
+                // An untouched field keeps the stored override, which whole Mbit/s cannot always
+                // hold. An edit is Mbit/s onto bits per second; blank or zero removes the override.
+                if (_speedOverrideChanged)
+                    row.SpeedOverrideBps = _speedOverrideMbps is { } mbps and > 0
+                        ? (long)mbps * 1_000_000
+                        : null;
                 row.IsMonitored = _isMonitored;
                 row.IsUplink = _isUplink;
                 row.AreAlertsSuppressed = _alertsSuppressed;
@@ -837,7 +841,7 @@ public class InterfaceDetail : NetMonPage
             Toast.Success("The interface settings were saved.");
             _editorOpen = false;
             // The interface is reloaded after saving so the speed, the Overridden chip and the
-            // editor fields all show the stored values, including the rounded speed.
+            // editor fields all show the stored values.
             await LoadInterfaceAsync();
         }
         catch (Exception exception)
