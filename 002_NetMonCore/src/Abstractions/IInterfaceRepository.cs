@@ -16,6 +16,6 @@ public interface IInterfaceRepository : IRepository<NetworkInterface>
     /// </summary>
     Task<NetworkInterface?> GetByIfIndexAsync(int deviceId, int ifIndex, CancellationToken ct = default);
     Task<PagedResult<NetworkInterface>> SearchAsync(InterfaceQuery query, CancellationToken ct = default);
-    Task<IReadOnlyList<NetworkInterface>> TopByUtilizationAsync(int count, CancellationToken ct = default);
+    Task<IReadOnlyList<NetworkInterface>> TopByUtilizationAsync(int count, CancellationToken ct = default, int? instanceId = null);
     Task<int> CountDownAsync(CancellationToken ct = default);
 }

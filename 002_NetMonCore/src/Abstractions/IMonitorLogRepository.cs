@@ -13,9 +13,11 @@ public interface IMonitorLogRepository
     /// </summary>
     Task<IReadOnlyList<MonitorLogEntry>> ExportAsync(MonitorLogQuery query, int maxRows, CancellationToken ct = default);
     /// <summary>
-    /// profileId narrows the delete; null applies the cut-off without that filter.
+    /// profileId narrows the delete; null applies the cut-off without that filter. The rows of
+    /// exceptProfileIds are left.
     /// </summary>
-    Task<int> DeleteOlderThanAsync(DateTime olderThanUtc, int? profileId = null, CancellationToken ct = default);
+    Task<int> DeleteOlderThanAsync(DateTime olderThanUtc, int? profileId = null, CancellationToken ct = default,
+        IReadOnlyCollection<int>? exceptProfileIds = null);
     Task<int> CountAsync(CancellationToken ct = default);
     Task<int> CountOlderThanAsync(DateTime olderThanUtc, CancellationToken ct = default);
 }

@@ -180,13 +180,13 @@ public sealed class MaintenanceHostedService : BackgroundService
         if (audit > 0) summary.Add($"{audit} audit");
 
         var monitorLog = sp.GetRequiredService<IMonitorLogRepository>();
+        // Profiles with their own positive retention keep their rows for exactly that many days,
+        // longer or shorter; the global MonitorLogDays deletion leaves their rows alone.
+        var ownRetention = (await sp.GetRequiredService<IRepository<NetMon.Core.Domain.Entities.MonitorLogProfile>>()
+            .ListAsync(ct)).Where(p => p.RetentionDays > 0).ToList();
         var monitor = await monitorLog.DeleteOlderThanAsync(
-            now.AddDays(-_settings.GetInt("Retention.MonitorLogDays", 30)), ct: ct);
-        // Profiles with their own positive retention get an extra pass on top of the global
-        // MonitorLogDays deletion, so a profile can shorten its retention but the global pass
-        // still removes its older rows.
-        foreach (var profile in (await sp.GetRequiredService<IRepository<NetMon.Core.Domain.Entities.MonitorLogProfile>>()
-                     .ListAsync(ct)).Where(p => p.RetentionDays > 0))
+            now.AddDays(-_settings.GetInt("Retention.MonitorLogDays", 30)), ct: ct, exceptProfileIds: ownRetention.Select(p => p.Id).ToList());
+        foreach (var profile in ownRetention)
             monitor += await monitorLog.DeleteOlderThanAsync(
                 now.AddDays(-profile.RetentionDays), profile.Id, ct);
         if (monitor > 0) summary.Add($"{monitor} monitor log");

@@ -403,9 +403,9 @@ public sealed class InstanceChartService : IInstanceChartService
                 ? await ReadDeviceSeriesAsync(deviceId, definition, from, to, rollup, maxPoints, ct)
                 : await ReadInstanceSeriesAsync(chart.InstanceId, definition, from, to, rollup, maxPoints, ct);
 
-            // Statistics are taken over the scaled, plotted values. A series with scale −1 reports
-            // its busiest point as Min.
-            var values = points.Select(p => p.Value).ToList();
+            // Statistics are taken over the measured values, so a series with scale −1 still
+            // reports its busiest point as Max.
+            var values = points.Select(p => p.Value / definition.Scale).ToList();
             // The palette index counts visible series only. Hiding a series shifts the default
             // colour of every uncoloured series after it.
             var color = string.IsNullOrWhiteSpace(definition.Color) ? Palette[i % Palette.Length] : definition.Color;
@@ -738,13 +738,7 @@ public sealed class InstanceChartService : IInstanceChartService
 
         // The three most heavily utilised interfaces of the instance, drawn as a
         // mirrored pair with outbound below the axis.
-        var deviceIds = devices.Select(d => d.Id).ToHashSet();
-        // The top 48 interfaces are fetched without an instance filter and only then narrowed to
-        // this instance. The chart can therefore hold fewer than three pairs, or none.
-        var busiest = (await _interfaces.TopByUtilizationAsync(48, ct))
-            .Where(i => deviceIds.Contains(i.DeviceId))
-            .Take(3)
-            .ToList();
+        var busiest = await _interfaces.TopByUtilizationAsync(3, ct, instanceId);
         // index advances twice per interface, so each pair takes consecutive colours and sort
         // orders. The first interface gets 0 and 1, the second 2 and 3.
         var index = 0;

@@ -16,6 +16,7 @@ public sealed class MonitorLogWriter : IMonitorLogWriter
     private readonly IEventBus _events;
     private readonly ILogger<MonitorLogWriter> _logger;
     private readonly SemaphoreSlim _fileLock = new(1, 1);
+    private readonly Dictionary<string, string> _fileHeaders = new();
 
     private volatile IReadOnlyList<MonitorLogProfile> _profiles = Array.Empty<MonitorLogProfile>();
     private DateTime _profilesLoadedUtc = DateTime.MinValue;
@@ -214,11 +215,11 @@ public sealed class MonitorLogWriter : IMonitorLogWriter
             var template = string.IsNullOrWhiteSpace(profile.FileNameTemplate)
                 ? "netmon-monitor-{date}.log"
                 : profile.FileNameTemplate;
-            // The {date} placeholder always uses the UTC date, whatever the profile's TimeZoneId,
-            // so files roll over at UTC midnight. With the default template, one day's file is
-            // named like netmon-monitor-2024-05-01.log.
+            // The {date} placeholder uses the date in the profile's time zone, as the lines do, so
+            // files roll over at its midnight. With the default template, one day's file is named
+            // like netmon-monitor-2024-05-01.log.
             var fileName = template
-                .Replace("{date}", DateTime.UtcNow.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))
+                .Replace("{date}", TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, TimeZoneOf(profile)).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))
                 .Replace("{device}", Sanitize(entry.DeviceName))
                 .Replace("{profile}", Sanitize(profile.Name));
             // Sanitize removes characters that are invalid in file names, including path
@@ -233,15 +234,17 @@ public sealed class MonitorLogWriter : IMonitorLogWriter
             await _fileLock.WaitAsync(ct);
             try
             {
-                // The header is written only when the file does not exist yet. If a profile's
-                // columns change, an existing file keeps its old header above lines in the new
-                // layout.
-                var needsHeader = !File.Exists(path);
+                // The header is written when the file does not exist yet and again when the layout
+                // differs from the header last written to it (after a restart, its first line).
+                var header = FormatHeader(profile);
+                var needsHeader = !File.Exists(path)
+                    || (_fileHeaders.TryGetValue(path, out var last) ? last : File.ReadLines(path).FirstOrDefault()) != header;
+                _fileHeaders[path] = header;
                 await using var stream = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.Read);
                 await using var writer = new StreamWriter(stream, new UTF8Encoding(false));
                 if (needsHeader)
                 {
-                    await writer.WriteLineAsync(FormatHeader(profile));
+                    await writer.WriteLineAsync(header);
                 }
                 await writer.WriteLineAsync(line);
             }
@@ -258,8 +261,8 @@ public sealed class MonitorLogWriter : IMonitorLogWriter
 
     /// <summary>
     /// Columns are appended in a fixed order that must match FormatHeader exactly; adding or
-    /// reordering a column means changing both methods. Only the message column is quoted, so other
-    /// values that contain the delimiter will shift columns.
+    /// reordering a column means changing both methods. Every column is quoted the same way, so a
+    /// value that contains the delimiter stays in its column.
     /// </summary>
     public static string FormatLine(MonitorLogProfile p, MonitorLogEntry e)
     {
@@ -268,11 +271,7 @@ public sealed class MonitorLogWriter : IMonitorLogWriter
         string Num(double? v) => v is null ? string.Empty : v.Value.ToString("0.##", CultureInfo.InvariantCulture);
 
         var columns = new List<string>();
-        TimeZoneInfo timeZone;
-        // If the time zone id is unknown or invalid, timestamps are written in UTC instead of
-        // failing the line.
-        try { timeZone = TimeZoneInfo.FindSystemTimeZoneById(p.TimeZoneId); }
-        catch (Exception) { timeZone = TimeZoneInfo.Utc; }
+        var timeZone = TimeZoneOf(p);
 
         if (p.ColumnTimestamp)
         {
@@ -324,10 +323,19 @@ public sealed class MonitorLogWriter : IMonitorLogWriter
         }
         if (p.ColumnMessage)
         {
-            columns.Add(Quote(e.Message, p.Delimiter));
+            columns.Add(e.Message ?? string.Empty);
         }
 
-        return string.Join(p.Delimiter, columns);
+        return string.Join(p.Delimiter, columns.Select(c => Quote(c, p.Delimiter)));
+    }
+
+    /// <summary>
+    /// If the time zone id is unknown or invalid, UTC is used instead of failing the line.
+    /// </summary>
+    private static TimeZoneInfo TimeZoneOf(MonitorLogProfile p)
+    {
+        try { return TimeZoneInfo.FindSystemTimeZoneById(p.TimeZoneId); }
+        catch (Exception) { return TimeZoneInfo.Utc; }
     }
 
     public static string FormatHeader(MonitorLogProfile p)

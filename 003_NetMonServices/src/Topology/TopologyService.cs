@@ -160,32 +160,29 @@ public sealed class TopologyService
         if (local == null || remote == null)
             return Result<TopologyLink>.Failure("One of those devices is no longer in the inventory.", ResultErrorKind.Validation);
 
-        // Inactive links also count, so a pair with an old or inactive link in either direction
-        // cannot be added again.
-        var existing = (await topology.ListAsync(activeOnly: false, ct)).FirstOrDefault(l =>
+        // An active link in either direction refuses the pair. An inactive one, which the map no
+        // longer draws, becomes the manual link in place, keeping its id and first-seen time.
+        var pair = (await topology.ListAsync(activeOnly: false, ct)).Where(l =>
             (l.LocalDeviceId == localDeviceId && l.RemoteDeviceId == remoteDeviceId)
-         || (l.LocalDeviceId == remoteDeviceId && l.RemoteDeviceId == localDeviceId));
-        if (existing != null)
+         || (l.LocalDeviceId == remoteDeviceId && l.RemoteDeviceId == localDeviceId)).ToList();
+        if (pair.Any(l => l.IsActive))
             return Result<TopologyLink>.Failure($"{local.Name} and {remote.Name} are already linked on the map.", ResultErrorKind.Validation);
 
-        var link = new TopologyLink
-        {
-            LocalDeviceId = localDeviceId,
-            RemoteDeviceId = remoteDeviceId,
-            LocalPortName = Clean(localPort),
-            RemotePortName = Clean(remotePort),
-            RemoteSystemName = remote.Name,
-            RemoteManagementAddress = remote.IpAddress,
-            Protocol = TopologyProtocol.Manual,
-            IsManual = true,
-            IsActive = true,
-            FirstSeenUtc = DateTime.UtcNow,
-            LastSeenUtc = DateTime.UtcNow,
-            Notes = Clean(notes),
-        };
+        var link = pair.FirstOrDefault() ?? new TopologyLink { FirstSeenUtc = DateTime.UtcNow };
+        link.LocalDeviceId = localDeviceId;
+        link.RemoteDeviceId = remoteDeviceId;
+        link.LocalPortName = Clean(localPort);
+        link.RemotePortName = Clean(remotePort);
+        link.RemoteSystemName = remote.Name;
+        link.RemoteManagementAddress = remote.IpAddress;
+        link.Protocol = TopologyProtocol.Manual;
+        link.IsManual = true;
+        link.IsActive = true;
+        link.LastSeenUtc = DateTime.UtcNow;
+        link.Notes = Clean(notes);
         // The audit comes after the add so that link.Id holds the stored id, if the repository
         // assigns it.
-        await topology.AddLinkAsync(link, ct);
+        if (link.Id == 0) await topology.AddLinkAsync(link, ct); else await topology.UpdateLinkAsync(ct);
         await audit.RecordAsync(AuditAction.Create, $"Added a map link between {local.Name} and {remote.Name}",
             "TopologyLink", link.Id.ToString(), ct: ct);
         _logger.LogInformation("Manual topology link added between {Local} and {Remote}.", local.Name, remote.Name);

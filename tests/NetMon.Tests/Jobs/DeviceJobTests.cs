@@ -355,6 +355,60 @@ public class DeviceJobTests_MonitorLogEvents(TestDatabase database) : DeviceJob(
 }
 
 [Collection("Program")]
+public class DeviceJobTests_MonitorLogRetention(TestDatabase database) : DeviceJob(database)
+{
+    [Fact]
+    public async Task The_retention_pass_leaves_the_rows_of_a_profile_that_keeps_its_own_days()
+    {
+        await using var db = Database.NewContext();
+        var seeded = await db.MonitorLogProfiles.SingleAsync();
+        var keep90 = new MonitorLogProfile { Name = "Keep 90 days", RetentionDays = 90 };
+        db.MonitorLogProfiles.Add(keep90);
+        await db.SaveChangesAsync();
+        MonitorLogEntry Aged(int profileId) => new() { ProfileId = profileId, DeviceName = "aged", TimestampUtc = DateTime.UtcNow.AddDays(-40) };
+        db.MonitorLogEntries.AddRange(Aged(seeded.Id), Aged(keep90.Id));
+        await db.SaveChangesAsync();
+
+        // The first maintenance pass runs 15 s after the start; the global 30 days do not apply to keep90.
+        await Eventually(async () => !await db.MonitorLogEntries.AnyAsync(e => e.ProfileId == seeded.Id), "the retention pass");
+        Assert.True(await db.MonitorLogEntries.AnyAsync(e => e.ProfileId == keep90.Id));
+    }
+}
+
+[Collection("Program")]
+public class DeviceJobTests_MonitorLogFile(TestDatabase database) : DeviceJob(database)
+{
+    [Fact]
+    public async Task The_monitor_log_file_is_named_by_the_profiles_date_quotes_every_field_and_heads_each_layout()
+    {
+        // A zone whose date at this hour is not the UTC date.
+        var zone = DateTime.UtcNow.Hour < 12 ? "Etc/GMT+12" : "Etc/GMT-14";
+        var date = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, TimeZoneInfo.FindSystemTimeZoneById(zone)).ToString("yyyy-MM-dd");
+        var profile = new MonitorLogProfile { Name = $"job-{Guid.NewGuid():N}", WriteToFile = true, FileNameTemplate = "{profile}-{date}.log", TimeZoneId = zone };
+        await using var db = Database.NewContext();
+        db.MonitorLogProfiles.Add(profile);
+        await db.SaveChangesAsync();
+        var device = new Device { Id = await AddDevice(new { ipAddress = "127.0.0.2", name = "Core, Rack 1", isMonitoringEnabled = false }), Name = "Core, Rack 1", IpAddress = "127.0.0.2" };
+        async Task WriteAsync()
+        {
+            Factory.Services.GetRequiredService<IEventBus>().Publish(new RulesChangedEvent("monitorlog"));
+            await Factory.Services.GetRequiredService<IMonitorLogWriter>().WriteEventAsync(device, MonitorLogEntryType.ConfigBackup, true, "saved");
+        }
+
+        await WriteAsync();
+        await db.MonitorLogProfiles.Where(p => p.Id == profile.Id).ExecuteUpdateAsync(p => p.SetProperty(x => x.ColumnSentReceived, true));
+        await WriteAsync();
+
+        var path = Path.Combine(NetMon.Core.Common.PlatformPaths.LogDirectory, "monitor", $"{profile.Name}-{date}.log");
+        var lines = File.ReadAllLines(path);
+        File.Delete(path);
+        Assert.Equal(4, lines.Length);
+        Assert.Contains(",\"Core, Rack 1\",127.0.0.2,", lines[1]);
+        Assert.EndsWith(",Sent,Received,Message", lines[2]);
+    }
+}
+
+[Collection("Program")]
 public class DeviceJobTests_CredentialUse(TestDatabase database) : DeviceJob(database)
 {
     [Fact]

@@ -241,6 +241,52 @@ public class DiscoveryAndTopologyJobTests : IClassFixture<TestDatabase>, IDispos
             var hourly = (await Json(await client.PostAsJsonAsync("/api/v1/charts", Chart(instance, "Hourly", 60, "OneHour")))).GetProperty("id").GetInt32();
             Assert.Equal((TimeSpan.FromHours(1), "OneHour"), await PlanAsync(hourly, null, null));
         }
+
+        [Fact]
+        public async Task Series_statistics_are_taken_over_the_measured_values_whatever_the_scale()
+        {
+            using var factory = ProgramHost.Start(database.ConnectionString);
+            var (client, instance) = await ArrangeAsync(factory, "Mirrored");
+            var device = await AddDeviceAsync(client, new { ipAddress = "127.0.0.8", name = "uplink", instanceId = instance });
+            using (var scope = factory.Services.CreateScope())
+                await scope.ServiceProvider.GetRequiredService<IMetricRepository>().AppendAsync([
+                    new MetricSample { DeviceId = device, Kind = MetricKind.IfOutBitsPerSecond, Value = 100, TimestampUtc = DateTime.UtcNow.AddMinutes(-20) },
+                    new MetricSample { DeviceId = device, Kind = MetricKind.IfOutBitsPerSecond, Value = 300, TimestampUtc = DateTime.UtcNow.AddMinutes(-10) }]);
+            var id = (await Json(await client.PostAsJsonAsync("/api/v1/charts", new
+            {
+                instanceId = instance, name = "Outbound", rangeMinutes = 60,
+                series = new[] { new { deviceId = device, metricKind = "IfOutBitsPerSecond", metricKey = "", scale = -1.0 } },
+            }))).GetProperty("id").GetInt32();
+
+            // Outbound is drawn below the axis, yet its busiest point is still its maximum.
+            var series = (await Json(await client.GetAsync($"/api/v1/charts/{id}/data"))).GetProperty("series")[0];
+            Assert.Equal(-300, series.GetProperty("points")[1].GetProperty("value").GetDouble());
+            Assert.Equal((100d, 300d), (series.GetProperty("minimum").GetDouble(), series.GetProperty("maximum").GetDouble()));
+        }
+
+        [Fact]
+        public async Task The_starter_bandwidth_chart_takes_the_busiest_interfaces_of_its_own_instance()
+        {
+            using var factory = ProgramHost.Start(database.ConnectionString);
+            var (client, instance) = await ArrangeAsync(factory, "Quiet");
+            var busy = await AddDeviceAsync(client, new { ipAddress = "127.0.0.6", name = "busy" });
+            var quiet = await AddDeviceAsync(client, new { ipAddress = "127.0.0.7", name = "quiet", instanceId = instance });
+            // 48 interfaces of the default instance are busier than the three of this one.
+            await using (var db = database.NewContext())
+            {
+                db.Interfaces.AddRange(Enumerable.Range(1, 51).Select(i => new NetworkInterface
+                {
+                    DeviceId = i <= 48 ? busy : quiet, IfIndex = i, Name = "port" + i,
+                    OperStatus = InterfaceOperStatus.Up, InUtilizationPercent = i <= 48 ? 90 : 10,
+                }));
+                await db.SaveChangesAsync();
+            }
+
+            await Json(await client.PostAsync($"/api/v1/charts/instance/{instance}/defaults", null));
+            var bandwidth = (await Json(await client.GetAsync($"/api/v1/charts/instance/{instance}"))).EnumerateArray()
+                .Single(c => c.GetProperty("name").GetString() == "Top interface bandwidth");
+            Assert.Equal(6, bandwidth.GetProperty("series").GetArrayLength());
+        }
     }
 
     /// <summary>Job 4: the snmpsim Cisco agent's neighbours become links; positions are saved and a manual link added, edited and deleted.</summary>
@@ -278,6 +324,26 @@ public class DiscoveryAndTopologyJobTests : IClassFixture<TestDatabase>, IDispos
 
             Assert.True((await topology.DeleteLinkAsync(added.Value.Id)).IsSuccess);
             Assert.DoesNotContain(await topology.ListLinksAsync(false), l => l.Id == added.Value.Id);
+        }
+
+        [Fact]
+        public async Task A_manual_link_over_an_inactive_one_makes_that_link_active_and_drawn()
+        {
+            using var factory = ProgramHost.Start(database.ConnectionString);
+            var client = await ProgramHost.SignInAsync(factory);
+            var topology = factory.Services.GetRequiredService<TopologyService>();
+            var a = await AddDeviceAsync(client, new { ipAddress = "127.0.0.4", name = "access-a" });
+            var b = await AddDeviceAsync(client, new { ipAddress = "127.0.0.5", name = "access-b" });
+            var stale = new TopologyLink { LocalDeviceId = a, RemoteDeviceId = b, Protocol = TopologyProtocol.Lldp, IsActive = false };
+            using (var scope = factory.Services.CreateScope())
+                await scope.ServiceProvider.GetRequiredService<ITopologyRepository>().AddLinkAsync(stale);
+
+            var added = await topology.AddManualLinkAsync(b, a, "eth1", null, null);
+            Assert.True(added.IsSuccess, added.Error);
+            Assert.Equal((stale.Id, true, true), (added.Value!.Id, added.Value.IsActive, added.Value.IsManual));
+            Assert.Contains((await topology.BuildMapAsync()).Edges, e => e.LinkId == stale.Id);
+            // Once active, the pair is linked and a second link is refused.
+            Assert.True((await topology.AddManualLinkAsync(a, b, null, null, null)).IsFailure);
         }
     }
 

@@ -71,10 +71,11 @@ public sealed class InterfaceRepository(NetMonDbContext db) : Repository<Network
 
     /// <summary>
     /// Monitored interfaces that are up and have a utilisation reading, busiest first by the
-    /// larger of in and out; with their device.
+    /// larger of in and out; with their device. An instance id narrows them to that instance's devices.
     /// </summary>
-    public async Task<IReadOnlyList<NetworkInterface>> TopByUtilizationAsync(int count, CancellationToken ct = default) =>
+    public async Task<IReadOnlyList<NetworkInterface>> TopByUtilizationAsync(int count, CancellationToken ct = default, int? instanceId = null) =>
         await Fleet()
+            .Where(i => instanceId == null || i.Device!.InstanceId == instanceId)
             .Where(i => i.IsMonitored && i.OperStatus == InterfaceOperStatus.Up &&
                         (i.InUtilizationPercent != null || i.OutUtilizationPercent != null))
             .OrderByDescending(Utilization).ThenBy(i => i.Id)

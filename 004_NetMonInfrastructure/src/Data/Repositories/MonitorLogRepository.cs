@@ -35,11 +35,13 @@ public sealed class MonitorLogRepository(NetMonDbContext db) : IMonitorLogReposi
     public async Task<IReadOnlyList<MonitorLogEntry>> ExportAsync(MonitorLogQuery query, int maxRows, CancellationToken ct = default) =>
         await Sort(Filter(query), query).Take(maxRows).ToListAsync(ct);
 
-    /// <summary>Deletes lines stamped before the cut, only the profile's when one is given.</summary>
-    public Task<int> DeleteOlderThanAsync(DateTime olderThanUtc, int? profileId = null, CancellationToken ct = default)
+    /// <summary>Deletes lines stamped before the cut, only the profile's when one is given, none of the excepted profiles'.</summary>
+    public Task<int> DeleteOlderThanAsync(DateTime olderThanUtc, int? profileId = null, CancellationToken ct = default,
+        IReadOnlyCollection<int>? exceptProfileIds = null)
     {
         var rows = OlderThan(olderThanUtc);
         if (profileId is { } profile) rows = rows.Where(e => e.ProfileId == profile);
+        if (exceptProfileIds != null) rows = rows.Where(e => e.ProfileId == null || !exceptProfileIds.Contains(e.ProfileId.Value));
         return rows.ExecuteDeleteAsync(ct);
     }
 
