@@ -150,19 +150,8 @@ public partial class Dashboard : NetMonPage
         }, ct);
         _alerts = openAlerts.Items;
 
-        // The lists follow the selected instance like the tiles. The busiest interfaces are the
-        // monitored ones that are up and have a reading, busiest first.
-        PagedResult<NetworkInterface> busiest = await interfaces.SearchAsync(new InterfaceQuery
-        {
-            InstanceId = selected,
-            Monitored = true,
-            OperStatus = InterfaceOperStatus.Up,
-            Page = 1,
-            PageSize = InterfaceRows,
-            SortBy = nameof(NetworkInterface.InUtilizationPercent),
-            SortDescending = true
-        }, ct);
-        _topInterfaces = busiest.Items.Where(i => i.InUtilizationPercent is not null || i.OutUtilizationPercent is not null).ToList();
+        // The lists follow the selected instance like the tiles.
+        _topInterfaces = await interfaces.TopByUtilizationAsync(InterfaceRows, ct, selected);
 
         PagedResult<MonitorLogEntry> log = await monitorLog.SearchAsync(new MonitorLogQuery
         {
