@@ -42,6 +42,9 @@ public sealed partial class AlertEngine : IAlertEngine
     /// <summary>Fingerprint -> breach state for sustained/consecutive evaluation.</summary>
     private readonly ConcurrentDictionary<string, BreachState> _breaches = new(StringComparer.Ordinal);
 
+    /// <summary>Fingerprint -> the previous sample of a rate-of-change series.</summary>
+    private readonly ConcurrentDictionary<string, (double Value, DateTime Utc)> _lastSamples = new(StringComparer.Ordinal);
+
     /// <summary>Rolling transition history per fingerprint for flap damping.</summary>
     private readonly ConcurrentDictionary<string, FlapState> _flaps = new(StringComparer.Ordinal);
 
@@ -90,7 +93,7 @@ public sealed partial class AlertEngine : IAlertEngine
         var now = DateTime.UtcNow;
 
         foreach (var rule in _rules.Where(r => r.IsEnabled &&
-                     r.ConditionType is AlertConditionType.Threshold or AlertConditionType.Anomaly))
+                     r.ConditionType is AlertConditionType.Threshold or AlertConditionType.Anomaly or AlertConditionType.RateOfChange))
         {
             if (!RuleAppliesToDevice(rule, device) || !IsWithinActiveHours(rule, now))
             {
@@ -128,13 +131,27 @@ public sealed partial class AlertEngine : IAlertEngine
                     continue;
                 }
 
+                var fingerprint = Fingerprint(rule.Id, device.Id, sample.InterfaceId, sample.Key);
+                // RateOfChange rules compare the change per minute since the series' previous
+                // sample, so a series' first sample is only remembered.
+                var value = sample.Value;
+                if (rule.ConditionType == AlertConditionType.RateOfChange)
+                {
+                    var known = _lastSamples.TryGetValue(fingerprint, out var last);
+                    _lastSamples[fingerprint] = (sample.Value, sample.TimestampUtc);
+                    if (!known || sample.TimestampUtc <= last.Utc)
+                    {
+                        continue;
+                    }
+                    value = (sample.Value - last.Value) / (sample.TimestampUtc - last.Utc).TotalMinutes;
+                }
+
                 // Anomaly rules ignore the operator and threshold. Only a "reset" sample with a
                 // negative value counts as a breach.
                 var breached = rule.ConditionType == AlertConditionType.Anomaly
                     ? sample.Key == "reset" && sample.Value < 0
-                    : Compare(rule.Operator, sample.Value, rule.Threshold, rule.SecondaryThreshold);
+                    : Compare(rule.Operator, value, rule.Threshold, rule.SecondaryThreshold);
 
-                var fingerprint = Fingerprint(rule.Id, device.Id, sample.InterfaceId, sample.Key);
                 var existing = await alerts.FindOpenByFingerprintAsync(fingerprint, ct);
 
                 if (breached)
@@ -161,10 +178,10 @@ public sealed partial class AlertEngine : IAlertEngine
                     var title = iface is null
                         ? $"{RuleTitle(rule)} on {device.Name}"
                         : $"{RuleTitle(rule)} on {device.Name} {iface.DisplayName}";
-                    var message = RenderMessage(rule, device, iface, sample.Value, rule.Threshold, sample.Key);
+                    var message = RenderMessage(rule, device, iface, value, rule.Threshold, sample.Key);
 
                     await RaiseOrUpdateAsync(alerts, uow, existing, rule, device, iface, fingerprint,
-                        title, message, sample.Value, rule.Threshold, sample.Key, ct);
+                        title, message, value, rule.Threshold, sample.Key, ct);
                 }
                 else if (existing is not null && rule.AutoResolve)
                 {
@@ -173,11 +190,11 @@ public sealed partial class AlertEngine : IAlertEngine
                     // ClearThreshold. Example: GreaterThan 90 with ClearThreshold 80 keeps the
                     // alert open at 85.
                     var cleared = !rule.ClearThreshold.HasValue ||
-                        !Compare(rule.Operator, sample.Value, rule.ClearThreshold, rule.SecondaryThreshold);
+                        !Compare(rule.Operator, value, rule.ClearThreshold, rule.SecondaryThreshold);
                     if (cleared)
                     {
                         _breaches.TryRemove(fingerprint, out _);
-                        existing.CurrentValue = sample.Value;
+                        existing.CurrentValue = value;
                         // Within ClearAfterSeconds of the last occurrence the alert stays open and
                         // only its current value is saved. It resolves on the first cleared sample
                         // after that interval.
@@ -223,7 +240,7 @@ public sealed partial class AlertEngine : IAlertEngine
 
         foreach (var rule in _rules.Where(r => r.IsEnabled && r.ConditionType == AlertConditionType.Unreachable))
         {
-            if (!RuleAppliesToDevice(rule, device))
+            if (!RuleAppliesToDevice(rule, device) || !IsWithinActiveHours(rule, now))
             {
                 continue;
             }
@@ -278,7 +295,8 @@ public sealed partial class AlertEngine : IAlertEngine
         foreach (var rule in _rules.Where(r => r.IsEnabled && r.ConditionType == AlertConditionType.StateChange &&
                      r.MetricKind == MetricKind.IfOperStatus))
         {
-            if (!RuleAppliesToDevice(rule, device) || !RuleAppliesToInterface(rule, iface))
+            if (!RuleAppliesToDevice(rule, device) || !RuleAppliesToInterface(rule, iface) ||
+                !IsWithinActiveHours(rule, DateTime.UtcNow))
             {
                 continue;
             }
@@ -313,7 +331,8 @@ public sealed partial class AlertEngine : IAlertEngine
     public async Task EvaluateSyslogAsync(SyslogEntry entry, CancellationToken ct = default)
     {
         await EnsureLoadedAsync(ct);
-        var rules = _rules.Where(r => r.IsEnabled && r.ConditionType == AlertConditionType.LogPattern).ToList();
+        var rules = _rules.Where(r => r.IsEnabled && r.ConditionType == AlertConditionType.LogPattern &&
+            IsWithinActiveHours(r, DateTime.UtcNow)).ToList();
         if (rules.Count == 0)
         {
             return;
@@ -372,7 +391,8 @@ public sealed partial class AlertEngine : IAlertEngine
     public async Task EvaluateTrapAsync(TrapEntry entry, CancellationToken ct = default)
     {
         await EnsureLoadedAsync(ct);
-        var rules = _rules.Where(r => r.IsEnabled && r.ConditionType == AlertConditionType.TrapReceived).ToList();
+        var rules = _rules.Where(r => r.IsEnabled && r.ConditionType == AlertConditionType.TrapReceived &&
+            IsWithinActiveHours(r, DateTime.UtcNow)).ToList();
         if (rules.Count == 0 || string.IsNullOrEmpty(entry.TrapOid))
         {
             return;
@@ -385,10 +405,11 @@ public sealed partial class AlertEngine : IAlertEngine
 
         foreach (var rule in rules)
         {
-            // A prefix-style check: a rule OID catches every trap OID under it. Traps from unknown
-            // sources aren't scope-filtered here, unlike syslog.
+            // A prefix-style check: a rule OID catches every trap OID under it. As with syslog,
+            // traps from unknown sources only match rules whose scope is All.
             if (string.IsNullOrEmpty(rule.TrapOid) || !OidHelper.IsUnder(entry.TrapOid, rule.TrapOid) ||
-                (device is not null && !RuleAppliesToDevice(rule, device)))
+                (device is not null && !RuleAppliesToDevice(rule, device)) ||
+                (device is null && rule.Scope != AlertRuleScope.Global))
             {
                 continue;
             }
@@ -424,7 +445,7 @@ public sealed partial class AlertEngine : IAlertEngine
 
         foreach (var rule in _rules.Where(r => r.IsEnabled && r.ConditionType == AlertConditionType.ConfigurationChanged))
         {
-            if (!RuleAppliesToDevice(rule, device))
+            if (!RuleAppliesToDevice(rule, device) || !IsWithinActiveHours(rule, DateTime.UtcNow))
             {
                 continue;
             }
@@ -458,6 +479,7 @@ public sealed partial class AlertEngine : IAlertEngine
         var alerts = scope.ServiceProvider.GetRequiredService<IAlertRepository>();
         var devices = scope.ServiceProvider.GetRequiredService<IDeviceRepository>();
         var metrics = scope.ServiceProvider.GetRequiredService<IMetricRepository>();
+        var flows = scope.ServiceProvider.GetRequiredService<IFlowRepository>();
         var uow = scope.ServiceProvider.GetRequiredService<IUnitOfWork>();
         var now = DateTime.UtcNow;
 
@@ -484,8 +506,8 @@ public sealed partial class AlertEngine : IAlertEngine
                 (now - full.RaisedUtc).TotalSeconds >= rule.EscalateAfterSeconds)
             {
                 full.Severity = rule.EscalationSeverity.Value;
-                // The "hh:mm" format drops whole days, so 90000 s (25 h) prints as "01:00".
-                full.Message += $" Escalated after {TimeSpan.FromSeconds(rule.EscalateAfterSeconds):hh\\:mm} without acknowledgement.";
+                // Whole hours and minutes, so 90000 s (25 h) prints as "25:00".
+                full.Message += $" Escalated after {rule.EscalateAfterSeconds / 3600:00}:{rule.EscalateAfterSeconds % 3600 / 60:00} without acknowledgement.";
                 changed = true;
                 await _notifications!.DispatchAsync(NotificationTrigger.AlertEscalated, full, full.Device, ct);
             }
@@ -513,10 +535,11 @@ public sealed partial class AlertEngine : IAlertEngine
             // ---- Suppressed alerts regain notifications once their suppression condition clears.
             if (full.State == AlertState.Suppressed)
             {
-                // Unknown reasons, including InstanceNotEnabled, count as cleared and are
-                // re-activated on the next sweep.
+                // Other reasons count as cleared and are re-activated on the next sweep.
                 var stillSuppressed = full.SuppressionReason switch
                 {
+                    SuppressionReason.InstanceNotEnabled =>
+                        full.Device is not null && IsInstanceSuppressed(full.Device),
                     SuppressionReason.MaintenanceWindow =>
                         full.DeviceId is { } did && IsInMaintenance(did, full.Device, now) is not null,
                     SuppressionReason.FlapDamping =>
@@ -544,7 +567,8 @@ public sealed partial class AlertEngine : IAlertEngine
         }
 
         // ---- No-data watchdog: enabled metric rules that have gone quiet.
-        foreach (var rule in _rules.Where(r => r.IsEnabled && r.ConditionType == AlertConditionType.NoData))
+        foreach (var rule in _rules.Where(r => r.IsEnabled && r.ConditionType == AlertConditionType.NoData &&
+                     IsWithinActiveHours(r, now)))
         {
             // The monitored device list is fetched again for each NoData rule.
             var allDevices = await devices.ListMonitoredAsync(ct);
@@ -566,6 +590,45 @@ public sealed partial class AlertEngine : IAlertEngine
                         title, message, null, rule.NoDataAfterSeconds, rule.MetricKey, ct);
                 }
                 else if (!stale && existing is not null && rule.AutoResolve)
+                {
+                    await ResolveAsync(alerts, uow, existing, device, ct);
+                }
+            }
+        }
+
+        // ---- Flow threshold: each flow source's rate over the last pass, in the unit the rule's
+        // ---- metric names (bits, bytes or packets per second); other metrics have no flow rate.
+        var seconds = _settings!.GetInt("Alerting.HousekeepingIntervalSeconds", 60);
+        foreach (var rule in _rules.Where(r => r.IsEnabled && r.ConditionType == AlertConditionType.FlowThreshold &&
+                     IsWithinActiveHours(r, now)))
+        {
+            Func<FlowAggregate, double>? amount = rule.MetricKind.ToString() switch
+            {
+                var k when k.EndsWith("BitsPerSecond") => a => a.Bytes * 8.0,
+                var k when k.EndsWith("BytesPerSecond") => a => a.Bytes,
+                var k when k.EndsWith("PacketsPerSecond") => a => a.Packets,
+                _ => null
+            };
+            if (amount is null)
+            {
+                continue;
+            }
+            var sources = await devices.FindAsync(d => d.IsFlowSourceEnabled && !d.IsDeleted, ct);
+            foreach (var device in sources.Where(d => RuleAppliesToDevice(rule, d)))
+            {
+                var groups = await flows.TopByFieldAsync(new FlowQuery { DeviceId = device.Id, FromUtc = now.AddSeconds(-seconds) },
+                    FlowGroupField.Protocol, 256, ct);
+                var rate = groups.Sum(amount) / seconds;
+                var fingerprint = Fingerprint(rule.Id, device.Id, null, rule.MetricKey);
+                var existing = await alerts.FindOpenByFingerprintAsync(fingerprint, ct);
+                if (Compare(rule.Operator, rate, rule.Threshold, rule.SecondaryThreshold))
+                {
+                    var message = RenderMessage(rule, device, null, rate, rule.Threshold, null);
+                    await RaiseOrUpdateAsync(alerts, uow, existing, rule, device, null, fingerprint,
+                        $"{RuleTitle(rule)} on {device.Name}", message, rate, rule.Threshold, rule.MetricKey, ct);
+                }
+                else if (existing is not null && rule.AutoResolve &&
+                         !Compare(rule.Operator, rate, rule.ClearThreshold, rule.SecondaryThreshold))
                 {
                     await ResolveAsync(alerts, uow, existing, device, ct);
                 }
@@ -773,10 +836,11 @@ public sealed partial class AlertEngine : IAlertEngine
         // The alert is saved before the event so alert.Id is assigned.
         await alerts.AddAsync(alert, ct);
         await uow.SaveChangesAsync(ct);
-        // These rule counters are set on the cached rule and aren't saved through any repository
-        // here.
-        rule.LastTriggeredUtc = now;
-        rule.TriggerCount++;
+        // GetAsync fills this tracked alert's Rule from the stored row, whose chosen notification
+        // rules the dispatcher reads and whose counters are saved with the alert below.
+        await alerts.GetAsync(alert.Id, ct);
+        rule.LastTriggeredUtc = alert.Rule!.LastTriggeredUtc = now;
+        rule.TriggerCount = ++alert.Rule.TriggerCount;
 
         _events!.Publish(new AlertRaisedEvent(alert.Id, alert.DeviceId, alert.Severity, alert.Title));
         _logger!.LogInformation("Alert {State}: [{Severity}] {Title}", alert.State, alert.Severity, alert.Title);
@@ -785,13 +849,10 @@ public sealed partial class AlertEngine : IAlertEngine
         // saved in a second save after dispatch.
         if (alert.State == AlertState.Active)
         {
-            // GetAsync fills this tracked alert's Rule from the stored row, whose chosen notification
-            // rules the dispatcher reads; the cached rule is never attached, so its counters are not saved.
-            await alerts.GetAsync(alert.Id, ct);
             await NotifyRaisedAsync(alert, device, ct);
-            alerts.Update(alert);
-            await uow.SaveChangesAsync(ct);
         }
+        alerts.Update(alert);
+        await uow.SaveChangesAsync(ct);
         return alert;
     }
 

@@ -45,13 +45,14 @@ public sealed class AlertingProgram : ProgramFixture
     /// A device body polled by SNMP only and marked down at its first failed poll: every 127/8
     /// address answers ping, so only SNMP can find 127.0.0.9 silent.
     /// </summary>
-    public async Task<object> BodyAsync(string name, string ip) => new
+    public async Task<object> BodyAsync(string name, string ip, bool scheduled = true) => new
     {
         ipAddress = ip, name, snmpCredentialId = await CredentialAsync(), isIcmpEnabled = false, downAfterFailures = 1,
+        isMonitoringEnabled = scheduled,
     };
 
-    /// <summary>Adds a device polled from the snmpd stand-in (127.0.0.1).</summary>
-    public async Task<int> AddSnmpdAsync(string name) => await AddDeviceAsync(await BodyAsync(name, "127.0.0.1"));
+    /// <summary>Adds a device polled from the snmpd stand-in (127.0.0.1); unless scheduled, only the test polls it.</summary>
+    public async Task<int> AddSnmpdAsync(string name, bool scheduled = true) => await AddDeviceAsync(await BodyAsync(name, "127.0.0.1", scheduled));
 
     public async Task<int> AddDeviceAsync(object body) =>
         (await JsonAsync(await Client.PostAsJsonAsync("/api/v1/devices", body))).GetProperty("id").GetInt32();
@@ -71,6 +72,10 @@ public sealed class AlertingProgram : ProgramFixture
 
     public Task<List<Alert>> AlertsAsync(int deviceId) => InScopeAsync(sp => sp.GetRequiredService<NetMonDbContext>()
         .Alerts.AsNoTracking().Where(a => a.DeviceId == deviceId).OrderBy(a => a.Id).ToListAsync());
+
+    /// <summary>The alerts raised by <paramref name="ruleId"/>, with or without a device.</summary>
+    public Task<List<Alert>> RuleAlertsAsync(int ruleId) => InScopeAsync(sp => sp.GetRequiredService<NetMonDbContext>()
+        .Alerts.AsNoTracking().Where(a => a.RuleId == ruleId).OrderBy(a => a.Id).ToListAsync());
 
     /// <summary>Waits (every 100 ms, up to 30 s) for the device's alerts to satisfy <paramref name="condition"/>.</summary>
     public async Task<Alert> WaitForAlertAsync(int deviceId, Func<Alert, bool> condition, string what)
@@ -365,6 +370,187 @@ public static class AlertingJobTests
             await program.PollAsync(child);
             var childAlert = await program.WaitForAlertAsync(child, a => a.ConditionType == AlertConditionType.Unreachable, "the child's down alert");
             Assert.Equal((AlertState.Suppressed, SuppressionReason.DependencyDown), (childAlert.State, childAlert.SuppressionReason));
+        }
+    }
+
+    /// <summary>Rule counters: every alert a rule raises counts on its stored row (Triggered, Last fired).</summary>
+    [Collection("Program")]
+    public class RuleCounters(AlertingProgram program) : IClassFixture<AlertingProgram>
+    {
+        [Fact]
+        public async Task Each_raised_alert_adds_to_the_stored_rule_count_and_last_fired()
+        {
+            var device = await program.AddSnmpdAsync("snmpd-counters", scheduled: false);
+            var rule = await program.AddCpuRuleAsync(device);
+            foreach (var count in new[] { 1, 2 })
+            {
+                Assert.Equal("Success", await program.PollAsync(device));
+                var alert = (await program.RuleAlertsAsync(rule.Id)).Last();
+                var stored = await program.InScopeAsync(sp => sp.GetRequiredService<NetMonDbContext>().AlertRules.AsNoTracking().SingleAsync(r => r.Id == rule.Id));
+                Assert.Equal((count, alert.RaisedUtc), (stored.TriggerCount, stored.LastTriggeredUtc));
+                await program.InScopeAsync(async sp => Assert.True((await sp.GetRequiredService<IAlertEngine>().CloseAsync(alert.Id, null)).IsSuccess));
+            }
+        }
+    }
+
+    /// <summary>Trap rules: a trap from an address with no device matches only rules on every device.</summary>
+    [Collection("Program")]
+    public class TrapScope(AlertingProgram program) : IClassFixture<AlertingProgram>
+    {
+        [Fact]
+        public async Task A_trap_from_an_unknown_address_fires_the_rule_on_all_devices_and_not_one_scoped_to_a_device()
+        {
+            var device = await program.AddSnmpdAsync("snmpd-traps", scheduled: false);
+            var rules = new List<AlertRule>();
+            foreach (var scope in new[] { AlertRuleScope.Device, AlertRuleScope.Global })
+            {
+                rules.Add(await program.AddAsync(new AlertRule
+                {
+                    Name = $"link down {scope}", Scope = scope, DeviceId = scope == AlertRuleScope.Device ? device : null,
+                    ConditionType = AlertConditionType.TrapReceived, TrapOid = "1.3.6.1.6.3.1.1.5.3",
+                }));
+            }
+            await program.Services.GetRequiredService<IAlertEngine>().EvaluateTrapAsync(new TrapEntry { SourceIp = "127.0.0.97", TrapOid = "1.3.6.1.6.3.1.1.5.3" });
+            Assert.Empty(await program.RuleAlertsAsync(rules[0].Id));
+            Assert.Single(await program.RuleAlertsAsync(rules[1].Id));
+        }
+    }
+
+    /// <summary>Instance suppression: an alert of a paused instance's device stays suppressed until the instance is enabled.</summary>
+    [Collection("Program")]
+    public class InstanceSuppression(AlertingProgram program) : IClassFixture<AlertingProgram>
+    {
+        [Fact]
+        public async Task An_alert_of_a_paused_instance_stays_suppressed_over_sweeps_and_is_raised_once_it_is_resumed()
+        {
+            var device = await program.AddSnmpdAsync("snmpd-paused", scheduled: false);
+            var rule = await program.AddCpuRuleAsync(device);
+            var instance = await program.InScopeAsync(async sp =>
+            {
+                var instances = sp.GetRequiredService<IMonitoringInstanceService>();
+                var created = (await instances.CreateAsync(new MonitoringInstance { Name = "lab" })).Value;
+                Assert.True((await instances.MoveDevicesAsync([device], created.Id)).IsSuccess);
+                Assert.True((await instances.SetStateAsync(created.Id, InstanceState.Paused)).IsSuccess);
+                return created;
+            });
+            Assert.Equal("Success", await program.PollAsync(device));
+            var engine = program.Services.GetRequiredService<IAlertEngine>();
+            async Task<Alert> SweptAsync()
+            {
+                await engine.RunHousekeepingAsync();
+                return (await program.RuleAlertsAsync(rule.Id)).Single();
+            }
+
+            await SweptAsync();
+            var paused = await SweptAsync();
+            Assert.Equal((AlertState.Suppressed, SuppressionReason.InstanceNotEnabled), (paused.State, paused.SuppressionReason));
+            await program.InScopeAsync(async sp => Assert.True((await sp.GetRequiredService<IMonitoringInstanceService>()
+                .SetStateAsync(instance.Id, InstanceState.Enabled)).IsSuccess));
+            var resumed = await SweptAsync();
+            Assert.Equal((AlertState.Active, 1), (resumed.State, resumed.NotificationsSent));
+        }
+    }
+
+    /// <summary>Escalation: the message gives the rule's wait in whole hours and minutes.</summary>
+    [Collection("Program")]
+    public class Escalation(AlertingProgram program) : IClassFixture<AlertingProgram>
+    {
+        [Fact]
+        public async Task A_25_hour_escalation_reads_25_00()
+        {
+            var device = await program.AddSnmpdAsync("snmpd-escalate", scheduled: false);
+            var rule = await program.AddCpuRuleAsync(device, r => { r.EscalateAfterSeconds = 90000; r.EscalationSeverity = AlertSeverity.Critical; });
+            Assert.Equal("Success", await program.PollAsync(device));
+            await program.InScopeAsync(sp => sp.GetRequiredService<NetMonDbContext>().Alerts.Where(a => a.RuleId == rule.Id)
+                .ExecuteUpdateAsync(a => a.SetProperty(x => x.RaisedUtc, x => x.RaisedUtc.AddHours(-25))));
+            await program.Services.GetRequiredService<IAlertEngine>().RunHousekeepingAsync();
+            var escalated = (await program.RuleAlertsAsync(rule.Id)).Single();
+            Assert.Equal(AlertSeverity.Critical, escalated.Severity);
+            Assert.EndsWith(" Escalated after 25:00 without acknowledgement.", escalated.Message);
+        }
+    }
+
+    /// <summary>Active hours: an unreachable rule fires only on its ticked days.</summary>
+    [Collection("Program")]
+    public class ActiveHours(AlertingProgram program) : IClassFixture<AlertingProgram>
+    {
+        [Fact]
+        public async Task An_unreachable_rule_stays_silent_on_an_unticked_day_and_fires_once_the_day_is_ticked()
+        {
+            var device = await program.AddSnmpdAsync("snmpd-hours");
+            var rule = await program.AddAsync(new AlertRule
+            {
+                Name = "down on set days", Scope = AlertRuleScope.Device, DeviceId = device, Priority = 1,
+                ConditionType = AlertConditionType.Unreachable, RestrictToActiveHours = true, ActiveFrom = TimeSpan.Zero,
+                ActiveTo = new TimeSpan(23, 59, 59), ActiveDaysMask = 127 & ~(1 << (int)DateTime.Now.DayOfWeek),
+            });
+            Assert.Equal("Success", await program.PollAsync(device));
+            Assert.NotEqual("Success", await program.MoveAndPollAsync(device, "snmpd-hours", "127.0.0.9"));
+            // The built-in down rule comes after this one, so its alert means this rule was evaluated.
+            await program.WaitForAlertAsync(device, a => a.ConditionType == AlertConditionType.Unreachable, "the built-in down alert");
+            Assert.Empty(await program.RuleAlertsAsync(rule.Id));
+
+            await program.UpdateAsync<AlertRule>(rule.Id, r => r.ActiveDaysMask = 127);
+            Assert.Equal("Success", await program.MoveAndPollAsync(device, "snmpd-hours", "127.0.0.1"));
+            Assert.NotEqual("Success", await program.MoveAndPollAsync(device, "snmpd-hours", "127.0.0.9"));
+            await program.WaitForAlertAsync(device, a => a.RuleId == rule.Id, "the down alert on a ticked day");
+        }
+    }
+
+    /// <summary>Rate of change: the change per minute since the series' previous sample is compared.</summary>
+    [Collection("Program")]
+    public class RateOfChange(AlertingProgram program) : IClassFixture<AlertingProgram>
+    {
+        [Fact]
+        public async Task A_rising_metric_fires_on_its_change_per_minute_and_a_steady_one_does_not()
+        {
+            var device = await program.AddSnmpdAsync("snmpd-rate", scheduled: false);
+            var rules = new List<AlertRule>();
+            foreach (var (kind, op) in new[] { (MetricKind.UptimeSeconds, ComparisonOperator.GreaterThan), (MetricKind.MemoryTotalBytes, ComparisonOperator.NotEqual) })
+            {
+                rules.Add(await program.AddAsync(new AlertRule
+                {
+                    Name = $"{kind} changes", Scope = AlertRuleScope.Device, DeviceId = device,
+                    ConditionType = AlertConditionType.RateOfChange, MetricKind = kind, Operator = op, Threshold = kind == MetricKind.UptimeSeconds ? 20 : 0,
+                }));
+            }
+            Assert.Equal("Success", await program.PollAsync(device));
+            Assert.Empty(await program.RuleAlertsAsync(rules[0].Id));
+            await Task.Delay(3000);
+            Assert.Equal("Success", await program.PollAsync(device));
+
+            // Uptime grows by 60 s a minute; the total memory stays the same.
+            Assert.InRange(Assert.Single(await program.RuleAlertsAsync(rules[0].Id)).TriggerValue!.Value, 20, 120);
+            Assert.Empty(await program.RuleAlertsAsync(rules[1].Id));
+        }
+    }
+
+    /// <summary>Flow threshold: a flow source's stored flows over the last pass are compared in the unit of the rule's metric.</summary>
+    [Collection("Program")]
+    public class FlowThreshold(AlertingProgram program) : IClassFixture<AlertingProgram>
+    {
+        [Fact]
+        public async Task Flows_above_the_threshold_fire_and_below_it_do_not()
+        {
+            var device = await program.AddDeviceAsync(new { ipAddress = "127.0.0.1", name = "flow-source", isMonitoringEnabled = false, isFlowSourceEnabled = true });
+            var bits = await program.AddAsync(new AlertRule
+            {
+                Name = "flow bits", Scope = AlertRuleScope.Device, DeviceId = device, ConditionType = AlertConditionType.FlowThreshold,
+                MetricKind = MetricKind.IfInBitsPerSecond, Operator = ComparisonOperator.GreaterThan, Threshold = 50000,
+            });
+            var bytes = await program.AddAsync(new AlertRule
+            {
+                Name = "flow bytes", Scope = AlertRuleScope.Device, DeviceId = device, ConditionType = AlertConditionType.FlowThreshold,
+                MetricKind = MetricKind.BandwidthUsedBytesPerSecond, Operator = ComparisonOperator.GreaterThan, Threshold = 20000,
+            });
+            // 600000 bytes over the 60 s pass: 10000 bytes, 80000 bits a second.
+            await program.InScopeAsync(sp => sp.GetRequiredService<IFlowRepository>().AppendAsync([new NetFlowRecord
+            {
+                DeviceId = device, ExporterIp = "127.0.0.1", SourceIp = "127.0.0.1", DestinationIp = "127.0.0.2", Bytes = 600000, Packets = 400,
+            }]));
+            await program.Services.GetRequiredService<IAlertEngine>().RunHousekeepingAsync();
+            Assert.Equal(80000, Assert.Single(await program.RuleAlertsAsync(bits.Id)).TriggerValue);
+            Assert.Empty(await program.RuleAlertsAsync(bytes.Id));
         }
     }
 }
