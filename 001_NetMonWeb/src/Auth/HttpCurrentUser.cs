@@ -15,6 +15,8 @@ public sealed class HttpCurrentUser : ICurrentUser
 
     private IReadOnlySet<Permission>? _permissions;
 
+    private ClaimsPrincipal? _permissionsPrincipal;
+
     public HttpCurrentUser(IHttpContextAccessor accessor)
     {
         _accessor = accessor;
@@ -80,12 +82,15 @@ public sealed class HttpCurrentUser : ICurrentUser
     {
         get
         {
-            // The set is computed once per instance; a claim change later in the same scope is not
-            // seen.
-            if (_permissions is not null)
+            // The set is reused only while the same principal instance is in scope; a new principal
+            // (for example after re-validation) is computed afresh.
+            ClaimsPrincipal? principal = Principal;
+            if (_permissions is not null && principal is not null && ReferenceEquals(principal, _permissionsPrincipal))
             {
                 return _permissions;
             }
+
+            _permissionsPrincipal = principal;
 
             // Work outside any request or circuit is granted every permission.
             if (!InRequest)
@@ -93,7 +98,6 @@ public sealed class HttpCurrentUser : ICurrentUser
                 return _permissions = Enum.GetValues<Permission>().ToHashSet();
             }
 
-            ClaimsPrincipal? principal = Principal;
             if (principal is null)
             {
                 // No principal means an empty set, not every permission.

@@ -172,13 +172,23 @@ public class AccountJobTests : IClassFixture<TestDatabase>, IDisposable
         var signIn = (await scope.ServiceProvider.GetRequiredService<IAuthenticationService>()
             .SignInAsync("owner", ProgramHost.OwnerPassword, "127.0.0.1", "page")).Value!;
         var page = scope.ServiceProvider.GetRequiredService<AuthenticationStateProvider>();
-        ((IHostEnvironmentAuthenticationStateProvider)page).SetAuthenticationState(Task.FromResult(new AuthenticationState(
-            NetMonAuthentication.BuildPrincipal(signIn.User, signIn.SessionToken, NetMonAuthentication.CookieScheme))));
+        var principal = NetMonAuthentication.BuildPrincipal(signIn.User, signIn.SessionToken, NetMonAuthentication.CookieScheme);
+        ((IHostEnvironmentAuthenticationStateProvider)page).SetAuthenticationState(Task.FromResult(new AuthenticationState(principal)));
         var signedOut = new TaskCompletionSource<AuthenticationState>();
         page.AuthenticationStateChanged += async state => signedOut.TrySetResult(await state);
+        var currentUser = scope.ServiceProvider.GetRequiredService<ICurrentUser>();
+        using (CircuitIdentity.Enter(new CircuitPrincipal(principal, "127.0.0.1", "page")))
+        {
+            Assert.True(currentUser.Has(Permission.DeviceView));
+        }
 
         Assert.True((await scope.ServiceProvider.GetRequiredService<IUserService>().RevokeSessionsAsync(signIn.User.Id, "test")).IsSuccess);
-        Assert.False((await signedOut.Task.WaitAsync(TimeSpan.FromMinutes(1))).User.Identity?.IsAuthenticated);
+        var state = await signedOut.Task.WaitAsync(TimeSpan.FromMinutes(1));
+        Assert.False(state.User.Identity?.IsAuthenticated);
+        using (CircuitIdentity.Enter(new CircuitPrincipal(state.User, "127.0.0.1", "page")))
+        {
+            Assert.Empty(currentUser.Permissions);
+        }
     }
 
     [Fact]
