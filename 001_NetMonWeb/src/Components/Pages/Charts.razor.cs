@@ -1126,7 +1126,7 @@ public class Charts : NetMonPage, IDisposable
         _devices = devicePage.Items;
 
         // Keep the selected chart only if it still belongs to this instance.
-        var wanted = ChartId ?? _selectedId;
+        var wanted = _selectedId != 0 ? _selectedId : ChartId ?? 0;
         // A chart id from the deep link or the old selection that is not in this instance's list
         // falls back to the first chart. With no charts at all, the selection becomes null and the
         // selected id becomes 0.
