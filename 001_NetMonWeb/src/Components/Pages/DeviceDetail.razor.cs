@@ -1862,6 +1862,12 @@ public class DeviceDetail : NetMonPage, IDisposable
 
         // A torch session belongs to one device and one interface, so one from before is stale.
         StopTorch();
+        _ping = null;
+        _trace = [];
+        _ports = [];
+        _torch.Clear();
+        _torchError = null;
+        _torchInterface = null;
 
         // The device must load first because EnsureTabLoadedAsync returns early while _device is
         // null, and a tab it skips that way is never marked loaded, so it is fetched on the next
