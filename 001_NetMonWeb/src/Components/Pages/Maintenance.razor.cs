@@ -854,7 +854,7 @@ public class Maintenance : NetMonPage
                 _editor.RecurrenceEndUtc = _recurrenceEnd is { } re
                     ? TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(re, DateTimeKind.Unspecified), zone)
                     : null;
-                _editor.StartUtc = _editor.RecurrenceEndUtc ?? DateTime.UtcNow;
+                _editor.StartUtc = DateTime.UtcNow;
                 _editor.EndUtc = _editor.StartUtc.AddMinutes(_editor.RecurrenceDurationMinutes);
             }
             else
