@@ -131,7 +131,7 @@ public class Traffic : NetMonPage
         builder.OpenElement(24, "button");
         builder.AddAttribute(25, "type", "button");
         builder.AddAttribute(26, "class", "nm-btn nm-btn-sm");
-        builder.AddAttribute(27, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, LoadAllAsync));
+        builder.AddAttribute(27, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { _query.FromUtc = DateTime.UtcNow.AddHours(-_windowHours); return LoadAllAsync(); }));
         builder.AddAttribute(28, "disabled", Loading);
         builder.AddContent(29, "Refresh");
         builder.CloseElement();
