@@ -55,6 +55,9 @@ public class PurgeRecords : ComponentBase
     private bool _busy;
     private bool _counting;
 
+    // Bumped for each count, so only the latest one may set the preview.
+    private int _countVersion;
+
     // Null means the count is not known yet - which renders as "..." rather than as 0,
     // and keeps the purge button off until there is a real number to base it on.
     private PurgePreview? _preview;
@@ -273,6 +276,7 @@ public class PurgeRecords : ComponentBase
     /// </summary>
     private async Task RefreshPreviewAsync()
     {
+        int version = ++_countVersion;
         _counting = true;
         _preview = null;
         StateHasChanged();
@@ -281,16 +285,17 @@ public class PurgeRecords : ComponentBase
         {
             await using var scope = ScopeFactory.CreateAsyncScope();
             var purge = scope.ServiceProvider.GetRequiredService<IRecordPurgeService>();
-            _preview = await purge.CountAsync(Scope, Age);
+            var preview = await purge.CountAsync(Scope, Age);
+            if (version == _countVersion) _preview = preview;
         }
         catch (Exception error)
         {
             Logger.LogError(error, "Could not count {Scope} records to clear.", Scope);
-            _preview = null;
+            if (version == _countVersion) _preview = null;
         }
         finally
         {
-            _counting = false;
+            if (version == _countVersion) _counting = false;
         }
     }
 
