@@ -19,13 +19,8 @@ public class Toasts : ComponentBase, IDisposable
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        // Nothing is rendered while the list is empty, so the live region exists only while there
-        // are toasts.
-        if (_messages.Count == 0)
-        {
-            return;
-        }
-
+        // The live region is rendered even while the list is empty, so it already exists when the
+        // first toast is added to it.
         builder.OpenElement(0, "div");
         builder.AddAttribute(1, "class", "nm-toasts");
         builder.AddAttribute(2, "aria-live", "polite");
