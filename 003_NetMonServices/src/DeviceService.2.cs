@@ -271,9 +271,9 @@ public class DeviceService(NetMonDbContext db, ILogger<DeviceService> log) : IDe
             return paginatedResponse;
         }
 
-        // There is no OrderBy before Skip/Take, so rows across pages follow whatever order the
-        // database returns.
+        // Ordering by Id gives a stable order for Skip/Take, so rows do not shift between pages.
         paginatedResponse.Data = await devices
+            .OrderBy(d => d.Id)
             .Skip((deviceQueryDto.PageNumber - 1) * deviceQueryDto.PageSize)
             .Take(deviceQueryDto.PageSize)
             .Select(d => new DeviceListDto
