@@ -91,13 +91,13 @@ public sealed class AuditService : IAuditService
 
     /// <summary>
     /// Rebuilds the JSON tree so that string properties whose lowercased name contains a marker
-    /// become "***". A marker-named object or array is still walked, so only its nested string
-    /// fields are masked.
+    /// become "***". A marker-named object or array is still walked, and every string nested in
+    /// it is masked.
     /// </summary>
     private static object? Redact(JsonElement element) => element.ValueKind switch
     {
         JsonValueKind.Object => element.EnumerateObject()
-            .Select(p => new { p.Name, Value = p.Name.ToLowerInvariant() is var n && SecretMarkers.Any(n.Contains) && p.Value.ValueKind == JsonValueKind.String ? (object?)"***" : Redact(p.Value) })
+            .Select(p => new { p.Name, Value = p.Name.ToLowerInvariant() is var n && SecretMarkers.Any(n.Contains) ? Mask(p.Value) : Redact(p.Value) })
             .ToDictionary(x => x.Name, x => x.Value),
         JsonValueKind.Array => element.EnumerateArray().Select(Redact).ToList(),
         JsonValueKind.String => element.GetString(),
@@ -105,5 +105,13 @@ public sealed class AuditService : IAuditService
         JsonValueKind.True => true,
         JsonValueKind.False => false,
         _ => null
+    };
+
+    private static object? Mask(JsonElement element) => element.ValueKind switch
+    {
+        JsonValueKind.Object => element.EnumerateObject().ToDictionary(p => p.Name, p => Mask(p.Value)),
+        JsonValueKind.Array => element.EnumerateArray().Select(Mask).ToList(),
+        JsonValueKind.String => "***",
+        _ => Redact(element)
     };
 }
