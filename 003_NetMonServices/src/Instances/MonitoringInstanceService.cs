@@ -233,6 +233,7 @@ public sealed class MonitoringInstanceService : IMonitoringInstanceService
         // change is saved.
         int moved = await _instances.MoveDevicesAsync(deviceIds, targetInstanceId, ct);
         await _unitOfWork.SaveChangesAsync(ct);
+        _events.Publish(new DeviceChangedEvent(0, $"instance:{targetInstanceId}"));
 
         // Both the source and target instances' counters have changed.
         await RefreshCountersAsync(ct);
@@ -278,10 +279,14 @@ public sealed class MonitoringInstanceService : IMonitoringInstanceService
         }
         else
         {
-            // No target was given, so devices fall back to the default. It cannot be the instance
-            // being deleted, because deleting the default was refused above. GetDefaultAsync may
-            // create or adopt a default and save it first.
+            // No target was given, so devices fall back to the default. GetDefaultAsync may create
+            // or adopt a default and save it first; if it adopts the instance being deleted, the
+            // delete is refused like any other default.
             target = await GetDefaultAsync(ct);
+            if (target.Id == id)
+            {
+                return Result.Conflict("The default instance cannot be deleted. Make another instance the default first.");
+            }
         }
 
         // Detach the devices before removing the instance. The instance must outlive every
