@@ -61,7 +61,7 @@ public static class ServicesServiceCollectionExtensions
         services.AddSingleton<INotificationSender, DiscordNotificationSender>();
         services.AddSingleton<INotificationSender, SmsNotificationSender>();
         services.AddSingleton<INotificationSender, LogNotificationSender>();
-        // Registers IHttpClientFactory, which the shown code does not register anywhere else.
+        // Registers IHttpClientFactory, which nothing else registers.
         services.AddHttpClient();
 
         services.AddScoped<IDeviceService, DeviceService>();

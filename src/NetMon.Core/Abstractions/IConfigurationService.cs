@@ -11,7 +11,7 @@ public readonly record struct ConfigDiffLine(ConfigDiffKind Kind, string Line);
 
 /// <summary>
 /// Device management, discovery execution, interface assignment and
-/// device-type handling (Firma 6).
+/// device-type handling.
 /// </summary>
 public interface IConfigurationService
 {
@@ -61,7 +61,7 @@ public interface IConfigurationService
     // ----- Discovery executions -----
     Task<PagedResult<DiscoveryExecution>> SearchExecutionsAsync(ExecutionQuery query, CancellationToken ct = default);
 
-    /// <summary>Most recent execution of a job, for activity indicators (Firma 17).</summary>
+    /// <summary>Most recent execution of a job, for activity indicators.</summary>
     Task<DiscoveryExecution?> GetLatestExecutionAsync(int jobId, CancellationToken ct = default);
 
     /// <summary>
@@ -69,19 +69,19 @@ public interface IConfigurationService
     /// </summary>
     Task<Result<DiscoveryExecution>> RunDiscoveryJobAsync(int jobId, ExecutionTrigger trigger, CancellationToken ct = default);
 
-    /// <summary>Runs an ad-hoc network scan (Firma 11).</summary>
+    /// <summary>Runs an ad-hoc network scan.</summary>
     Task<Result<DiscoveryExecution>> RunAdHocScanAsync(string cidr, bool createEntries,
         CancellationToken ct = default);
 
-    /// <summary>Runs a NetBIOS name query against a single host (Firma 11).</summary>
+    /// <summary>Runs a NetBIOS name query against a single host.</summary>
     Task<(bool Success, string? Name, string? Error)> QueryNetBiosNameAsync(string ipAddress,
         CancellationToken ct = default);
 
-    /// <summary>Runs an mDNS reverse lookup against a single host (Firma 11).</summary>
+    /// <summary>Runs an mDNS reverse lookup against a single host.</summary>
     Task<(bool Success, string? Name, string? Error)> QueryMdnsNameAsync(string ipAddress,
         CancellationToken ct = default);
 
-    /// <summary>Runs an LLMNR reverse lookup against a single host (Firma 11).</summary>
+    /// <summary>Runs an LLMNR reverse lookup against a single host.</summary>
     Task<(bool Success, string? Name, string? Error)> QueryLlmnrNameAsync(string ipAddress,
         CancellationToken ct = default);
 
@@ -127,7 +127,7 @@ public interface IConfigurationService
     /// </summary>
     Task<Result> DeleteDeviceTypeAsync(int id, CancellationToken ct = default);
 
-    // ----- Lookup, backup & resource browsing (Firmas 12, 15, 16) -----
+    // ----- Lookup, backup & resource browsing -----
     Task<Result<BackupResult>> RunBackupAsync(int deviceId, BackupKind kind, CancellationToken ct = default);
     /// <summary>
     /// Error is set instead of Backup when the text cannot be returned.
@@ -178,12 +178,12 @@ public interface IConfigurationService
     Task<(IReadOnlyList<MemberRelation> Members, string? Error)> GetClusterStatusAsync(int deviceId,
         CancellationToken ct = default);
 
-    // ----- Map (Firma 13) -----
+    // ----- Map -----
 
     /// <summary>Devices that have coordinates — the points of the geographic map.</summary>
     Task<IReadOnlyList<Device>> GetLocatedDevicesAsync(CancellationToken ct = default);
 
-    /// <summary>Sets or clears a device type's default coordinates (Firma 13 part 3).</summary>
+    /// <summary>Sets or clears a device type's default coordinates.</summary>
     Task<Result> SetDeviceTypeLocationAsync(int id, double? latitude, double? longitude,
         CancellationToken ct = default);
 
@@ -191,12 +191,12 @@ public interface IConfigurationService
     Task<Result> SetDevicePositionAsync(int id, double latitude, double longitude,
         CancellationToken ct = default);
 
-    // ----- Subnets (Firma 14) -----
+    // ----- Subnets -----
 
     /// <summary>All device addresses as IPv4 integers, including children. The worker's
-    /// per-execution index for suppression and cluster claiming (Firma 14).</summary>
+    /// per-execution index for suppression and cluster claiming.</summary>
     Task<IReadOnlySet<uint>> GetAllHostAddressesAsync(CancellationToken ct = default);
 
-    /// <summary>Hosts per subnet — monitored devices plus "new" scan results (Firma 14).</summary>
+    /// <summary>Hosts per subnet — monitored devices plus "new" scan results.</summary>
     Task<IReadOnlyDictionary<int, int>> GetHostCountsBySubnetAsync(CancellationToken ct = default);
 }

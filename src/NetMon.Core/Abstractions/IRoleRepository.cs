@@ -3,7 +3,7 @@ using NetMon.Core.Domain.Enums;
 
 namespace NetMon.Core.Abstractions;
 
-/// <summary>Role persistence for spec 6.1 "Users/Roles".</summary>
+/// <summary>Role persistence.</summary>
 public interface IRoleRepository : IRepository<Role>
 {
     /// <summary>Loads the role together with its permission grants.</summary>

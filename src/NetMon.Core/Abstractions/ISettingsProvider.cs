@@ -2,7 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace NetMon.Core.Abstractions;
 
-/// <summary>DB-backed, cached settings store (spec 6.13). Changing a value takes effect without restart.</summary>
+/// <summary>DB-backed, cached settings store. Changing a value takes effect without restart.</summary>
 public interface ISettingsProvider
 {
     /// <summary>

@@ -3,7 +3,7 @@ using NetMon.Core.Common;
 namespace NetMon.Core.Abstractions;
 
 /// <summary>
-/// Spec 6.15a — first-launch onboarding. Until this returns true the GUI shows the "init
+/// First-launch onboarding. Until this returns true the GUI shows the "init
 /// window" instead of the login/dashboard. Also reachable from Settings for reconfiguration.
 /// </summary>
 public interface ISetupService

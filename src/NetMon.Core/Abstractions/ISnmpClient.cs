@@ -3,7 +3,7 @@ using NetMon.Core.Domain.ValueObjects;
 namespace NetMon.Core.Abstractions;
 
 /// <summary>
-/// SNMP primitive client (spec 0.8 — application-owned transport). Concrete implementations
+/// SNMP primitive client (application-owned transport). Concrete implementations
 /// wrap a library (SharpSnmpLib) behind this contract; the application layer never references
 /// the library, so it can be swapped (e.g. for a vendor SDK adapter) without changing callers.
 /// All operations are read/write, v1/v2c/v3.

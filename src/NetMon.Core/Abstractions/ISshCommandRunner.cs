@@ -3,7 +3,7 @@ using NetMon.Core.Domain.Entities;
 namespace NetMon.Core.Abstractions;
 
 /// <summary>
-/// One-shot, non-interactive SSH command execution (spec 6.16 "standard SSH access"). Connects,
+/// One-shot, non-interactive SSH command execution ("standard SSH access"). Connects,
 /// authenticates with the device's SSH credential, runs one or more commands, and disconnects —
 /// suited to querying device state (e.g. capturing running config) rather than an interactive
 /// shell. Host keys are auto-trusted.

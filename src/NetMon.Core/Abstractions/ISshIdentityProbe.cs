@@ -4,12 +4,11 @@ using NetMon.Core.Domain.Enums;
 namespace NetMon.Core.Abstractions;
 
 /// <summary>
-/// SSH-read device identification — the fallback/complement to SNMP (spec 6.6). Connects via
+/// SSH-read device identification — the fallback/complement to SNMP. Connects via
 /// SSH (<see cref="NetMon.Core.Abstractions.ISshCommandRunner"/>) using the device's SSH
 /// credential, runs a vendor-neutral identification command sequence, and parses hostname /
 /// model / version / serial / MAC / vendor / category out of a banner plus command output —
-/// covering hosts that are SSH-reachable but not SNMP-reachable (e.g. MikroTik in bridge mode,
-/// spec 6.6-routos). Host keys are auto-trusted for this by design
+/// covering hosts that are SSH-reachable but not SNMP-reachable (e.g. MikroTik in bridge mode). Host keys are auto-trusted for this by design
 /// (see <see cref="NetMon.Core.Abstractions.ISshCommandRunner"/>).
 /// </summary>
 public interface ISshIdentityProbe

@@ -4,7 +4,7 @@ using NetMon.Core.Domain.Entities;
 namespace NetMon.Core.Abstractions;
 
 /// <summary>
-/// Interactive SSH shell (spec 6.16, 8.4) — "standard SSH access". Unlike
+/// Interactive SSH shell — "standard SSH access". Unlike
 /// <see cref="ISshCommandRunner"/>'s one-shot request/response model, this keeps one
 /// connection/channel alive across arbitrary user keystrokes: the GUI writes user input and
 /// reads the live, continuous stream of raw terminal output (a <see cref="Channel{T}"/>)
@@ -41,7 +41,7 @@ public interface ISshTerminal : IAsyncDisposable
 }
 
 /// <summary>
-/// Opens interactive SSH terminal sessions (spec 6.16, 8.4). Unlike
+/// Opens interactive SSH terminal sessions. Unlike
 /// <see cref="ISshCommandRunner"/>'s one-shot model, the caller keeps the returned session
 /// alive for the viewport's whole lifetime, writing keystrokes and streaming output.
 /// </summary>

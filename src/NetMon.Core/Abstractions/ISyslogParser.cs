@@ -2,7 +2,7 @@ using NetMon.Core.Domain.Entities;
 
 namespace NetMon.Core.Abstractions;
 
-/// <summary>Parses a received syslog datagram into a normalized event (spec 6.4).</summary>
+/// <summary>Parses a received syslog datagram into a normalized event.</summary>
 public interface ISyslogParser
 {
     /// <summary>

@@ -39,6 +39,6 @@ public interface ISyslogRepository
     /// <summary>Rows received before <paramref name="olderThanUtc"/> (purge preview — same criterion as <see cref="DeleteOlderThanAsync"/>).</summary>
     Task<int> CountOlderThanAsync(DateTime olderThanUtc, CancellationToken ct = default);
 
-    /// <summary>Newest <paramref name="count"/> events, optionally for one device (spec 8.2 dashboard "Recent Syslog Activity").</summary>
+    /// <summary>Newest <paramref name="count"/> events, optionally for one device (the dashboard's "Recent Syslog Activity").</summary>
     Task<IReadOnlyList<SyslogEntry>> RecentAsync(int count, int? deviceId = null, CancellationToken ct = default);
 }

@@ -4,8 +4,8 @@ using NetMon.Core.Domain.Enums;
 namespace NetMon.Core.Abstractions;
 
 /// <summary>
-/// Resolves a discovered device to its highest-priority matching <see cref="DeviceTemplate"/>
-/// (spec 6.7), falling back to the "Generic" template when nothing else matches.
+/// Resolves a discovered device to its highest-priority matching <see cref="DeviceTemplate"/>,
+/// falling back to the "Generic" template when nothing else matches.
 /// Also exposes a pure vendor/category classifier (<see cref="Classify"/>).
 /// </summary>
 public interface ITemplateMatcher

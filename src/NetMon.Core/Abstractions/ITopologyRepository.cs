@@ -2,7 +2,7 @@ using NetMon.Core.Domain.Entities;
 
 namespace NetMon.Core.Abstractions;
 
-/// <summary>Persistence for the unified topology model and map node positions (spec 6.10, 8.7).</summary>
+/// <summary>Persistence for the unified topology model and map node positions.</summary>
 public interface ITopologyRepository
 {
     /// <summary>
@@ -20,7 +20,7 @@ public interface ITopologyRepository
     /// <summary>Loads a link by id.</summary>
     Task<TopologyLink?> GetLinkAsync(int linkId, CancellationToken ct = default);
 
-    /// <summary>Persists a new custom/manual link (spec 6.10.2).</summary>
+    /// <summary>Persists a new custom/manual link.</summary>
     Task AddLinkAsync(TopologyLink link, CancellationToken ct = default);
 
     /// <summary>SaveChanges for a link already returned by <see cref="GetLinkAsync"/> whose

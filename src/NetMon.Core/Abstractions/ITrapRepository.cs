@@ -3,7 +3,7 @@ using NetMon.Core.Domain.Entities;
 
 namespace NetMon.Core.Abstractions;
 
-/// <summary>SNMP trap persistence — mirrors <see cref="ISyslogRepository"/> (spec 6.4).</summary>
+/// <summary>SNMP trap persistence — mirrors <see cref="ISyslogRepository"/>.</summary>
 public interface ITrapRepository
 {
     /// <summary>

@@ -2,7 +2,7 @@ using NetMon.Core.Domain.Entities;
 
 namespace NetMon.Core.Abstractions;
 
-/// <summary>User/session persistence for spec 6.1 "Users/Roles".</summary>
+/// <summary>User/session persistence.</summary>
 public interface IUserRepository : IRepository<User>
 {
     /// <summary>

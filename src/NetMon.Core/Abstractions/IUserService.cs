@@ -5,7 +5,7 @@ using NetMon.Core.Domain.Enums;
 namespace NetMon.Core.Abstractions;
 
 /// <summary>
-/// User/role management API for spec 6.1 "Users/Roles", so any consumer can manage users
+/// User/role management API, so any consumer can manage users
 /// without going through the GUI.
 /// </summary>
 public interface IUserService

@@ -4,7 +4,7 @@ using NetMon.Core.Domain.ValueObjects;
 namespace NetMon.Core.Abstractions;
 
 /// <summary>
-/// The GUI-facing Wireshark integration API (spec 6.14): detection, update checks, launching
+/// The GUI-facing Wireshark integration API: detection, update checks, launching
 /// Wireshark on a capture file and listing capture interfaces behind a single seam.
 /// </summary>
 public interface IWiresharkIntegration
@@ -24,7 +24,7 @@ public interface IWiresharkIntegration
     /// pre-filtered.</summary>
     Task<Result> OpenInWiresharkAsync(string capturePath, string? displayFilter = null, CancellationToken ct = default);
 
-    /// <summary>Starts installing or updating Wireshark (spec 6.14 "Install/update path").</summary>
+    /// <summary>Starts installing or updating Wireshark.</summary>
     Task<Result<string>> StartUpdateAsync(CancellationToken ct = default);
 
     /// <summary>

@@ -1,7 +1,7 @@
 namespace NetMon.Core.Common;
 
 /// <summary>
-/// Operating system family for cross-platform UI (spec 0.11). Define it here, in Core,
+/// Operating system family for cross-platform UI. Define it here, in Core,
 /// rather than describing the host through a platform/UI framework's own OS identification
 /// type. Compute once at startup and inject it — do not call RuntimeInformation per access.
 /// </summary>

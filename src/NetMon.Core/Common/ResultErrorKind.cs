@@ -4,8 +4,8 @@ namespace NetMon.Core.Common;
 /// Coarse classification of a <see cref="Result"/> failure so adapters (the headless agents, the
 /// WebSocket facade) can map it to their own transport's status code/frame without this
 /// project referencing any API/web framework. Default <see cref="None"/> keeps every existing
-/// non-classifying caller source-compatible (spec 0.8 — shared orchestration must stay
-/// adapter-independent).
+/// non-classifying caller source-compatible: shared orchestration must stay
+/// adapter-independent.
 /// </summary>
 public enum ResultErrorKind
 {

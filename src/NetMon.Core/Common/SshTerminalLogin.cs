@@ -1,7 +1,7 @@
 namespace NetMon.Core.Common;
 
 /// <summary>
-/// Which credential a device-scoped SSH terminal session authenticates with (spec 6.16) —
+/// Which credential a device-scoped SSH terminal session authenticates with —
 /// <see cref="StoredCredential"/> uses the device's saved SSH credential;
 /// <see cref="TypedPassword"/> uses a one-time password typed at session start instead,
 /// for this session only and never persisted.

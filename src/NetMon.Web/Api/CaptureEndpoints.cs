@@ -12,8 +12,8 @@ namespace NetMon.Web.Api;
 ///
 /// Every route here authorizes "ToolsRun", in line with running a scan.
 ///
-/// The query verbs follow the agreed rule: a query model is read off the request by name rather
-/// than declared as a bound handler parameter, because minimal-API parameter binding collapses a
+/// The query verbs read their query model off the request by name rather
+/// than take it as a bound handler parameter, because minimal-API parameter binding collapses a
 /// model into one required JSON body and rejects a GET. Structured data the client actually
 /// authored - the start request, filter checks, the filtered export - is a JSON body.
 /// </summary>

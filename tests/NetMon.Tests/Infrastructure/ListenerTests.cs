@@ -17,7 +17,7 @@ using NetMon.Infrastructure.Syslog;
 namespace NetMon.Tests.Infrastructure;
 
 /// <summary>
-/// Stands in for the Services layer's alert engine (not in the build yet): it raises alert 4242
+/// Stands in for the Services layer's alert engine: it raises alert 4242
 /// for every syslog message that contains "full", as AlertEngine does for a matching rule, and
 /// notes the entry ids it saw.
 /// </summary>

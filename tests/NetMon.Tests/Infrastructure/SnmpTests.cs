@@ -176,7 +176,7 @@ public class SnmpVendorTreeTests
 }
 
 /// <summary>
-/// Stands in for the Services layer's alert engine (not in the build yet): like AlertEngine with a
+/// Stands in for the Services layer's alert engine: like AlertEngine with a
 /// TrapReceived rule for linkDown, it sets alert 4242 on linkDown traps, in memory only.
 /// </summary>
 public class SnmpTrapAlertEngine : DispatchProxy

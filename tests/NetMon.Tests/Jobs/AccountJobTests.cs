@@ -65,7 +65,7 @@ public class AccountJobTests : IClassFixture<TestDatabase>, IDisposable
             MustChangePassword = false, TimeZoneId = "UTC", Theme = "system", DashboardRefreshSeconds = 30,
         };
 
-        // Job 1: create, duplicate and weak refused, disable refuses sign-in, lockout and unlock.
+        // Users: create, duplicate and weak refused, disable refuses sign-in, lockout and unlock.
         var viewer = await users.CreateAsync(Input("viewer", "View3r-Passw0rd", readOnly.Id));
         Assert.True(viewer.IsSuccess, viewer.Error);
         Assert.True((await users.CreateAsync(Input("viewer", "View3r-Passw0rd", readOnly.Id))).IsFailure);
@@ -83,7 +83,7 @@ public class AccountJobTests : IClassFixture<TestDatabase>, IDisposable
         Assert.Equal(HttpStatusCode.OK, signedIn.StatusCode);
         var cookie = Cookie(signedIn);
 
-        // Jobs 2 and 3: the read-only role's grants are the claims; an edit endpoint answers 403.
+        // Roles: the read-only role's grants are the claims; an edit endpoint answers 403.
         var me = await (await client.SendAsync(Get("/api/v1/auth/me", cookie))).Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal(
             readOnly.Permissions.Select(p => p.Permission.ToString()).Order(StringComparer.Ordinal),
@@ -97,7 +97,7 @@ public class AccountJobTests : IClassFixture<TestDatabase>, IDisposable
         Assert.Equal(2, updated.Value!.Permissions.Count);
         Assert.True((await users.DeleteRoleAsync(role.Value.Id)).IsSuccess);
 
-        // Job 4: a token authenticates as its account until it is revoked.
+        // API tokens: a token authenticates as its account until it is revoked.
         var token = (await users.GenerateApiTokenAsync(viewer.Value.Id)).Value!;
         Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(Get("/api/v1/auth/me", token: token))).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(Get("/api/v1/devices", token: token))).StatusCode);
@@ -109,7 +109,7 @@ public class AccountJobTests : IClassFixture<TestDatabase>, IDisposable
         Assert.True((await users.RevokeApiTokenAsync(viewer.Value.Id)).IsSuccess);
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(Get("/api/v1/auth/me", token: token))).StatusCode);
 
-        // Job 5: a wrong current password is refused; the right one changes it.
+        // Own password: a wrong current password is refused; the right one changes it.
         async Task<HttpResponseMessage> Change(string current, string next)
         {
             var request = new HttpRequestMessage(HttpMethod.Post, "/api/v1/auth/change-password")
@@ -123,14 +123,14 @@ public class AccountJobTests : IClassFixture<TestDatabase>, IDisposable
         var changed = await Change("View3r-Passw0rd", "N3w-Passw0rd!");
         Assert.True(changed.IsSuccessStatusCode, await changed.Content.ReadAsStringAsync());
 
-        // Job 6: an out-of-range value is refused with its message; a saved one is what services read.
+        // Settings: an out-of-range value is refused with its message; a saved one is what services read.
         var settings = scope.ServiceProvider.GetRequiredService<ISettingService>();
         var invalid = settings.Validate([new("Security.SessionMinutes", "2")]);
         Assert.Equal("Security.SessionMinutes must be between 5 and 43200.", invalid?.Message);
         Assert.True((await settings.UpdateAsync("Security.MaxFailedLogins", "3", "test")).Succeeded);
         Assert.Equal(3, _factory.Services.GetRequiredService<ISettingsProvider>().GetInt("Security.MaxFailedLogins", 5));
 
-        // Job 8: the edits were audited with the acting user's name and a time.
+        // Audit: the edits were audited with the acting user's name and a time.
         var db = scope.ServiceProvider.GetRequiredService<NetMonDbContext>();
         var audited = await db.AuditLogs.Where(a => a.EntityName == "viewer" || a.EntityName == "Auditors").ToListAsync();
         Assert.Contains(audited, a => a.Description.StartsWith("Created the account 'viewer'"));

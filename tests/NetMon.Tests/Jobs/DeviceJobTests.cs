@@ -103,7 +103,7 @@ public abstract class DeviceJob : IClassFixture<TestDatabase>, IDisposable
 public class DeviceJobTests_AddEditDelete(TestDatabase database) : DeviceJob(database)
 {
     [Fact]
-    public async Task Job1_devices_are_added_validated_renamed_and_deleted()
+    public async Task Devices_are_added_validated_renamed_and_deleted()
     {
         Assert.Equal(HttpStatusCode.BadRequest, (await Client.PostAsJsonAsync("/api/v1/devices", new { ipAddress = "127.0.0.300", name = "bad" })).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await Client.PostAsJsonAsync("/api/v1/devices", new { ipAddress = "", name = "none" })).StatusCode);
@@ -130,7 +130,7 @@ public class DeviceJobTests_AddEditDelete(TestDatabase database) : DeviceJob(dat
 public class DeviceJobTests_Import(TestDatabase database) : DeviceJob(database)
 {
     [Fact]
-    public async Task Job2_a_csv_import_adds_the_good_row_and_reports_the_bad_one()
+    public async Task A_csv_import_adds_the_good_row_and_reports_the_bad_one()
     {
         var csv = new MultipartFormDataContent
         {
@@ -149,7 +149,7 @@ public class DeviceJobTests_Import(TestDatabase database) : DeviceJob(database)
 public class DeviceJobTests_Connectivity(TestDatabase database) : DeviceJob(database)
 {
     [Fact]
-    public async Task Job3_test_connectivity_reaches_snmpd_and_reports_a_wrong_community()
+    public async Task Test_connectivity_reaches_snmpd_and_reports_a_wrong_community()
     {
         StandIns.Start("snmp");
         var id = await AddDevice(new { ipAddress = "127.0.0.1", name = "snmpd", snmpCredentialId = await Credential("public") });
@@ -171,7 +171,7 @@ public class DeviceJobTests_Connectivity(TestDatabase database) : DeviceJob(data
 public class DeviceJobTests_Polling(TestDatabase database) : DeviceJob(database)
 {
     [Fact]
-    public async Task Job4_poll_now_brings_snmpd_up_with_system_interfaces_and_host_resources()
+    public async Task Poll_now_brings_snmpd_up_with_system_interfaces_and_host_resources()
     {
         var id = await PolledSnmpd();
         var device = await Get($"/api/v1/devices/{id}");
@@ -197,7 +197,7 @@ public class DeviceJobTests_Polling(TestDatabase database) : DeviceJob(database)
 public class DeviceJobTests_ScheduledPolling(TestDatabase database) : DeviceJob(database)
 {
     [Fact]
-    public async Task Job4_the_scheduler_polls_a_new_device_without_poll_now()
+    public async Task The_scheduler_polls_a_new_device_without_poll_now()
     {
         StandIns.Start("snmp");
         var id = await AddDevice(new { ipAddress = "127.0.0.1", name = "snmpd", snmpCredentialId = await Credential("public"), pollIntervalSeconds = 30 });
@@ -213,7 +213,7 @@ public class DeviceJobTests_ScheduledPolling(TestDatabase database) : DeviceJob(
 public class DeviceJobTests_DeviceDetail(TestDatabase database) : DeviceJob(database)
 {
     [Fact]
-    public async Task Job5_device_detail_has_overview_interfaces_and_a_metric_range()
+    public async Task Device_detail_has_overview_interfaces_and_a_metric_range()
     {
         var id = await PolledSnmpd();
         await Json(await Client.PostAsync($"/api/v1/devices/{id}/poll", null));
@@ -248,7 +248,7 @@ public class DeviceJobTests_PingBetweenPolls(TestDatabase database) : DeviceJob(
 public class DeviceJobTests_Interfaces(TestDatabase database) : DeviceJob(database)
 {
     [Fact]
-    public async Task Job6_interfaces_list_filter_page_detail_and_an_audited_edit()
+    public async Task Interfaces_list_filter_page_detail_and_an_audited_edit()
     {
         var id = await PolledSnmpd();
         var all = await Get($"/api/v1/interfaces?deviceId={id}&sortBy=Name&pageSize=1&page=1");
@@ -280,7 +280,7 @@ public class DeviceJobTests_Interfaces(TestDatabase database) : DeviceJob(databa
 public class DeviceJobTests_Metrics(TestDatabase database) : DeviceJob(database)
 {
     [Fact]
-    public async Task Job7_metrics_query_latest_and_top_return_the_polled_values()
+    public async Task Metrics_query_latest_and_top_return_the_polled_values()
     {
         var id = await PolledSnmpd();
         var latest = await Get($"/api/v1/metrics/latest?deviceId={id}&kind=MemoryUsedPercent");
@@ -300,7 +300,7 @@ public class DeviceJobTests_Metrics(TestDatabase database) : DeviceJob(database)
 public class DeviceJobTests_Dashboard(TestDatabase database) : DeviceJob(database)
 {
     [Fact]
-    public async Task Job8_the_dashboard_data_shows_the_polled_device()
+    public async Task The_dashboard_data_shows_the_polled_device()
     {
         await PolledSnmpd();
         var summary = await Get("/api/v1/devices/status-summary");
@@ -315,7 +315,7 @@ public class DeviceJobTests_Dashboard(TestDatabase database) : DeviceJob(databas
 public class DeviceJobTests_MonitorLog(TestDatabase database) : DeviceJob(database)
 {
     [Fact]
-    public async Task Job9_the_monitor_log_filters_and_exports_polling_entries()
+    public async Task The_monitor_log_filters_and_exports_polling_entries()
     {
         var id = await PolledSnmpd();
         // The first poll turns the device Up; the default profile logs status changes.
@@ -447,7 +447,7 @@ public class DeviceJobTests_CredentialUse(TestDatabase database) : DeviceJob(dat
 public class DeviceJobTests_Tools(TestDatabase database) : DeviceJob(database)
 {
     [Fact]
-    public async Task Job10_ping_traceroute_and_port_probe_of_localhost()
+    public async Task Ping_traceroute_and_port_probe_of_localhost()
     {
         var tools = Factory.Services.GetRequiredService<IPingService>();
         Assert.True((await tools.ProbeAsync("127.0.0.1")).IsReachable);
@@ -475,7 +475,7 @@ public class DeviceJobTests_Tools(TestDatabase database) : DeviceJob(database)
 public class DeviceJobTests_MonitoringAndDependencies(TestDatabase database) : DeviceJob(database)
 {
     [Fact]
-    public async Task Job11_monitoring_toggles_and_dependencies_are_saved()
+    public async Task Monitoring_toggles_and_dependencies_are_saved()
     {
         var core = await AddDevice(new { ipAddress = "127.0.0.5", name = "core" });
         var edge = await AddDevice(new { ipAddress = "127.0.0.6", name = "edge" });

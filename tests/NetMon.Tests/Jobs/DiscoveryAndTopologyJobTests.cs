@@ -76,7 +76,7 @@ public class DiscoveryAndTopologyJobTests : IClassFixture<TestDatabase>, IDispos
         }
     }
 
-    /// <summary>Job 1: a scan of 127.0.0.1/30 finds the snmpd agent; the job is renamed, repeated and deleted, one host probed and the find added.</summary>
+    /// <summary>A scan of 127.0.0.1/30 finds the snmpd agent; the job is renamed, repeated and deleted, one host probed and the find added.</summary>
     [Collection("Program")]
     public class Discovery(TestDatabase database) : IClassFixture<TestDatabase>
     {
@@ -122,7 +122,7 @@ public class DiscoveryAndTopologyJobTests : IClassFixture<TestDatabase>, IDispos
         }
     }
 
-    /// <summary>Job 2: an instance is created, edited, made the default, paused and resumed, given a device and summarised; an empty one is deleted.</summary>
+    /// <summary>An instance is created, edited, made the default, paused and resumed, given a device and summarised; an empty one is deleted.</summary>
     [Collection("Program")]
     public class Instances(TestDatabase database) : IClassFixture<TestDatabase>
     {
@@ -161,7 +161,7 @@ public class DiscoveryAndTopologyJobTests : IClassFixture<TestDatabase>, IDispos
         }
     }
 
-    /// <summary>Job 2: the summary of all instances counts every instance's devices by the rule of an instance's own summary.</summary>
+    /// <summary>The summary of all instances counts every instance's devices by the rule of an instance's own summary.</summary>
     [Collection("Program")]
     public class InstanceSummaries(TestDatabase database) : IClassFixture<TestDatabase>
     {
@@ -188,7 +188,7 @@ public class DiscoveryAndTopologyJobTests : IClassFixture<TestDatabase>, IDispos
         }
     }
 
-    /// <summary>Job 3 through /api/v1/charts, and the series planning rules of GET /api/v1/charts/{id}/data.</summary>
+    /// <summary>Instance charts through /api/v1/charts, and the series planning rules of GET /api/v1/charts/{id}/data.</summary>
     [Collection("Program")]
     public class Charts(TestDatabase database) : IClassFixture<TestDatabase>
     {
@@ -316,7 +316,7 @@ public class DiscoveryAndTopologyJobTests : IClassFixture<TestDatabase>, IDispos
         }
     }
 
-    /// <summary>Job 4: the snmpsim Cisco agent's neighbours become links; positions are saved and a manual link added, edited and deleted.</summary>
+    /// <summary>The snmpsim Cisco agent's neighbours become links; positions are saved and a manual link added, edited and deleted.</summary>
     [Collection("Program")]
     public class TopologyMap(TestDatabase database) : IClassFixture<TestDatabase>
     {

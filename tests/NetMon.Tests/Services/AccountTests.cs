@@ -16,8 +16,7 @@ namespace NetMon.Tests.Services;
 
 /// <summary>
 /// The account services over a seeded test database: the infrastructure as AddNetMonInfrastructure
-/// registers it (the secret key file in a temporary folder, the protocol clients where it does not
-/// register them yet), the system user as the actor, and the user, credential and purge services.
+/// registers it (the secret key file in a temporary folder), the system user as the actor, and the user, credential and purge services.
 /// </summary>
 file sealed class AccountHost() : ServiceHost("account")
 {

@@ -118,7 +118,7 @@ public sealed class AlertFixture : IAsyncLifetime
     };
 }
 
-/// <summary>Job 34: a poll that finds the device down raises the starter down alert; the next answer resolves it.</summary>
+/// <summary>A poll that finds the device down raises the starter down alert; the next answer resolves it.</summary>
 public sealed class AlertDeviceDownTests(AlertFixture fixture) : IClassFixture<AlertFixture>
 {
     [Fact]
@@ -173,7 +173,7 @@ public sealed class AlertThresholdTests(AlertFixture fixture) : IClassFixture<Al
     }
 }
 
-/// <summary>Job 36: an active maintenance window, one-off or recurring, suppresses the down alert of a device it covers.</summary>
+/// <summary>An active maintenance window, one-off or recurring, suppresses the down alert of a device it covers.</summary>
 public sealed class AlertMaintenanceTests(AlertFixture fixture) : IClassFixture<AlertFixture>
 {
     [Fact]
@@ -227,7 +227,7 @@ public sealed class AlertMaintenanceTests(AlertFixture fixture) : IClassFixture<
     }
 }
 
-/// <summary>Job 34: acknowledge (with a note), un-acknowledge and close an alert.</summary>
+/// <summary>Acknowledge (with a note), un-acknowledge and close an alert.</summary>
 public sealed class AlertAcknowledgeTests(AlertFixture fixture) : IClassFixture<AlertFixture>
 {
     [Fact]

@@ -20,8 +20,7 @@ namespace NetMon.Tests.Services;
 
 /// <summary>
 /// Discovery over a seeded test database: the infrastructure as AddNetMonInfrastructure registers
-/// it (the secret key file in a temporary folder, the protocol clients where it does not register
-/// them yet), the template matcher, the SSH identity probe, the credential service for the
+/// it (the secret key file in a temporary folder), the template matcher, the SSH identity probe, the credential service for the
 /// profiles, and the discovery service with its worker.
 /// </summary>
 file sealed class DiscoveryHost() : ServiceHost("discovery")

@@ -2,7 +2,7 @@ using NetMon.Core.Domain.Enums;
 
 namespace NetMon.Core.Domain.Entities;
 
-/// <summary>A saved report definition, run on demand or on its schedule (spec 6.13).</summary>
+/// <summary>A saved report definition, run on demand or on its schedule.</summary>
 public class Report : EntityBase, IAuditableEntity
 {
     public string Name { get; set; } = string.Empty;

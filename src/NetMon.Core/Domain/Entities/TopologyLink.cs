@@ -4,7 +4,7 @@ namespace NetMon.Core.Domain.Entities;
 
 /// <summary>
 /// A link between a device's port and a neighbour, discovered (LLDP, CDP, MNDP, ...) or drawn by
-/// hand on the map (spec 6.10). The remote end may be a device NetMon does not manage.
+/// hand on the map. The remote end may be a device NetMon does not manage.
 /// </summary>
 public class TopologyLink : EntityBase
 {

@@ -2,7 +2,7 @@ using System.ComponentModel.DataAnnotations.Schema;
 
 namespace NetMon.Core.Domain.Entities;
 
-/// <summary>A person or API client who signs in to NetMon (spec 6.1 "Users/Roles").</summary>
+/// <summary>A person or API client who signs in to NetMon.</summary>
 public class User : EntityBase
 {
     public string Username { get; set; } = string.Empty;
