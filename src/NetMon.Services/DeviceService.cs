@@ -102,7 +102,7 @@ public sealed class DeviceService : IDeviceService
 
         device.Status = DeviceStatus.Unknown;
         device.CreatedByUserId = _currentUser.UserId;
-        // Only ApiImport is kept as given; any other caller-supplied source, including Import, is
+        // Only Api is kept as given; any other caller-supplied source, including Import, is
         // recorded as Manual.
         device.Source = device.Source == DeviceSource.Api ? device.Source : DeviceSource.Manual;
 
@@ -310,7 +310,7 @@ public sealed class DeviceService : IDeviceService
         // Resolve credentials by name or id when provided.
         var credentials = await _credentials.ListAsync(ct);
         // Imported devices use the generic template by default.
-        var templates = await _templates.GetGenericAsync(ct);
+        var genericTemplate = await _templates.GetGenericAsync(ct);
         // This map of known IPs is what lets duplicate rows be skipped silently. Soft-deleted
         // devices are included only if the repository includes them.
         var existingIps = await _devices.MapIpToIdAsync(ct);
@@ -373,7 +373,7 @@ public sealed class DeviceService : IDeviceService
                 Source = DeviceSource.Import,
                 Status = DeviceStatus.Unknown,
                 CreatedByUserId = _currentUser.UserId,
-                TemplateId = templates.Id > 0 ? templates.Id : null,
+                TemplateId = genericTemplate.Id > 0 ? genericTemplate.Id : null,
                 SnmpCredentialId = ResolveCredential(credentials, Get("snmpcredential", "snmp", "community"), CredentialType.SnmpV1V2c, CredentialType.SnmpV3) ?? defaultCredentialId,
                 CliCredentialId = ResolveCredential(credentials, Get("clicredential", "ssh", "sshcredential"), CredentialType.SshPassword, CredentialType.SshPrivateKey),
                 ApiCredentialId = ResolveCredential(credentials, Get("apicredential", "api"), CredentialType.ApiToken, CredentialType.HttpBasic)

@@ -95,8 +95,7 @@ internal static class SFlowDecoder
                     record.VlanId ??= (int)U32(r, 0);
                     break;
                 case 1002: // extended router: next hop, masks
-                    var hop = NextHop(r, out var after);
-                    record.NextHopIp = hop;
+                    record.NextHopIp = NextHop(r, out var after);
                     record.SourceMaskBits = (int)U32(r, after);
                     record.DestinationMaskBits = (int)U32(r, after + 4);
                     break;

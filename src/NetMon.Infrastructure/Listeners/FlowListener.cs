@@ -41,8 +41,8 @@ public sealed class FlowListener(
             return;
         }
 
-        var sockets = new[] { ("NetFlowPort", 2055, "NetFlow"), ("IpfixPort", 4739, "IPFIX"), ("SFlowPort", 6343, "sFlow") }
-            .Select(p => (Udp: UdpListening.Bind(section, p.Item1, p.Item2, p.Item3, logger), Name: p.Item3))
+        var sockets = new (string PortKey, int DefaultPort, string Name)[] { ("NetFlowPort", 2055, "NetFlow"), ("IpfixPort", 4739, "IPFIX"), ("SFlowPort", 6343, "sFlow") }
+            .Select(p => (Udp: UdpListening.Bind(section, p.PortKey, p.DefaultPort, p.Name, logger), p.Name))
             .Where(s => s.Udp is not null)
             .ToList();
         if (sockets.Count == 0)

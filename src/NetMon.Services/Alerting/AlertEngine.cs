@@ -345,7 +345,7 @@ public sealed partial class AlertEngine : IAlertEngine
 
         foreach (var rule in rules)
         {
-            // Messages from unknown sources only match rules whose scope is All.
+            // Messages from unknown sources only match rules whose scope is Global.
             if ((device is not null && !RuleAppliesToDevice(rule, device)) ||
                 (device is null && rule.Scope != AlertRuleScope.Global))
             {
@@ -406,7 +406,7 @@ public sealed partial class AlertEngine : IAlertEngine
         foreach (var rule in rules)
         {
             // A prefix-style check: a rule OID catches every trap OID under it. As with syslog,
-            // traps from unknown sources only match rules whose scope is All.
+            // traps from unknown sources only match rules whose scope is Global.
             if (string.IsNullOrEmpty(rule.TrapOid) || !OidHelper.IsUnder(entry.TrapOid, rule.TrapOid) ||
                 (device is not null && !RuleAppliesToDevice(rule, device)) ||
                 (device is null && rule.Scope != AlertRuleScope.Global))
@@ -541,7 +541,7 @@ public sealed partial class AlertEngine : IAlertEngine
                     SuppressionReason.InstanceNotEnabled =>
                         full.Device is not null && IsInstanceSuppressed(full.Device),
                     SuppressionReason.MaintenanceWindow =>
-                        full.DeviceId is { } did && IsInMaintenance(did, full.Device, now) is not null,
+                        full.DeviceId is { } did && FindMaintenanceWindow(did, full.Device, now) is not null,
                     SuppressionReason.FlapDamping =>
                         _flaps.TryGetValue(full.Fingerprint, out var fs) && fs.SuppressedUntilUtc > now,
                     SuppressionReason.DependencyDown =>
@@ -798,7 +798,7 @@ public sealed partial class AlertEngine : IAlertEngine
             }
             if (alert.State == AlertState.Active)
             {
-                var window = IsInMaintenance(device.Id, device, now);
+                var window = FindMaintenanceWindow(device.Id, device, now);
                 if (window is not null)
                 {
                     alert.State = AlertState.Suppressed;
@@ -886,7 +886,7 @@ public sealed partial class AlertEngine : IAlertEngine
     }
 
     /// <summary>
-    /// Recursive over the dependency map built from enabled edges. Children already Unreachable or
+    /// Recursive over the dependency map built from enabled edges. Children already DependencyDown or
     /// Disabled are skipped and not descended into, which also stops a cycle once a member is
     /// marked.
     /// </summary>
@@ -899,7 +899,7 @@ public sealed partial class AlertEngine : IAlertEngine
         foreach (var childId in children)
         {
             var child = await devices.GetByIdAsync(childId, ct);
-            // A Disabled or Unreachable child ends this branch, and its own dependents aren't
+            // A Disabled or DependencyDown child ends this branch, and its own dependents aren't
             // visited.
             if (child is null || child.Status is DeviceStatus.Disabled or DeviceStatus.DependencyDown)
             {
@@ -934,7 +934,7 @@ public sealed partial class AlertEngine : IAlertEngine
             {
                 child.PreviousStatus = child.Status;
                 // Restored children go to Unknown with failures reset. Recursion follows only
-                // children that were Unreachable.
+                // children that were DependencyDown.
                 child.Status = DeviceStatus.Unknown;
                 child.ConsecutiveFailures = 0;
                 devices.Update(child);
@@ -991,7 +991,7 @@ public sealed partial class AlertEngine : IAlertEngine
         _instanceStates.TryGetValue(device.InstanceId, out var state) && state != InstanceState.Enabled;
 
     /// <summary>Returns the covering maintenance window, if any, honouring site/tag context.</summary>
-    private MaintenanceWindow? IsInMaintenance(int deviceId, Device? device, DateTime now)
+    private MaintenanceWindow? FindMaintenanceWindow(int deviceId, Device? device, DateTime now)
     {
         foreach (var window in _windows)
         {

@@ -454,7 +454,7 @@ public sealed class MonitoringInstanceService : IMonitoringInstanceService
         List<Device> monitored = devices.Where(d => d.IsMonitoringEnabled).ToList();
         List<Device> reachable = monitored.Where(d => d.IsUp).ToList();
 
-        // Statuses outside these buckets count toward DeviceTotal only, so up + warning + down can
+        // Statuses outside these buckets count toward DeviceCount only, so up + warning + down can
         // be less than the total.
         var up = devices.Count(d => d.Status == DeviceStatus.Up);
         var warning = devices.Count(d => d.Status is DeviceStatus.Warning or DeviceStatus.Flapping);

@@ -147,10 +147,10 @@ internal sealed class TabularPdfExporter : NetMon.Core.Abstractions.ITabularPdfE
 
         // Raising narrow columns to the floor can push the sum past the target; scaling every
         // column by the same factor keeps their proportions and fits the page again.
-        var total2 = widths.Sum();
-        if (total2 > target)
+        var flooredTotal = widths.Sum();
+        if (flooredTotal > target)
         {
-            var scale = target / total2;
+            var scale = target / flooredTotal;
             for (var c = 0; c < count; c++)
             {
                 widths[c] *= scale;
@@ -306,21 +306,20 @@ internal sealed class TabularPdfExporter : NetMon.Core.Abstractions.ITabularPdfE
         }
 
         // Header baseline sits inside the header band, a few points above its bottom edge.
-        var headers = height - Margin - HeaderHeight + 3 + 1;
-        pdf.DrawRule(Left, right, headers + LineHeight - 2, lineWidth: 0.75, gray: 0.6);
+        var headerBaseline = height - Margin - HeaderHeight + 3 + 1;
+        pdf.DrawRule(Left, right, headerBaseline + LineHeight - 2, lineWidth: 0.75, gray: 0.6);
 
         var cursor = Left;
         for (var c = 0; c < document.Columns.Count; c++)
         {
-            pdf.DrawText(cursor, headers, HeaderSize, Clip(document.Columns[c], widths[c], HeaderSize, bold: true), bold: true);
+            pdf.DrawText(cursor, headerBaseline, HeaderSize, Clip(document.Columns[c], widths[c], HeaderSize, bold: true), bold: true);
             cursor += widths[c] + CellGap;
         }
 
-        pdf.DrawRule(Left, right, headers - RowPadding, lineWidth: 0.75, gray: 0.6);
+        pdf.DrawRule(Left, right, headerBaseline - RowPadding, lineWidth: 0.75, gray: 0.6);
 
         // Body starts two paddings under the header baseline: one for the rule, one for clearance.
-        var bodyTop = headers - RowPadding - RowPadding;
-        var rowTop = bodyTop;
+        var rowTop = headerBaseline - RowPadding - RowPadding;
 
         foreach (var row in rows)
         {

@@ -200,7 +200,7 @@ public sealed class CiscoCollector : IMetricCollector
 
             if (values.Count > 0)
             {
-                // DeviceCpu is the highest 1-minute load across rows, not an average. For example,
+                // CpuUtilizationPercent is the highest 1-minute load across rows, not an average. For example,
                 // rows at 12.0 and 47.53 give 47.5.
                 result.AddMetric(MetricKind.CpuUtilizationPercent, Math.Round(values.Max(), 1));
                 // The note formats the unrounded maximum with no decimals.
@@ -457,8 +457,8 @@ public sealed class CiscoCollector : IMetricCollector
             // FRU power status fallback.
             if (count == 0)
             {
-                var front = await _snmp.WalkAsync(target, CiscoFruPowerStatus, ct);
-                foreach (var vb in front.VarBinds.Where(v => !v.IsError))
+                var fruPower = await _snmp.WalkAsync(target, CiscoFruPowerStatus, ct);
+                foreach (var vb in fruPower.VarBinds.Where(v => !v.IsError))
                 {
                     var d = vb.AsDouble();
                     if (d is null)

@@ -446,7 +446,7 @@ public sealed class MikroTikCollector : IMetricCollector
         foreach (var (oid, row) in table.Rows())
         {
             var index = OidHelper.LastIndex(oid);
-            var port = row.TryGetValue(nameOid, out var st) ? st.AsString() : "ether" + oid;
+            var port = row.TryGetValue(nameOid, out var n) ? n.AsString() : "ether" + oid;
             var status = row.TryGetValue(statusOid, out var s) ? s.AsInt64() : null;
             var watts = row.TryGetValue(powerDrawnOid, out var w) ? w.AsDouble() : null;
 
@@ -501,10 +501,10 @@ public sealed class MikroTikCollector : IMetricCollector
         foreach (var (index, row) in table.Rows())
         {
             // The chassis ID is read as a MAC address when possible, otherwise as text.
-            var chassisBytes = row.TryGetValue(chassis, out var c) ? c.AsMacAddress() ?? c.AsString() : null;
-            var name = row.TryGetValue(systemName, out var iface) ? iface.AsString() : null;
+            var chassisId = row.TryGetValue(chassis, out var c) ? c.AsMacAddress() ?? c.AsString() : null;
+            var name = row.TryGetValue(systemName, out var sysName) ? sysName.AsString() : null;
             // Rows with neither a chassis ID nor a system name are skipped.
-            if (chassisBytes is null && name is null) continue;
+            if (chassisId is null && name is null) continue;
 
             string? ip = null;
             if (row.TryGetValue(address, out var ipv) && ipv.RawBytes is { Length: 4 } bytes)
@@ -516,7 +516,7 @@ public sealed class MikroTikCollector : IMetricCollector
             {
                 Protocol = TopologyProtocol.MikroTikNeighbor,
                 LocalIfIndex = row.TryGetValue(ifaceOid, out var i) ? (int?)i.AsInt64() : null,
-                RemoteChassisId = chassisBytes,
+                RemoteChassisId = chassisId,
                 RemoteSystemName = name,
                 RemoteManagementAddress = ip,
                 RemotePlatform = row.TryGetValue(platform, out var p) ? p.AsString() : null,
@@ -562,7 +562,7 @@ public sealed class MikroTikCollector : IMetricCollector
                 if (resource.GetDouble("cpu-load") is { } cpuLoad && !result.Metrics.Any(m => m.Kind == MetricKind.CpuUtilizationPercent && m.Key is null))
                     result.AddMetric(MetricKind.CpuUtilizationPercent, cpuLoad, MetricValueSemantics.Gauge, MetricUnit.Percent);
 
-                // total > 0 guards the division. Skipped when any MemoryUtilization metric already
+                // total > 0 guards the division. Skipped when any MemoryUsedPercent metric already
                 // exists, whatever its key. Example: total 256 MiB, free 64 MiB → used 192 MiB,
                 // 75.0 %.
                 if (resource.GetDouble("free-memory") is { } free && resource.GetDouble("total-memory") is { } total && total > 0

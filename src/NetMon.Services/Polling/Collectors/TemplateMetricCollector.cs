@@ -117,7 +117,7 @@ public sealed class TemplateMetricCollector : IMetricCollector
                 var loads = rows.Select(r => r.AsDouble()).Where(v => v.HasValue).Select(v => v!.Value).ToList();
                 if (loads.Count > 0)
                 {
-                    // Example: loads 10, 20 and 35 give one HostCpu value of 21.7.
+                    // Example: loads 10, 20 and 35 give one CpuUtilizationPercent value of 21.7.
                     result.AddMetric(MetricKind.CpuUtilizationPercent, Math.Round(loads.Average(), 1),
                         MetricValueSemantics.Auto, MetricUnit.Percent);
                     collected++;
@@ -301,7 +301,7 @@ public sealed class TemplateMetricCollector : IMetricCollector
         MetricValueSemantics semantics, MetricUnit unit, double scale, double offset, int? ifIndex = null)
     {
         var numeric = vb.AsDouble();
-        // Non-numeric bindings are dropped unless the metric asks for AverageText, which stores
+        // Non-numeric bindings are dropped unless the metric asks for Text, which stores
         // the text with a zero value and still counts as collected.
         if (numeric is null)
         {

@@ -172,7 +172,7 @@ public class GaugeChart : ComponentBase
         _maxLabel = Number(max);
 
         // A 0-100 range is read as a percentage.
-        var gaugePercentage = min == 0 && max == 100;
+        var isPercentScale = min == 0 && max == 100;
 
         // Ticks are placed before the reading check, so they still draw when there is no value.
         _warningTick = TickAt(WarningAt, min, max);
@@ -202,7 +202,7 @@ public class GaugeChart : ComponentBase
         // match the arc.
         _valueColor = _arcColor == "var(--nm-up)" ? "var(--nm-text)" : _arcColor;
 
-        _display = Number(v) + (gaugePercentage ? "%" : string.Empty);
+        _display = Number(v) + (isPercentScale ? "%" : string.Empty);
         _ariaLabel = (Label ?? "Gauge") + ", " + _display;
     }
 

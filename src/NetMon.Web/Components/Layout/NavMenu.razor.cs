@@ -150,17 +150,17 @@ public class NavMenu : ComponentBase, IDisposable
     var path = NormalisePath(uri, baseUri);
     if (path == "/") return "Dashboard";
 
-    // bestLength holds the matched route itself, and only a longer match replaces it, so the most
+    // bestRoute holds the matched route, and only a longer match replaces it, so the most
     // specific route wins whatever the array order. A route matches only the whole path or the
     // path followed by "/", so "/alerts" never claims "/alert-rules".
-    var bestLength = string.Empty;
+    var bestRoute = string.Empty;
     var bestTitle = string.Empty;
     foreach (var (route, title) in RouteTitles)
       if ((path.Equals(route, StringComparison.OrdinalIgnoreCase)  ||
            path.StartsWith(route + "/", StringComparison.OrdinalIgnoreCase)) &&
-          route.Length > bestLength.Length)
+          route.Length > bestRoute.Length)
       {
-        bestLength = route;
+        bestRoute = route;
         bestTitle = title;
       }
     // Unlisted paths still get a title from their first segment rather than an empty string.

@@ -1312,11 +1312,11 @@ public class CaptureDetail : NetMonPage, IDisposable
     /// </summary>
     private async Task FilterConversationAsync(CaptureConversation conversation)
     {
-        var address = conversation.SourceAddress.Contains(':') ? "ipv6.addr == " : "ip.addr == ";
+        var addressField = conversation.SourceAddress.Contains(':') ? "ipv6.addr == " : "ip.addr == ";
         var clauses = new List<string>
         {
-            address + conversation.SourceAddress,
-            address + conversation.DestinationAddress,
+            addressField + conversation.SourceAddress,
+            addressField + conversation.DestinationAddress,
         };
 
         // Port clauses are added only when both ports are known. A portless flow filters on the
