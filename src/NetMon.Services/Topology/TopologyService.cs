@@ -96,7 +96,7 @@ public sealed class TopologyService
                     // A missing in or out figure counts as 0, so util is the larger of the two, or
                     // 0 when both are missing. It is null only when the link has no local
                     // interface or that interface is not found.
-                    util = (iface.InUtilizationPercent ?? 0) is var inU ? Math.Max(inU, iface.OutUtilizationPercent ?? 0) : null;
+                    util = Math.Max(iface.InUtilizationPercent ?? 0, iface.OutUtilizationPercent ?? 0);
                     status = iface.OperStatus;
                 }
                 edges.Add(new MapEdge(l.Id, l.LocalDeviceId, l.RemoteDeviceId.Value, l.LocalPortName, l.RemotePortName,

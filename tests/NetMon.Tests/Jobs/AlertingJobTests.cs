@@ -66,8 +66,7 @@ public sealed class AlertingProgram : ProgramFixture
 
     public async Task<string?> PollAsync(int deviceId)
     {
-        var json = await JsonAsync(await Client.PostAsync($"/api/v1/devices/{deviceId}/poll", null));
-        return json.GetProperty("outcome").GetString();
+        return (await JsonAsync(await Client.PostAsync($"/api/v1/devices/{deviceId}/poll", null))).GetProperty("outcome").GetString();
     }
 
     public Task<List<Alert>> AlertsAsync(int deviceId) => InScopeAsync(sp => sp.GetRequiredService<NetMonDbContext>()
@@ -180,11 +179,7 @@ public static class AlertingJobTests
             var counts = await program.InScopeAsync(sp => sp.GetRequiredService<IAlertRepository>().CountOpenBySeverityAsync());
             Assert.True(counts.GetValueOrDefault(AlertSeverity.Critical) >= 1);
 
-            await program.InScopeAsync(async sp =>
-            {
-                var engine = sp.GetRequiredService<IAlertEngine>();
-                Assert.True((await engine.AcknowledgeAsync(down.Id, "looking at it")).IsSuccess);
-            });
+            await program.InScopeAsync(async sp => Assert.True((await sp.GetRequiredService<IAlertEngine>().AcknowledgeAsync(down.Id, "looking at it")).IsSuccess));
             Assert.NotNull((await program.AlertsAsync(device)).Single(a => a.Id == down.Id).AcknowledgedUtc);
             await program.InScopeAsync(async sp => Assert.True((await sp.GetRequiredService<IAlertEngine>().UnacknowledgeAsync(down.Id)).IsSuccess));
             Assert.Null((await program.AlertsAsync(device)).Single(a => a.Id == down.Id).AcknowledgedUtc);

@@ -284,8 +284,7 @@ public class DeviceJobTests_Metrics(TestDatabase database) : DeviceJob(database)
     {
         var id = await PolledSnmpd();
         var latest = await Get($"/api/v1/metrics/latest?deviceId={id}&kind=MemoryUsedPercent");
-        var value = latest.GetProperty("value").GetDouble();
-        Assert.InRange(value, 0, 100);
+        Assert.InRange(latest.GetProperty("value").GetDouble(), 0, 100);
         var from = Uri.EscapeDataString(DateTime.UtcNow.AddHours(-1).ToString("O"));
         var to = Uri.EscapeDataString(DateTime.UtcNow.AddMinutes(5).ToString("O"));
         Assert.True((await Get($"/api/v1/metrics/query?deviceId={id}&kind=MemoryUsedPercent&fromUtc={from}&toUtc={to}")).GetProperty("count").GetInt32() >= 1);

@@ -104,7 +104,7 @@ public sealed class SystemInfoCollector : IMetricCollector
             if (table.RowCount == 0) return facts;
             foreach (var (_, row) in table.Rows())
             {
-                var cls = row.TryGetValue("1.3.6.1.2.1.47.1.1.1.1.5", out var c) ? c.AsInt64() : (long?)null;
+                var cls = row.TryGetValue("1.3.6.1.2.1.47.1.1.1.1.5", out var c) ? c.AsInt64() : null;
                 var serial = row.TryGetValue("1.3.6.1.2.1.47.1.1.1.1.11", out var s) ? s.AsString() : null;
                 // Only a row whose physical class is chassis (3) and whose serial is non-blank
                 // counts as the device identity; a chassis row with a blank serial is passed over,

@@ -189,8 +189,7 @@ public sealed class TemplateMetricCollector : IMetricCollector
         {
             // Host Resources values are added to the same running total reported in the collector
             // note.
-            var hrCollected = await CollectHostResourcesStorageAsync(context);
-            collected += hrCollected;
+            collected += await CollectHostResourcesStorageAsync(context);
         }
 
         result.CollectorNotes[Name] = $"{collected} values";

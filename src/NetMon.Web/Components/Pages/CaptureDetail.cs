@@ -125,16 +125,16 @@ public class CaptureDetail : NetMonPage, IDisposable
         __builder.OpenComponent<LoadingBlock>(10);
         // The spinner covers only the first load, while nothing is shown yet. Timer refreshes of a
         // running capture re-render in place without hiding the page.
-        __builder.AddComponentParameter(11, "Loading", (object)(Loading && _capture is null));
-        __builder.AddComponentParameter(12, "Message", (object)"Reading the capture");
+        __builder.AddComponentParameter(11, "Loading", Loading && _capture is null);
+        __builder.AddComponentParameter(12, "Message", "Reading the capture");
         __builder.AddAttribute(13, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
             // Once loading is done, a null capture means the id matched nothing, so only the empty
             // state and a way back are shown.
             if (_capture is null)
             {
                 __builder2.OpenComponent<EmptyState>(14);
-                __builder2.AddComponentParameter(15, "Title", (object)"No such capture");
-                __builder2.AddComponentParameter(16, "Description", (object)"It may have been deleted or purged by retention.");
+                __builder2.AddComponentParameter(15, "Title", "No such capture");
+                __builder2.AddComponentParameter(16, "Description", "It may have been deleted or purged by retention.");
                 __builder2.AddAttribute(17, "Actions", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                     __builder3.AddMarkupContent(18, "<a class=\"nm-btn nm-btn-primary\" href=\"/captures\">Back to captures</a>");
                 }
@@ -185,35 +185,35 @@ public class CaptureDetail : NetMonPage, IDisposable
             __builder2.OpenElement(42, "div");
             __builder2.AddAttribute(43, "class", "nm-grid nm-grid-4");
             __builder2.OpenComponent<StatTile>(44);
-            __builder2.AddComponentParameter(45, "Label", (object)"Packets");
-            __builder2.AddComponentParameter(46, "Value", (object)(Invariant(_capture.PacketCount)));
+            __builder2.AddComponentParameter(45, "Label", "Packets");
+            __builder2.AddComponentParameter(46, "Value", Invariant(_capture.PacketCount));
             // Drops reported by the capture driver. Any non-zero count turns the tile to "warn".
-            __builder2.AddComponentParameter(47, "Sub", (object)(_capture.DroppedCount > 0 ? Invariant(_capture.DroppedCount) + " dropped by the driver" : "None dropped"));
-            __builder2.AddComponentParameter(48, "Status", (object)(_capture.DroppedCount > 0 ? "warn" : "up"));
+            __builder2.AddComponentParameter(47, "Sub", _capture.DroppedCount > 0 ? Invariant(_capture.DroppedCount) + " dropped by the driver" : "None dropped");
+            __builder2.AddComponentParameter(48, "Status", _capture.DroppedCount > 0 ? "warn" : "up");
             __builder2.CloseComponent();
             __builder2.AddMarkupContent(49, "\n\n            ");
             __builder2.OpenComponent<StatTile>(50);
-            __builder2.AddComponentParameter(51, "Label", (object)"Size");
-            __builder2.AddComponentParameter(52, "Value", (object)(global::NetMon.Web.Components.Shared.Formatting.FormatBytes(_capture.FileSizeBytes)));
+            __builder2.AddComponentParameter(51, "Label", "Size");
+            __builder2.AddComponentParameter(52, "Value", global::NetMon.Web.Components.Shared.Formatting.FormatBytes(_capture.FileSizeBytes));
             // Until analysis finishes, only on-disk size is known. The average packet size needs
             // tshark's decoded totals.
-            __builder2.AddComponentParameter(53, "Sub", (object)(_analysis is null ? "On disk" : Formatting.Number(_analysis.AveragePacketSize, 0) + " bytes average"));
-            __builder2.AddComponentParameter(54, "Status", (object)"accent");
+            __builder2.AddComponentParameter(53, "Sub", _analysis is null ? "On disk" : Formatting.Number(_analysis.AveragePacketSize, 0) + " bytes average");
+            __builder2.AddComponentParameter(54, "Status", "accent");
             __builder2.CloseComponent();
             __builder2.AddMarkupContent(55, "\n\n            ");
             __builder2.OpenComponent<StatTile>(56);
-            __builder2.AddComponentParameter(57, "Label", (object)"Duration");
+            __builder2.AddComponentParameter(57, "Label", "Duration");
             // Duration is null while the capture has no end yet, shown as a dash.
-            __builder2.AddComponentParameter(58, "Value", (object)(_capture.Duration is { } duration ? Formatting.FormatDuration(duration) : "—"));
-            __builder2.AddComponentParameter(59, "Sub", (object)("Started " + Formatting.FormatRelative(_capture.StartedUtc)));
-            __builder2.AddComponentParameter(60, "Status", (object)"accent");
+            __builder2.AddComponentParameter(58, "Value", _capture.Duration is { } duration ? Formatting.FormatDuration(duration) : "—");
+            __builder2.AddComponentParameter(59, "Sub", "Started " + Formatting.FormatRelative(_capture.StartedUtc));
+            __builder2.AddComponentParameter(60, "Status", "accent");
             __builder2.CloseComponent();
             __builder2.AddMarkupContent(61, "\n\n            ");
             __builder2.OpenComponent<StatTile>(62);
-            __builder2.AddComponentParameter(63, "Label", (object)"Average rate");
-            __builder2.AddComponentParameter(64, "Value", (object)(_analysis is null ? "—" : Formatting.FormatBits(_analysis.AverageBitsPerSecond)));
-            __builder2.AddComponentParameter(65, "Sub", (object)"Across the capture window");
-            __builder2.AddComponentParameter(66, "Status", (object)"accent");
+            __builder2.AddComponentParameter(63, "Label", "Average rate");
+            __builder2.AddComponentParameter(64, "Value", _analysis is null ? "—" : Formatting.FormatBits(_analysis.AverageBitsPerSecond));
+            __builder2.AddComponentParameter(65, "Sub", "Across the capture window");
+            __builder2.AddComponentParameter(66, "Status", "accent");
             __builder2.CloseComponent();
             __builder2.CloseElement();
 
@@ -315,12 +315,12 @@ public class CaptureDetail : NetMonPage, IDisposable
         __builder.AddMarkupContent(102, "\n\n");
         __builder.OpenComponent<Modal>(103);
         // The modal is open exactly while a packet detail is held. Both close paths just clear it.
-        __builder.AddComponentParameter(104, "Visible", (object)(_packetDetail is not null));
-        __builder.AddComponentParameter(105, "Size", (object)"xwide");
-        __builder.AddComponentParameter(106, "Title", (object)("Packet " + (_packetDetail is null ? string.Empty : Invariant(_packetDetail.Number))));
+        __builder.AddComponentParameter(104, "Visible", _packetDetail is not null);
+        __builder.AddComponentParameter(105, "Size", "xwide");
+        __builder.AddComponentParameter(106, "Title", "Packet " + (_packetDetail is null ? string.Empty : Invariant(_packetDetail.Number)));
         // Clearing the detail is the whole close action. The packet list keeps its page and
         // filter.
-        __builder.AddComponentParameter(107, "OnClose", (object)Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, () => _packetDetail = null));
+        __builder.AddComponentParameter(107, "OnClose", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, () => _packetDetail = null));
         __builder.AddAttribute(108, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
             if (_packetDetail is not null)
             {
@@ -459,8 +459,8 @@ public class CaptureDetail : NetMonPage, IDisposable
             __builder2.AddMarkupContent(189, "<dt>Related device</dt>\n                        ");
             __builder2.OpenElement(190, "dd");
             __builder2.OpenComponent<DeviceLink>(191);
-            __builder2.AddComponentParameter(192, "DeviceId", (object)deviceId);
-            __builder2.AddComponentParameter(193, "Name", (object?)_capture.Device?.Name);
+            __builder2.AddComponentParameter(192, "DeviceId", deviceId);
+            __builder2.AddComponentParameter(193, "Name", _capture.Device?.Name);
             __builder2.CloseComponent();
             __builder2.CloseElement();
         }
@@ -486,12 +486,12 @@ public class CaptureDetail : NetMonPage, IDisposable
         if (_analysis is null)
         {
             __builder2.OpenComponent<LoadingBlock>(205);
-            __builder2.AddComponentParameter(206, "Loading", (object)_analysing);
-            __builder2.AddComponentParameter(207, "Message", (object)"Decoding the capture with tshark");
+            __builder2.AddComponentParameter(206, "Loading", _analysing);
+            __builder2.AddComponentParameter(207, "Message", "Decoding the capture with tshark");
             __builder2.AddAttribute(208, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                 __builder3.OpenComponent<EmptyState>(209);
-                __builder3.AddComponentParameter(210, "Title", (object)"Not analysed yet");
-                __builder3.AddComponentParameter(211, "Description", (object)"Analysis runs tshark over the file and can take a moment on a large capture.");
+                __builder3.AddComponentParameter(210, "Title", "Not analysed yet");
+                __builder3.AddComponentParameter(211, "Description", "Analysis runs tshark over the file and can take a moment on a large capture.");
                 __builder3.AddAttribute(212, "Actions", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) => {
                     __builder4.OpenElement(213, "button");
                     __builder4.AddAttribute(214, "type", "button");
@@ -593,8 +593,8 @@ public class CaptureDetail : NetMonPage, IDisposable
         if (_analysis is null || _analysis.Protocols.Count == 0)
         {
             __builder2.OpenComponent<EmptyState>(270);
-            __builder2.AddComponentParameter(271, "Title", (object)"No protocol breakdown");
-            __builder2.AddComponentParameter(272, "Description", (object)"Analyse the capture to see which protocols it contains.");
+            __builder2.AddComponentParameter(271, "Title", "No protocol breakdown");
+            __builder2.AddComponentParameter(272, "Description", "Analyse the capture to see which protocols it contains.");
             __builder2.CloseComponent();
         }
         else
@@ -680,8 +680,8 @@ public class CaptureDetail : NetMonPage, IDisposable
         if (_analysis is null || _analysis.TopTalkers.Count == 0)
         {
             __builder2.OpenComponent<EmptyState>(321);
-            __builder2.AddComponentParameter(322, "Title", (object)"No endpoints");
-            __builder2.AddComponentParameter(323, "Description", (object)"Analyse the capture to see which addresses it involves.");
+            __builder2.AddComponentParameter(322, "Title", "No endpoints");
+            __builder2.AddComponentParameter(323, "Description", "Analyse the capture to see which addresses it involves.");
             __builder2.CloseComponent();
         }
         else
@@ -744,8 +744,8 @@ public class CaptureDetail : NetMonPage, IDisposable
         if (_analysis is null || _analysis.Conversations.Count == 0)
         {
             __builder2.OpenComponent<EmptyState>(360);
-            __builder2.AddComponentParameter(361, "Title", (object)"No conversations");
-            __builder2.AddComponentParameter(362, "Description", (object)"Analyse the capture to see the flows it contains.");
+            __builder2.AddComponentParameter(361, "Title", "No conversations");
+            __builder2.AddComponentParameter(362, "Description", "Analyse the capture to see the flows it contains.");
             __builder2.CloseComponent();
         }
         else
@@ -824,8 +824,8 @@ public class CaptureDetail : NetMonPage, IDisposable
         if (_analysis is null || _analysis.ExpertFindings.Count == 0)
         {
             __builder2.OpenComponent<EmptyState>(409);
-            __builder2.AddComponentParameter(410, "Title", (object)"Nothing flagged");
-            __builder2.AddComponentParameter(411, "Description", (object)"The Wireshark expert system found no retransmissions, resets, malformed packets or other problems worth reporting.");
+            __builder2.AddComponentParameter(410, "Title", "Nothing flagged");
+            __builder2.AddComponentParameter(411, "Description", "The Wireshark expert system found no retransmissions, resets, malformed packets or other problems worth reporting.");
             __builder2.CloseComponent();
         }
         else
@@ -944,8 +944,8 @@ public class CaptureDetail : NetMonPage, IDisposable
         }
 
         __builder2.OpenComponent<LoadingBlock>(487);
-        __builder2.AddComponentParameter(488, "Loading", (object)_loadingPackets);
-        __builder2.AddComponentParameter(489, "Message", (object)"Decoding packets");
+        __builder2.AddComponentParameter(488, "Loading", _loadingPackets);
+        __builder2.AddComponentParameter(489, "Message", "Decoding packets");
         __builder2.AddAttribute(490, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
             // An empty list covers three cases: packets not loaded yet, a filter that matched
             // nothing, and a filter that failed validation. In the last case the error alert above
@@ -953,8 +953,8 @@ public class CaptureDetail : NetMonPage, IDisposable
             if (_packets.Count == 0)
             {
                 __builder3.OpenComponent<EmptyState>(491);
-                __builder3.AddComponentParameter(492, "Title", (object)"No packets to show");
-                __builder3.AddComponentParameter(493, "Description", (object)(string.IsNullOrWhiteSpace(_displayFilter) ? "The capture appears to be empty." : "No packet in this capture matches that display filter."));
+                __builder3.AddComponentParameter(492, "Title", "No packets to show");
+                __builder3.AddComponentParameter(493, "Description", string.IsNullOrWhiteSpace(_displayFilter) ? "The capture appears to be empty." : "No packet in this capture matches that display filter.");
                 __builder3.CloseComponent();
                 return;
             }

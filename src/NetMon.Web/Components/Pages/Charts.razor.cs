@@ -1373,9 +1373,8 @@ public class Charts : NetMonPage, IDisposable
 
     private async Task<string?> CurrentUsernameAsync()
     {
-        var user = await InScopeAsync((services, _) =>
+        return await InScopeAsync((services, _) =>
             Task.FromResult(services.GetRequiredService<ICurrentUser>().Username));
-        return user;
     }
 
     /// <summary>Creates the instance's starter charts, missing ones only.</summary>

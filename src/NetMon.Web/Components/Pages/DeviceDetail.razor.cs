@@ -435,7 +435,7 @@ public class DeviceDetail : NetMonPage, IDisposable
         builder.CloseElement();
         builder.AddMarkupContent(138, "<dt>Category</dt>");
         builder.OpenElement(139, "dd");
-        builder.AddContent(140, (object)_device.Category);
+        builder.AddContent(140, _device.Category);
         builder.CloseElement();
         if (!string.IsNullOrWhiteSpace(_device.Model))
         {
@@ -512,7 +512,7 @@ public class DeviceDetail : NetMonPage, IDisposable
             builder.AddMarkupContent(180, " ");
             builder.OpenElement(181, "span");
             builder.AddAttribute(182, "class", "nm-badge " + InstanceBadgeClass);
-            builder.AddContent(183, (object)_instance.State);
+            builder.AddContent(183, _instance.State);
             builder.CloseElement();
         }
         else
@@ -567,7 +567,7 @@ public class DeviceDetail : NetMonPage, IDisposable
 
         builder.AddMarkupContent(217, "<dt>Source</dt>");
         builder.OpenElement(218, "dd");
-        builder.AddContent(219, (object)_device.Source);
+        builder.AddContent(219, _device.Source);
         builder.AddContent(220, " ");
         builder.AddContent(221, _device.DiscoveredUtc is { } discovered
             ? "— " + Formatting.FormatUtc(discovered)
@@ -929,12 +929,12 @@ public class DeviceDetail : NetMonPage, IDisposable
         builder.OpenElement(409, "select");
         builder.AddAttribute(410, "id", "device-range");
         builder.AddAttribute(411, "class", "nm-input");
-        builder.AddAttribute(412, "value", (object)_rangeMinutes);
+        builder.AddAttribute(412, "value", _rangeMinutes);
         builder.AddAttribute(413, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, OnRangeChangedAsync));
         foreach (var range in Ranges)
         {
             builder.OpenElement(414, "option");
-            builder.AddAttribute(415, "value", (object)range.Minutes);
+            builder.AddAttribute(415, "value", range.Minutes);
             builder.AddContent(416, range.Title);
             builder.CloseElement();
         }
@@ -1031,7 +1031,7 @@ public class DeviceDetail : NetMonPage, IDisposable
                 builder.OpenElement(469, "td");
                 builder.OpenElement(470, "span");
                 builder.AddAttribute(471, "class", "nm-badge " + AlertStateClass(alert.State));
-                builder.AddContent(472, (object)alert.State);
+                builder.AddContent(472, alert.State);
                 builder.CloseElement();
                 builder.CloseElement();
                 builder.OpenElement(474, "td");
@@ -1096,12 +1096,12 @@ public class DeviceDetail : NetMonPage, IDisposable
                 builder.OpenElement(506, "td");
                 builder.OpenElement(507, "span");
                 builder.AddAttribute(508, "class", "nm-badge " + SyslogClass(entry.Severity));
-                builder.AddContent(509, (object)entry.Severity);
+                builder.AddContent(509, entry.Severity);
                 builder.CloseElement();
                 builder.CloseElement();
                 builder.OpenElement(511, "td");
                 builder.AddAttribute(512, "class", "nm-small nm-muted");
-                builder.AddContent(513, (object)entry.Facility);
+                builder.AddContent(513, entry.Facility);
                 builder.CloseElement();
                 builder.OpenElement(515, "td");
                 builder.AddAttribute(516, "class", "nm-small nm-nowrap");
@@ -1200,7 +1200,7 @@ public class DeviceDetail : NetMonPage, IDisposable
                 builder.AddAttribute(569, "class", "nm-nowrap");
                 builder.OpenElement(570, "span");
                 builder.AddAttribute(571, "class", "nm-chip");
-                builder.AddContent(572, (object)link.Protocol);
+                builder.AddContent(572, link.Protocol);
                 builder.CloseElement();
                 builder.CloseElement();
                 builder.OpenElement(574, "td");
@@ -1484,12 +1484,12 @@ public class DeviceDetail : NetMonPage, IDisposable
                 builder.AddContent(734, Formatting.FormatRelative(backup.StartedUtc));
                 builder.CloseElement();
                 builder.OpenElement(736, "td");
-                builder.AddContent(737, (object)backup.Kind);
+                builder.AddContent(737, backup.Kind);
                 builder.CloseElement();
                 builder.OpenElement(739, "td");
                 builder.OpenElement(740, "span");
                 builder.AddAttribute(741, "class", "nm-badge " + BackupClass(backup.Status));
-                builder.AddContent(742, (object)backup.Status);
+                builder.AddContent(742, backup.Status);
                 builder.CloseElement();
                 builder.CloseElement();
                 builder.OpenElement(744, "td");
