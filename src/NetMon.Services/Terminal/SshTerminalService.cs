@@ -126,7 +126,7 @@ public sealed class SshTerminalService
             var session = new SshTerminalSession(
                 terminal, actor, device.Id, device.Name, host, device.SshPort,
                 resolvedUser!, login,
-                TimeSpan.FromMinutes(Math.Max(1, _settings.GetInt(IdleTimeoutKey, 30))),
+                TimeSpan.FromMinutes(Math.Max(1, _settings.GetInt(IdleTimeoutKey, (int)SshTerminalOptions.DefaultIdleTimeout.TotalMinutes))),
                 TimeSpan.FromMinutes(Math.Max(1, _settings.GetInt(MaxDurationKey, 480))),
                 _clock, OnClosedAsync);
 

@@ -163,19 +163,19 @@ public class WiresharkCaptureAnalyzerTests(WiresharkCaptureFixture capture) : IC
     {
         var analysis = (await _analyzer.AnalyzeAsync(capture.CapturePath)).Value;
 
-        Assert.Equal(6, analysis.PacketCount);
-        Assert.Equal(6L * FrameLength, analysis.TotalBytes);
+        Assert.Equal(WiresharkCaptureFixture.PacketCount, analysis.PacketCount);
+        Assert.Equal((long)WiresharkCaptureFixture.PacketCount * FrameLength, analysis.TotalBytes);
         Assert.NotNull(analysis.FirstPacketUtc);
         Assert.True(analysis.LastPacketUtc > analysis.FirstPacketUtc);
         Assert.InRange(analysis.FirstPacketUtc!.Value, DateTime.UtcNow.AddMinutes(-10), DateTime.UtcNow);
 
         var udp = Assert.Single(analysis.Protocols, p => p.Protocol == "udp");
-        Assert.Equal(6, udp.Packets);
+        Assert.Equal(WiresharkCaptureFixture.PacketCount, udp.Packets);
         Assert.Equal(100, udp.PercentPackets);
 
         var talker = Assert.Single(analysis.TopTalkers);
         Assert.Equal("127.0.0.1", talker.Address);
-        Assert.Equal(6, talker.PacketsSent);
+        Assert.Equal(WiresharkCaptureFixture.PacketCount, talker.PacketsSent);
 
         Assert.Equal(2, analysis.Conversations.Count);
         Assert.All(analysis.Conversations, c =>
@@ -185,7 +185,7 @@ public class WiresharkCaptureAnalyzerTests(WiresharkCaptureFixture capture) : IC
             Assert.Contains(capture.ServerPort, new[] { c.SourcePort, c.DestinationPort });
         });
 
-        Assert.Equal(new CaptureServicePort(capture.ServerPort, "UDP", analysis.TopPorts[0].ServiceName, 6, 6L * FrameLength), analysis.TopPorts[0]);
+        Assert.Equal(new CaptureServicePort(capture.ServerPort, "UDP", analysis.TopPorts[0].ServiceName, WiresharkCaptureFixture.PacketCount, (long)WiresharkCaptureFixture.PacketCount * FrameLength), analysis.TopPorts[0]);
         Assert.Empty(analysis.Notes);
     }
 

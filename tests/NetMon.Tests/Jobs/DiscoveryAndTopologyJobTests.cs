@@ -9,6 +9,7 @@ using Microsoft.Extensions.Options;
 using NetMon.Core.Abstractions;
 using NetMon.Core.Domain.Entities;
 using NetMon.Core.Domain.Enums;
+using NetMon.Services.Discovery;
 using NetMon.Services.Topology;
 using NetMon.Tests.Infrastructure;
 using NetMon.Tests.Web;
@@ -47,10 +48,10 @@ public class DiscoveryAndTopologyJobTests : IClassFixture<TestDatabase>, IDispos
     {
         using var scope = _factory.Services.CreateScope();
         var discovery = scope.ServiceProvider.GetRequiredService<NetMon.Core.Abstractions.IDiscoveryService>();
-        Assert.Equal(new[] { "127.0.0.1", "127.0.0.2" }, discovery.ExpandTarget("127.0.0.1/30", 65536));
-        Assert.Equal(new[] { "127.0.0.1", "127.0.0.2" }, discovery.ExpandTarget("127.0.0.1, 127.0.0.2", 65536));
-        Assert.ThrowsAny<ArgumentException>(() => discovery.ExpandTarget("127.0.0.0/8", 65536));
-        Assert.ThrowsAny<FormatException>(() => discovery.ExpandTarget("127.0.0.300", 65536));
+        Assert.Equal(new[] { "127.0.0.1", "127.0.0.2" }, discovery.ExpandTarget("127.0.0.1/30", DiscoveryService.MaxAddressesPerJob));
+        Assert.Equal(new[] { "127.0.0.1", "127.0.0.2" }, discovery.ExpandTarget("127.0.0.1, 127.0.0.2", DiscoveryService.MaxAddressesPerJob));
+        Assert.ThrowsAny<ArgumentException>(() => discovery.ExpandTarget("127.0.0.0/8", DiscoveryService.MaxAddressesPerJob));
+        Assert.ThrowsAny<FormatException>(() => discovery.ExpandTarget("127.0.0.300", DiscoveryService.MaxAddressesPerJob));
     }
 
     internal static Task<JsonElement> Json(HttpResponseMessage response) => ProgramHost.JsonAsync(response);

@@ -1420,7 +1420,7 @@ public class Charts : NetMonPage, IDisposable
             InstanceId = _instanceId,
             ChartType = ChartType.Line,
             RangeMinutes = _rangeMinutes,
-            RefreshSeconds = MaxBulkSeries,
+            RefreshSeconds = 60,
             MaxPoints = 400,
             Height = 320,
             ShowLegend = true,

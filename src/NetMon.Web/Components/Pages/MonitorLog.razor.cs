@@ -38,7 +38,7 @@ public class MonitorLog : NetMonPage, IDisposable
     /// thousand devices is millions of rows; rendering every one of them is how
     /// a "quick export" hangs the server and produces a file nobody can open.
     /// </summary>
-    private const int MaxExportRows = 100000;
+    private const int MaxExportRows = LogExporter.MaxRows;
 
     /// <summary>The default window: the last seven days.</summary>
     private const int DefaultWindowHours = 168;
