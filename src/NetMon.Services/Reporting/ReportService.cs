@@ -393,7 +393,9 @@ public sealed class ReportService : IReportService
         if (p.TryGetValue("deviceId", out var d) && int.TryParse(d, out var did)) query.DeviceId = did;
         // A count given in the parameters is clamped to 5..500; the default is 50.
         var count = p.TryGetValue("count", out var c) && int.TryParse(c, out var cnt) ? Math.Clamp(cnt, 5, 500) : 50;
-        var aggregates = await flows.TopTalkersAsync(query, count, ct);
+        // Ranked by source address alone, as the columns say; TopTalkersAsync ranks source and
+        // destination pairs, which would list one host once for each of its peers.
+        var aggregates = await flows.TopByFieldAsync(query, FlowGroupField.SourceIp, count, ct);
         var table = new ReportTable("Top Talkers", "Rank", "Source IP", "Bytes", "MB", "Packets", "Flows", "Percent");
         var rank = 1;
         foreach (var a in aggregates)
@@ -734,6 +736,9 @@ public sealed class ReportService : IReportService
                 next = local.AddYears(100);
                 break;
         }
+        // A time that the spring-forward gap skips does not exist locally, and ConvertTimeToUtc
+        // would throw for it, so it moves past the gap by the hour that the clocks jump.
+        if (tz.IsInvalidTime(next)) next = next.AddHours(1);
         // Kind is reset to Unspecified because ConvertTimeToUtc rejects a Local-kind value paired
         // with a zone other than the machine's local one.
         return TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(next, DateTimeKind.Unspecified), tz);

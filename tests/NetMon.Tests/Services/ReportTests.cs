@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.Diagnostics;
 using System.IO.Compression;
+using System.Reflection;
 using System.Text;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -288,6 +289,47 @@ public sealed class ReportServiceTests(TestDatabase database) : IClassFixture<Te
         Assert.Contains("core-sw1", text);
         Assert.Contains("Zürich", text);
         Assert.Contains("127.0.0.3", text);
+    }
+
+    /// <summary>A host that talks to two peers is one talker, with the bytes of both conversations.</summary>
+    [Fact]
+    public async Task The_top_talkers_report_ranks_each_source_once_with_all_its_bytes()
+    {
+        await using var host = await ReportHost.StartAsync(database);
+        var report = await host.InScopeAsync(async sp =>
+        {
+            await sp.GetRequiredService<IFlowRepository>().AppendAsync([
+                new NetFlowRecord { ExporterIp = "127.0.0.1", SourceIp = "127.0.0.1", DestinationIp = "127.0.0.2", Bytes = 1000, Packets = 10 },
+                new NetFlowRecord { ExporterIp = "127.0.0.1", SourceIp = "127.0.0.1", DestinationIp = "127.0.0.3", Bytes = 2000, Packets = 20 },
+                new NetFlowRecord { ExporterIp = "127.0.0.1", SourceIp = "127.0.0.4", DestinationIp = "127.0.0.1", Bytes = 2500, Packets = 25 },
+            ]);
+            var entity = new Report { Name = "Talkers", Type = ReportType.TopTalkers, Format = ReportFormat.Csv };
+            await sp.GetRequiredService<IRepository<Report>>().AddAsync(entity);
+            await sp.GetRequiredService<IUnitOfWork>().SaveChangesAsync();
+            return entity;
+        });
+        var reports = host.Services.GetRequiredService<ReportService>();
+
+        var run = await reports.RunAsync(report.Id);
+
+        Assert.True(run.IsSuccess, run.Error);
+        var csv = Encoding.UTF8.GetString((await reports.ReadOutputAsync(run.Value.Id))!.Content).TrimStart('\uFEFF');
+        var rows = csv.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries).Skip(1).ToArray();
+        Assert.Equal(2, rows.Length);
+        Assert.StartsWith("1,127.0.0.1,3000,", rows[0]);
+        Assert.StartsWith("2,127.0.0.4,2500,", rows[1]);
+    }
+
+    /// <summary>02:30 does not exist in Berlin on 28 March 2027; the run falls just after the gap.</summary>
+    [Fact]
+    public void A_daily_report_at_a_time_the_spring_forward_skips_runs_just_after_the_gap()
+    {
+        var report = new Report { Schedule = ReportSchedule.Daily, ScheduleTime = new TimeSpan(2, 30, 0), TimeZoneId = "Europe/Berlin" };
+        var nextRun = typeof(ReportService).GetMethod("ComputeNextRun", BindingFlags.NonPublic | BindingFlags.Static)!;
+
+        var next = (DateTime)nextRun.Invoke(null, [report, new DateTime(2027, 3, 27, 12, 0, 0, DateTimeKind.Utc)])!;
+
+        Assert.Equal(new DateTime(2027, 3, 28, 1, 30, 0, DateTimeKind.Utc), next);
     }
 }
 
