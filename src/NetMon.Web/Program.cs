@@ -185,9 +185,9 @@ try
     // runs before antiforgery and authentication.
     app.UseNetMonSetupGate();
 
-    app.UseAntiforgery();
     app.UseAuthentication();
     app.UseAuthorization();
+    app.UseAntiforgery();
 
     // This must read the same key and default as the registration above. Otherwise the middleware
     // would run without the Swagger services.

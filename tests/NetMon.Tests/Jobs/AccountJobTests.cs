@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
@@ -189,6 +190,24 @@ public class AccountJobTests : IClassFixture<TestDatabase>, IDisposable
         {
             Assert.Empty(currentUser.Permissions);
         }
+    }
+
+    /// <summary>A form token issued to a signed-in user (the top bar's) is checked against that user,
+    /// so a form posted with it passes the antiforgery check.</summary>
+    [Fact]
+    public async Task A_form_token_issued_to_a_signed_in_user_passes_the_antiforgery_check()
+    {
+        var client = await ProgramHost.SignInAsync(_factory);
+        var home = await client.GetStringAsync("/");
+        var token = Regex.Match(home, "name=\"__RequestVerificationToken\" value=\"([^\"]+)\"").Groups[1].Value;
+
+        var posted = await client.PostAsync("/login", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["__RequestVerificationToken"] = token, ["_handler"] = "netmon-login",
+            ["Input.Username"] = "owner", ["Input.Password"] = ProgramHost.OwnerPassword,
+        }));
+
+        Assert.DoesNotContain("A valid antiforgery token was not provided", await posted.Content.ReadAsStringAsync());
     }
 
     [Fact]
