@@ -5,6 +5,7 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using NetMon.Core.Abstractions;
 using NetMon.Core.Domain.Entities;
 using NetMon.Core.Domain.Enums;
+using NetMon.Core.Domain.ValueObjects;
 using NetMon.Infrastructure.Data;
 using NetMon.Infrastructure.Network;
 using NetMon.Infrastructure.Security;
@@ -272,5 +273,46 @@ public sealed class PollingSettingsProviderTests(TestDatabase database) : IClass
             Environment.SetEnvironmentVariable(variable, null);
         }
         Assert.Equal(32, settings.GetInt("Polling.PingPayloadBytes", -1));
+    }
+}
+
+/// <summary>The system collector when a request to the agent cannot be sent at all.</summary>
+public sealed class SystemInfoCollectorTests
+{
+    /// <summary>A device that still answered ping is reachable but degraded; one that did not is unreachable.</summary>
+    [Fact]
+    public async Task An_snmp_network_error_degrades_a_device_that_answers_ping_and_marks_a_silent_one_unreachable()
+    {
+        var collector = new SystemInfoCollector(new UnsendableSnmpClient(), null!);
+        foreach (var (answered, expected) in new[] { (true, PollOutcome.PartialSuccess), (false, PollOutcome.Unreachable) })
+        {
+            var result = new DeviceCollectionResult
+            {
+                DeviceId = 1,
+                Ping = new PingProbeResult { Host = "127.0.0.1", Replies = [new PingReply(answered, 1, 64, answered ? "Success" : "TimedOut")] },
+            };
+
+            await collector.CollectAsync(new CollectorContext
+            {
+                Device = new Device(), Template = new DeviceTemplate(), SnmpTarget = new SnmpTarget { Host = "127.0.0.1" }, Result = result,
+            });
+
+            Assert.Equal(expected, result.Outcome);
+        }
+    }
+
+    /// <summary>Fails every get the way a send the network refuses does.</summary>
+    private sealed class UnsendableSnmpClient : ISnmpClient
+    {
+        public Task<SnmpResponse> GetAsync(SnmpTarget target, IReadOnlyList<string> oids, CancellationToken ct = default) =>
+            Task.FromResult(new SnmpResponse { Success = false, ErrorKind = SnmpErrorKind.Network, Error = "Network is unreachable" });
+
+        public Task<SnmpVarBind> GetOneAsync(SnmpTarget target, string oid, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<SnmpResponse> GetNextAsync(SnmpTarget target, IReadOnlyList<string> oids, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<SnmpResponse> GetBulkAsync(SnmpTarget target, IReadOnlyList<string> oids, int maxRepetitions, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<SnmpResponse> WalkAsync(SnmpTarget target, string rootOid, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<SnmpTable> WalkTableAsync(SnmpTarget target, IReadOnlyList<string> columnOids, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<SnmpResponse> SetAsync(SnmpTarget target, IReadOnlyList<SnmpVarBind> varBinds, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<SnmpResponse> ProbeAsync(SnmpTarget target, CancellationToken ct = default) => throw new NotSupportedException();
     }
 }

@@ -46,7 +46,7 @@ public sealed class SystemInfoCollector : IMetricCollector
             result.CollectorNotes[Name] = $"SNMP failed: {resp.Error}";
             // A fatal network error marks the device down; if ping still reached it,
             // it is reported as reachable but degraded.
-            if (resp.ErrorKind == SnmpErrorKind.Network)
+            if (resp.ErrorKind == SnmpErrorKind.Network && result.Ping?.IsReachable != true)
             {
                 result.Outcome = Core.Domain.Enums.PollOutcome.Unreachable;
                 result.ErrorMessage = resp.Error;
