@@ -1,6 +1,8 @@
+using System.Globalization;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Components.Server;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.SignalR;
@@ -335,6 +337,8 @@ public class DiscoveryAndTopologyJobTests : IClassFixture<TestDatabase>, IDispos
             var learned = await Until(() => topology.ListLinksAsync(true),
                 links => links.Any(l => l.LocalDeviceId == cisco && l.Protocol is TopologyProtocol.Lldp or TopologyProtocol.Cdp));
             Assert.Contains(learned, l => l.LocalDeviceId == cisco && l.Protocol is TopologyProtocol.Lldp or TopologyProtocol.Cdp);
+            // The neighbour's six-character port name stays a name, not a MAC address.
+            Assert.Contains(learned, l => l.LocalDeviceId == cisco && l.RemotePortName == "Gi0/24");
 
             await topology.SavePositionsAsync("main", [
                 new MapNodePosition { Layout = "main", DeviceId = cisco, X = 100, Y = 200, IsPinned = true },
@@ -372,6 +376,31 @@ public class DiscoveryAndTopologyJobTests : IClassFixture<TestDatabase>, IDispos
             Assert.Contains((await topology.BuildMapAsync()).Edges, e => e.LinkId == stale.Id);
             // Once active, the pair is linked and a second link is refused.
             Assert.True((await topology.AddManualLinkAsync(a, b, null, null, null)).IsFailure);
+        }
+    }
+
+    /// <summary>The map page's first drawing, on a database with no saved layout.</summary>
+    [Collection("Program")]
+    public class TopologyMapLayout(TestDatabase database) : IClassFixture<TestDatabase>
+    {
+        /// <summary>With no saved layout, a dozen devices are drawn on a circle inside the canvas's margin band.</summary>
+        [Fact]
+        public async Task A_map_without_a_saved_layout_draws_every_node_inside_the_canvas()
+        {
+            using var factory = ProgramHost.Start(database.ConnectionString);
+            var client = await ProgramHost.SignInAsync(factory);
+            foreach (var host in Enumerable.Range(20, 12))
+            {
+                await AddDeviceAsync(client, new { ipAddress = $"127.0.0.{host}", name = $"ring-{host}", isMonitoringEnabled = false });
+            }
+
+            var page = await client.GetStringAsync("/map");
+
+            var centres = Regex.Matches(page, "class=\"nm-map-node\"[^>]*><circle cx=\"([^\"]+)\" cy=\"([^\"]+)\"")
+                .Select(m => (X: double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture), Y: double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture)))
+                .ToList();
+            Assert.Equal(12, centres.Count);
+            Assert.All(centres, c => Assert.True(c.X is >= 70 and <= 1130 && c.Y is >= 70 and <= 650, $"({c.X}, {c.Y})"));
         }
     }
 

@@ -115,8 +115,10 @@ public sealed class TableCollector : IMetricCollector
             var remoteChassis = row.TryGetValue(OidCatalog.LldpRemChassisId, out var c)
                 ? (c.AsMacAddress() ?? c.AsString())
                 : null;
+            // The port ID is read as text, so a six-character name such as "ether1" is not taken for
+            // a MAC address; a binary MAC still comes out in hex.
             var remotePort = row.TryGetValue(OidCatalog.LldpRemPortId, out var p)
-                ? (p.AsMacAddress() ?? p.AsString())
+                ? p.AsString()
                 : null;
             var remoteDescr = row.TryGetValue(OidCatalog.LldpRemPortDesc, out var d) ? d.AsString() : null;
             var remoteSysName = row.TryGetValue(OidCatalog.LldpRemSysName, out var n) ? n.AsString() : null;

@@ -74,6 +74,9 @@ public class TopologyMap : NetMonPage, IDisposable
 
     private sealed record LegendEntry(string Title, string Colour);
 
+    /// <summary>The map's size in CSS pixels, as the browser draws it.</summary>
+    private sealed record ElementSize(double Width, double Height);
+
     private static readonly LegendEntry[] Legend =
     [
         new("Up", "var(--nm-up)"),
@@ -273,9 +276,9 @@ public class TopologyMap : NetMonPage, IDisposable
             _positions[node.DeviceId] = (node.X, node.Y);
         }
 
-        // No saved positions yet: arrange everything on a circle so the first
-        // render is a readable drawing rather than a pile at the origin.
-        if (map.Nodes.Count > 0 && map.Nodes.All(n => n.X == 0 && n.Y == 0))
+        // No saved positions yet (Save layout pins every node it stores): arrange everything on a
+        // circle that fits the canvas, so the first render is a readable drawing.
+        if (map.Nodes.Count > 0 && map.Nodes.All(n => !n.Pinned))
         {
             ArrangeCircle();
             // ArrangeCircle marks the layout dirty. The automatic first arrangement is reset to
@@ -313,20 +316,25 @@ public class TopologyMap : NetMonPage, IDisposable
     /// Moves the selected node to the clicked point. A node stops its own
     /// click from reaching the canvas, so only clicks on empty canvas reach this.
     /// </summary>
-    private void OnCanvasClick(MouseEventArgs args)
+    private async Task OnCanvasClick(MouseEventArgs args)
     {
-        if (_selected is null)
+        if (_selected is not { } selected)
         {
             return;
         }
 
+        // The offsets are pixels of the svg as drawn, which fits the viewBox inside itself at the
+        // smaller of the two scales and centres it, so they are taken back through that fit.
+        var size = await JS.InvokeAsync<ElementSize>("netmon.elementSize", MapElementId);
+        var scale = Math.Min(size.Width / CanvasWidth, size.Height / CanvasHeight);
+
         // The click is clamped into the margin band, so a node and its labels stay inside the
         // canvas. A click at (20, 700) lands at (70, 650).
-        var x = Math.Clamp(args.OffsetX, Margin, CanvasWidth - Margin);
-        var y = Math.Clamp(args.OffsetY, Margin, CanvasHeight - Margin);
+        var x = Math.Clamp((args.OffsetX - (size.Width - CanvasWidth * scale) / 2) / scale, Margin, CanvasWidth - Margin);
+        var y = Math.Clamp((args.OffsetY - (size.Height - CanvasHeight * scale) / 2) / scale, Margin, CanvasHeight - Margin);
 
         // Only the local copy changes here; nothing is stored until Save layout.
-        _positions[_selected.DeviceId] = (x, y);
+        _positions[selected.DeviceId] = (x, y);
         _selected = null;
         _dirty = true;
     }
