@@ -64,8 +64,8 @@ public class CaptureDetail : NetMonPage, IDisposable
     /// </summary>
     private PacketCapture? _capture;
     /// <summary>
-    /// Cached for the life of the page. Re-analysis only replaces it on success, so a failed re-run
-    /// keeps the previous breakdown visible next to the error.
+    /// Cached while the page shows this capture. Re-analysis only replaces it on success, so a
+    /// failed re-run keeps the previous breakdown visible next to the error.
     /// </summary>
     private CaptureAnalysis? _analysis;
     private string? _analysisError;
@@ -1061,6 +1061,16 @@ public class CaptureDetail : NetMonPage, IDisposable
     /// </summary>
     protected override async Task OnParametersSetAsync()
     {
+        // The analysis, the packet page and its filter belong to the previous Id, so a new one
+        // starts on its summary with nothing loaded and is analysed below.
+        _tab = Tab.Summary;
+        _analysis = null;
+        _analysisError = null;
+        _packets = Array.Empty<PacketSummary>();
+        _packetOffset = 0;
+        _displayFilter = null;
+        _filterError = null;
+
         await LoadCaptureAsync();
 
         if (_capture is { IsActive: true })
